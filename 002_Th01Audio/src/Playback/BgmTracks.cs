@@ -1,0 +1,184 @@
+using Th01.Audio.Mdrv;
+using Th01.Audio.Synth;
+using Th01.Core.Audio;
+
+namespace Th01.Audio.Playback;
+
+/// <summary>
+/// ステージが道・曲番号から直接引くファイル名表。
+/// </summary>
+public static class BgmTracks
+{
+    // REIMU.MDT はタイトル画面の曲。
+    public const string Title = "REIMU.MDT";
+    public const string Ending = "IRIS.MDT";
+    public const string SarielSecondForm = "SYUGEN.MDT";
+    public const string AfterEnding = "ST1.MDT";
+    public const string DriverInit = "INIT.MDT";
+    /// <summary>
+    /// Stages come in groups of five, and the fifth of each group (4, 9, 14, ...) is the boss
+    /// stage.
+    /// </summary>
+    public static bool IsBossStage(int stageId) => stageId % 5 == 4;
+
+    /// <summary>
+    /// stageId / 5 picks the boss song, with groups 3 and above sharing the last arm. Other stages
+    /// use the scene number.
+    /// </summary>
+    public static string ForStage(int stageId, int route, int scene) => IsBossStage(stageId)
+        ? (stageId / 5) switch
+        {
+            0 => "POSITIVE.MDT",
+            1 => "LEGEND.MDT",
+            2 => route == 1 ? "KAMI.MDT" : "KAMI2.MDT",
+            _ => route == 0 ? "TENSI.MDT" : "ALICE.MDT",
+        }
+        : $"ST{scene}.MDT";
+
+    /// <summary>音楽室がこの順に出す曲。</summary>
+    public static readonly IReadOnlyList<string> MusicRoom =
+    [
+        "REIMU.MDT", "ZIPANGU.MDT", "ST0.MDT", "ST1.MDT", "ST2.MDT", "ST3.MDT", "ST4.MDT", "ST5.MDT",
+        "POSITIVE.MDT", "LEGEND.MDT", "KAMI.MDT", "TENSI.MDT", "SYUGEN.MDT", "ALICE.MDT", "IRIS.MDT"
+    ];
+}
+
+/// <summary>
+/// 曲と効果音をPCMにしてミキサーへ渡す。
+/// </summary>
+public sealed partial class MdrvSoundSink : ISoundSink, IDisposable
+{
+    public MdrvSoundSink(Func<string, byte[]?> loadFile, string effectsFile = "ZIGOKU.MDE")
+    {
+        _load = loadFile;
+        try
+        {
+            var bytes = loadFile(effectsFile);
+            if (bytes is not null)
+            {
+                _bank = SoundEffectBank.Load(bytes);
+                // Prerenders every effect at the startup tempo, so the first PlaySe hits the
+                // cache. The ids are Index + 1.
+                foreach (var effect in _bank.Effects) EffectPcm(effect.Index + 1, StartupTempo);
+            }
+        }
+        catch (Exception e) when (e is InvalidDataException or ArgumentException or IndexOutOfRangeException or IOException)
+        {
+            // Without a bank the sink still plays music, and EffectPcm returns null for every
+            // effect.
+            Failed?.Invoke(effectsFile, e);
+        }
+    }
+
+    /// <summary>ファイルを読めない/解釈できないとき。</summary>
+    public event Action<string, Exception>? Failed;
+
+    /// <summary>
+    /// The fade length follows the tempo: 433 ticks at 0.01 s per tick gives 4.33 s.
+    /// </summary>
+    public static double FadeSeconds(double secondsPerTick) => FadeTicks * secondsPerTick;
+    public const double FadeTicks = 433;
+    public const double CrossfadeOutSeconds = 1;
+    public const double CrossfadeInSeconds = 0.4;
+
+    private readonly Func<string, byte[]?> _load;
+    SoundEffectBank? _bank;
+    const int StartupTempo = 65;
+    readonly Dictionary<(int Id, int Tempo), short[]> _effects = new();
+    int _tempo = StartupTempo;
+
+    /// <summary>
+    /// Each point is (fraction of fade elapsed, attenuation in dB), reaching 76 dB at the end.
+    /// </summary>
+    public static readonly (double T, double A)[] FadeCurve =
+    [
+        (0, 0), (0.017035775127768313, 4.3), (0.08517887563884156, 11.7),
+        (0.15332197614991483, 23.9), (0.32367972742759793, 33.6),
+        (0.4940374787052811, 42.5), (0.6643952299829642, 51.9),
+        (0.8347529812606475, 62.7), (1, 76)
+    ];
+
+    public string? CurrentTrack { get { lock (_lock) return _current; } }
+
+    public AudioMixer Mixer { get; } = new();
+
+    public void PlayBgm(string trackFileName)
+    {
+        CancellationTokenSource? cts;
+        int request;
+        lock (_lock)
+        {
+            // The same track name, compared ignoring case, does not restart playback.
+            if (_disposed || string.Equals(_current, trackFileName, StringComparison.OrdinalIgnoreCase)) return;
+            _cancel?.Cancel();
+            _cancel = cts = new CancellationTokenSource();
+            _current = trackFileName;
+            // Each request gets its own number and token. The previous render is cancelled.
+            request = ++_request;
+        }
+        Task.Run(() => LoadAndPlay(trackFileName, cts, request));
+    }
+
+    public void StopBgm()
+    {
+        lock (_lock) Supersede();
+        Mixer.StopMusic();
+    }
+
+    public void FadeOutBgm()
+    {
+        double seconds;
+        lock (_lock)
+        {
+            // Forgetting the track lets a later PlayBgm with the same name start again. The token
+            // is dropped without being cancelled.
+            _request++;
+            _current = null;
+            _cancel = null;
+            seconds = FadeSeconds(_secondsPerTick);
+        }
+        Mixer.FadeOutMusic(seconds, FadeCurve);
+    }
+
+    public void PlaySe(int effectId)
+    {
+        int tempo;
+        lock (_lock) tempo = _tempo;
+        if (EffectPcm(effectId, tempo) is { } pcm) Mixer.PlayEffect(effectId, pcm);
+    }
+
+    short[]? EffectPcm(int effectId, int tempo)
+    {
+        // The cache is keyed by tempo too, because the rendered effect depends on seconds per
+        // tick.
+        lock (_effects)
+        {
+            if (_effects.TryGetValue((effectId, tempo), out var cached)) return cached;
+            if (_bank?.ForSeId(effectId) is not { } effect) return null;
+            return _effects[(effectId, tempo)] =
+                MdrvRenderer.ToPcm16(MdrvRenderer.RenderEffect(effect, TempoMap.SecondsPerTick(tempo)), 1.0);
+        }
+    }
+
+    bool _disposed;
+    void Supersede()
+    {
+        _request++;
+        _current = null;
+        _cancel?.Cancel();
+        _cancel = null;
+    }
+
+    CancellationTokenSource? _cancel;
+    string? _current;
+    int _request;
+    readonly object _lock = new();
+    double _secondsPerTick = TempoMap.SecondsPerTick(72);
+
+    public void Dispose()
+    {
+        // Once disposed, PlayBgm returns early.
+        lock (_lock) { _disposed = true; Supersede(); }
+        Mixer.StopMusic();
+    }
+}

@@ -1,0 +1,18 @@
+namespace Th01.Core.Graphics;
+
+public interface IFontSource
+{
+    /// <summary>
+    /// When this returns false there is no glyph for the code point, and glyph must not be used.
+    /// </summary>
+    bool TryGetGlyph(int codePoint, out Glyph glyph);
+}
+
+public interface IGameArt
+{
+    int FrameCount(string sheet);
+
+    bool TryGetFrame(string sheet, int frame, out ArtFrame art);
+
+    bool TryGetBackground(out ArtFrame art);
+}
