@@ -1,11 +1,7 @@
 using Th01.Core.Audio;
-using Th01.Core.Enemies;
-using Th01.Core.Entities;
 using Th01.Core.Graphics;
 using Th01.Core.Input;
-using Th01.Core.Items;
 using Th01.Core.Rng;
-using Th01.Core.Stages;
 
 namespace Th01.Core.Game;
 

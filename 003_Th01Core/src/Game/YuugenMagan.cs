@@ -1,5 +1,4 @@
 using Th01.Core.Audio;
-using Th01.Core.Core;
 
 namespace Th01.Core.Game;
 

@@ -7,12 +7,3 @@ public interface IFontSource
     /// </summary>
     bool TryGetGlyph(int codePoint, out Glyph glyph);
 }
-
-public interface IGameArt
-{
-    int FrameCount(string sheet);
-
-    bool TryGetFrame(string sheet, int frame, out ArtFrame art);
-
-    bool TryGetBackground(out ArtFrame art);
-}
