@@ -7,6 +7,95 @@ using Th01.Platform.MonoGame.Launcher;
 
 internal class Program
 {
+	/// <summary>
+	/// Starts the launcher, or with --stage or --cutscene the game directly. Every local file
+	/// (launcher.json, settings, input bindings, scores, crash and missing-art logs) lives in the
+	/// working directory, where the classes' own defaults put them.
+	/// </summary>
+	private static int Main(string[] args)
+	{
+		LaunchContext ctx = new LaunchContext { userDir = Directory.GetCurrentDirectory(), prompt = new ConsolePrompt(), mixer = new AudioMixer() };
+		try
+		{
+			string dataArg = null, gameArg = null;
+			bool select = false;
+			for (int i = 0; i < args.Length; i++)
+			{
+				switch (args[i])
+				{
+					case "--data-path": dataArg = args[++i]; break;
+					case "--game": gameArg = args[++i]; break;
+					case "--select": select = true; break;
+					case "--stage": ctx.stage = int.Parse(args[++i]); break;
+					case "--route": ctx.route = int.Parse(args[++i]); break;
+					case "--cutscene": ctx.cutscene = int.Parse(args[++i]); break;
+					default: throw new ArgumentException("Unknown option " + args[i] + ". Options: --data-path DIR, --game FILE, --select, --stage N, --route 0|1, --cutscene N.");
+				}
+			}
+			string settingsPath = Path.Combine(ctx.userDir, LauncherSettings.FileName);
+			ctx.live = LauncherSettings.Load(settingsPath);
+			LauncherSettingsSaver saver = new LauncherSettingsSaver { settingsPath = settingsPath };
+			// A direct start asks the locator once and never shows the launcher.
+			bool direct = ctx.stage.HasValue || ctx.cutscene.HasValue;
+			GameChoice choice = null;
+			if (direct)
+			{
+				ctx.fixedData = new GameLocator(ctx.userDir, ctx.prompt).Resolve(dataArg, gameArg, select);
+			}
+			else
+			{
+				ctx.host = new LauncherGameHost(ctx.userDir, ctx.prompt);
+				choice = ctx.host.Startup(dataArg, gameArg);
+			}
+			ctx.fonts = new LauncherFonts(Th01.Assets.Text.JapaneseFont.CreateDefault());
+			ctx.font = ctx.fonts;
+			ctx.missingArt = new MissingArtLog();
+			LauncherModel model = new LauncherModel(ctx.live, LauncherGameInfo.None, LauncherModel.AssemblyVersion(), saver.Save);
+			model.ApplyChoice(choice);
+			LauncherServices services = new LauncherServices(ctx.userDir, ctx.missingArt, ctx.prompt, ctx.FontState, ctx);
+			using MonoGameAudioOutput output = new MonoGameAudioOutput(ctx.mixer);
+			using Th01Game game = new Th01Game(() => { ctx.Sound(); return ctx.CreateFlow(); })
+			{
+				ShowLauncher = !direct,
+				Launcher = model,
+				Mixer = ctx.mixer,
+				Fonts = ctx.fonts,
+				LauncherFont = ctx.fonts,
+				GameFolder = ctx.DataFolder,
+				LauncherSvc = services,
+				GameChooser = ctx.host,
+				OpenChooserAtStart = select,
+				ScreenshotDirectory = ctx.userDir,
+				AudioOutput = output,
+				MissingArt = ctx.missingArt,
+				MissingArtPath = Path.Combine(ctx.userDir, MissingArtLog.FileName),
+			};
+			game.Run();
+			return game.Fatal == null ? 0 : ctx.ReportCrash(game.Fatal);
+		}
+		catch (Exception e)
+		{
+			return ctx.ReportCrash(e);
+		}
+	}
+
+	/// <summary>The plainest prompt: paths are typed on the console, errors go to stderr.</summary>
+	private sealed class ConsolePrompt : IUserPrompt
+	{
+		public string PickGameFile() => Ask("Path of the game folder or .hdi image (empty for none): ");
+
+		public string PickFontRom() => Ask("Path of FONT.ROM (empty for none): ");
+
+		public void ShowError(string message) => Console.Error.WriteLine(message);
+
+		private static string Ask(string question)
+		{
+			Console.Write(question);
+			string line = Console.ReadLine()?.Trim();
+			return string.IsNullOrEmpty(line) ? null : line;
+		}
+	}
+
 	internal static void SaveGameSettings(GameSettings s)
 	{
 		try
@@ -20,7 +109,7 @@ internal class Program
 		}
 	}
 
-	private sealed class LaunchContext
+	private sealed class LaunchContext : Th01.Core.Audio.ISoundSink
 	{
 		public LauncherGameHost host;
 
@@ -46,6 +135,36 @@ internal class Program
 
 		public IUserPrompt prompt;
 
+		public AudioMixer mixer;
+
+		public string soundFolder;
+
+		/// <summary>
+		/// The sink for the folder the game runs now. It reads its effect bank when built, so a
+		/// folder picked in the launcher gets a new one, on the same mixer the output pulls from.
+		/// </summary>
+		internal MdrvSoundSink Sound()
+		{
+			string folder = DataFolder();
+			if (sound == null || folder != soundFolder)
+			{
+				sound?.Dispose();
+				soundFolder = folder;
+				sound = new MdrvSoundSink(ReadDataFile, mixer: mixer);
+				sound.Failed += (file, e) => Console.Error.WriteLine("Could not play " + file + ": " + e.Message);
+			}
+			return sound;
+		}
+
+		// The launcher's effects preview plays on whatever sink the current folder has.
+		public void PlayBgm(string trackFileName) => Sound().PlayBgm(trackFileName);
+
+		public void StopBgm() => Sound().StopBgm();
+
+		public void FadeOutBgm() => Sound().FadeOutBgm();
+
+		public void PlaySe(int effectId) => Sound().PlaySe(effectId);
+
 		internal string DataFolder()
 		{
 			// The host's data path wins. The fixed folder is used when there is no host or the
@@ -56,11 +175,15 @@ internal class Program
 		internal byte[] ReadDataFile(string name)
 		{
 			string text = DataFolder();
-			if (text == null || !File.Exists(Path.Combine(text, name)))
+			// Names resolve ignoring case, as FolderAssetSource reads the game's other files.
+			if (text == null || !Directory.Exists(text) || !new FolderAssetSource(text).Exists(name))
 			{
 				return null;
 			}
-			return File.ReadAllBytes(Path.Combine(text, name));
+			using Stream stream = new FolderAssetSource(text).Open(name);
+			using MemoryStream copy = new MemoryStream();
+			stream.CopyTo(copy);
+			return copy.ToArray();
 		}
 
 		internal GameFlow CreateFlow()

@@ -48,9 +48,12 @@ public static class BgmTracks
 /// </summary>
 public sealed partial class MdrvSoundSink : ISoundSink, IDisposable
 {
-    public MdrvSoundSink(Func<string, byte[]?> loadFile, string effectsFile = "ZIGOKU.MDE")
+    /// <param name="mixer">The mixer to play on; a sink built anew for another data folder keeps
+    /// the one the output already pulls from.</param>
+    public MdrvSoundSink(Func<string, byte[]?> loadFile, string effectsFile = "ZIGOKU.MDE", AudioMixer? mixer = null)
     {
         _load = loadFile;
+        Mixer = mixer ?? new();
         try
         {
             var bytes = loadFile(effectsFile);
@@ -100,7 +103,7 @@ public sealed partial class MdrvSoundSink : ISoundSink, IDisposable
 
     public string? CurrentTrack { get { lock (_lock) return _current; } }
 
-    public AudioMixer Mixer { get; } = new();
+    public AudioMixer Mixer { get; }
 
     public void PlayBgm(string trackFileName)
     {
