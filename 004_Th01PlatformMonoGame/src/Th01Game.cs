@@ -298,10 +298,10 @@ public sealed class Th01Game : Game
 
         var result = LauncherResult.None;
         if (mouse.LeftButton == ButtonState.Pressed && prev.LeftButton == ButtonState.Released)
-            result = Launcher!.Click(target, rightClick: false);
+            result = Launcher!.Click(target, right: false);
         if (mouse.RightButton == ButtonState.Pressed && prev.RightButton == ButtonState.Released)
         {
-            var r = Launcher!.Click(target, rightClick: true);
+            var r = Launcher!.Click(target, right: true);
             // When both buttons go down on the same frame, the left click's result wins.
             if (result == LauncherResult.None) result = r;
         }
@@ -701,7 +701,7 @@ public sealed class Th01Game : Game
         /// <summary>
         /// F10 can change the same field afterwards.
         /// </summary>
-        public void SetIntegerScale(bool on) { game._scaleMode = on ? ScaleMode.IntegerScale : ScaleMode.FitAspect; }
+        public void SetIntegerScale(bool on) { game._scaleMode = on ? ScaleMode.Integer : ScaleMode.Fit; }
         public void SetFilter(int filter) { game._filter = filter; }
         public void SetVolumes(float music, float effects)
         {

@@ -19,7 +19,7 @@ public sealed class LauncherSettings
     {
         return new Th01.Core.Game.VisualOptions
         {
-            BombFlash = SoftenBombFlash ? Th01.Core.Game.BombFlash.Soft : Th01.Core.Game.BombFlash.White,
+            BombFlash = SoftenBombFlash ? Th01.Core.Game.BombFlash.Softened : Th01.Core.Game.BombFlash.Original,
             SoftFlashes = SoftenBombFlash,
             ScreenShake = !ReduceShake
         };

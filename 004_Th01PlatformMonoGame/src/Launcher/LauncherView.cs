@@ -130,7 +130,7 @@ public static class LauncherView
             int rowW = Math.Max(264, 54 + LauncherCanvas.MeasureText(font, label, 2, 3) + 24);
             // Recorded before the focused row steps right by 8. The extra 8px of width keeps the
             // shifted box inside the region.
-            Hit(rowX, rowY, rowW + 8, MenuItemH, HitKind.HomeItem, (int)item);
+            Hit(rowX, rowY, rowW + 8, MenuItemH, HitKind.Home, (int)item);
 
             // Only a focused, enabled row gets the box. A focused but disabled row falls to the
             // lock branch.
@@ -141,7 +141,7 @@ public static class LauncherView
                 c.FillRect(rowX + 5, rowY + 5, rowW, MenuItemH, 4294919253);
                 c.FillRect(rowX, rowY, rowW, MenuItemH, 4294243583);
                 // 0 while the orb is not spinning. Otherwise the frame follows the tick.
-                uint mint = m.OrbSpinning ? LauncherBackdrop.SpinFrame(m.Tick) : 0u;
+                int mint = m.OrbSpinning ? LauncherBackdrop.SpinFrame(m.Tick) : 0;
                 c.YinYang(rowX + MenuGap + 13, rowY + 28, 12, 1, mint); // leading · INSIDE the cell
                 c.DrawText(font, label, rowX + 54, rowY + 12, 4278715926, 2, 3);
             }
@@ -190,7 +190,7 @@ public static class LauncherView
         int linkX = 1208 - linkW;
         bool linkOn = m.FocusedItem == HomeItem.About;
         DrawLink(c, font, link, linkX, fy + 2, linkOn);
-        Hit(linkX - 6, fy - 6, linkW + 12, 28, HitKind.HomeItem, 5);
+        Hit(linkX - 6, fy - 6, linkW + 12, 28, HitKind.Home, 5);
         // Language switch
         string[] langParts = ["EN", "/", "日本語"];
         // Must match the width formula in DrawLanguageSwitch. Three boxes of w+12 plus two 6px
@@ -718,10 +718,10 @@ public static class LauncherView
     public static string ErrorText(LauncherModel m, GameError e) => e.Code switch
     {
         GameProblemCode.NotFound => m.Text(Str.ErrNotFound),
-        GameProblemCode.ImageMap => m.Text(Str.ErrDiskImage),
-        GameProblemCode.InvalidFormat => m.Text(Str.ErrDiskImage),
+        GameProblemCode.DiskImageUnrecognized => m.Text(Str.ErrDiskImage),
+        GameProblemCode.DiskImageTooLarge => m.Text(Str.ErrDiskImage),
         GameProblemCode.MissingFile => m.Text(Str.ErrMissingFile) + (e.File is null ? "" : " " + e.File),
-        GameProblemCode.MissingSection => m.Text(Str.ErrMissingFile) + (e.File is null ? "" : " " + e.File),
+        GameProblemCode.ArchiveEntryMissing => m.Text(Str.ErrMissingFile) + (e.File is null ? "" : " " + e.File),
         _ => m.Text(Str.ErrDamaged) + (e.File is null ? "" : " " + e.File),
     };
 
@@ -843,9 +843,9 @@ public static class LauncherView
             }
             // The primary action closes the panel.
             bool focus = m.FocusedItem == HomeItem.Change;
-            string label = m.Text(first ? Str.FirstRunAction : Str.Open);
+            string label = m.Text(first ? Str.ButtonSelect : Str.ButtonChange);
             // Recorded only on the drawing pass.
-            if (draw) Hit(x, cy, PanelInner, 46, HitKind.HomeItem, (int)HomeItem.Change);
+            if (draw) Hit(x, cy, PanelInner, 46, HitKind.Home, (int)HomeItem.Change);
             // Focused: shadow block plus a light layer; first run: solid at rest; else stroked.
             if (draw)
             {
@@ -864,7 +864,7 @@ public static class LauncherView
         // content sits on top of it.
         int realH = Run(false);
         DrawPanelFrame(c, font, PanelX, py, PanelW, realH, first ? 4294959437u : 4294243583u,
-            m.Text(first ? Str.FirstRunSection : Str.SectionTitle), first ? "1 / 1" : PanelFileName);
+            m.Text(first ? Str.FirstRunHeader : Str.PanelGameInUse), first ? "1 / 1" : PanelFileName);
         Run(true);
     }
 
