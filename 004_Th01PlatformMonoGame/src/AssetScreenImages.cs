@@ -58,7 +58,7 @@ public sealed class AssetScreenImages : IScreenImages, ICaptionSource, IVerdictS
 			{
 				try
 				{
-					GrpImage grpImage;
+					IndexedImage grpImage;
 					using (Stream input = _assets.Open(fileName))
 					{
 						grpImage = GrpImage.Load(input);

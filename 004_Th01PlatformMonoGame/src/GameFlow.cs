@@ -6,7 +6,6 @@ using Th01.Core.Game;
 using Th01.Core.Graphics;
 using Th01.Core.Input;
 using Th01.Core.Sim;
-using Th01.Core.Stages;
 
 namespace Th01.Platform.MonoGame;
 
@@ -155,7 +154,7 @@ public sealed class GameFlow
         }
         StartCutscene(steps);
         // Once the slides are over, the run's score goes to the ranking.
-        _afterShow = () => FinishRun(score, route == 1 ? 60 : 50, ScoreRoute.BossRush, cleared: true);
+        _afterShow = () => FinishRun(score, route == 1 ? 60 : 50, ScoreRoute.Clear, cleared: true);
     }
 
     /// <summary>The cutscene is over: run its follow-up action if there is one, otherwise return to the title.</summary>
@@ -182,7 +181,7 @@ public sealed class GameFlow
         // Only directions auto-repeat. Held confirm and cancel buttons never repeat.
         var rep = _repeat.Update(input) & (GameButtons.Up | GameButtons.Down | GameButtons.Left | GameButtons.Right);
         _prevInput = input;
-        bool ok = (edges & (GameButtons.Shot | GameButtons.Confirm)) != 0;
+        bool ok = (edges & (GameButtons.Shot | GameButtons.Ok)) != 0;
         bool cancel = (edges & (GameButtons.Bomb | GameButtons.Cancel)) != 0;
         switch (Screen)
         {
@@ -317,8 +316,8 @@ public sealed class GameFlow
     {
         var g = _game!;
         g.Step(input);
-        // The streak resets as soon as the phase leaves HitStun.
-        _missTicks = g.Phase == SessionPhase.HitStun ? _missTicks + 1 : 0;
+        // The streak resets as soon as the phase leaves MissAnimation.
+        _missTicks = g.Phase == SessionPhase.MissAnimation ? _missTicks + 1 : 0;
         if (g.Outcome == SessionOutcome.Cleared)
         {
             var carry = g.CarryOver;
@@ -484,7 +483,7 @@ public sealed class GameFlow
         // Shake happens only when the tick count halved is odd: ticks 2-3, 6-7, up to 30-31 of the
         // streak.
         if (!_screenShake
-            || _game is not { Phase: SessionPhase.HitStun } || _missTicks >= 32
+            || _game is not { Phase: SessionPhase.MissAnimation } || _missTicks >= 32
             || _missTicks / 2 % 2 != 1) return 0;
         return 392;
     }

@@ -28,11 +28,11 @@ public sealed class InputBindings
         [GameButtons.Down] = [Keys.Down],
         [GameButtons.Left] = [Keys.Left],
         [GameButtons.Right] = [Keys.Right],
-        [GameButtons.A] = [Keys.Z, Keys.Space],
-        [GameButtons.B] = [Keys.X],
-        [GameButtons.C] = [Keys.P],
-        [GameButtons.D] = [Keys.Enter, Keys.Z],
-        [GameButtons.Pause] = [Keys.Escape, Keys.X],
+        [GameButtons.Shot] = [Keys.Z, Keys.Space],
+        [GameButtons.Bomb] = [Keys.X],
+        [GameButtons.Pause] = [Keys.P],
+        [GameButtons.Ok] = [Keys.Enter, Keys.Z],
+        [GameButtons.Cancel] = [Keys.Escape, Keys.X],
     };
 
     public Dictionary<GameButtons, Buttons[]> Gamepad { get; } = new()
@@ -41,11 +41,11 @@ public sealed class InputBindings
         [GameButtons.Down] = [Buttons.DPadDown],
         [GameButtons.Left] = [Buttons.DPadLeft],
         [GameButtons.Right] = [Buttons.DPadRight],
-        [GameButtons.A] = [Buttons.A],
-        [GameButtons.B] = [Buttons.B],
-        [GameButtons.C] = [Buttons.Start],
-        [GameButtons.D] = [Buttons.A],
-        [GameButtons.Pause] = [Buttons.B],
+        [GameButtons.Shot] = [Buttons.A],
+        [GameButtons.Bomb] = [Buttons.B],
+        [GameButtons.Pause] = [Buttons.Start],
+        [GameButtons.Ok] = [Buttons.A],
+        [GameButtons.Cancel] = [Buttons.B],
     };
 
     /// <summary>
@@ -133,7 +133,7 @@ public sealed class InputBindings
 
     /// <summary>
     /// All sources are ORed together, so a key listed under several buttons sets each of them. By
-    /// default, Z sets both A and D.
+    /// default, Z sets both Shot and Ok.
     /// </summary>
     public GameButtons Poll(KeyboardState kb, GamePadState pad)
     {

@@ -23,15 +23,15 @@ public static class ScoreConvert
             entry.Name = (ushort[])f.Names[i].Clone();
             entry.Score = f.Scores[i];
             entry.Stage = f.Stages[i];
-            // Any route code not listed reads as SpecialP and is written back as 0x96B3, so an
+            // Any route code not listed reads as None and is written back as 0x96B3, so an
             // unrecognized code does not survive a load-and-save.
             entry.Route = f.Routes[i] switch
             {
-                0x8ED0 => ScoreRoute.A,
-                0x9682 => ScoreRoute.B,
-                0x926E => ScoreRoute.C,
-                0x8AAE => ScoreRoute.D,
-                _ => ScoreRoute.SpecialP
+                0x8ED0 => ScoreRoute.Shrine,
+                0x9682 => ScoreRoute.Makai,
+                0x926E => ScoreRoute.Jigoku,
+                0x8AAE => ScoreRoute.Clear,
+                _ => ScoreRoute.None
             };
         }
 
@@ -52,10 +52,10 @@ public static class ScoreConvert
             f.Stages[i] = (short)Math.Clamp(entry.Stage, 0, 0x7FFF);
             f.Routes[i] = entry.Route switch
             {
-                ScoreRoute.A => 0x8ED0,
-                ScoreRoute.B => 0x9682,
-                ScoreRoute.C => 0x926E,
-                ScoreRoute.D => 0x8AAE,
+                ScoreRoute.Shrine => 0x8ED0,
+                ScoreRoute.Makai => 0x9682,
+                ScoreRoute.Jigoku => 0x926E,
+                ScoreRoute.Clear => 0x8AAE,
                 _ => 0x96B3
             };
         }

@@ -1,6 +1,5 @@
 using Th01.Audio;
 using Th01.Platform;
-using Th01.Presentation;
 
 namespace Th01.Platform.MonoGame;
 

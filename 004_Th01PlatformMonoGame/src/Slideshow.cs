@@ -255,7 +255,7 @@ public sealed class Slideshow
             fb.SetPalette4(i, palette[i * 3], palette[i * 3 + 1], palette[i * 3 + 2]);
         if (_quarter is not null)
         {
-            if (_full) fb.Blit(_quarter, _set.Width, _set.Height);
+            if (_full) fb.Blit(_quarter, _set.Width, _set.Height, 0, 0);
             else fb.Blit(_quarter, PicW, PicH, PicLeft, PicTop);
         }
         DrawText(fb);
@@ -290,10 +290,9 @@ public sealed class Slideshow
     static void ApplyTone(Framebuffer fb, int tone)
     {
         if (tone == 0) return;
-        int r = 0, g = 0, b = 0;
         for (int i = 0; i < 16; i++)
         {
-            fb.GetPalette4(i, ref r, ref g, ref b);
+            fb.GetPalette4(i, out int r, out int g, out int b);
             fb.SetPalette4(i, Scale(r, tone), Scale(g, tone), Scale(b, tone));
         }
     }

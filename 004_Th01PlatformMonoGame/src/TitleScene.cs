@@ -1,7 +1,6 @@
 using Th01.Assets;
 using Th01.Assets.Text;
 using Th01.Core.Audio;
-using Th01.Core.Config;
 using Th01.Core.Game;
 using Th01.Core.Graphics;
 using Th01.Core.Input;
@@ -227,13 +226,13 @@ public sealed partial class TitleScene
             // The shrine goes on page 1 and is copied to page 0; the lines then go on page 1 only.
             page1.Clear(0);
             page1.ApplyPalette(shrine);
-            page1.Draw(shrine);
+            page1.Draw(shrine, 0, 0);
             // Copied before REIIDEN3 is drawn, so page 0 shows the shrine alone and page 1 holds
             // shrine plus lines. Restore blocks bring the lines out of page 1.
             page0.CopyFrom(page1);
             if (_images.TryLoad("REIIDEN3.GRP", out var lines))
             {
-                page1.Draw(lines);
+                page1.Draw(lines, 0, 0);
             }
         }
         else
@@ -420,8 +419,8 @@ public sealed partial class TitleScene
         // Leave-delay ticks also count, since they are not wait ticks.
         this.FrameRand++;
     }
-    private static bool IsOk(GameButtons pressed) => (pressed & GameButtons.OK) != 0;
-    private static bool IsCancel(GameButtons pressed) => (pressed & GameButtons.ESC) != 0;
+    private static bool IsOk(GameButtons pressed) => (pressed & GameButtons.Ok) != 0;
+    private static bool IsCancel(GameButtons pressed) => (pressed & GameButtons.Cancel) != 0;
     private void Ring(GameButtons pressed, int max)
     {
         // Up from row 0 wraps to max, and Down from max wraps to 0.
@@ -530,7 +529,7 @@ public sealed partial class TitleScene
             // Forces the first draw even when nothing else changed.
             changed = true;
             // The OK that opened this menu from the option menu doesn't double as an action on its first pass.
-            pressed &= ~GameButtons.OK;
+            pressed &= ~GameButtons.Ok;
         }
         this.Ring(pressed, _texts.MusicChoices.Length - 1);
         // Left and Right step through tracks only while row 0 is highlighted.
