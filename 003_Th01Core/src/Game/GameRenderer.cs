@@ -673,7 +673,7 @@ internal sealed class GameRenderer
         foreach (Items.Slot s in items.Bombs)
         {
             ItemFlag f = s.Flag;
-            if ((f == ItemFlag.FreeGrace || f == ItemFlag.Free)
+            if (f is ItemFlag.Fall or ItemFlag.Bounce
                 && !Draw(fb, Stg, 32, s.Left, s.Top))
             {
                 fb.FillRect(s.Left + 8, s.Top + 8, 16, 16, 10);
@@ -683,7 +683,7 @@ internal sealed class GameRenderer
         foreach (Items.Slot s in items.Points)
         {
             ItemFlag f = s.Flag;
-            if ((f == ItemFlag.FreeGrace || f == ItemFlag.Free)
+            if (f is ItemFlag.Fall or ItemFlag.Bounce
                 && !Draw(fb, Stg, 33, s.Left, s.Top))
             {
                 fb.FillRect(s.Left + 8, s.Top + 8, 16, 16, 11);

@@ -27,4 +27,8 @@ public enum PelletGroup : byte
     FiveSpreadNarrowAimed = 28,
     OneRandomNarrowAimed = 29,
     OneRandomWide = 30,
+    /// <summary>
+    /// A ring of sixteen, every other pellet at a medium speed, so it spreads as two rings.
+    /// </summary>
+    SixteenSpreadEveryOtherMedium = 31,
 }

@@ -177,6 +177,15 @@ public sealed class Pellets
                 aimed = false;
                 break;
 
+            case PelletGroup.SixteenSpreadEveryOtherMedium:
+                // Sixteen directions 16 steps apart cover the whole circle. The odd ones fly at
+                // three quarters of the speed, e.g. 48 against 64.
+                angle = i * 16;
+                if (i % 2 == 1) speed = speed * 3 / 4;
+                done = i == 15;
+                aimed = false;
+                break;
+
             default:
                 i++;
                 return false;

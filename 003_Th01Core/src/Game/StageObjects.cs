@@ -572,7 +572,7 @@ public sealed class StageObjects
         ObsFrame[i]++;
         _verticalBarsBlocked = true;
         // With no horizontal velocity, the orb is reflected vertically instead.
-        if (_w.Orb.VelocityX == OrbVelocityX.Static)
+        if (_w.Orb.VelocityX == OrbVelocityX.Zero)
             _w.Orb.ReflectY();
         else
             _w.Orb.ReflectX();

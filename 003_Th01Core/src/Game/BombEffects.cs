@@ -1,0 +1,70 @@
+using Th01.Core.Graphics;
+
+namespace Th01.Core.Game;
+
+/// <summary>
+/// The bomb's screen effect, applied to the finished frame's palette. Original flashes the
+/// whole palette white on the first frames of every pulse while the bomb damages; Softened
+/// instead darkens it for a short while as the damage starts, easing in and out one step a
+/// frame, with no flicker. The easing level is the effect's own state, so the renderer calls
+/// Draw on every frame, bombing or not. The effect is palette work only and draws no art.
+/// </summary>
+internal sealed class BombEffects
+{
+    /// <summary>Frames of white at the start of every pulse.</summary>
+    private const uint FlashFrames = 2;
+
+    /// <summary>Frames after the damage starts during which the softened darkening deepens.</summary>
+    private const uint SoftDarkenFrames = 16;
+
+    /// <summary>Palette steps the softened darkening takes off at most.</summary>
+    private const int SoftDarkenMax = 4;
+
+    private const int PaletteMax = 15;
+
+    private int _darken;
+
+    /// <summary>An idle frame: a darkening left from the bomb fades out.</summary>
+    public void Draw(Framebuffer fb, IGameArt? art)
+    {
+        if (_darken > 0) _darken--;
+        Darken(fb);
+    }
+
+    /// <summary>A bomb frame; <paramref name="bombFrame"/> counts from the bomb's start.</summary>
+    public void Draw(Framebuffer fb, IGameArt? art, uint bombFrame, VisualOptions visuals)
+    {
+        bool damaging = bombFrame >= Bomb.KujiFrames && bombFrame < Bomb.EndFrame;
+        uint sinceDamage = bombFrame - Bomb.KujiFrames;
+        if (visuals.BombFlash == BombFlash.Original)
+        {
+            _darken = 0;
+            if (damaging && sinceDamage % Bomb.PulseInterval < FlashFrames)
+            {
+                for (int i = 0; i < Framebuffer.ColorCount; i++)
+                    fb.SetPalette4(i, PaletteMax, PaletteMax, PaletteMax);
+            }
+            return;
+        }
+
+        if (damaging && sinceDamage < SoftDarkenFrames)
+        {
+            if (_darken < SoftDarkenMax) _darken++;
+        }
+        else if (_darken > 0)
+        {
+            _darken--;
+        }
+        Darken(fb);
+    }
+
+    private void Darken(Framebuffer fb)
+    {
+        if (_darken == 0) return;
+        for (int i = 0; i < Framebuffer.ColorCount; i++)
+        {
+            fb.GetPalette4(i, out int r, out int g, out int b);
+            fb.SetPalette4(i, Math.Max(0, r - _darken), Math.Max(0, g - _darken), Math.Max(0, b - _darken));
+        }
+    }
+}
