@@ -174,20 +174,20 @@ public static class ExeStringRefs
         }
 
         return new VerdictStrings(
-            Clear: verdict[0],
-            Energy: verdict[1],
-            Spell: verdict[2],
-            Bonus: verdict[3],
-            Miss: verdict[4],
-            Month: verdict[5],
-            SpellMonth: verdict[6],
-            Year: verdict[7],
-            EnergyDigits: [verdict[8], verdict[10], verdict[12]],
-            SpellDigits: [verdict[9], verdict[11], verdict[13]],
-            EnergyBlock: verdict[14],
-            SpellBlock: verdict[15],
-            BonusDigits: verdict[16],
-            BonusBlock: verdict[17]);
+            Title: verdict[0],
+            Ver: verdict[1],
+            Version: verdict[2],
+            Rank: verdict[3],
+            HighScore: verdict[4],
+            Score: verdict[5],
+            ContinuesLabel: verdict[6],
+            Shrine: verdict[7],
+            Makai: [verdict[8], verdict[10], verdict[12]],
+            Jigoku: [verdict[9], verdict[11], verdict[13]],
+            MakaiTotal: verdict[14],
+            JigokuTotal: verdict[15],
+            ThankYou: verdict[16],
+            Assessment: verdict[17]);
     }
 
     private static string? StringAt(ReadOnlySpan<byte> exe, int dataBase, int dataOffset)

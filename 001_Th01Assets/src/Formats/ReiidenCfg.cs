@@ -1,7 +1,7 @@
 namespace Th01.Assets.Formats;
 
 /// <summary>The settings stored in REIIDEN.CFG.</summary>
-public sealed record GameOptions(
+public sealed record CfgOptions(
     /// <summary>Difficulty choice, 0..3.</summary>
     sbyte Rank,
 
@@ -21,7 +21,7 @@ public static class ReiidenCfg
     public const int Size = 11;
 
     /// <summary>Read REIIDEN.CFG data.</summary>
-    public static GameOptions Load(ReadOnlySpan<byte> data)
+    public static CfgOptions Load(ReadOnlySpan<byte> data)
     {
         // Bytes after the 7-byte REIIDEN id: rank, BGM mode, credit bombs, credit lives.
         if (data.Length < Size ||
@@ -32,7 +32,7 @@ public static class ReiidenCfg
 
         // Bytes past the eleventh are ignored, and values are returned as stored with no range
         // check; a byte of 255 reads as -1, which Serialize then rejects.
-        return new GameOptions(
+        return new CfgOptions(
             (sbyte)data[7],
             (sbyte)data[8],
             (sbyte)data[9],
@@ -40,14 +40,14 @@ public static class ReiidenCfg
     }
 
     /// <summary>Default options: rank 1, BGM MDRV2, 1 credit bomb, 2 extra lives.</summary>
-    public static GameOptions Default => new GameOptions(
+    public static CfgOptions Default => new CfgOptions(
         Rank: 1,
         BgmMode: 1,
         CreditBombs: 1,
         CreditLivesExtra: 2);
 
     /// <summary>Serialize options into the 11-byte REIIDEN.CFG layout.</summary>
-    public static byte[] Serialize(GameOptions o)
+    public static byte[] Serialize(CfgOptions o)
     {
         // Reject out-of-range values before writing.
         ArgumentNullException.ThrowIfNull(o);
@@ -67,7 +67,7 @@ public static class ReiidenCfg
     }
 
     /// <summary>Save options to a path, backing up the existing file once.</summary>
-    public static void Save(string path, GameOptions options)
+    public static void Save(string path, CfgOptions options)
     {
         byte[] data = Serialize(options);
         // The backup is made only once, so it keeps the file as it was before the first save, and

@@ -110,10 +110,10 @@ public sealed class LauncherGameHost(string? userDir, IUserPrompt prompt,
 
     /// <summary>
     /// The first problem flagged as an error supplies both code and file. With no error flagged,
-    /// the code is Missing and the file null.
+    /// the code is MissingFile and the file null.
     /// </summary>
     private static GameChoice Refuse(GameDataReport report) =>
-        new(Game: null, report.Problems.FirstOrDefault(p => p.IsError)?.Code ?? GameProblemCode.Missing,
+        new(Game: null, report.Problems.FirstOrDefault(p => p.IsError)?.Code ?? GameProblemCode.MissingFile,
             ErrorFile: report.Problems.FirstOrDefault(p => p.IsError)?.File);
 }
 
