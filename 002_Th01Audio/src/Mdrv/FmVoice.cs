@@ -20,6 +20,9 @@ public sealed class FmVoice
     public int Algorithm { get; }
 
     /// <summary>The modulator feedback, 0 to 7.</summary>
+    public int Feedback { get; }
+
+    /// <summary>Whether the voice sounds on the left: bit 7 set, or neither pan bit set.</summary>
     public bool Left { get; }
 
     /// <summary>Whether the voice sounds on the right: bit 6 set, or neither pan bit set.</summary>
