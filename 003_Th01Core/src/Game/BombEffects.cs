@@ -24,9 +24,19 @@ internal sealed class BombEffects
 
     private int _darken;
 
+    /// <summary>
+    /// The palette before this effect's last change and what the effect wrote, 16 entries of
+    /// R, G and B. Entries nothing rewrote since are put back on the next frame, so a flash or
+    /// darkening never outlives its frame where the scene keeps its palette between frames.
+    /// </summary>
+    private readonly int[] _before = new int[Framebuffer.ColorCount * 3];
+    private readonly int[] _written = new int[Framebuffer.ColorCount * 3];
+    private bool _changed;
+
     /// <summary>An idle frame: a darkening left from the bomb fades out.</summary>
     public void Draw(Framebuffer fb, IGameArt? art)
     {
+        Restore(fb);
         if (_darken > 0) _darken--;
         Darken(fb);
     }
@@ -34,6 +44,7 @@ internal sealed class BombEffects
     /// <summary>A bomb frame; <paramref name="bombFrame"/> counts from the bomb's start.</summary>
     public void Draw(Framebuffer fb, IGameArt? art, uint bombFrame, VisualOptions visuals)
     {
+        Restore(fb);
         bool damaging = bombFrame >= Bomb.KujiFrames && bombFrame < Bomb.EndFrame;
         uint sinceDamage = bombFrame - Bomb.KujiFrames;
         if (visuals.BombFlash == BombFlash.Original)
@@ -41,8 +52,7 @@ internal sealed class BombEffects
             _darken = 0;
             if (damaging && sinceDamage % Bomb.PulseInterval < FlashFrames)
             {
-                for (int i = 0; i < Framebuffer.ColorCount; i++)
-                    fb.SetPalette4(i, PaletteMax, PaletteMax, PaletteMax);
+                MapPalette(fb, _ => PaletteMax);
             }
             return;
         }
@@ -60,11 +70,29 @@ internal sealed class BombEffects
 
     private void Darken(Framebuffer fb)
     {
-        if (_darken == 0) return;
+        if (_darken > 0) MapPalette(fb, c => Math.Max(0, c - _darken));
+    }
+
+    private void MapPalette(Framebuffer fb, Func<int, int> f)
+    {
+        for (int i = 0; i < Framebuffer.ColorCount; i++)
+        {
+            fb.GetPalette4(i, out _before[i * 3], out _before[i * 3 + 1], out _before[i * 3 + 2]);
+            for (int c = 0; c < 3; c++) _written[i * 3 + c] = f(_before[i * 3 + c]);
+            fb.SetPalette4(i, _written[i * 3], _written[i * 3 + 1], _written[i * 3 + 2]);
+        }
+        _changed = true;
+    }
+
+    private void Restore(Framebuffer fb)
+    {
+        if (!_changed) return;
+        _changed = false;
         for (int i = 0; i < Framebuffer.ColorCount; i++)
         {
             fb.GetPalette4(i, out int r, out int g, out int b);
-            fb.SetPalette4(i, Math.Max(0, r - _darken), Math.Max(0, g - _darken), Math.Max(0, b - _darken));
+            if (r == _written[i * 3] && g == _written[i * 3 + 1] && b == _written[i * 3 + 2])
+                fb.SetPalette4(i, _before[i * 3], _before[i * 3 + 1], _before[i * 3 + 2]);
         }
     }
 }
