@@ -34,7 +34,7 @@ public abstract class Boss
     public abstract int Height { get; }
     public abstract bool Defeated { get; }
     /// <summary>Palette entries turned white while the boss flashes after a hit.</summary>
-    public abstract System.Collections.Generic.IReadOnlyList<int> FlashColors { get; }
+    public abstract IReadOnlyList<int> FlashColors { get; }
 
     /// <summary>Ticks of the defeat sequence before the bonus or route menu.</summary>
     public abstract int DefeatTicks();
@@ -99,7 +99,8 @@ public abstract class Boss
                 Invincible = false;
             return;
         }
-        if (!(orbHit && !HitboxOrbInactive) && !shotHit)
+        bool orbCounts = orbHit && !HitboxOrbInactive;
+        if (!orbCounts && !shotHit)
             return;
         Hp--;
         w.Score += (uint)hitScore;
