@@ -693,7 +693,7 @@ public sealed class Elis : Boss
         // and [BatTop - 16, BatTop + 16] vertically.
         bool hit = BatLeft - 16 <= orb.PrevLeft && BatLeft + 32 >= orb.PrevLeft
             && BatTop - 16 <= orb.PrevTop && BatTop + 16 >= orb.PrevTop;
-        HitCommon(hit, HitScore, BatLeft, BatLeft, 32, 32);
+        HitCommon(hit, HitScore, BatLeft, BatTop, 32, 32);
     }
 
     // The bat moves on one frame out of three, clamped to the field.
