@@ -1,0 +1,137 @@
+using Th01.Assets;
+using Th01.Assets.Text;
+using Th01.Core.Game;
+using Th01.Core.Graphics;
+using Th01.Core.Input;
+using Th01.Platform.MonoGame;
+using Th01.Tests.Synthetic;
+
+namespace Th01.Tests.Game;
+
+/// <summary>
+/// The game flow built as the program builds it, over a synthetic data folder and a temp user
+/// folder, fed scripted input.
+/// </summary>
+public sealed class GameFlowTests : IDisposable
+{
+    private readonly string _temp = SyntheticData.TempFolder();
+    private readonly string _data;
+    private readonly string _user;
+
+    public GameFlowTests()
+    {
+        var files = SyntheticData.DataFiles();
+        files["ENDB_A.GRP"] = SyntheticData.Grp(color: 3);
+        _data = SyntheticData.WriteFolder(Path.Combine(_temp, "data"), files);
+        _user = Path.Combine(_temp, "user");
+    }
+
+    public void Dispose() => Directory.Delete(_temp, recursive: true);
+
+    private string SettingsPath => Path.Combine(_temp, GameSettings.FileName);
+
+    private GameFlow Flow(int? stage = null, int? cutscene = null)
+    {
+        var assets = new FolderAssetSource(_data);
+        var font = JapaneseFont.CreateDefault();
+        return new GameFlow(new AssetStageProvider(assets, font), new AssetScreenImages(assets), font,
+            GameSettings.Load(SettingsPath, _data), s => s.Save(SettingsPath), stage, 0,
+            new FileScoreStore(_user, _data), cutscene, titleTexts: TitleTextLoader.Load(assets));
+    }
+
+    private static void Run(GameFlow f, int ticks, GameButtons held = GameButtons.None)
+    {
+        for (int i = 0; i < ticks; i++) f.Tick(held);
+    }
+
+    private static void Press(GameFlow f, GameButtons b)
+    {
+        f.Tick(b);
+        f.Tick(GameButtons.None);
+    }
+
+    /// <summary>Holds shot through the stage's entrance until play runs.</summary>
+    private static GameSession Play(GameFlow f)
+    {
+        for (int i = 0; i < 500 && f.Game?.Phase != SessionPhase.Playing; i++) f.Tick(GameButtons.Shot);
+        Assert.Equal(SessionPhase.Playing, f.Game!.Phase);
+        return f.Game;
+    }
+
+    /// <summary>Logo, the title's intro, HIT KEY: the main menu is open on its first row.</summary>
+    private static GameFlow ToMenu(GameFlow f)
+    {
+        Run(f, GameFlow.LogoTicks);
+        Assert.Equal(Screen.Title, f.Screen);
+        Run(f, TitleScene.FirstHitKeyTick);
+        Press(f, GameButtons.Shot);
+        return f;
+    }
+
+    [Fact]
+    public void Logo_leads_to_the_title_whose_start_runs_stage_one()
+    {
+        var f = ToMenu(Flow());
+        Press(f, GameButtons.Ok);
+        Assert.Equal(Screen.InGame, f.Screen);
+        Assert.Equal(0, Play(f).World.StageId);
+    }
+
+    [Fact]
+    public void Title_option_menu_changes_the_rank_and_saves_it()
+    {
+        var f = ToMenu(Flow());
+        Press(f, GameButtons.Down);
+        Press(f, GameButtons.Down);
+        Press(f, GameButtons.Ok);
+        Press(f, GameButtons.Right);
+        Press(f, GameButtons.Cancel);
+        Assert.Equal(Rank.Hard, f.Settings.Rank);
+        Assert.Equal(Rank.Hard, GameSettings.Load(SettingsPath).Rank);
+    }
+
+    [Fact]
+    public void Game_over_ends_in_name_entry_and_a_saved_ranking()
+    {
+        var f = Flow(stage: 0);
+        var w = Play(f).World;
+        w.Score = 5000;
+        w.RemLives = 0;
+        for (int i = 0; i < 10 && f.Screen == Screen.InGame; i++)
+        {
+            w.PlayerIsHit = true;
+            f.Tick(GameButtons.None);
+        }
+        Assert.Equal(Screen.GameOver, f.Screen);
+        Press(f, GameButtons.Down);
+        Press(f, GameButtons.Ok);
+        Assert.Equal(Screen.NameEntry, f.Screen);
+        Press(f, GameButtons.Ok);
+        Press(f, GameButtons.Cancel);
+        Assert.Equal(Screen.Ranking, f.Screen);
+        Assert.True(File.Exists(Path.Combine(_user, "REYHINO.DAT")));
+        var top = new FileScoreStore(_user).Load(Rank.Normal).Entries[0];
+        Assert.Equal(5000, top.Score);
+        Assert.Equal('A', ScoreConvert.DecodeNameCell(top.Name[0]));
+    }
+
+    [Fact]
+    public void Boss_slides_cutscene_shows_its_pictures_and_returns_to_the_title()
+    {
+        var f = Flow(cutscene: 2);
+        Run(f, 200);
+        var fb = new Framebuffer();
+        f.Render(fb);
+        Assert.Equal(Screen.Cutscene, f.Screen);
+        Assert.Equal(3, fb.GetPixel(320, 200));
+        Assert.Equal(0, fb.GetPixel(10, 10));
+        int ticks = 200;
+        while (f.Screen == Screen.Cutscene && ticks < 5000)
+        {
+            f.Tick(GameButtons.None);
+            ticks++;
+        }
+        Assert.Equal(Screen.Title, f.Screen);
+        Assert.True(ticks > 900, $"ended after {ticks} ticks");
+    }
+}
