@@ -404,13 +404,13 @@ public sealed class Th01Game : Game
         }
 
         int n = _timestep.Advance(elapsedUs);
-        // The frame's keys go only to the first due tick; later ticks in the same frame see
-        // nothing held, so one frame counts once.
+        // The frame's keys go only to the first due tick, so one frame counts once. Later ticks
+        // leave the input state alone: stepping it with nothing held would make a key still held
+        // next frame count again.
         for (int i = 0; i < n; i++)
         {
             Launcher.Step();
-            var edges = _linput.Step(pressed);
-            pressed = LauncherKey.None;
+            var edges = i == 0 ? _linput.Step(pressed) : LauncherKey.None;
             // Keys are handled in enum order, and Play, Quit or ChooseGame end the frame.
             foreach (LauncherKey k in Enum.GetValues<LauncherKey>())
             {
