@@ -13,10 +13,10 @@ namespace Th01.Platform.MonoGame.Launcher;
 ///   the row has none.</param>
 /// <param name="On">The checkbox state for a <see cref="RowKind.Toggle"/> row;
 ///   ignored for other kinds.</param>
-/// <param name="Level">The fill of a <see cref="RowKind.Slider"/>.</param>
-/// <param name="Keys">For a <see cref="RowKind.KeyBind"/> row, the display names
+/// <param name="Level">The fill of a <see cref="RowKind.Bar"/>.</param>
+/// <param name="Keys">For a <see cref="RowKind.Keys"/> row, the display names
 ///   of the keys currently bound to that action.</param>
-/// <param name="Button">The result line a <see cref="RowKind.TextButton"/> shows;
+/// <param name="Button">The result line a <see cref="RowKind.Button"/> shows;
 ///   null on every other kind.</param>
 /// <param name="Danger">The line is drawn as a dangerous pick.</param>
 /// <param name="Tag">Per-row state rendered to the right of the
