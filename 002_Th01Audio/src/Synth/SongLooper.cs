@@ -45,7 +45,8 @@ public static class SongLooper
         double length = Math.Min(song.TickToSeconds(endTick) + (loops ? 0 : 2), maxSeconds);
         int total = (int)(length * 44100);
         int loopStartFrame = loops ? (int)(song.TickToSeconds(loopStart) * 44100) : 0;
-        var result = new LoopedPcm(new short[total * 2], loopStartFrame, total, loops, accurate);
+        // Nothing is rendered yet: the fill below marks its progress, which Render and the mixer wait on.
+        var result = new LoopedPcm(new short[total * 2], loopStartFrame, total, loops, accurate, ready: 0);
 
         // PCM化はバックグラウンドで行う。
         var channels = song.Tracks.Select(t => (t.Kind, loops ? Unroll(t, endTick) : (IEnumerable<NoteEvent>)t.Notes)).ToList();

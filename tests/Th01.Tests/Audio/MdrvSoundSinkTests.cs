@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Th01.Audio.Mdrv;
 using Th01.Audio.Playback;
+using Th01.Audio.Synth;
 
 namespace Th01.Tests.Audio;
 
@@ -38,6 +39,14 @@ public class MdrvSoundSinkTests
         }
 
         Assert.Equal(40, sounding);
+    }
+
+    [Fact]
+    public void SongLooper_Render_WaitsForTheBackgroundFill()
+    {
+        // The mixer holds a song at its unrendered frames, so a song must not count as ready before its fill.
+        byte[] mdt = SyntheticMdrv.Mdt([(0, [0x30, 48, 0x8B])], [SyntheticMdrv.LoudVoice()], []);
+        Assert.Contains(SongLooper.Render(MdrvSong.Load(mdt)).Pcm, s => s != 0);
     }
 
     [Fact]
