@@ -9,7 +9,7 @@ public abstract class Boss
 {
     /// <summary>Frames a hit keeps the boss invincible, counted by <see cref="InvincibilityFrame"/>.</summary>
     public const int InvincibilityFrames = 40;
-    /// <summary>The boss-hit sound effect.</summary>
+    /// <summary>The sound of the orb hitting the boss; a shot's hit sounds from Shots alone.</summary>
     public const int HitSe = 3;
 
     protected GameWorld World { get; }
@@ -49,8 +49,11 @@ public abstract class Boss
     public virtual bool RunsAtLifeStart => true;
     /// <summary>While true only the boss updates, and nothing else of the frame runs.</summary>
     public virtual bool BlockingTransition => false;
+    /// <summary>Whether the defeat leads to the route menu instead of the bonus tally.</summary>
     public virtual bool HasRouteSelect => false;
+    /// <summary>Points added when the defeat sequence ends.</summary>
     public virtual uint DefeatBonus => 0;
+    /// <summary>Whether the defeat clears the game.</summary>
     public virtual bool ClearsGame => false;
     /// <summary>HP points below this draw red in the HP bar.</summary>
     public virtual int HpFirstRedWhite => 0;
@@ -58,6 +61,7 @@ public abstract class Boss
     public virtual int HpFirstWhite => 0;
     /// <summary>Rows between the defeat lines; the line count is the distance divided by it.</summary>
     public virtual int DefeatLineDistance => 2;
+    /// <summary>Ticks per palette step of the whiteout while the defeat lines spread.</summary>
     public virtual int DefeatWhiteoutInterval => 5;
     /// <summary>Ticks per level of the 15-level white-in after the lines.</summary>
     public virtual int DefeatWhiteinInterval => 5;
@@ -83,8 +87,8 @@ public abstract class Boss
     /// <summary>
     /// Takes a hit: an orb hit (unless <see cref="HitboxOrbInactive"/>) or a player shot inside the
     /// shot window, while not invincible, costs one HP, scores <paramref name="hitScore"/> and
-    /// starts <see cref="InvincibilityFrames"/> frames of invincibility. A window with no size
-    /// (the default) takes no shots.
+    /// starts <see cref="InvincibilityFrames"/> frames of invincibility; an orb hit also plays
+    /// <see cref="HitSe"/>. A window with no size (the default) takes no shots.
     /// </summary>
     protected void HitCommon(bool orbHit, int hitScore,
         int shotLeft = 0, int shotTop = 0, int shotW = 0, int shotH = 0)
@@ -106,6 +110,7 @@ public abstract class Boss
         w.Score += (uint)hitScore;
         Invincible = true;
         InvincibilityFrame = 0;
-        w.Sound.PlaySe(HitSe);
+        if (orbCounts)
+            w.Sound.PlaySe(HitSe);
     }
 }

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using Th01.Core.Audio;
 using Th01.Core.Game;
 using Th01.Core.Graphics;
 using Th01.Core.Input;
@@ -9,16 +7,6 @@ namespace Th01.Tests.Core;
 
 public class BossTests
 {
-    /// <summary>Keeps every effect id the game plays.</summary>
-    private sealed class SeLog : ISoundSink
-    {
-        public readonly List<int> Effects = new();
-        public void PlayBgm(string trackFileName) { }
-        public void StopBgm() { }
-        public void FadeOutBgm() { }
-        public void PlaySe(int effectId) => Effects.Add(effectId);
-    }
-
     /// <summary>A boss stage's options as the game flow makes them: empty grids, entrance on.</summary>
     private static GameOptions BossStage(int stageId, int route) => new()
     {
@@ -58,7 +46,7 @@ public class BossTests
     }
 
     /// <summary>Sin-Gyoku right after its entrance, fighting in phase 1.</summary>
-    private static (GameWorld, Boss) FightingSinGyoku(SeLog se)
+    private static (GameWorld, Boss) FightingSinGyoku(CardStageTests.SeLog se)
     {
         var w = new GameWorld(BossStage(4, 0), se);
         Boss b = w.Boss!;
@@ -77,7 +65,7 @@ public class BossTests
     [Fact]
     public void OrbHit_CostsOneHp_ThenNoDamageUntilInvincibilityEnds()
     {
-        var se = new SeLog();
+        var se = new CardStageTests.SeLog();
         var (w, b) = FightingSinGyoku(se);
         int hp = b.Hp;
         UpdateWithOrbInside(w, b);
@@ -96,7 +84,7 @@ public class BossTests
     [Fact]
     public void InactiveOrbHitbox_IgnoresTheOrb_ButAShotInTheWindowHits()
     {
-        var se = new SeLog();
+        var se = new CardStageTests.SeLog();
         var (w, b) = FightingSinGyoku(se);
         int hp = b.Hp;
         b.HitboxOrbInactive = true;
@@ -113,5 +101,8 @@ public class BossTests
         Assert.True(b.Invincible);
         Assert.False(w.Shots.Moving[0]);
         Assert.Equal(1, w.Shots.DecayFrame[0]);
+        // The shot's own hit sound plays; the boss-hit sound is the orb's.
+        Assert.Contains(16, se.Effects);
+        Assert.DoesNotContain(Boss.HitSe, se.Effects);
     }
 }

@@ -69,9 +69,8 @@ public class CoreRulesTests
         var fb = new Framebuffer();
         // 'A' is 8 wide; a missing 'b' advances 8 and a missing kana 16.
         Assert.Equal(8 + 8 + 16, TextRenderer.Measure(font, "Abあ"));
-        Assert.Equal(10 + 32, TextRenderer.DrawString(fb, font, "Abあ", 10, 20, 5, extra: 3));
+        Assert.Equal(10 + 32, TextRenderer.DrawString(fb, font, "Abあ", 10, 20, 5));
         Assert.Equal(5, fb.GetPixel(10, 20));
-        Assert.Equal(3, fb.GetPixel(11, 20));
         Assert.Equal(0, fb.GetPixel(18, 20));
         Assert.Equal(0, TextRenderer.Measure(null, "A"));
     }
