@@ -22,5 +22,6 @@ public interface ICaptionSource
 /// <summary>The strings of the ending's verdict page, when the game files hold them.</summary>
 public interface IVerdictSource
 {
+    /// <summary>The page's strings; null when the game files do not hold them.</summary>
     VerdictStrings? Verdict { get; }
 }

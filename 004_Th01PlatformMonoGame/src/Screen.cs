@@ -23,7 +23,7 @@ public enum TitleAction
     Quit,
 }
 
-/// <summary>How the 640x400 picture is scaled into the window; the launcher's filter setting.</summary>
+/// <summary>How the 640x400 picture is filtered as it is scaled into the window; the launcher's filter setting.</summary>
 public enum ImageFilter
 {
     Sharp = 0,

@@ -14,7 +14,7 @@ public static class ViewportLayout
         const int W = Framebuffer.Width, H = Framebuffer.Height;
         if (mode == ScaleMode.Stretch) return (0, 0, windowW, windowH);
         double scale = Math.Min((double)windowW / W, (double)windowH / H);
-        // For example, a 1280x800 window gives 2 and a 1000x700 window 1.5, floored to 1 when Integer.
+        // For example, a 1280x800 window gives 2 and a 1000x700 window 1.5625, floored to 1 when Integer.
         if (mode == ScaleMode.Integer) scale = Math.Max(1, Math.Floor(scale));
         int w = (int)(W * scale), h = (int)(H * scale);
         return ((windowW - w) / 2, (windowH - h) / 2, w, h);

@@ -6,7 +6,7 @@ namespace Th01.Platform.MonoGame.Launcher;
 /// </summary>
 public static class OrbFrames
 {
-    public const int FrameCount = 32;
+    private const int FrameCount = 32;
 
     private const uint Light = 0xFFF4F4FFu;
     private const uint Red = 0xFFFF4455u;
@@ -14,10 +14,9 @@ public static class OrbFrames
     /// <summary>Keyed by radius and frame, with no eviction; the lock guards the shared cache.</summary>
     private static readonly Dictionary<(int, int), uint[]> Cache = new();
 
+    /// <summary>The orb of radius <paramref name="r"/> at <paramref name="frame"/> (0 to 31), built once.</summary>
     public static uint[] Get(int r, int frame)
     {
-        // Any frame number lands in 0..31, so a free-running counter can be passed straight in.
-        frame = ((frame % FrameCount) + FrameCount) % FrameCount;
         lock (Cache)
         {
             if (Cache.TryGetValue((r, frame), out var hit)) return hit;
