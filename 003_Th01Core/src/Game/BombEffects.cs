@@ -7,7 +7,8 @@ namespace Th01.Core.Game;
 /// whole palette white on the first frames of every pulse while the bomb damages; Softened
 /// instead darkens it for a short while as the damage starts, easing in and out one step a
 /// frame, with no flicker. The easing level is the effect's own state, so the renderer calls
-/// Draw on every frame, bombing or not. The effect is palette work only and draws no art.
+/// Draw on every frame, bombing or not. During the kuji-in the bombing call also shows the nine
+/// signs, the cels of KUZI1.GRC and then KUZI2.GRC, one after the other over the playfield.
 /// </summary>
 internal sealed class BombEffects
 {
@@ -21,6 +22,9 @@ internal sealed class BombEffects
     private const int SoftDarkenMax = 4;
 
     private const int PaletteMax = 15;
+
+    /// <summary>The kuji-in's sheets, whose cels are one-plane masks drawn in white.</summary>
+    private static readonly string[] KujiSheets = ["KUZI1.GRC", "KUZI2.GRC"];
 
     private int _darken;
 
@@ -45,6 +49,7 @@ internal sealed class BombEffects
     public void Draw(Framebuffer fb, IGameArt? art, uint bombFrame, VisualOptions visuals)
     {
         Restore(fb);
+        if (art != null && bombFrame < Bomb.KujiFrames) DrawKuji(fb, art, bombFrame);
         bool damaging = bombFrame >= Bomb.KujiFrames && bombFrame < Bomb.EndFrame;
         uint sinceDamage = bombFrame - Bomb.KujiFrames;
         if (visuals.BombFlash == BombFlash.Original)
@@ -66,6 +71,25 @@ internal sealed class BombEffects
             _darken--;
         }
         Darken(fb);
+    }
+
+    /// <summary>The sign due at this frame, the kuji-in's frames shared evenly among all cels.</summary>
+    private static void DrawKuji(Framebuffer fb, IGameArt art, uint bombFrame)
+    {
+        int total = KujiSheets.Sum(art.FrameCount);
+        if (total == 0) return;
+        int cel = (int)(bombFrame * total / Bomb.KujiFrames);
+        foreach (string sheet in KujiSheets)
+        {
+            int count = art.FrameCount(sheet);
+            if (cel < count)
+            {
+                if (art.TryGetFrame(sheet, cel, out ArtFrame f))
+                    fb.DrawMono(f, Playfield.CenterX - f.Width / 2, Playfield.Top + (Playfield.Height - f.Height) / 2, PaletteMax);
+                return;
+            }
+            cel -= count;
+        }
     }
 
     private void Darken(Framebuffer fb)

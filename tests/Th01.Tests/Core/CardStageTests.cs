@@ -20,12 +20,26 @@ public class CardStageTests
     }
 
     /// <summary>Stage 1 with one card in the top left corner, far from the orb's start.</summary>
-    private static GameSession OneCardStage(SeLog se, VisualOptions? visuals = null)
+    private static GameSession OneCardStage(SeLog se, VisualOptions? visuals = null, IGameArt? art = null)
     {
         var cards = new bool[StageSetup.Rows, StageSetup.Cols];
         cards[0, 0] = true;
         var setup = new StageSetup { StageId = 0, Route = 0, Cards = cards, Obstacles = new byte[StageSetup.Rows, StageSetup.Cols] };
-        return new GameSession(new GameOptions { Stage = setup, FrameRand = 0, Bombs = 1 }, se, visuals: visuals);
+        return new GameSession(new GameOptions { Stage = setup, FrameRand = 0, Bombs = 1 }, se, art, visuals: visuals);
+    }
+
+    /// <summary>The two kuji-in sheets, cel i of each a full 32x32 mask; no other art.</summary>
+    private sealed class KujiArt : IGameArt
+    {
+        private static readonly ArtFrame Cel = new(32, 32, new byte[32 * 32], Enumerable.Repeat((byte)1, 32 * 32).ToArray(), default);
+
+        public int FrameCount(string sheet) => sheet is "KUZI1.GRC" or "KUZI2.GRC" ? 3 : 0;
+
+        public bool TryGetFrame(string sheet, int frame, out ArtFrame art)
+        {
+            art = Cel;
+            return frame < FrameCount(sheet);
+        }
     }
 
     /// <summary>Starts play with a shot, fires one more, then bombs with left and right held and a shot.</summary>
@@ -71,6 +85,23 @@ public class CardStageTests
         s.Step(GameButtons.None);
         Assert.Equal(SessionPhase.Cleared, s.Phase);
         Assert.NotNull(s.CarryOver);
+    }
+
+    [Fact]
+    public void Bomb_ShowsTheKujiSignsOverThePlayfieldOnlyDuringTheKujiIn()
+    {
+        GameSession s = OneCardStage(new SeLog(), art: new KujiArt());
+        var fb = new Framebuffer();
+        StartAndBomb(s);
+        var signed = new List<bool>();
+        for (int i = 0; i < (int)Bomb.EndFrame; i++)
+        {
+            s.Step(GameButtons.None);
+            s.Render(fb);
+            signed.Add(fb.GetPixel(Playfield.CenterX, Playfield.Top + Playfield.Height / 2) == 15);
+        }
+        Assert.All(signed.Take((int)Bomb.KujiFrames - 1), Assert.True);
+        Assert.All(signed.Skip((int)Bomb.KujiFrames + 1), Assert.False);
     }
 
     private static bool AllWhite(Framebuffer fb) => fb.Palette.ToArray().All(c => (c & 0xFFFFFF) == 0xFFFFFF);
