@@ -1,9 +1,12 @@
+using System.Diagnostics;
 using Th01.Assets;
 using Th01.Assets.Text;
+using Th01.Audio.Playback;
 using Th01.Core.Game;
 using Th01.Core.Graphics;
 using Th01.Core.Input;
 using Th01.Platform.MonoGame;
+using Th01.Tests.Audio;
 using Th01.Tests.Synthetic;
 
 namespace Th01.Tests.Game;
@@ -22,6 +25,11 @@ public sealed class GameFlowTests : IDisposable
     {
         var files = SyntheticData.DataFiles();
         files["ENDB_A.GRP"] = SyntheticData.Grp(color: 3);
+        // Every song is one looping FM note; the effect bank has one SSG effect, the shot's.
+        byte[] song = SyntheticMdrv.Mdt([(0, [0x30, 48, 0x8B])], [SyntheticMdrv.LoudVoice()], []);
+        files["ZIPANGU.MDT"] = song;
+        files["ST0.MDT"] = song;
+        files["ZIGOKU.MDE"] = SyntheticMdrv.Mde([[[0x88, 0, 0x30, 20, 0xFF]]], [15, 0, 2, 10, 0, 1]);
         _data = SyntheticData.WriteFolder(Path.Combine(_temp, "data"), files);
         _user = Path.Combine(_temp, "user");
     }
@@ -30,13 +38,41 @@ public sealed class GameFlowTests : IDisposable
 
     private string SettingsPath => Path.Combine(_temp, GameSettings.FileName);
 
-    private GameFlow Flow(int? stage = null, int? cutscene = null)
+    private GameFlow Flow(int? stage = null, int? cutscene = null, MdrvSoundSink? sound = null)
     {
         var assets = new FolderAssetSource(_data);
         var font = JapaneseFont.CreateDefault();
-        return new GameFlow(new AssetStageProvider(assets, font), new AssetScreenImages(assets), font,
+        return new GameFlow(new AssetStageProvider(assets, font, sound: sound), new AssetScreenImages(assets), font,
             GameSettings.Load(SettingsPath, _data), s => s.Save(SettingsPath), stage, 0,
-            new FileScoreStore(_user, _data), cutscene, titleTexts: TitleTextLoader.Load(assets));
+            new FileScoreStore(_user, _data), cutscene, sound, titleTexts: TitleTextLoader.Load(assets));
+    }
+
+    /// <summary>The sink the program builds: it reads the data folder's files, names ignoring case.</summary>
+    private MdrvSoundSink Sink()
+    {
+        var assets = new FolderAssetSource(_data);
+        return new MdrvSoundSink(name =>
+        {
+            if (!assets.Exists(name)) return null;
+            using var stream = assets.Open(name);
+            using var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            return copy.ToArray();
+        });
+    }
+
+    /// <summary>Mixes until the output sounds, as the audio output pulls it every frame.</summary>
+    private static bool Sounds(MdrvSoundSink sink)
+    {
+        var chunk = new short[AudioMixer.SampleRate / 10 * AudioMixer.Channels];
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed < TimeSpan.FromSeconds(20))
+        {
+            sink.Mixer.Mix(chunk);
+            if (chunk.Any(s => s != 0)) return true;
+            Thread.Sleep(10);
+        }
+        return false;
     }
 
     private static void Run(GameFlow f, int ticks, GameButtons held = GameButtons.None)
@@ -88,6 +124,39 @@ public sealed class GameFlowTests : IDisposable
         Press(f, GameButtons.Cancel);
         Assert.Equal(Rank.Hard, f.Settings.Rank);
         Assert.Equal(Rank.Hard, GameSettings.Load(SettingsPath).Rank);
+    }
+
+    [Fact]
+    public void The_music_room_plays_the_chosen_track()
+    {
+        using var sink = Sink();
+        var f = ToMenu(Flow(sound: sink));
+        // Main menu: option; option menu: the music room on its fourth row.
+        Press(f, GameButtons.Down);
+        Press(f, GameButtons.Down);
+        Press(f, GameButtons.Ok);
+        for (int i = 0; i < 3; i++) Press(f, GameButtons.Down);
+        Press(f, GameButtons.Ok);
+        Press(f, GameButtons.Right);
+        Press(f, GameButtons.Ok);
+        Assert.Equal("ZIPANGU.mdt", sink.CurrentTrack);
+        Assert.True(Sounds(sink));
+    }
+
+    [Fact]
+    public void A_stage_plays_its_music_and_its_effects()
+    {
+        using var sink = Sink();
+        var f = Flow(stage: 0, sound: sink);
+        Play(f);
+        Assert.Equal("ST0.MDT", sink.CurrentTrack);
+        Assert.True(Sounds(sink));
+
+        // With the music silenced, what still sounds is the shots' effect.
+        sink.Mixer.MusicLevel = 0;
+        sink.Mixer.Mix(new short[AudioMixer.SampleRate * AudioMixer.Channels]);
+        for (int i = 0; i < 20; i++) f.Tick(i % 2 == 0 ? GameButtons.Shot : GameButtons.None);
+        Assert.True(Sounds(sink));
     }
 
     [Fact]
