@@ -133,6 +133,9 @@ public sealed class GameFlow
     /// </summary>
     public HiScoreTable TableFor(Rank rank) => _tables[(int)rank] ??= _scores.Load(rank);
 
+    /// <summary>The current rank's first place, which the HUD's high-score row starts from.</summary>
+    private uint BestScore => (uint)Math.Max(0, TableFor(Settings.Rank).Entries[0].Score);
+
     /// <summary>Start a slideshow cutscene.</summary>
     public void StartCutscene(IReadOnlyList<SlideStep> steps)
     {
@@ -278,7 +281,7 @@ public sealed class GameFlow
         LoadStage(stageId, setup => new GameOptions
         {
             Stage = setup, Rank = Settings.Rank, Lives = Settings.LivesExtra + 2,
-            Bombs = Settings.Bombs, FrameRand = frameRand, Entrance = true,
+            Bombs = Settings.Bombs, FrameRand = frameRand, Entrance = true, HiScore = BestScore,
         });
     }
 
@@ -293,7 +296,7 @@ public sealed class GameFlow
         int route = r.Route == ScoreRoute.Jigoku ? 1 : 0;
         _route = route;
         _lastCarry = null;
-        LoadStage(stage, setup => r.ContinueOptions(setup, Settings.LivesExtra, true), route);
+        LoadStage(stage, setup => r.ContinueOptions(setup, Settings.LivesExtra, true) with { HiScore = BestScore }, route);
     }
 
     private void LoadStage(int stageId, Func<StageSetup, GameOptions> make, int? route = null)
@@ -341,7 +344,7 @@ public sealed class GameFlow
             _lastCarry = carry;
             LoadStage(next, setup => new GameOptions
             {
-                Stage = setup, Rank = Settings.Rank, CarryOver = carry, Entrance = true,
+                Stage = setup, Rank = Settings.Rank, CarryOver = carry, Entrance = true, HiScore = BestScore,
             });
         }
         else if (g.Outcome == SessionOutcome.GameOver)

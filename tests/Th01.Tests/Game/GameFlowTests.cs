@@ -160,6 +160,16 @@ public sealed class GameFlowTests : IDisposable
     }
 
     [Fact]
+    public void A_started_stage_shows_the_rank_s_best_score_as_its_high_score()
+    {
+        var store = new FileScoreStore(_user);
+        var table = store.Load(Rank.Normal);
+        table.Entries[0].Score = 123456;
+        store.Save(Rank.Normal, table);
+        Assert.Equal(123456u, Play(Flow(stage: 0)).World.HudHiScore);
+    }
+
+    [Fact]
     public void Game_over_ends_in_name_entry_and_a_saved_ranking()
     {
         var f = Flow(stage: 0);
