@@ -35,7 +35,8 @@ public static class GrfImage
                 {
                     if (rp >= src.Length) break;
                     b = src[rp++];
-                    for (; rep > 0 && i < size; --rep, ++i)
+                    // The run's last copy is the write below the block.
+                    for (; rep > 1 && i < size; --rep, ++i)
                         plane[i] = b;
                     if (i >= size) break;
                 }

@@ -106,7 +106,8 @@ public static class GrzImage
                 {
                     if (rp >= rle.Length) break;
                     b = rle[rp++];
-                    for (; num > 0 && p < PlaneSize; --num, ++p)
+                    // The run's last position is the one below the block.
+                    for (; num > 1 && p < PlaneSize; --num, ++p)
                         if (b == 0) // 0 copies the next planar bytes; anything else leaves the position empty
                             Put(p);
                     if (p >= PlaneSize) break;

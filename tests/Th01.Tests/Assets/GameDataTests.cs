@@ -58,6 +58,28 @@ public sealed class GameDataTests : IDisposable
     }
 
     [Fact]
+    public void A_run_in_the_GRF_and_GRX_streams_covers_its_count_of_positions()
+    {
+        // MASK.GRF, control byte 0xAA: a run of three 0xFF bytes, then the literal 0x0F.
+        byte[] grf = [.. "HGRF"u8, 0, 0xAA, .. new byte[58], 0xAA, 3, 0xFF, 0x0F];
+        // One GRX frame: a run of two drawn positions, one more drawn, then an empty one; the
+        // planar stream holds exactly the three positions' bytes.
+        byte[] grx = [.. "HGRX"u8, 1, 0, 0, 0, 4, 0, 12, 0, 0, 0, 0, 0, .. new byte[48], 1, 2, 0, 0, 2, .. new byte[12]];
+        byte[] grz = [.. "HGRZ"u8, 1, 0, 0, 0, 96, 0, 0, 0, .. new byte[84], .. grx];
+        var files = SyntheticData.DataFiles();
+        (files["MASK.GRF"], files["TEST.GRZ"]) = (grf, grz);
+        var assets = new GameAssets(new FolderAssetSource(SyntheticData.WriteFolder(_temp, files)));
+
+        var mask = assets.GetHudMask();
+        Assert.Equal(1, mask.Alpha[23]);
+        Assert.Equal(0, mask.Alpha[24]);
+        Assert.Equal(1, mask.Alpha[28]);
+        var frame = Assert.Single(Assert.Single(assets.GetGrz("TEST.GRZ")).Frames);
+        Assert.Equal(1, frame.Alpha[23]);
+        Assert.Equal(0, frame.Alpha[24]);
+    }
+
+    [Fact]
     public void The_problems_the_launcher_shows_carry_their_codes()
     {
         var files = SyntheticData.DataFiles();
