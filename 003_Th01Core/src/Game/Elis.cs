@@ -1491,7 +1491,7 @@ public sealed class Elis : Boss
             _safetyFrame++;
             if (_safetyFrame % 8 == 0)
             {
-                w.Pellets.AddGroup(BatLeft + 64 - 4, BatTop + 48 - 4, PelletGroup.OneAimed, 72);
+                w.Pellets.AddGroup(Left + 64 - 4, Top + 48 - 4, PelletGroup.OneAimed, 72);
             }
             // After the circle ends, the pattern runs until frame 260 and then resets its counters
             // for the next use.
@@ -1553,7 +1553,7 @@ public sealed class Elis : Boss
         if (PhaseFrame % _state == 0)
         {
             // The two spreads start 40 px either side of the girl's centre.
-            w.Pellets.AddGroup(GirlCenterX - 38 - 4, GirlCenterY - 4 - 4, PelletGroup.FiveSpreadWideAimed, 64);
+            w.Pellets.AddGroup(GirlCenterX - 40 - 4, GirlCenterY - 4 - 4, PelletGroup.FiveSpreadWideAimed, 64);
             w.Pellets.AddGroup(GirlCenterX + 40 - 4, GirlCenterY - 4 - 4, PelletGroup.FiveSpreadWideAimed, 64);
         }
         if (PhaseFrame % (_state * 2) == 0)

@@ -869,6 +869,8 @@ internal sealed class GameRenderer
                 x += l.StepX;
                 y += l.StepY;
             }
+            // The last cell's dots, when the ray ends inside the field.
+            PutLaserCell(fb, cellX, cellY, dots, l.Color);
         }
     }
 

@@ -346,7 +346,7 @@ public sealed class Kikuri : Boss
         var o = World.Orb;
         return o.Left > 256
             && o.Left < 352
-            && o.Top < 132
+            && o.Top > 132
             && o.Top < 180;
     }
 
@@ -650,7 +650,7 @@ public sealed class Kikuri : Boss
         {
             for (var i = 0; i < 4; i += 2)
             {
-                var angle = (PhaseFrame * 4 + 128 * i) & 0xFF;
+                var angle = (PhaseFrame * 4 + 64 * i) & 0xFF;
                 var px = AngleMath.PolarX(DiscCenterX, DiscRadius, angle);
                 var py = AngleMath.PolarY(DiscCenterY, DiscRadius, angle);
                 for (var j = 0; j < 4; j++)
@@ -721,7 +721,7 @@ public sealed class Kikuri : Boss
     private int PatternSoulsSymmetricRainLines()
     {
         const int RainStart = RingsFrames;
-        if (PhaseFrame > RainStart)
+        if (PhaseFrame >= RainStart)
         {
             if (PhaseFrame == RingsFrames)
             {

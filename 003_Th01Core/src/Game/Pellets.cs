@@ -253,6 +253,9 @@ public sealed class Pellets
             else Moving[i] = true;
             FromGroup[i] = PelletGroup.None;
             Motion[i] = motion;
+            // A slot keeps the last pellet's turn and curl; a sling starts its own from 0.
+            Angle[i] = 0;
+            SlingDirection[i] = 0;
             _alive++;
             // The spin centre is kept in subpixels, and SpinVel moves that centre, not the pellet.
             SpinCenterX[i] = spinCenterX << 4;
@@ -366,7 +369,7 @@ public sealed class Pellets
                 _alive--;
             }
             // Alive area is 64..399 px vertically and above 0 up to 631 px horizontally.
-            if (CurTop[i] >= 6400 || CurTop[i] < 1024
+            else if (CurTop[i] >= 6400 || CurTop[i] < 1024
                 || CurLeft[i] >= 10112 || CurLeft[i] <= 0)
             {
                 Moving[i] = false;
@@ -413,7 +416,7 @@ public sealed class Pellets
             if (sh.Moving[j] && Overlap.XywhXywhLtGt(left, top, 8, 8,
                     sh.Left[j], sh.Top[j], 16, 16))
                 return;
-            if (Overlap.XywhXywhLtGt(left + 8, top, 8, 8,
+            if (sh.Moving[j] && Overlap.XywhXywhLtGt(left + 8, top, 8, 8,
                     sh.Left[j], sh.Top[j], 16, 16))
                 return;
         }

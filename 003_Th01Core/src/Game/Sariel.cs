@@ -1080,7 +1080,7 @@ public sealed class Sariel : Boss
             SnowRadiusOuter1 = SnowRadiusMax;
             SnowRadiusOuter2 = 16;
             SnowRadiusInner = 24;
-            SnowStarLeft = SnowflakeLeft;
+            SnowStarLeft = SnowflakeLeft >> 4;
             SnowStarTop = 400 - Irand() % 48;
             World.Sound.PlaySe(10);
         }
@@ -1772,7 +1772,12 @@ public sealed class Sariel : Boss
         }
 
         if (PhaseFrame == 0)
+        {
             PatternNext(4, 8);
+            // PatternNext counts the pattern in PatternsDone, which form 2 keeps as the pulse
+            // direction.
+            PatternsDone--;
+        }
 
         HitUpdate();
 

@@ -502,7 +502,7 @@ public sealed class SinGyoku : Boss
 
         _w.Pellets.AddSingle(Left + 16 - 4, CenterY - 4, 48, speed,
             PelletMotion.Regular, 0, 0, 0);
-        _w.Pellets.AddSingle(Left + W - 16 + 4, CenterY - 4, 80, speed,
+        _w.Pellets.AddSingle(Left + W - 16 - 4, CenterY - 4, 80, speed,
             PelletMotion.Regular, 0, 0, 0);
     }
 

@@ -30,7 +30,7 @@ public readonly record struct StageBonus(int Time, int CardCombo, int Resources,
         int TClamped = Clamp(timerValue * 5);
         int CardClamped = Clamp(cardComboMax * 200);
         int ResClamped = Clamp((lives * 500) + (bombs * 200));
-        int StageClamped = Math.Min(stageNum * 1000, 0xFFF6);
+        int StageClamped = Math.Min(stageNum * 1000, 0xFFFA);
 
         // Example: stage 3, timer 1000, combo 20, 2 lives and 1 bomb give 5000 + 4000 + 1200 +
         // 3000 = 13200, so the total is 132000.

@@ -223,7 +223,7 @@ public sealed class YuugenMagan : Boss
         // pair, and from 201 to the phase end for North. Lines() draws the same windows.
         if (PhaseFrame > LateralOpen)
         {
-            if (PhaseFrame < LateralLaserDone && (Hit(West, EfReset) || Hit(East, 8)))
+            if (PhaseFrame < LateralLaserDone && (Hit(West, EfReset) || Hit(East, EfReset)))
                 World.PlayerIsHit = true;
             if (PhaseFrame > SouthOpen)
             {
@@ -312,7 +312,7 @@ public sealed class YuugenMagan : Boss
 
     // ----- states 3 / 7 : missile pairs -----
     private int MissileAngle(Eye e, int targetX) =>
-        AngleMath.Iatan2(PlayerBottom - e.Top + MissileOffsetLeft, targetX - e.Left + MissileOffsetTop);
+        AngleMath.Iatan2(PlayerBottom - e.Top - MissileOffsetTop, targetX - e.Left - MissileOffsetLeft);
 
     private void FireMissilePair()
     {

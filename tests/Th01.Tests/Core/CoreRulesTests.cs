@@ -29,6 +29,27 @@ public class CoreRulesTests
     }
 
     [Fact]
+    public void Pellets_AShotHitAtTheEdgeFreesOnce_ASlingInAReusedSlotCurlsFromTheStart()
+    {
+        var w = new GameWorld(new GameOptions(), new CardStageTests.SeLog());
+        Pellets p = w.Pellets;
+        // A pellet flying up out of the field meets a shot on the same frame.
+        p.AddSingle(300, 64, 192, 16);
+        (w.Shots.Moving[0], w.Shots.Left[0], w.Shots.Top[0]) = (true, 296, 56);
+        p.Update();
+        Assert.Equal(0, p.Alive);
+
+        // A spin pellet turns its slot's angle on; a sling put in that slot then curls for its
+        // whole turn before it aims.
+        p.AddSingle(320, 200, 0, 16, PelletMotion.Spin, 0, 320, 200);
+        for (int i = 0; i < 50; i++) p.Update();
+        p.Moving[0] = false;
+        p.AddSingle(320, 200, 0, 16, PelletMotion.SlingAimed, 16);
+        for (int i = 0; i < 10; i++) p.Update();
+        Assert.Equal(PelletGroup.None, p.FromGroup[0]);
+    }
+
+    [Fact]
     public void AngleMath_KnownAnglesAndSymmetry()
     {
         Assert.Equal(0, AngleMath.Iatan2(0, 5));
