@@ -68,13 +68,24 @@ public sealed partial class MdrvSoundSink : ISoundSink, IDisposable
         catch (Exception e) when (e is InvalidDataException or ArgumentException or IndexOutOfRangeException or IOException)
         {
             // Without a bank the sink still plays music, and EffectPcm returns null for every
-            // effect.
-            Failed?.Invoke(effectsFile, e);
+            // effect. No one can have subscribed yet, so each subscriber is told when it does.
+            _bankFailure = (effectsFile, e);
         }
     }
 
-    /// <summary>ファイルを読めない/解釈できないとき。</summary>
-    public event Action<string, Exception>? Failed;
+    /// <summary>ファイルを読めない/解釈できないとき。A failed effects file is reported to each subscriber as it subscribes.</summary>
+    public event Action<string, Exception>? Failed
+    {
+        add
+        {
+            _failed += value;
+            if (_bankFailure is var (file, error)) value?.Invoke(file, error);
+        }
+        remove => _failed -= value;
+    }
+
+    Action<string, Exception>? _failed;
+    readonly (string File, Exception Error)? _bankFailure;
 
     /// <summary>
     /// The fade length follows the tempo: 433 ticks at 0.01 s per tick gives 4.33 s.

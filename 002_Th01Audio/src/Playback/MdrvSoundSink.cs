@@ -29,7 +29,7 @@ public sealed partial class MdrvSoundSink
         }
         catch (Exception e) when (e is InvalidDataException or ArgumentException or IndexOutOfRangeException or IOException)
         {
-            Failed?.Invoke(name, e);
+            _failed?.Invoke(name, e);
         }
     }
 }

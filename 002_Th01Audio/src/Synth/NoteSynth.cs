@@ -226,7 +226,8 @@ public static class NoteSynth
             phase += f / SampleRate;
             phase -= Math.Floor(phase);
             rawPhase += lfsrRate;
-            if (rawPhase >= 1)
+            // A short period clocks the register more than once a sample.
+            while (rawPhase >= 1)
             {
                 rawPhase -= 1;
                 // Bits 0 and 3, XORed, feed bit 16. Seed 1 keeps the register off the all-zero
