@@ -66,7 +66,8 @@ public sealed class InputBindings
         {
             using var doc = JsonDocument.Parse(File.ReadAllText(path));
             // A non-numeric deadzone keeps the default, and a numeric one is clamped to 0–0.95.
-            if (doc.RootElement.TryGetProperty("deadzone", out var dz) && dz.TryGetSingle(out var value))
+            if (doc.RootElement.TryGetProperty("deadzone", out var dz) && dz.ValueKind == JsonValueKind.Number
+                && dz.TryGetSingle(out var value))
                 bindings.Deadzone = Math.Clamp(value, 0f, 0.95f);
 
             // Entries merge over the defaults, so buttons missing from the file keep their default

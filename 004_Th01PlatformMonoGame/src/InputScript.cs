@@ -101,11 +101,11 @@ public sealed class InputScript
 
             var script = new InputScript();
 
-            foreach (var run in model.Runs)
+            foreach (var run in model.Runs ?? [])
             {
                 // Each run must be a [count, buttons] pair with a positive count and buttons that
                 // fit in 16 bits, so the ushort cast loses nothing.
-                if (run.Length != 2 || run[0] <= 0 || run[1] is < 0 or > 0xFFFF)
+                if (run is null || run.Length != 2 || run[0] <= 0 || run[1] is < 0 or > 0xFFFF)
                 {
                     error = "bad run";
                     return null;

@@ -451,6 +451,7 @@ public sealed partial class TitleScene
                 case 2:
                     this.CurrentMenu = Menu.Option;
                     _inThisMenu = false;
+                    _menuSel = 0;
                     break;
                 case 3:
                     this.Action = TitleAction.Quit;
@@ -466,9 +467,8 @@ public sealed partial class TitleScene
         int oldSel = _menuSel;
         if (!_inThisMenu)
         {
+            // The main menu starts it at row 0; the music menu comes back to its own row.
             _inThisMenu = true;
-            _menuSel = 0;
-            oldSel = 0;
             this.DrawOptions();
         }
         this.Ring(pressed, _texts.OptionChoices.Length - 1);

@@ -704,8 +704,8 @@ public static class LauncherView
         IReadOnlyList<string> lines = m.ReportLines;
         // An empty report shows the empty message.
         if (lines.Count == 0) c.DrawText(font, m.Text(Str.ReportEmpty), MenuX, 276, 4283301777);
-        // At most 12 lines, each cut to fit 1088px.
-        for (int i = 0; i < lines.Count && i < 12; i++)
+        // At most 12 lines, each cut to fit 1088px; past 12, the twelfth place counts the rest.
+        for (int i = 0; i < lines.Count && i < (lines.Count > 12 ? 11 : 12); i++)
             c.DrawText(font, Ellipsize(font, lines[i], 1136 - 48), MenuX, RowsY + i * 24,
                 i < 11 || lines.Count == 12 ? 4294243583u : 4289308374u);
         if (lines.Count > 12)

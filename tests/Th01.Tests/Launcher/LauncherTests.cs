@@ -119,6 +119,9 @@ public sealed class LauncherTests : IDisposable
     public void Restore_defaults_asks_first_then_resets_settings_and_keys()
     {
         var (m, bindings) = Attached(new LauncherSettings { MusicVolume = 3 });
+        // Thirteen report lines: eleven show, and the twelfth place counts the other two.
+        File.WriteAllLines(Path.Combine(_temp, "missing-art.local.txt"),
+            Enumerable.Range(0, 13).Select(i => $"STAGE{i}.PTN frame {i}"));
         bindings.Keyboard[GameButtons.Shot] = [Keys.Q];
         bindings.Save();
         Press(m, LauncherKey.TabNext, (int)OptionsTab.Data);
@@ -134,6 +137,9 @@ public sealed class LauncherTests : IDisposable
         Press(m, LauncherKey.Select);
         Assert.True(m.ShowingReport);
         Render(m);
+        // The count note is 8 characters of 8 px; the line it replaces would reach past them.
+        int twelfth = 272 + 11 * 24 + 4;
+        Assert.Equal(_canvas.Get(90, twelfth), _canvas.Get(96 + 8 * 15 + 3, twelfth));
     }
 
     /// <summary>FONT.ROM in the game folder as the font, the way the Font tab configures it.</summary>
