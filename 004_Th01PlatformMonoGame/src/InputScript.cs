@@ -101,7 +101,13 @@ public sealed class InputScript
 
             var script = new InputScript();
 
-            foreach (var run in model.Runs ?? [])
+            if (model.Runs is null)
+            {
+                error = "no runs";
+                return null;
+            }
+
+            foreach (var run in model.Runs)
             {
                 // Each run must be a [count, buttons] pair with a positive count and buttons that
                 // fit in 16 bits, so the ushort cast loses nothing.
