@@ -133,7 +133,7 @@ public sealed class GameFlow
     /// </summary>
     public HiScoreTable TableFor(Rank rank) => _tables[(int)rank] ??= _scores.Load(rank);
 
-    /// <summary>The current rank's first place, which the HUD's high-score row starts from.</summary>
+    /// <summary>The current rank's first place: the HUD's high-score row starts from it, the verdict's champion is at least it.</summary>
     private uint BestScore => (uint)Math.Max(0, TableFor(Settings.Rank).Entries[0].Score);
 
     /// <summary>Start a slideshow cutscene.</summary>
@@ -152,7 +152,7 @@ public sealed class GameFlow
         {
             // The champion shown is the higher of the score and the
             // rank table's first place.
-            var champ = Math.Max(score, (uint)Math.Max(0, TableFor(Settings.Rank).Entries[0].Score));
+            var champ = Math.Max(score, BestScore);
             steps.AddRange(VerdictScreen.Steps(verdict, RankNames[(int)Settings.Rank], score, champ, _continues, route, _font));
         }
         StartCutscene(steps);

@@ -99,13 +99,13 @@ public sealed class InputScript
                 return null;
             }
 
-            var script = new InputScript();
-
             if (model.Runs is null)
             {
                 error = "no runs";
                 return null;
             }
+
+            var script = new InputScript();
 
             foreach (var run in model.Runs)
             {

@@ -73,7 +73,10 @@ public sealed partial class MdrvSoundSink : ISoundSink, IDisposable
         }
     }
 
-    /// <summary>ファイルを読めない/解釈できないとき。A failed effects file is reported to each subscriber as it subscribes.</summary>
+    /// <summary>
+    /// ファイルを読めない/解釈できないとき。A failed effects file is reported to each subscriber as
+    /// it subscribes.
+    /// </summary>
     public event Action<string, Exception>? Failed
     {
         add
