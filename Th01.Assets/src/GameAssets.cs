@@ -109,7 +109,7 @@ public sealed class GameAssets
         Parse(name, FromFolder(name), data => GrpImage.Load(data)));
 
     /// <summary>16-color image with one color made see-through.</summary>
-    public IndexedImageA GetGrpWithColorKey(string name, int colorKey = 15) =>
+    public IndexedImageA GetGrpWithColorKey(string name, int colorKey = GrpImage.ColorKey) =>
         Cached($"grpkey:{name}:{colorKey}", () => GrpImage.WithColorKey(GetGrp(name), colorKey));
 
     /// <summary>Sprite sheets of a .GRZ image file.</summary>
@@ -180,7 +180,7 @@ public sealed class GameAssets
             ?? throw new FileNotFoundException($"'{name}' is not in the data archive.", name);
         try
         {
-            return PackFile.Read(new MemoryStream(_archive), entry, 0x76);
+            return PackFile.Read(new MemoryStream(_archive), entry, PackFile.DefaultKey);
         }
         catch (InvalidDataException error)
         {

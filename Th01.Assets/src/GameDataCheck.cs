@@ -240,7 +240,6 @@ public static class GameDataCheck
             return;
         }
 
-        const byte Version = 118;
         foreach (string name in ExpectedFiles.PackEntries)
         {
             // Names are matched ignoring case. If the archive lists a name twice, only the first
@@ -256,7 +255,7 @@ public static class GameDataCheck
             try
             {
                 // The decoded data is discarded. Only whether reading throws matters here.
-                PackFile.Read(new MemoryStream(data), entry, Version);
+                PackFile.Read(new MemoryStream(data), entry, PackFile.DefaultKey);
             }
             catch (InvalidDataException)
             {

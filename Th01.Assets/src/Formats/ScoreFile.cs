@@ -105,8 +105,8 @@ public static class ScoreFileIO
             {
                 // The +156 wraps within a byte: 0x8140 is stored as 0x1D, 0xDC (0x81 + 156 = 285,
                 // which wraps to 29).
-                bytes[at++] = (byte)((file.Names[p][k] >> 8) + 156);
-                bytes[at++] = (byte)((file.Names[p][k] & 0xFF) + 156);
+                bytes[at++] = (byte)((file.Names[p][k] >> 8) + ScoreDat.NameKey);
+                bytes[at++] = (byte)((file.Names[p][k] & 0xFF) + ScoreDat.NameKey);
             }
         for (var p = 0; p < ScoreFile.Places; ++p)
         {
