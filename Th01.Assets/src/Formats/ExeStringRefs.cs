@@ -83,7 +83,7 @@ public static class ExeStringRefs
             // A 16-bit operand can only reach runs that start within 64 KiB after the base.
             if (r.Offset >= baseOffset && r.Offset - baseOffset <= ushort.MaxValue)
             {
-                byOffset[(int)(r.Offset - baseOffset)] = r;
+                byOffset[r.Offset - baseOffset] = r;
             }
         }
 

@@ -51,7 +51,7 @@ public static class StageDat
                 for (int c = 0; c < StageLayout.Columns; c++)
                 {
                     // Column 5 reads byte r*5 + 1 with mask 8 >> 1 = 4, bit 2.
-                    layout.Cards[r, c] = ((stage[r * 5 + (c / 4)] & (8 >> (c % 4))) != 0) ? true : false;
+                    layout.Cards[r, c] = (stage[r * 5 + (c / 4)] & (8 >> (c % 4))) != 0;
                     // Row 9, column 19 lands on byte 50 + 180 + 19 = 249, the last byte of the
                     // stage.
                     layout.Obstacles[r, c] = stage[50 + r * StageLayout.Columns + c];

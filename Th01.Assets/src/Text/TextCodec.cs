@@ -135,7 +135,7 @@ public static class TextCodec
         var bytes = new[] { (byte)(sjis >> 8), (byte)(sjis & 0xFF) };
         // Single-byte codes and invalid pairs are rejected before decoding.
         if (!IsLeadByte(bytes[0]) || !IsTrailByte(bytes[1])) return null;
-        return TryDecode(bytes, out var text) && text.Length >= 1 ? text.Substring(0, text.Length) : null;
+        return TryDecode(bytes, out var text) && text.Length >= 1 ? text : null;
     }
 
     /// <summary>
