@@ -51,9 +51,9 @@ public static class Planar
     internal static Palette4 ReadPalette(ReadOnlySpan<byte> raw48)
     {
         // raw48 must hold at least 48 bytes; a shorter span throws on indexing.
-        var bgre = new byte[48];
+        var rgb = new byte[48];
         for (var i = 0; i < 48; i++)
-            bgre[i] = (byte)(raw48[i] & 0x0F);
-        return new Palette4(bgre);
+            rgb[i] = (byte)(raw48[i] & 0x0F);
+        return new Palette4(rgb);
     }
 }
