@@ -93,8 +93,7 @@ public static class ExeStringRefs
         for (var i = header; i + 2 < baseOffset && i + 2 < exe.Length; i++)
         {
             // mov reg16, imm16 (B8-BF) and push imm16 (68)
-            var movImm = exe[i] is >= 0xB8 and <= 0xBF or 0x68;
-            if (!movImm)
+            if (exe[i] is not (>= 0xB8 and <= 0xBF or 0x68))
             {
                 continue;
             }

@@ -140,8 +140,7 @@ public static class ScoreFileIO
         if (hi >= 32 && hi <= 126 && lo >= 32 && lo <= 126)
             return true;
         // Example: 0x8140 passes; 0x817F and 0xA040 do not.
-        var sjis = ((hi >= 0x81 && hi <= 0x9F) || (hi >= 0xE0 && hi <= 0xFC)) && lo >= 0x40 && lo <= 0xFC && lo != 0x7F;
-        return sjis;
+        return ((hi >= 0x81 && hi <= 0x9F) || (hi >= 0xE0 && hi <= 0xFC)) && lo >= 0x40 && lo <= 0xFC && lo != 0x7F;
     }
 
     public static void Validate(ScoreFile file)
