@@ -164,7 +164,7 @@ public static class GameDataCheck
 
         // The archive's contents are checked only when the archive itself opened and held at least
         // one byte.
-        if (found.Contains("東方靈異.伝"))
+        if (found.Contains(ExpectedFiles.ArchiveName))
         {
             CheckArchive(source, problems);
         }
@@ -212,7 +212,7 @@ public static class GameDataCheck
         byte[] data;
         try
         {
-            using Stream s = source.Open("東方靈異.伝");
+            using Stream s = source.Open(ExpectedFiles.ArchiveName);
             using var buffer = new MemoryStream();
             // The whole archive is copied to memory once, so each entry can be read from a fresh
             // stream over the same bytes.
@@ -222,7 +222,7 @@ public static class GameDataCheck
         catch (Exception exc) when (exc is IOException or UnauthorizedAccessException)
         {
             problems.Add(new GameProblem(GameProblemCode.UnreadableFile,
-                "The data archive cannot be read.", "東方靈異.伝"));
+                "The data archive cannot be read.", ExpectedFiles.ArchiveName));
             return;
         }
 
@@ -236,7 +236,7 @@ public static class GameDataCheck
         catch (InvalidDataException)
         {
             problems.Add(new GameProblem(GameProblemCode.ArchiveInvalid,
-                "The data archive is not a valid Touhou Reiiden archive.", "東方靈異.伝"));
+                "The data archive is not a valid Touhou Reiiden archive.", ExpectedFiles.ArchiveName));
             return;
         }
 
