@@ -70,15 +70,15 @@ public sealed class FmVoice
         int n = r[4];
 
         // A voice with neither pan bit set sounds on both sides.
-        bool stub = (n & 0xC0) != 0;
+        bool panned = (n & 0xC0) != 0;
         // Bits 0-2 give the algorithm, bits 3-5 the feedback, bit 7 left and bit 6 right. For 0x9A
         // that is algorithm 2, feedback 3, left only. For 0x1A it is algorithm 2, feedback 3, and
         // both sides sound.
         return new FmVoice(
             n & 7,
             (n >> 3) & 7,
-            !stub || (n & 0x80) != 0,
-            !stub || (n & 0x40) != 0,
+            !panned || (n & 0x80) != 0,
+            !panned || (n & 0x40) != 0,
             ops,
             empty);
     }
