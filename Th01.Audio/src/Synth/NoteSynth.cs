@@ -28,11 +28,11 @@ public static class NoteSynth
     {
         // The octave is clamped to 0-12. Division truncates toward zero, so negative semitones
         // land in octave 0, note 0.
-        int kai = Math.Clamp(semitone / 12, 0, 12);
-        int table = Math.Max(0, semitone) % 12;
+        int octave = Math.Clamp(semitone / 12, 0, 12);
+        int note = Math.Max(0, semitone) % 12;
         // This is the period of the note in the lowest octave, halved once per octave by the
         // shift. Semitone 0 gives 3816 and semitone 24 gives 954.
-        int hardwarePeriod = (int)Math.Round(SsgClock / (SsgBaseHz * Math.Pow(2, table / 12.0))) >> kai;
+        int hardwarePeriod = (int)Math.Round(SsgClock / (SsgBaseHz * Math.Pow(2, note / 12.0))) >> octave;
         // Detune is subtracted from the period, so positive values raise the pitch. The period
         // never falls below 1.
         return SsgClock / Math.Max(1, hardwarePeriod - detune);
@@ -107,24 +107,24 @@ public static class NoteSynth
             double op1 = e4[0] < 1e-6 ? 0 : FastSin(Tau * phase[0] + fbGain * (m1 + m2)) * e4[0];
             m2 = m1;
             m1 = op1;
-            double out1o;
+            double output;
             // Modulation depth is 4·pi per unit of modulator output. With several carriers, their
             // sum is divided by their count so the output keeps one carrier's scale. Algorithms
             // above 6 fall to the default, with all four operators as carriers.
             switch (voice.Algorithm)
             {
-                case 0: { var o2 = Op(1, op1 * 4 * Math.PI); var o3 = Op(2, o2 * 4 * Math.PI); var o4 = Op(3, o3 * 4 * Math.PI); out1o = o4; break; }
-                case 1: { var o2 = Op(1, 0); var o3 = Op(2, (op1 + o2) * 4 * Math.PI); var o4 = Op(3, o3 * 4 * Math.PI); out1o = o4; break; }
-                case 2: { var o2 = Op(1, 0); var o3 = Op(2, o2 * 4 * Math.PI); var o4 = Op(3, (op1 + o3) * 4 * Math.PI); out1o = o4; break; }
-                case 3: { var o2 = Op(1, op1 * 4 * Math.PI); var o3 = Op(2, 0); var o4 = Op(3, (o2 + o3) * 4 * Math.PI); out1o = o4; break; }
-                case 4: { var o2 = Op(1, op1 * 4 * Math.PI); var o3 = Op(2, 0); var o4 = Op(3, o3 * 4 * Math.PI); out1o = (o2 + o4) * 0.5; break; }
-                case 5: { var o2 = Op(1, op1 * 4 * Math.PI); var o3 = Op(2, op1 * 4 * Math.PI); var o4 = Op(3, op1 * 4 * Math.PI); out1o = (o2 + o3 + o4) / 3; break; }
-                case 6: { var o2 = Op(1, op1 * 4 * Math.PI); var o3 = Op(2, 0); var o4 = Op(3, 0); out1o = (o2 + o3 + o4) / 3; break; }
-                default: { var o2 = Op(1, 0); var o3 = Op(2, 0); var o4 = Op(3, 0); out1o = (op1 + o2 + o3 + o4) * 0.25; break; }
+                case 0: { var o2 = Op(1, op1 * 4 * Math.PI); var o3 = Op(2, o2 * 4 * Math.PI); var o4 = Op(3, o3 * 4 * Math.PI); output = o4; break; }
+                case 1: { var o2 = Op(1, 0); var o3 = Op(2, (op1 + o2) * 4 * Math.PI); var o4 = Op(3, o3 * 4 * Math.PI); output = o4; break; }
+                case 2: { var o2 = Op(1, 0); var o3 = Op(2, o2 * 4 * Math.PI); var o4 = Op(3, (op1 + o3) * 4 * Math.PI); output = o4; break; }
+                case 3: { var o2 = Op(1, op1 * 4 * Math.PI); var o3 = Op(2, 0); var o4 = Op(3, (o2 + o3) * 4 * Math.PI); output = o4; break; }
+                case 4: { var o2 = Op(1, op1 * 4 * Math.PI); var o3 = Op(2, 0); var o4 = Op(3, o3 * 4 * Math.PI); output = (o2 + o4) * 0.5; break; }
+                case 5: { var o2 = Op(1, op1 * 4 * Math.PI); var o3 = Op(2, op1 * 4 * Math.PI); var o4 = Op(3, op1 * 4 * Math.PI); output = (o2 + o3 + o4) / 3; break; }
+                case 6: { var o2 = Op(1, op1 * 4 * Math.PI); var o3 = Op(2, 0); var o4 = Op(3, 0); output = (o2 + o3 + o4) / 3; break; }
+                default: { var o2 = Op(1, 0); var o3 = Op(2, 0); var o4 = Op(3, 0); output = (op1 + o2 + o3 + o4) * 0.25; break; }
             }
             for (int o = 0; o < 4; o++)
                 phase[o] += freq / SampleRate * ml[o];
-            var s = (float)(out1o * gain);
+            var s = (float)(output * gain);
             buf.Add(startFrame + i, s * panL, s * panR);
             // The early exit only applies after the gate has closed.
             if (i >= gateFrames && env[0].Done && env[1].Done && env[2].Done && env[3].Done)
