@@ -205,8 +205,8 @@ public static class NoteSynth
     {
         // With per-tick gains, the length comes from the gain count and gateFrames is ignored.
         // Otherwise it is the gate plus 441 release frames.
-        bool wave = tickGains != null && tickGains.Length > 0 && framesPerTick > 0;
-        int total = wave ? (int)(tickGains.Length * framesPerTick) : gateFrames + SampleRate / 100;
+        bool enveloped = tickGains != null && tickGains.Length > 0 && framesPerTick > 0;
+        int total = enveloped ? (int)(tickGains.Length * framesPerTick) : gateFrames + SampleRate / 100;
         double phase = 0, rawPhase = 0;
         uint lfsr = 1;
         double lfsrRate = 250_000.0 / Math.Max(1, noisePeriod + 1) / SampleRate;
@@ -240,7 +240,7 @@ public static class NoteSynth
             if (noise) v += rawLevel;
             if (tone && noise) v *= 0.5;
             double env = i < 40 ? i / 40.0 : 1.0; // ~0.9 ms attack against clicks
-            if (wave)
+            if (enveloped)
                 env *= tickGains[Math.Min(tickGains.Length - 1, (int)(i / framesPerTick))];
             else if (i >= gateFrames)
                 env *= 1.0 - (i - gateFrames) / (double)releaseFrames;
