@@ -58,7 +58,7 @@ public sealed class MdrvSong
         {
             // Id 16 gets no entry, so after it the indices into Tracks no longer match the file's
             // track order.
-            if (t.Id == 16)
+            if (t.Id == MdtFile.EndMarkerId)
             {
                 continue;
             }
