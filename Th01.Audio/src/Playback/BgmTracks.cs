@@ -50,7 +50,7 @@ public sealed partial class MdrvSoundSink : ISoundSink, IDisposable
 {
     /// <param name="mixer">The mixer to play on; a sink built anew for another data folder keeps
     /// the one the output already pulls from.</param>
-    public MdrvSoundSink(Func<string, byte[]?> loadFile, string effectsFile = "ZIGOKU.MDE", AudioMixer? mixer = null)
+    public MdrvSoundSink(Func<string, byte[]?> loadFile, string effectsFile = SoundEffectCatalog.BankFile, AudioMixer? mixer = null)
     {
         _load = loadFile;
         Mixer = mixer ?? new();
@@ -190,7 +190,7 @@ public sealed partial class MdrvSoundSink : ISoundSink, IDisposable
     string? _current;
     int _request;
     readonly object _lock = new();
-    double _secondsPerTick = TempoMap.SecondsPerTick(72);
+    double _secondsPerTick = TempoMap.SecondsPerTick(TempoMap.DefaultTempo);
 
     public void Dispose()
     {
