@@ -43,8 +43,8 @@ public static class SongLooper
         // One-shot songs get 2 extra seconds for note release. Either way, the length is capped at
         // maxSeconds.
         double length = Math.Min(song.TickToSeconds(endTick) + (loops ? 0 : 2), maxSeconds);
-        int total = (int)(length * 44100);
-        int loopStartFrame = loops ? (int)(song.TickToSeconds(loopStart) * 44100) : 0;
+        int total = (int)(length * NoteSynth.SampleRate);
+        int loopStartFrame = loops ? (int)(song.TickToSeconds(loopStart) * NoteSynth.SampleRate) : 0;
         // Nothing is rendered yet: the fill below marks its progress, which Render and the mixer wait on.
         var result = new LoopedPcm(new short[total * 2], loopStartFrame, total, loops, accurate, ready: 0);
 
@@ -59,10 +59,9 @@ public static class SongLooper
         CancellationToken cancel)
     {
         int total = result.EndFrame;
-        const int ChunkFrames = 2 * 44100;        // 2秒
         // Renders 52920 frames (1.2 s) past the loop end, so notes still sounding there are not
         // cut off.
-        int tail = result.Loops ? 44100 * 6 / 5 : 0;   // 終端を越える余韻の長さ
+        int tail = result.Loops ? NoteSynth.SampleRate * 6 / 5 : 0;   // 終端を越える余韻の長さ
         int work = total + tail;
 
         var acc = new StereoBuffer(work);
@@ -72,7 +71,7 @@ public static class SongLooper
         {
             if (cancel.IsCancellationRequested) return;
             if (evs[c].Count > 0) MdrvRenderer.RenderChunk(song, evs[c], c, acc);
-            int upTo = Math.Min(total, (c + 1) * ChunkFrames);
+            int upTo = Math.Min(total, (c + 1) * MdrvRenderer.ChunkFrames);
             Convert(acc, result.Pcm, done, upTo);
             done = Math.Max(done, upTo);
             // The last frames are published only after the tail has been folded in below.

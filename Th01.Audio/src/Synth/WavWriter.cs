@@ -2,7 +2,7 @@ namespace Th01.Audio.Synth;
 
 public static class WavWriter
 {
-    public static byte[] ToBytes(short[] interleavedStereo, int sampleRate = 44100)
+    public static byte[] ToBytes(short[] interleavedStereo, int sampleRate = NoteSynth.SampleRate)
     {
         using var ms = new MemoryStream();
         using var bw = new BinaryWriter(ms);
