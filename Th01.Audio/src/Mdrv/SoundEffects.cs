@@ -112,8 +112,8 @@ public static class SoundEffectCatalog
             [17] = "stage timer ran out: pellets speed up (StageTimer)",
         };
 
-    /// <summary>Effects with no core call site yet, named by what they are and what raises them.</summary>
-    public static readonly System.Collections.Generic.IReadOnlyDictionary<int, string> NotCalledYet =
+    /// <summary>Effects with no core call site, named by what they are and what raises them.</summary>
+    public static readonly System.Collections.Generic.IReadOnlyDictionary<int, string> NotUsedByCore =
         new System.Collections.Generic.Dictionary<int, string>
         {
             [10] = "Sariel only (b20m.cpp)",
