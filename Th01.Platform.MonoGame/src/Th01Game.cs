@@ -58,7 +58,7 @@ public sealed class Th01Game : Game
 
     private int _filter;
 
-    // The bit rendered launcher (ReiidenPort/08 ~ 09): its own canvas, its own
+    // The bit rendered launcher: its own canvas, its own
     // texture, its own input, drawn through the same presenter as the game.
     private Texture2D _ltex = null!;
     private readonly LauncherCanvas _lcanvas = new();
@@ -94,7 +94,7 @@ public sealed class Th01Game : Game
     /// <summary>The launcher's fonts, configured from its settings.</summary>
     public LauncherFonts? Fonts { get; init; }
 
-    /// <summary>Re-reads the selected game's directory (ReiidenPort/15).</summary>
+    /// <summary>Re-reads the selected game's directory.</summary>
     public Func<string?>? GameFolder { get; init; }
 
     /// <summary>The launcher's services, told about the connected gamepad.</summary>
@@ -103,7 +103,7 @@ public sealed class Th01Game : Game
     /// <summary>Picks the game folder when the launcher asks for one.</summary>
     public IGameChooser? GameChooser { get; init; }
 
-    /// <summary>Opens the folder choice the first time the launcher appears (ReiidenPort/12).</summary>
+    /// <summary>Opens the folder choice the first time the launcher appears.</summary>
     public bool OpenChooserAtStart { get; init; }
 
     /// <summary>The launcher's bitmap font; without it the launcher is skipped.</summary>
@@ -213,7 +213,7 @@ public sealed class Th01Game : Game
         // Raw stick values; the launcher applies its own 0.5 threshold.
         var pad = GamePad.GetState(PlayerIndex.One, GamePadDeadZone.None);
 
-        // The launcher is the game's own menu (ReiidenPort/08 ~ 09): it has its
+        // The launcher is the game's own menu: it has its
         // own input, its own frames and no recording or replay.
         IsMouseVisible = _inLauncher;
         if (_inLauncher)
@@ -270,7 +270,7 @@ public sealed class Th01Game : Game
     }
 
     /// <summary>
-    /// Drives the launcher's hit map by the mouse (ReiidenPort/18): hover without
+    /// Drives the launcher's hit map by the mouse: hover without
     /// stealing keyboard focus, a left click to activate, a right click or the
     /// wheel to move along a row.
     /// </summary>
