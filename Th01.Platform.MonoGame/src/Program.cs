@@ -174,13 +174,13 @@ internal class Program
 
 		internal byte[] ReadDataFile(string name)
 		{
-			string text = DataFolder();
+			string folder = DataFolder();
 			// Names resolve ignoring case, as FolderAssetSource reads the game's other files.
-			if (text == null || !Directory.Exists(text) || !new FolderAssetSource(text).Exists(name))
+			if (folder == null || !Directory.Exists(folder) || !new FolderAssetSource(folder).Exists(name))
 			{
 				return null;
 			}
-			using Stream stream = new FolderAssetSource(text).Open(name);
+			using Stream stream = new FolderAssetSource(folder).Open(name);
 			using MemoryStream copy = new MemoryStream();
 			stream.CopyTo(copy);
 			return copy.ToArray();
@@ -191,21 +191,21 @@ internal class Program
 			LauncherSettings launcherSettings = this.live ?? new LauncherSettings();
 			// Passes true only when neither a stage nor a cutscene was chosen on launch.
 			FlowOptions flowOptions = launcherSettings.ToFlowOptions(!this.stage.HasValue && !this.cutscene.HasValue);
-			string text = DataFolder();
+			string folder = DataFolder();
 			// No usable data folder means no flow is built. The message below calls this the test
 			// pattern.
-			if (text == null)
+			if (folder == null)
 			{
 				return null;
 			}
-			if (!Directory.Exists(text))
+			if (!Directory.Exists(folder))
 			{
-				Console.Error.WriteLine("The configured game data folder does not exist: " + text + ". Showing the test pattern only.");
+				Console.Error.WriteLine("The configured game data folder does not exist: " + folder + ". Showing the test pattern only.");
 				return null;
 			}
-			FolderAssetSource folderAssetSource = new FolderAssetSource(text);
-			GameSettings settings = GameSettings.Load(null, text);
-			FileScoreStore scores = new FileScoreStore(this.userDir, text);
+			FolderAssetSource folderAssetSource = new FolderAssetSource(folder);
+			GameSettings settings = GameSettings.Load(null, folder);
+			FileScoreStore scores = new FileScoreStore(this.userDir, folder);
 			// stage is zero-based, so stage 0 prints as "stage 1". Route 0 is Makai and any other
 			// value is Jigoku.
 			string message = this.stage.HasValue
@@ -223,13 +223,13 @@ internal class Program
 		internal int ReportCrash(Exception e)
 		{
 			// Each crash overwrites the previous log in the user folder.
-			string text = Path.Combine(userDir, "crash.local.log");
-			string text2 = e.GetType().Name + ": " + e.Message + Environment.NewLine + e;
+			string logPath = Path.Combine(userDir, "crash.local.log");
+			string report = e.GetType().Name + ": " + e.Message + Environment.NewLine + e;
 			try
 			{
 				// Write failures are ignored so the player still sees the error below.
 				Directory.CreateDirectory(userDir);
-				File.WriteAllText(text, text2);
+				File.WriteAllText(logPath, report);
 			}
 			catch (IOException)
 			{
@@ -238,9 +238,9 @@ internal class Program
 			{
 			}
 			// The driver hint is added only when no suitable graphics device was found.
-			string text3 = ((e is Microsoft.Xna.Framework.Graphics.NoSuitableGraphicsDeviceException) ? "\nNo suitable OpenGL device was found. Update the graphics driver; OpenGL 3.0+ is required." : "");
-			Console.Error.WriteLine("Th01 stopped because of an error: " + e.Message + text3);
-			prompt.ShowError("The game stopped because of an error:\n" + e.Message + text3 + "\n\nDetails were written to:\n" + text);
+			string driverHint = ((e is Microsoft.Xna.Framework.Graphics.NoSuitableGraphicsDeviceException) ? "\nNo suitable OpenGL device was found. Update the graphics driver; OpenGL 3.0+ is required." : "");
+			Console.Error.WriteLine("Th01 stopped because of an error: " + e.Message + driverHint);
+			prompt.ShowError("The game stopped because of an error:\n" + e.Message + driverHint + "\n\nDetails were written to:\n" + logPath);
 			// Always returns 1.
 			return 1;
 		}
