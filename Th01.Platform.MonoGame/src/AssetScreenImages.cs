@@ -67,9 +67,8 @@ public sealed class AssetScreenImages : IScreenImages, ICaptionSource, IVerdictS
 					// as sprite frames.
 					GameAssetArt gameAssetArt = new GameAssetArt();
 					gameAssetArt.SetBackground(grpImage);
-					ArtFrame value2;
-					gameAssetArt.TryGetBackground(out value2);
-					value = value2;
+					gameAssetArt.TryGetBackground(out ArtFrame background);
+					value = background;
 				}
 				catch (Exception ex) when (ex is InvalidDataException || ex is EndOfStreamException || ex is IOException)
 				{
@@ -108,35 +107,32 @@ public sealed class AssetScreenImages : IScreenImages, ICaptionSource, IVerdictS
 		}
 		try
 		{
-			byte[] array;
+			byte[] exe;
 			using (Stream stream = _assets.Open("FUUIN.EXE"))
 			{
 				MemoryStream memoryStream = new MemoryStream();
 				try
 				{
 					stream.CopyTo(memoryStream);
-					array = memoryStream.ToArray();
+					exe = memoryStream.ToArray();
 				}
 				finally
 				{
 					if (memoryStream != null)
 					{
-						((IDisposable)memoryStream).Dispose();
+						memoryStream.Dispose();
 					}
 				}
 			}
-			string name = "FUUIN.EXE";
-			byte[] span = array;
-			var textScan = ExeText.Scan(name, span);
-			ExeStringRefs.Result result = ExeStringRefs.Scan(span, textScan.Runs);
+			var textScan = ExeText.Scan("FUUIN.EXE", exe);
+			ExeStringRefs.Result result = ExeStringRefs.Scan(exe, textScan.Runs);
 			// When no string references are found, Verdict also keeps its default.
 			if (result == null)
 			{
 				return dictionary;
 			}
-			_verdict = ExeStringRefs.Verdict(span, result);
-			var readOnlyList = ExeStringRefs.Scenes(result.Refs);
-			foreach (CutsceneScene item in readOnlyList)
+			_verdict = ExeStringRefs.Verdict(exe, result);
+			foreach (CutsceneScene item in ExeStringRefs.Scenes(result.Refs))
 			{
 				// TryAdd keeps the first scene for each image and drops later duplicates.
 				dictionary.TryAdd(item.Image, item.Lines.Select((TextRun line) => line.Text).ToArray());

@@ -37,18 +37,18 @@ public sealed class GameAssetArt : IGameArt
 
 	private ArtFrame[] Resolve(string sheet)
 	{
-		if (_frames.TryGetValue(sheet, out var value))
+		if (_frames.TryGetValue(sheet, out var frames))
 		{
-			return value;
+			return frames;
 		}
 		// From here on, a failed sheet resolves to null and _failed supplies the reason.
-		if (!_lazy.Remove(sheet, out var value2))
+		if (!_lazy.Remove(sheet, out var load))
 		{
 			return null;
 		}
 		try
 		{
-			AddSheet(sheet, value2());
+			AddSheet(sheet, load());
 			return _frames[sheet];
 		}
 		catch (Exception ex) when (ex is InvalidDataException || ex is FileNotFoundException || ex is IOException)
@@ -74,43 +74,43 @@ public sealed class GameAssetArt : IGameArt
 
 	public int FrameCount(string sheet)
 	{
-		ArtFrame[] array = Resolve(sheet);
-		if (array == null)
+		ArtFrame[] frames = Resolve(sheet);
+		if (frames == null)
 		{
 			// An index of -1 means the whole sheet rather than one frame.
 			NoteSheetMissing(sheet, -1);
 		}
-		return array?.Length ?? 0;
+		return frames?.Length ?? 0;
 	}
 
 	private void NoteSheetMissing(string sheet, int index)
 	{
-		if (!_failed.TryGetValue(sheet, out var value))
+		if (!_failed.TryGetValue(sheet, out var reason))
 		{
 			_log?.Note(sheet, index, "sheet not registered");
 		}
 		else
 		{
-			_log?.Note(sheet, index, "sheet failed to load (" + value + ")");
+			_log?.Note(sheet, index, "sheet failed to load (" + reason + ")");
 		}
 	}
 
 	public bool TryGetFrame(string sheet, int frame, out ArtFrame art)
 	{
-		ArtFrame[] array = Resolve(sheet);
+		ArtFrame[] frames = Resolve(sheet);
 		// The uint cast also rejects negative frame numbers.
-		if (array != null && (uint)frame < (uint)array.Length)
+		if (frames != null && (uint)frame < (uint)frames.Length)
 		{
-			art = array[frame];
+			art = frames[frame];
 			return true;
 		}
-		if (array == null)
+		if (frames == null)
 		{
 			NoteSheetMissing(sheet, frame);
 		}
 		else
 		{
-			_log?.Note(sheet, frame, $"frame index outside the sheet (it has {array.Length} frame(s))");
+			_log?.Note(sheet, frame, $"frame index outside the sheet (it has {frames.Length} frame(s))");
 		}
 		art = default(ArtFrame);
 		return false;
@@ -130,17 +130,17 @@ public sealed class GameAssetArt : IGameArt
 	private static ArtFrame ToFrame(IndexedImage img, byte[] alpha)
 	{
 		byte[] palette = Array.Empty<byte>();
-		Palette4 palette2 = img.Palette;
-		if (palette2 != null)
+		Palette4 source = img.Palette;
+		if (source != null)
 		{
 			// 16 entries × 3 bytes (R, G, B) = 48. Images without a palette get an empty array.
 			palette = new byte[48];
 			for (int i = 0; i < 16; i++)
 			{
-				(byte, byte, byte) tuple = palette2[i];
-				palette[i * 3] = tuple.Item1;
-				palette[i * 3 + 1] = tuple.Item2;
-				palette[i * 3 + 2] = tuple.Item3;
+				(byte, byte, byte) rgb = source[i];
+				palette[i * 3] = rgb.Item1;
+				palette[i * 3 + 1] = rgb.Item2;
+				palette[i * 3 + 2] = rgb.Item3;
 			}
 		}
 		// Frames without alpha, such as backgrounds, get an empty alpha array.
