@@ -182,7 +182,7 @@ public sealed class GameFlow
         // once.
         var edges = input & ~_prevInput;
         // Only directions auto-repeat. Held confirm and cancel buttons never repeat.
-        var rep = _repeat.Update(input) & (GameButtons.Up | GameButtons.Down | GameButtons.Left | GameButtons.Right);
+        var rep = _repeat.Update(input) & Dirs;
         _prevInput = input;
         bool ok = (edges & (GameButtons.Shot | GameButtons.Ok)) != 0;
         bool cancel = (edges & (GameButtons.Bomb | GameButtons.Cancel)) != 0;
@@ -508,7 +508,7 @@ public sealed class GameFlow
         => TextRenderer.DrawString(fb, _font, s, x, y, color, -1);
 
     private void TextCentered(Framebuffer fb, string s, int y, byte color)
-        => Text(fb, s, (640 - TextRenderer.Measure(_font, s)) / 2, y, color);
+        => Text(fb, s, (Framebuffer.Width - TextRenderer.Measure(_font, s)) / 2, y, color);
 
     private void RenderWarning(Framebuffer fb)
     {

@@ -133,7 +133,7 @@ public sealed class ImagePresenter : IDisposable
             _pixel.SetData(new[] { Color.White });
         }
         // This is black at about 43% opacity.
-        var tint = Color.Black * (110f / 255f);
+        var tint = Color.Black * (Scanlines.Alpha / 255f);
 
         batch.Begin(samplerState: SamplerState.PointClamp);
         foreach (var (y, h) in _bands)

@@ -15,7 +15,7 @@ public sealed class InputBindings
 
     private string? _loadedFrom;
 
-    public float Deadzone { get; set; } = 0.30f;
+    public float Deadzone { get; set; } = DefaultDeadzone;
 
     /// <summary>
     /// テンキーの 8/2/4/6 を方向として拾う

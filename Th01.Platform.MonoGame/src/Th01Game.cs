@@ -24,13 +24,13 @@ public sealed class Th01Game : Game
     private readonly GraphicsDeviceManager _graphics;
     private readonly Framebuffer _fb = new();
     /// <summary>
-    /// 320 * 200 * 4 equals 640 * 400, one uint per pixel of the 640x400 texture.
+    /// One uint per pixel of the 640x400 texture.
     /// </summary>
-    private readonly uint[] _rgba = new uint[320 * 200 * 4];
+    private readonly uint[] _rgba = new uint[Framebuffer.Width * Framebuffer.Height];
     private readonly FixedTimestep _timestep = new(5);
     private readonly InputBindings _bindings = InputBindings.Load();
     private readonly RateCounter _tickRate = new();
-    private readonly string _scriptPath = Path.Combine(Directory.GetCurrentDirectory(), "input-script.local.json");
+    private readonly string _scriptPath = Path.Combine(Directory.GetCurrentDirectory(), InputScript.FileName);
     private readonly Func<GameFlow>? _flowFactory;
 
     private GameFlow? _flow;
@@ -143,7 +143,7 @@ public sealed class Th01Game : Game
     protected override void LoadContent()
     {
         _batch = new SpriteBatch(GraphicsDevice);
-        _tex = new Texture2D(GraphicsDevice, 640, 400, false, SurfaceFormat.Color);
+        _tex = new Texture2D(GraphicsDevice, Framebuffer.Width, Framebuffer.Height, false, SurfaceFormat.Color);
         _ltex = new Texture2D(GraphicsDevice, 1280, 720, false, SurfaceFormat.Color);
         _presenter = new ImagePresenter(GraphicsDevice);
         // Attached before the first apply, so the applier sees the loaded settings.
@@ -648,7 +648,7 @@ public sealed class Th01Game : Game
             var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
             string path = Path.Combine(ScreenshotDirectory, $"reiiden-{stamp}.png");
             using (var file = File.Create(path))
-                _tex.SaveAsPng(file, 640, 400);
+                _tex.SaveAsPng(file, Framebuffer.Width, Framebuffer.Height);
             _status = "screenshot saved: " + path;
             Console.WriteLine(_status);
         }
@@ -668,7 +668,7 @@ public sealed class Th01Game : Game
         if (_flow != null && _status != "running") title += " - " + _status;
         if (_timestep.Paused) title += " [PAUSED]";
         if (_showDebug)
-            title += $" | {_tickRate.PerSecond} ticks/s (target {56.423:F2}) | {_tickRate.Total} ticks";
+            title += $" | {_tickRate.PerSecond} ticks/s (target {TickRate.Hz:F2}) | {_tickRate.Total} ticks";
         Window.Title = title;
     }
 

@@ -135,7 +135,7 @@ public sealed partial class TitleScene
     /// One flag per screen row. A row that has turned white is never picked again. The burst marks
     /// only 200 of the 400 rows, so the re-roll loops always find a free row.
     /// </summary>
-    private readonly bool[] _drawnAt = new bool[400];
+    private readonly bool[] _drawnAt = new bool[Framebuffer.Height];
     private ArtFrame _windowImage;
     private bool _hasWindow;
 
@@ -265,7 +265,7 @@ public sealed partial class TitleScene
                     _fader.Step();
                     // Step runs on phase ticks 1 to 16. On the 16th, Finish is called before the
                     // pause starts.
-                    if (_phaseTick >= 16)
+                    if (_phaseTick >= FadeInTicks)
                     {
                         _fader.Finish();
                         this.Next(Phase.Pause);
@@ -324,19 +324,19 @@ public sealed partial class TitleScene
     private void WhiteLineStep()
     {
         // Put the two rows back first, then mark two more at random.
-        _pages.Restore(0, _y1, 640, 1);
-        _pages.Restore(0, _y2, 640, 1);
+        _pages.Restore(0, _y1, Framebuffer.Width, 1);
+        _pages.Restore(0, _y2, Framebuffer.Width, 1);
         // On the very first step _y1 and _y2 are still 0, so the restores above just rewrite row
         // 0.
-        do { _y1 = _rng.Next() % 400; }
+        do { _y1 = _rng.Next() % Framebuffer.Height; }
         while (_drawnAt[_y1]);
         _drawnAt[_y1] = true;
-        do { _y2 = _rng.Next() % 400; }
+        do { _y2 = _rng.Next() % Framebuffer.Height; }
         while (_drawnAt[_y2]);
         _drawnAt[_y2] = true;
         // Only page 0 is written, so page 1 still holds the row's picture for the next restore.
-        _pages.Page0.FillRect(0, _y1, 640, 1, 15);
-        _pages.Page0.FillRect(0, _y2, 640, 1, 15);
+        _pages.Page0.FillRect(0, _y1, Framebuffer.Width, 1, 15);
+        _pages.Page0.FillRect(0, _y2, Framebuffer.Width, 1, 15);
     }
     /// <summary>Left edge of "HIT KEY", centred on the screen.</summary>
     private int HitKeyLeft => 304 - Th01.Core.Graphics.TextRenderer.Measure(_font, _texts.HitKey) / 2;

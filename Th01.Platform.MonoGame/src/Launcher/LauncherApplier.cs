@@ -1,3 +1,5 @@
+using Th01.Core.Graphics;
+
 namespace Th01.Platform.MonoGame.Launcher;
 
 /// <summary>
@@ -50,7 +52,7 @@ public sealed class LauncherApplier
             // WindowScale is zero-based: 0 gives 640x400 and 1 gives 1280x800. A change made in
             // fullscreen waits for the first windowed revision.
             _windowScale = s.WindowScale;
-            _surface.SetWindowClientSize(640 * (s.WindowScale + 1), 400 * (s.WindowScale + 1));
+            _surface.SetWindowClientSize(Framebuffer.Width * (s.WindowScale + 1), Framebuffer.Height * (s.WindowScale + 1));
         }
 
         // These are pushed on every new revision, whether or not they changed.

@@ -110,7 +110,7 @@ public sealed class LauncherServices : ILauncherServices
             }
             // This shares the try with the crash log, so a failure reading that file also skips
             // this one.
-            var artLog = Path.Combine(_userDir, "missing-art.local.txt");
+            var artLog = Path.Combine(_userDir, MissingArtLog.FileName);
             if (File.Exists(artLog))
             {
                 lines.AddRange(File.ReadLines(artLog)
