@@ -65,7 +65,7 @@ public sealed class Th01Game : Game
     /// <summary>
     /// One uint per pixel of the 1280x720 launcher texture.
     /// </summary>
-    private readonly uint[] _lrgba = new uint[1280 * 720];
+    private readonly uint[] _lrgba = new uint[LauncherCanvas.Width * LauncherCanvas.Height];
     private LauncherApplier _applier;
     private bool _inLauncher;
     private readonly LauncherInputState _linput = new();
@@ -144,7 +144,7 @@ public sealed class Th01Game : Game
     {
         _batch = new SpriteBatch(GraphicsDevice);
         _tex = new Texture2D(GraphicsDevice, Framebuffer.Width, Framebuffer.Height, false, SurfaceFormat.Color);
-        _ltex = new Texture2D(GraphicsDevice, 1280, 720, false, SurfaceFormat.Color);
+        _ltex = new Texture2D(GraphicsDevice, LauncherCanvas.Width, LauncherCanvas.Height, false, SurfaceFormat.Color);
         _presenter = new ImagePresenter(GraphicsDevice);
         // Attached before the first apply, so the applier sees the loaded settings.
         if (Launcher != null) Launcher.Attach(LauncherSvc, _bindings, () => GameSettings.Load(null, GameFolder?.Invoke()));

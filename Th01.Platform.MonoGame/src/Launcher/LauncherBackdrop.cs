@@ -1,3 +1,5 @@
+using Th01.Core.Timing;
+
 namespace Th01.Platform.MonoGame.Launcher;
 
 /// <summary>
@@ -46,7 +48,7 @@ public static class LauncherBackdrop
     /// 32 frames every 56.423 ticks. For example, tick 100 gives 3200000 / 56423 = 56, and 56 % 32
     /// = 24. The long keeps the product from overflowing.
     /// </summary>
-    public static int SpinFrame(int tick) => (int)(tick * 32L * 1000 / 56423 % 32);
+    public static int SpinFrame(int tick) => (int)(tick * 32L * 1000 / TickRate.TicksPerThousandSeconds % 32);
     /// <summary>
     /// Always 0..3 for non-negative ticks. For example, tick 6 gives 2.
     /// </summary>
@@ -63,18 +65,18 @@ public static class LauncherBackdrop
                 return hit;
             }
 
-            var pixels = new uint[1280 * 720];
+            var pixels = new uint[LauncherCanvas.Width * LauncherCanvas.Height];
 
             // Glow centre in percent of the backdrop; radii 60% of the width and 70% of the height.
-            double halfW = 1280 * glowXPercent / 100.0;
-            double halfH = 720 * glowYPercent / 100.0;
-            double radius = 1280 * 600 / 1000.0;
-            double radiusY = 720 * 0.7;
+            double halfW = LauncherCanvas.Width * glowXPercent / 100.0;
+            double halfH = LauncherCanvas.Height * glowYPercent / 100.0;
+            double radius = LauncherCanvas.Width * 600 / 1000.0;
+            double radiusY = LauncherCanvas.Height * 0.7;
 
             var c = new LauncherCanvas();
-            for (int y = 0; y < 720; y++)
+            for (int y = 0; y < LauncherCanvas.Height; y++)
             {
-                for (int x = 0; x < 1280; x++)
+                for (int x = 0; x < LauncherCanvas.Width; x++)
                 {
                     double dx = (x - halfW) / radius;
                     double dy = (y - halfH) / radiusY;
@@ -82,7 +84,7 @@ public static class LauncherBackdrop
                     // Falls linearly from glowAlpha at the centre to 0 at d = 0.7. For example, d
                     // = 0.35 gives half of glowAlpha.
                     int alpha = d >= 0.7 ? 0 : (int)(glowAlpha * (1 - d / 0.7));
-                    pixels[y * 1280 + x] = alpha <= 0
+                    pixels[y * LauncherCanvas.Width + x] = alpha <= 0
                         ? 0xFF080616
                         : LauncherCanvas.Mix(0xFF080616, glowColor, alpha);
                 }
@@ -126,12 +128,12 @@ public static class LauncherBackdrop
     {
         int scroll = ScrollOffset(tick);
         // With bottomOffset 0, the bands fill rows 690..719.
-        int from = 720 - bottomOffset - 30;
+        int from = LauncherCanvas.Height - bottomOffset - 30;
         for (int t = 0; t < 3; t++)
         {
             for (int row = 0; row < BandHeight; row++)
             {
-                for (int x = 0; x < 1280; x++)
+                for (int x = 0; x < LauncherCanvas.Width; x++)
                 {
                     // row restarts at 0 for each band, so every band begins its pattern at tile
                     // row 0. Adding scroll moves the pattern one pixel per tick.

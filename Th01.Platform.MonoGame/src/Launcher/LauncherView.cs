@@ -173,7 +173,7 @@ public static class LauncherView
         DrawFooterFrame(c, MenuX); // the homepage's footer spans the content edges
 
         // Notice band: the notice on a light plate, the disclaimer beside it.
-        int band = 720 - 84;
+        int band = LauncherCanvas.Height - 84;
         string notice = m.Text(Str.Notice);
         int noticeW = LauncherCanvas.MeasureText(font, notice) + 20;
         c.FillRect(RowsX, band, noticeW, 20, 4294959437);
@@ -181,7 +181,7 @@ public static class LauncherView
         c.DrawText(font, m.Text(Str.Disclaimer), RowsX + noticeW + MenuGap, band + 2, 4294959437);
 
         // Input hints
-        int fy = 720 - 52;
+        int fy = LauncherCanvas.Height - 52;
         int fx = RowsX;
         fx = DrawHint(c, font, "↑↓", false, m.Text(Str.HintNavigate), fx, fy) + 26;
         DrawHint(c, font, "Z", true, m.Text(Str.HintSelect), fx, fy);
@@ -250,9 +250,9 @@ public static class LauncherView
     {
         // The parameter is the height. Callers pass MenuX (96) on Home and RowsX (72) on Options
         // and About, so the footers are 96 and 72 tall.
-        int top = 720 - height;
-        c.FillRect(0, top, 1280, height, 4278715926, 235);
-        c.FillRect(0, top, 1280, 2, 4282005104);
+        int top = LauncherCanvas.Height - height;
+        c.FillRect(0, top, LauncherCanvas.Width, height, 4278715926, 235);
+        c.FillRect(0, top, LauncherCanvas.Width, 2, 4282005104);
     }
 
     private static void RenderOptions(LauncherModel m, LauncherCanvas c, IFontSource font)

@@ -18,9 +18,9 @@ public static class LauncherViewport
     {
         // The smaller ratio bounds the box. For example, a 1920x1200 window gives min(1.5, 1.667)
         // = 1.5, which is a 1920x1080 box at (0, 60).
-        var fit = Math.Min(windowW / 1280d, windowH / 720d);
-        var w = (int)(1280d * fit);
-        var h = (int)(720d * fit);
+        var fit = Math.Min(windowW / (double)LauncherCanvas.Width, windowH / (double)LauncherCanvas.Height);
+        var w = (int)(LauncherCanvas.Width * fit);
+        var h = (int)(LauncherCanvas.Height * fit);
         return ((windowW - w) / 2, (windowH - h) / 2, w, h);
     }
 
@@ -40,7 +40,7 @@ public static class LauncherViewport
         }
         // Integer division truncates toward the box origin. For example, window offset 960 in a
         // 1920-wide box maps to canvas x 640.
-        return ((mouseX - x) * 1280 / w,
-                (mouseY - y) * 720 / h);
+        return ((mouseX - x) * LauncherCanvas.Width / w,
+                (mouseY - y) * LauncherCanvas.Height / h);
     }
 }
