@@ -11,7 +11,7 @@ public static partial class Cutscenes
     {
         var s = new List<SlideStep> { new SetTone(ToneOf(0)) };
         string? loaded = null;
-        var bosses = BossPairs[route];
+        var bosses = RouteBosses[route];
         for (int i = 0; i < bosses.Length; i++)
         {
             string file = bosses[i] < 4 ? "ENDB_A.GRP" : "ENDB_B.GRP";

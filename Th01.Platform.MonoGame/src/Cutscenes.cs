@@ -209,7 +209,7 @@ public static partial class Cutscenes
         return s;
     }
 
-    static readonly int[][] BossPairs = { [0, 1, 3, 5], [0, 2, 4, 6] };
+    static readonly int[][] RouteBosses = { [0, 1, 3, 5], [0, 2, 4, 6] };
     public static IReadOnlyList<SlideStep> BossSlides(int route) =>
         BossSlides(route, false);
 }

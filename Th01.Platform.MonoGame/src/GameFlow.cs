@@ -119,9 +119,9 @@ public sealed class GameFlow
             StartCutscene(cs == 1 ? Cutscenes.EndingOne() : Cutscenes.BossSlides(cs == 3 ? 1 : 0));
             return;
         }
-        if (startStage is { } boss)
+        if (startStage is { } stage)
         {
-            StartNewGame(boss);
+            StartNewGame(stage);
             return;
         }
         if (showWarning)

@@ -136,23 +136,23 @@ public sealed class SessionFactory
         if (!_assets.Exists(pack)) return;
         // The lambdas capture this instance, so each sheet is decoded through it on first use,
         // after this method has returned.
-        var t05 = new GameAssets(_assets);
+        var gameAssets = new GameAssets(_assets);
         // Every PTN, BOS and GRC entry of the archive becomes a lazy sheet, decoded on first use.
-        foreach (var name in t05.PackNames)
+        foreach (var name in gameAssets.PackNames)
             if (name.EndsWith(".PTN", System.StringComparison.OrdinalIgnoreCase))
-                art.AddLazySheet(name, () => t05.GetPtn(name));
+                art.AddLazySheet(name, () => gameAssets.GetPtn(name));
             else if (name.EndsWith(".BOS", System.StringComparison.OrdinalIgnoreCase))
-                art.AddLazySheet(name, () => t05.GetBos(name));
+                art.AddLazySheet(name, () => gameAssets.GetBos(name));
             else if (name.EndsWith(".GRC", System.StringComparison.OrdinalIgnoreCase))
-                art.AddLazySheet(name, () => t05.GetGrc(name));
+                art.AddLazySheet(name, () => gameAssets.GetGrc(name));
     }
 
     /// <summary>The HUD mask picture as a lazy one-frame sheet.</summary>
     private void RegisterHudMask(GameAssetArt art)
     {
         if (!_assets.Exists("MASK.GRF")) return;
-        var t05 = new GameAssets(_assets);
-        art.AddLazySheet("mask", () => new SpriteSheet([t05.GetHudMask()]));
+        var gameAssets = new GameAssets(_assets);
+        art.AddLazySheet("mask", () => new SpriteSheet([gameAssets.GetHudMask()]));
     }
 
     /// <summary>
@@ -209,13 +209,13 @@ public sealed class SessionFactory
     private void RegisterEmbedded(GameAssetArt art)
     {
         if (!_assets.Exists("REIIDEN.EXE")) return;
-        var games = new GameAssets(_assets);
+        var gameAssets = new GameAssets(_assets);
         foreach (var name in EmbeddedSheetNames)
             art.AddLazySheet(name, () =>
             {
                 // This runs on the sheet's first use, so a name missing from the executable throws
                 // then, not at registration.
-                var sprites = games.GetEmbeddedSprites("REIIDEN.EXE");
+                var sprites = gameAssets.GetEmbeddedSprites("REIIDEN.EXE");
                 if (!sprites.Has(name))
                     throw new FileNotFoundException($"{name} was not found inside REIIDEN.EXE.");
                 var raw = sprites.Get(name);

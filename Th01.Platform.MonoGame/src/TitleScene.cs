@@ -472,17 +472,17 @@ public sealed partial class TitleScene
             this.DrawOptions();
         }
         this.Ring(pressed, _texts.OptionChoices.Length - 1);
-        int sound = (pressed & GameButtons.Right) != 0 ? 1
+        int step = (pressed & GameButtons.Right) != 0 ? 1
             : (pressed & GameButtons.Left) != 0 ? -1 : 0;
         bool changed = false;
-        if (sound != 0)
+        if (step != 0)
         {
             switch (_menuSel)
             {
                 case 0:
                     // Adding 4 keeps the sum non-negative before the modulo. For example, rank 0
                     // with Left gives (0 - 1 + 4) % 4 = 3.
-                    _settings.Rank = (Th01.Core.Game.Rank)(((int)_settings.Rank + sound + 4) % 4);
+                    _settings.Rank = (Th01.Core.Game.Rank)(((int)_settings.Rank + step + 4) % 4);
                     changed = true;
                     break;
                 case 1:
@@ -493,7 +493,7 @@ public sealed partial class TitleScene
                 case 2: // 0..4
                     // Right from 4 gives (4 + 1 + 5) % 5 = 0, and Left from 0 gives (0 - 1 + 5) %
                     // 5 = 4.
-                    _settings.LivesExtra = (_settings.LivesExtra + sound + 4 + 1) % 5;
+                    _settings.LivesExtra = (_settings.LivesExtra + step + 4 + 1) % 5;
                     changed = true;
                     break;
             }
