@@ -287,9 +287,9 @@ public sealed class Th01Game : Game
         if (!hadPrev || !IsActive) return false;
 
         var vp = GraphicsDevice.Viewport;
-        var tuple = LauncherViewport.ToCanvas(mouse.X, mouse.Y, vp.Width, vp.Height);
+        var point = LauncherViewport.ToCanvas(mouse.X, mouse.Y, vp.Width, vp.Height);
         // A position outside the canvas gives no target.
-        var target = tuple.HasValue ? _hits.At(tuple.Value.Item1, tuple.Value.Item2) : (HitTarget?)null;
+        var target = point.HasValue ? _hits.At(point.Value.X, point.Value.Y) : null;
 
         if (mouse.X != prev.X || mouse.Y != prev.Y) Launcher!.Hover(target);
         int wheel = mouse.ScrollWheelValue - prev.ScrollWheelValue;
@@ -382,14 +382,14 @@ public sealed class Th01Game : Game
 
         // The D-pad and a stick push past half travel set the same direction, and both can apply
         // on one frame.
-        if (IsPressed(Keys.Up) || Said(Buttons.DPadUp) || pad.ThumbSticks.Left.Y > 0.5f) pressed |= LauncherKey.Up;
-        if (IsPressed(Keys.Down) || Said(Buttons.DPadDown) || pad.ThumbSticks.Left.Y < -0.5f) pressed |= LauncherKey.Down;
-        if (IsPressed(Keys.Left) || Said(Buttons.DPadLeft) || pad.ThumbSticks.Left.X < -0.5f) pressed |= LauncherKey.Left;
-        if (IsPressed(Keys.Right) || Said(Buttons.DPadRight) || pad.ThumbSticks.Left.X > 0.5f) pressed |= LauncherKey.Right;
-        if (IsPressed(Keys.Z, Keys.Enter) || Said(Buttons.A)) pressed |= LauncherKey.Select;
-        if (IsPressed(Keys.X, Keys.Escape) || Said(Buttons.B)) pressed |= LauncherKey.Back;
-        if (IsPressed(Keys.Q) || Said(Buttons.LeftShoulder)) pressed |= LauncherKey.TabPrev;
-        if (IsPressed(Keys.E) || Said(Buttons.RightShoulder)) pressed |= LauncherKey.TabNext;
+        if (IsPressed(Keys.Up) || IsPadPressed(Buttons.DPadUp) || pad.ThumbSticks.Left.Y > 0.5f) pressed |= LauncherKey.Up;
+        if (IsPressed(Keys.Down) || IsPadPressed(Buttons.DPadDown) || pad.ThumbSticks.Left.Y < -0.5f) pressed |= LauncherKey.Down;
+        if (IsPressed(Keys.Left) || IsPadPressed(Buttons.DPadLeft) || pad.ThumbSticks.Left.X < -0.5f) pressed |= LauncherKey.Left;
+        if (IsPressed(Keys.Right) || IsPadPressed(Buttons.DPadRight) || pad.ThumbSticks.Left.X > 0.5f) pressed |= LauncherKey.Right;
+        if (IsPressed(Keys.Z, Keys.Enter) || IsPadPressed(Buttons.A)) pressed |= LauncherKey.Select;
+        if (IsPressed(Keys.X, Keys.Escape) || IsPadPressed(Buttons.B)) pressed |= LauncherKey.Back;
+        if (IsPressed(Keys.Q) || IsPadPressed(Buttons.LeftShoulder)) pressed |= LauncherKey.TabPrev;
+        if (IsPressed(Keys.E) || IsPadPressed(Buttons.RightShoulder)) pressed |= LauncherKey.TabNext;
 
         _lprevKb = kb;
         _lprevPad = pad;
@@ -432,7 +432,7 @@ public sealed class Th01Game : Game
         }
 
         // Held state; the press edges come from _linput.Step.
-        bool Said(params Buttons[] b) => b.Any(pad.IsButtonDown);
+        bool IsPadPressed(params Buttons[] b) => b.Any(pad.IsButtonDown);
         bool IsPressed(params Keys[] keys) => keys.Any(kb.IsKeyDown);
     }
 

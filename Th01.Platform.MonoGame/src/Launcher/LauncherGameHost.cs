@@ -161,7 +161,7 @@ public sealed class LauncherLogo
 
         // Left edge of the search. Every bound is clamped to the image, so a small image narrows
         // the search, and one no wider than SearchX finds nothing.
-        int wide = Math.Min(SearchX, image.Width);
+        int left = Math.Min(SearchX, image.Width);
         int top = Math.Min(SearchY, image.Height);
         int right = Math.Min(SearchX + SearchWidth, image.Width);
         int bottom = Math.Min(SearchY + SearchHeight, image.Height);
@@ -172,7 +172,7 @@ public sealed class LauncherLogo
         int y1 = -1;
         for (int y = top; y < bottom; y++)
         {
-            for (int x = wide; x < right; x++)
+            for (int x = left; x < right; x++)
             {
                 if (!IsLetter(palette, image.Pixels[(y * image.Width) + x]))
                 {

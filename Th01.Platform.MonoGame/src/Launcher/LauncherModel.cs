@@ -205,7 +205,7 @@ public sealed partial class LauncherModel
     }
 
     /// <summary>
-    /// Applies what the Boot chooser returned: either a game and its
+    /// Applies what the game chooser returned: either a game and its
     /// logo, or the error that refused the folder.
     /// </summary>
     public void ApplyChoice(GameChoice? choice)
@@ -449,12 +449,12 @@ public sealed partial class LauncherModel
             ? buttons[0].ToString() : Text(Str.ValNotSet);
 
     private OptionRow PadRow(RowId id, GameButtons b) =>
-        new(id, RowKind.Keys, Label(id), Str.HintPadButton, "", Keys: [PadName(b)]);
+        new(id, RowKind.Keys, PadLabel(id), Str.HintPadButton, "", Keys: [PadName(b)]);
 
     /// <summary>
     /// Any id other than PadShot or PadBomb gets the pause label.
     /// </summary>
-    private static Str Label(RowId id) => id switch
+    private static Str PadLabel(RowId id) => id switch
     {
         RowId.PadShot => Str.RowPadShot,
         RowId.PadBomb => Str.RowPadBomb,
