@@ -502,7 +502,7 @@ public sealed class GameFlow
     private (byte Black, byte Dim, byte Bright) Colors(Framebuffer fb) => (
         (byte)SceneCompositor.NearestColor(fb, 0, 0, 0),
         (byte)SceneCompositor.NearestColor(fb, 7, 7, 7),
-        (byte)SceneCompositor.NearestColor(fb, FadeTicks, FadeTicks, FadeTicks));
+        (byte)SceneCompositor.NearestColor(fb, 15, 15, 15));
 
     private int Text(Framebuffer fb, string s, int x, int y, byte color)
         => TextRenderer.DrawString(fb, _font, s, x, y, color, -1);

@@ -75,7 +75,7 @@ public static class LauncherView
         LauncherBackdrop.DrawBands(c, m.Tick, MenuX);
 
         // Title in the outlined style, with the yin-yang just right of it.
-        c.DrawTextShadow(font, m.Text(Str.Title), RowsX, MenuItemH, 4294243583, 4294919253, 3, 3, 1);
+        c.DrawTextShadow(font, m.Text(Str.Title), RowsX, 56, 4294243583, 4294919253, 3, 3, 1);
         DrawHeaderOrb(c, RowsX + LauncherCanvas.MeasureText(font, m.Text(Str.Title), 3, 1) + 34, 80, 20);
         // The logo artwork when it is present, else the subtitle over a dither rule.
         if (HasLogo(m))
@@ -125,7 +125,7 @@ public static class LauncherView
             string label = m.Text(names[i]);
             // Rows step diagonally, 56px right and 70px (MenuItemH + 14) down. Without the logo
             // the rows start at (96,270), (152,340) and (208,410).
-            int rowX = MenuX + i * MenuItemH, rowY = y + i * (MenuItemH + 14);
+            int rowX = MenuX + i * MenuItemH, rowY = y + i * (MenuItemH + MenuGap);
             // Just wide enough for its own label
             int rowW = Math.Max(264, 54 + LauncherCanvas.MeasureText(font, label, 2, 3) + 24);
             // Recorded before the focused row steps right by 8. The extra 8px of width keeps the
@@ -162,9 +162,9 @@ public static class LauncherView
     private static void DrawLock(LauncherCanvas c, int x, int y)
     {
         c.FillRect(x + 3, y + 3, 3, 10, 4287334589);           // shackle legs
-        c.FillRect(x + MenuGap, y + 3, 3, 10, 4287334589);
-        c.FillRect(x + 3, y, MenuGap, 3, 4287334589);          // shackle top
-        c.FillRect(x, y + 12, 20, MenuGap, 4287334589);       // body
+        c.FillRect(x + 14, y + 3, 3, 10, 4287334589);
+        c.FillRect(x + 3, y, 14, 3, 4287334589);          // shackle top
+        c.FillRect(x, y + 12, 20, 14, 4287334589);       // body
         c.FillRect(x + 8, y + 16, 4, 6, 4278715926);           // keyhole
     }
 
@@ -265,7 +265,7 @@ public static class LauncherView
         c.DrawTextShadow(font, m.Text(Str.OptionsHeading), RowsX, 80 - 30, 4294243583,
             4294919253, 3, 2, 4);
         int hw = LauncherCanvas.MeasureText(font, m.Text(Str.OptionsHeading), 2, 4);
-        DrawHeaderOrb(c, RowsX + hw + 28, 80 - 14, MenuGap);
+        DrawHeaderOrb(c, RowsX + hw + 28, 80 - 14, 14);
 
         // The L/R page keys flanking the tab strip.
         DrawKeyCap(c, font, "L", 30, 142, 30, true);
@@ -289,7 +289,7 @@ public static class LauncherView
             int tw = LauncherCanvas.MeasureText(font, TabKanji[i], 2);
             c.DrawText(font, TabKanji[i], tabX + (135 - tw) / 2, tabY + 12, on ? 4278715926u : 4294243583u, 2);
             int tnw = LauncherCanvas.MeasureText(font, name);
-            c.DrawText(font, name, tabX + (135 - tnw) / 2, tabY + MenuItemH, on ? 4282005104u : 4289308374u);
+            c.DrawText(font, name, tabX + (135 - tnw) / 2, tabY + 56, on ? 4282005104u : 4289308374u);
         }
 
         // Heading with the rule to the frame's right edge.
@@ -318,7 +318,7 @@ public static class LauncherView
     {
         // 56 + label + 22 wide, placed so the right edge sits at 1208. The region is 4px wider and
         // taller than the box so it also covers the shadow.
-        int w = MenuItemH + LauncherCanvas.MeasureText(font, label) + 22;
+        int w = 56 + LauncherCanvas.MeasureText(font, label) + 22;
         int x = 1208 - w, y = 683 - 20;
         Hit(x, y, w + 4, 46, HitKind.Back);
         c.FillRect(x + 4, y + 4, w, 42, 4294919253);
@@ -339,7 +339,7 @@ public static class LauncherView
         c.DrawTextShadow(font, m.Text(Str.AboutHeading), RowsX, 64, 4294243583,
             4294919253, 3, 2, 4);
         int hw = LauncherCanvas.MeasureText(font, m.Text(Str.AboutHeading), 2, 4);
-        DrawHeaderOrb(c, RowsX + hw + 28, 80, MenuGap);
+        DrawHeaderOrb(c, RowsX + hw + 28, 80, 14);
 
         // The panel's height follows the wrapped copy.
         List<string> notes = Wrap(font, m.Text(Str.AboutNote), 676);
@@ -347,7 +347,7 @@ public static class LauncherView
         // Mirrors the y advances below and must change with them. Body text starts 52px below the
         // panel top, and the last note line ends 24px above the bottom. With 2 based-on lines and
         // 3 note lines: bodyH = 326 + 48 + 78 = 452, so panelH = 482.
-        int bodyH = LogoTop + (20 + basedOn.Count * 24) + 20 + 44 + 20 + 44 + 20
+        int bodyH = 110 + (20 + basedOn.Count * 24) + 20 + 44 + 20 + 44 + 20
             + (24 + notes.Count * 26) + 24;
         int panelH = 30 + bodyH;            // titlebar row + body
         DrawPanelFrame(c, font, RowsX, 150, 760, panelH, 4294243583, m.Text(Str.AboutProject), "v" + m.Version);
@@ -800,14 +800,14 @@ public static class LauncherView
                     c.DrawText(font, Ellipsize(font, m.Game.Origin ?? "", PanelInner), x, cy + 20,
                         4294243583);
                 }
-                cy += MenuItemH;
+                cy += 56;
                 if (draw)
                 {
                     c.DrawText(font, m.Text(Str.PanelState), x, cy, 4289308374, 1, 2);
                     c.FillRect(x, cy + 24, 3 * 4, 3 * 4, 4283301777);
                     c.DrawText(font, m.Text(Str.StateValid), x + 22, cy + 22, 4283301777);
                 }
-                cy += MenuItemH;
+                cy += 56;
                 if (draw)
                     c.DrawText(font, m.Text(Str.PanelVersion), x, cy, 4289308374, 1, 2);
                 cy += 24;
