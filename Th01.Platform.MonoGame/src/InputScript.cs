@@ -73,7 +73,7 @@ public sealed class InputScript
         var model = new Model(
             1,
             TickCount,
-            [.. _runs.Select(static r => new[] { r.Count, (int)r.Buttons })]);
+            [.. _runs.Select(static r => new[] { r.Count, r.Buttons })]);
 
         File.WriteAllText(path, JsonSerializer.Serialize(model));
     }

@@ -70,7 +70,7 @@ public static class ScoreConvert
         >= '0' and <= '9' => (ushort)(0x824F + (c - '0')),
         >= 'A' and <= 'Z' => (ushort)(0x8260 + (c - 'A')),
         '-' => 0x817C,
-        '.' => (ushort)0x8144,
+        '.' => 0x8144,
         _ => 0x8140
     };
 
