@@ -15,95 +15,95 @@ public sealed partial class LauncherModel
             case OptionsTab.Accessibility:
                 return
                 [
-                    Toggle(RowId.ReduceAll, Str.RowReduceAll, Str.HintReduceAll, s.ReduceAll),
-                    Toggle(RowId.SoftFlash, Str.RowSoftFlash, Str.HintSoftFlash, s.SoftenBombFlash),
-                    Toggle(RowId.ReduceShake, Str.RowReduceShake, Str.HintReduceShake, s.ReduceShake),
-                    Toggle(RowId.NoLines, Str.RowNoLines, Str.HintNoLines, s.RemoveTitleLines),
-                    Toggle(RowId.Warning, Str.RowWarning, Str.HintWarning, s.PhotosensitivityWarning),
+                    Toggle(RowId.ReduceAll, TextId.RowReduceAll, TextId.HintReduceAll, s.ReduceAll),
+                    Toggle(RowId.SoftFlash, TextId.RowSoftFlash, TextId.HintSoftFlash, s.SoftenBombFlash),
+                    Toggle(RowId.ReduceShake, TextId.RowReduceShake, TextId.HintReduceShake, s.ReduceShake),
+                    Toggle(RowId.NoLines, TextId.RowNoLines, TextId.HintNoLines, s.RemoveTitleLines),
+                    Toggle(RowId.Warning, TextId.RowWarning, TextId.HintWarning, s.PhotosensitivityWarning),
                 ];
             case OptionsTab.Video:
                 return
                 [
-                    Toggle(RowId.Fullscreen, Str.RowFullscreen, Str.HintFullscreen, s.Fullscreen),
-                    Choice(RowId.WindowSize, Str.RowWindowSize, Str.HintWindowSize,
-                        Text(s.WindowScale switch { 0 => Str.ValSize1, 1 => Str.ValSize2, _ => Str.ValSize3 })),
-                    Toggle(RowId.IntegerScale, Str.RowIntegerScale, Str.HintIntegerScale, s.IntegerScale),
-                    Choice(RowId.Filter, Str.RowFilter, Str.HintFilter,
-                        Text(s.Filter switch { 0 => Str.ValFilterSharp, 1 => Str.ValFilterSmooth, _ => Str.ValFilterScan })),
+                    Toggle(RowId.Fullscreen, TextId.RowFullscreen, TextId.HintFullscreen, s.Fullscreen),
+                    Choice(RowId.WindowSize, TextId.RowWindowSize, TextId.HintWindowSize,
+                        Text(s.WindowScale switch { 0 => TextId.ValSize1, 1 => TextId.ValSize2, _ => TextId.ValSize3 })),
+                    Toggle(RowId.IntegerScale, TextId.RowIntegerScale, TextId.HintIntegerScale, s.IntegerScale),
+                    Choice(RowId.Filter, TextId.RowFilter, TextId.HintFilter,
+                        Text(s.Filter switch { 0 => TextId.ValFilterSharp, 1 => TextId.ValFilterSmooth, _ => TextId.ValFilterScan })),
                 ];
             case OptionsTab.Audio:
                 return
                 [
-                    new(RowId.Music, RowKind.Bar, Str.RowMusic, Str.HintMusic, s.MusicVolume.ToString(), Level: s.MusicVolume),
-                    new(RowId.Effects, RowKind.Bar, Str.RowEffects, Str.HintEffects, s.EffectsVolume.ToString(), Level: s.EffectsVolume),
+                    new(RowId.Music, RowKind.Bar, TextId.RowMusic, TextId.HintMusic, s.MusicVolume.ToString(), Level: s.MusicVolume),
+                    new(RowId.Effects, RowKind.Bar, TextId.RowEffects, TextId.HintEffects, s.EffectsVolume.ToString(), Level: s.EffectsVolume),
                 ];
             case OptionsTab.Font:
                 var rom = _services?.FontRomStatus ?? FontRomState.NotFound;
                 return
                 [
                     // The language names as the home screen's switch spells them.
-                    Choice(RowId.Language, Str.RowLanguage, Str.HintLanguage,
+                    Choice(RowId.Language, TextId.RowLanguage, TextId.HintLanguage,
                         Language == LauncherLanguage.Japanese ? "日本語" : "EN"),
-                    Choice(RowId.Font, Str.RowFont, Str.HintFont, Text(s.PreferFontRom ? Str.ValFontRom : Str.ValFontFree)),
-                    new(RowId.FontRom, RowKind.Info, Str.RowFontRom, Str.HintFontRom,
-                        Text(rom switch { FontRomState.Found => Str.ValFound, FontRomState.Unsupported => Str.ValRomUnsupported, _ => Str.ValNotFound }),
-                        Tag: Text(Str.TagAutomatic), Good: rom == FontRomState.Found),
-                    new(RowId.LocateFontRom, RowKind.Button, Str.RowLocateFontRom, Str.HintLocateFontRom, Button: Text(Str.BtnBrowse)),
+                    Choice(RowId.Font, TextId.RowFont, TextId.HintFont, Text(s.PreferFontRom ? TextId.ValFontRom : TextId.ValFontFree)),
+                    new(RowId.FontRom, RowKind.Info, TextId.RowFontRom, TextId.HintFontRom,
+                        Text(rom switch { FontRomState.Found => TextId.ValFound, FontRomState.Unsupported => TextId.ValRomUnsupported, _ => TextId.ValNotFound }),
+                        Tag: Text(TextId.TagAutomatic), Good: rom == FontRomState.Found),
+                    new(RowId.LocateFontRom, RowKind.Button, TextId.RowLocateFontRom, TextId.HintLocateFontRom, Button: Text(TextId.BtnBrowse)),
                 ];
             case OptionsTab.Controls:
                 bool pad = _services?.GamepadConnected ?? false;
                 return
                 [
-                    KeysRowFor(RowId.Move, Str.RowMove, Str.HintMove, GameButtons.Up, GameButtons.Down, GameButtons.Left, GameButtons.Right),
-                    KeysRowFor(RowId.Shot, Str.RowShot, Str.HintShot, GameButtons.Shot),
-                    KeysRowFor(RowId.Bomb, Str.RowBomb, Str.HintBomb, GameButtons.Bomb),
-                    KeysRowFor(RowId.Pause, Str.RowPause, Str.HintPause, GameButtons.Pause),
-                    Toggle(RowId.Numpad, Str.RowNumpad, Str.HintNumpad, s.Numpad),
+                    KeysRowFor(RowId.Move, TextId.RowMove, TextId.HintMove, GameButtons.Up, GameButtons.Down, GameButtons.Left, GameButtons.Right),
+                    KeysRowFor(RowId.Shot, TextId.RowShot, TextId.HintShot, GameButtons.Shot),
+                    KeysRowFor(RowId.Bomb, TextId.RowBomb, TextId.HintBomb, GameButtons.Bomb),
+                    KeysRowFor(RowId.Pause, TextId.RowPause, TextId.HintPause, GameButtons.Pause),
+                    Toggle(RowId.Numpad, TextId.RowNumpad, TextId.HintNumpad, s.Numpad),
                     PadRowFor(RowId.PadShot, GameButtons.Shot),
                     PadRowFor(RowId.PadBomb, GameButtons.Bomb),
                     PadRowFor(RowId.PadPause, GameButtons.Pause),
-                    new(RowId.Gamepad, RowKind.Info, Str.RowGamepad, Str.HintGamepad,
-                        pad ? _services!.GamepadName ?? Text(Str.ValPadConnected) : Text(Str.ValPadNone),
-                        Tag: Text(Str.TagOptional), Good: pad),
+                    new(RowId.Gamepad, RowKind.Info, TextId.RowGamepad, TextId.HintGamepad,
+                        pad ? _services!.GamepadName ?? Text(TextId.ValPadConnected) : Text(TextId.ValPadNone),
+                        Tag: Text(TextId.TagOptional), Good: pad),
                 ];
             case OptionsTab.Game:
                 // Read only: the game's own option menu owns these, so they are read, never written.
                 var game = _gameCache ??= _gameSettings?.Invoke() ?? new GameSettings();
                 return
                 [
-                    GameRow(RowId.Rank, Str.RowRank, Text(game.Rank switch
+                    GameRow(RowId.Rank, TextId.RowRank, Text(game.Rank switch
                     {
-                        Rank.Easy => Str.ValRankEasy,
-                        Rank.Hard => Str.ValRankHard,
-                        Rank.Lunatic => Str.ValRankLunatic,
-                        _ => Str.ValRankNormal,
+                        Rank.Easy => TextId.ValRankEasy,
+                        Rank.Hard => TextId.ValRankHard,
+                        Rank.Lunatic => TextId.ValRankLunatic,
+                        _ => TextId.ValRankNormal,
                     })),
                     // The lives a new game starts with, as GameFlow counts them.
-                    GameRow(RowId.Lives, Str.RowLives, (game.LivesExtra + 2).ToString()),
-                    GameRow(RowId.Bombs, Str.RowBombs, game.Bombs.ToString()),
+                    GameRow(RowId.Lives, TextId.RowLives, (game.LivesExtra + 2).ToString()),
+                    GameRow(RowId.Bombs, TextId.RowBombs, game.Bombs.ToString()),
                 ];
             case OptionsTab.Data:
                 return
                 [
-                    new(RowId.OpenFolder, RowKind.Button, Str.RowOpenFolder, Str.HintOpenFolder, Button: Text(Str.BtnOpenFolder)),
+                    new(RowId.OpenFolder, RowKind.Button, TextId.RowOpenFolder, TextId.HintOpenFolder, Button: Text(TextId.BtnOpenFolder)),
                     // While a restore waits for its second press, the button asks to confirm.
-                    new(RowId.Restore, RowKind.Button, Str.RowRestore, Str.HintRestore,
-                        Button: Text(_confirmRestore ? Str.BtnConfirm : Str.BtnRestore), Danger: true),
+                    new(RowId.Restore, RowKind.Button, TextId.RowRestore, TextId.HintRestore,
+                        Button: Text(_confirmRestore ? TextId.BtnConfirm : TextId.BtnRestore), Danger: true),
                 ];
             default:
                 var sum = _services?.Summary() ?? ReportSummary.Empty;
                 return
                 [
-                    Toggle(RowId.RecordArt, Str.RowRecordArt, Str.HintRecordArt, s.RecordMissingArt),
-                    new(RowId.Report, RowKind.Button, Str.RowReport, Str.HintReport, Button: Text(Str.BtnViewReport)),
-                    new(RowId.LastReport, RowKind.Info, Str.RowLastReport, Str.HintLastReport, LastReportText(sum),
-                        Tag: Text(sum.IsEmpty ? Str.TagOk : Str.TagAttention), Good: sum.IsEmpty),
+                    Toggle(RowId.RecordArt, TextId.RowRecordArt, TextId.HintRecordArt, s.RecordMissingArt),
+                    new(RowId.Report, RowKind.Button, TextId.RowReport, TextId.HintReport, Button: Text(TextId.BtnViewReport)),
+                    new(RowId.LastReport, RowKind.Info, TextId.RowLastReport, TextId.HintLastReport, LastReportText(sum),
+                        Tag: Text(sum.IsEmpty ? TextId.TagOk : TextId.TagAttention), Good: sum.IsEmpty),
                 ];
         }
     }
 
-    private OptionRow GameRow(RowId id, Str label, string value) =>
-        new(id, RowKind.Info, label, Str.HintGameReadOnly, value, Tag: Text(Str.TagReadOnly));
+    private OptionRow GameRow(RowId id, TextId label, string value) =>
+        new(id, RowKind.Info, label, TextId.HintGameReadOnly, value, Tag: Text(TextId.TagReadOnly));
 
     /// <summary>One cap per button, each naming the first key bound to it.</summary>
     private string[] KeyCaps(GameButtons first, GameButtons[] more) =>

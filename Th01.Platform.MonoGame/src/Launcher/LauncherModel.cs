@@ -74,7 +74,7 @@ public sealed partial class LauncherModel
 
     public void Step() => Tick++;
 
-    public string Text(Str key) => LauncherStrings.Get(key, Language);
+    public string Text(TextId key) => LauncherStrings.Get(key, Language);
 
     /// <summary>
     /// One tick's worth of input, already repeat-filtered — call
@@ -399,7 +399,7 @@ public sealed partial class LauncherModel
     /// </summary>
     private string BoundKeyName(GameButtons b) =>
         _bindings is not null && _bindings.Keyboard.TryGetValue(b, out var k) && k.Length > 0
-            ? KeyName(k[0]) : Text(Str.ValNotSet);
+            ? KeyName(k[0]) : Text(TextId.ValNotSet);
 
     /// <summary>
     /// Key names as the rebinding rows print them: the arrow glyphs,
@@ -429,16 +429,16 @@ public sealed partial class LauncherModel
 
     // ---- rows -----------------------------------------------------
 
-    private OptionRow Toggle(RowId id, Str label, Str hint, bool on) =>
+    private OptionRow Toggle(RowId id, TextId label, TextId hint, bool on) =>
         new(id, RowKind.Toggle, label, hint, OnOff(on), On: on);
 
-    private OptionRow Choice(RowId id, Str label, Str hint, string value) =>
+    private OptionRow Choice(RowId id, TextId label, TextId hint, string value) =>
         new(id, RowKind.Choice, label, hint, value);
 
     /// <summary>
     /// The value text stays empty; the key caps carry the content.
     /// </summary>
-    private OptionRow KeysRow(RowId id, Str label, Str hint, GameButtons button, params GameButtons[] more) =>
+    private OptionRow KeysRow(RowId id, TextId label, TextId hint, GameButtons button, params GameButtons[] more) =>
         new(id, RowKind.Keys, label, hint, "", Keys: KeyCaps(button, more));
 
     /// <summary>
@@ -446,19 +446,19 @@ public sealed partial class LauncherModel
     /// </summary>
     private string PadName(GameButtons b) =>
         _bindings is not null && _bindings.Gamepad.TryGetValue(b, out var buttons) && buttons.Length > 0
-            ? buttons[0].ToString() : Text(Str.ValNotSet);
+            ? buttons[0].ToString() : Text(TextId.ValNotSet);
 
     private OptionRow PadRow(RowId id, GameButtons b) =>
-        new(id, RowKind.Keys, PadLabel(id), Str.HintPadButton, "", Keys: [PadName(b)]);
+        new(id, RowKind.Keys, PadLabel(id), TextId.HintPadButton, "", Keys: [PadName(b)]);
 
     /// <summary>
     /// Any id other than PadShot or PadBomb gets the pause label.
     /// </summary>
-    private static Str PadLabel(RowId id) => id switch
+    private static TextId PadLabel(RowId id) => id switch
     {
-        RowId.PadShot => Str.RowPadShot,
-        RowId.PadBomb => Str.RowPadBomb,
-        _ => Str.RowPadPause,
+        RowId.PadShot => TextId.RowPadShot,
+        RowId.PadBomb => TextId.RowPadBomb,
+        _ => TextId.RowPadPause,
     };
 
     /// <summary>
@@ -476,26 +476,26 @@ public sealed partial class LauncherModel
     /// </summary>
     private string LastReportText(ReportSummary sum)
     {
-        if (sum.IsEmpty) return Text(Str.ValNoErrors);
+        if (sum.IsEmpty) return Text(TextId.ValNoErrors);
         var parts = new List<string>();
-        if (sum.CrashLog) parts.Add(Text(Str.ValCrashLog));
+        if (sum.CrashLog) parts.Add(Text(TextId.ValCrashLog));
         if (sum.MissingArt > 0)
-            parts.Add($"{sum.MissingArt}{(Language == LauncherLanguage.Japanese ? Text(Str.ValMissingArt) : " " + Text(Str.ValMissingArt))}");
+            parts.Add($"{sum.MissingArt}{(Language == LauncherLanguage.Japanese ? Text(TextId.ValMissingArt) : " " + Text(TextId.ValMissingArt))}");
         return string.Join(Language == LauncherLanguage.Japanese ? "、" : " + ", parts);
     }
 
     /// <summary>As <see cref="KeysRow"/>, marked while those keys are being listened for.</summary>
-    private OptionRow KeysRowFor(RowId id, Str label, Str hint, GameButtons first, params GameButtons[] more)
+    private OptionRow KeysRowFor(RowId id, TextId label, TextId hint, GameButtons first, params GameButtons[] more)
     {
         var row = KeysRow(id, label, hint, first, more);
         // The with expression copies the row, swapping its value for the press prompt.
-        return IsListeningRow(id) ? row with { Listening = true, Value = Text(Str.ValPressKey) } : row;
+        return IsListeningRow(id) ? row with { Listening = true, Value = Text(TextId.ValPressKey) } : row;
     }
 
     private OptionRow PadRowFor(RowId id, GameButtons b)
     {
         var row = PadRow(id, b);
-        return IsListeningRow(id) ? row with { Listening = true, Value = Text(Str.ValPressButton) } : row;
+        return IsListeningRow(id) ? row with { Listening = true, Value = Text(TextId.ValPressButton) } : row;
     }
 
     /// <summary>
@@ -814,7 +814,7 @@ public sealed partial class LauncherModel
         }
     }
 
-    private string OnOff(bool on) => Text(on ? Str.ValOn : Str.ValOff);
+    private string OnOff(bool on) => Text(on ? TextId.ValOn : TextId.ValOff);
 
     private enum CaptureTarget { Up, Down, Left, Right, Shot, Bomb, Pause, PadShot, PadBomb, PadPause }
 }

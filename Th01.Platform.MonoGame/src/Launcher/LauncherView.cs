@@ -21,8 +21,8 @@ public static class LauncherView
     /// <summary>One name per tab, in the exact order of <see cref="OptionsTab"/>.</summary>
     public static readonly string[] TabKanji = ["視", "映", "音", "字", "操", "遊", "録", "診"];
     /// <summary>Every tab's name, in one order: Accessibility, Video, Audio, Font, Controls, Game, Data, Diagnostics.</summary>
-    private static readonly Str[] TabNames =
-        [Str.TabAccessibility, Str.TabVideo, Str.TabAudio, Str.TabFont, Str.TabControls, Str.TabGame, Str.TabData, Str.TabDiagnostics];
+    private static readonly TextId[] TabNames =
+        [TextId.TabAccessibility, TextId.TabVideo, TextId.TabAudio, TextId.TabFont, TextId.TabControls, TextId.TabGame, TextId.TabData, TextId.TabDiagnostics];
 
     /// <summary>
     /// Index i is shared with the label array and the dot offsets in DrawMenu, so all three must
@@ -75,8 +75,8 @@ public static class LauncherView
         LauncherBackdrop.DrawBands(c, m.Tick, MenuX);
 
         // Title in the outlined style, with the yin-yang just right of it.
-        c.DrawTextShadow(font, m.Text(Str.Title), RowsX, 56, 4294243583, 4294919253, 3, 3, 1);
-        DrawHeaderOrb(c, RowsX + LauncherCanvas.MeasureText(font, m.Text(Str.Title), 3, 1) + 34, 80, 20);
+        c.DrawTextShadow(font, m.Text(TextId.Title), RowsX, 56, 4294243583, 4294919253, 3, 3, 1);
+        DrawHeaderOrb(c, RowsX + LauncherCanvas.MeasureText(font, m.Text(TextId.Title), 3, 1) + 34, 80, 20);
         // The logo artwork when it is present, else the subtitle over a dither rule.
         if (HasLogo(m))
         {
@@ -84,7 +84,7 @@ public static class LauncherView
         }
         else
         {
-            c.DrawText(font, m.Text(Str.Subtitle), 128, 118, 4283298047);
+            c.DrawText(font, m.Text(TextId.Subtitle), 128, 118, 4283298047);
             DrawDither(c, DitherKind.Half, RowsX, 156, 520, 8);
         }
 
@@ -117,7 +117,7 @@ public static class LauncherView
         for (int i = 0; i < 3; i++)
             c.FillRect(MenuX + negx[i], y + negy[i], 6, 6,
                 i == 0 && !m.IsEnabled(HomeItem.Play) ? 4284110504u : 4294243583u); // dimmed play dot
-        Str[] names = [Str.MenuPlay, Str.MenuOptions, Str.MenuQuit];
+        TextId[] names = [TextId.MenuPlay, TextId.MenuOptions, TextId.MenuQuit];
         for (int i = 0; i < 3; i++)
         {
             HomeItem item = MenuItems[i];
@@ -174,18 +174,18 @@ public static class LauncherView
 
         // Notice band: the notice on a light plate, the disclaimer beside it.
         int band = LauncherCanvas.Height - 84;
-        string notice = m.Text(Str.Notice);
+        string notice = m.Text(TextId.Notice);
         int noticeW = LauncherCanvas.MeasureText(font, notice) + 20;
         c.FillRect(RowsX, band, noticeW, 20, 4294959437);
         c.DrawText(font, notice, 82, band + 2, 4278715926);
-        c.DrawText(font, m.Text(Str.Disclaimer), RowsX + noticeW + MenuGap, band + 2, 4294959437);
+        c.DrawText(font, m.Text(TextId.Disclaimer), RowsX + noticeW + MenuGap, band + 2, 4294959437);
 
         // Input hints
         int fy = LauncherCanvas.Height - 52;
         int fx = RowsX;
-        fx = DrawHint(c, font, "↑↓", false, m.Text(Str.HintNavigate), fx, fy) + 26;
-        DrawHint(c, font, "Z", true, m.Text(Str.HintSelect), fx, fy);
-        string link = m.Text(Str.AboutLink);
+        fx = DrawHint(c, font, "↑↓", false, m.Text(TextId.HintNavigate), fx, fy) + 26;
+        DrawHint(c, font, "Z", true, m.Text(TextId.HintSelect), fx, fy);
+        string link = m.Text(TextId.AboutLink);
         int linkW = LauncherCanvas.MeasureText(font, link) + 4;
         int linkX = 1208 - linkW;
         bool linkOn = m.FocusedItem == HomeItem.About;
@@ -261,10 +261,10 @@ public static class LauncherView
         LauncherBackdrop.DrawBands(c, m.Tick, RowsX);
 
         // Titlebar: the title, then the outlined heading and its yin-yang.
-        c.DrawText(font, m.Text(Str.Title), RowsX, 30, 4289308374);
-        c.DrawTextShadow(font, m.Text(Str.OptionsHeading), RowsX, 80 - 30, 4294243583,
+        c.DrawText(font, m.Text(TextId.Title), RowsX, 30, 4289308374);
+        c.DrawTextShadow(font, m.Text(TextId.OptionsHeading), RowsX, 80 - 30, 4294243583,
             4294919253, 3, 2, 4);
-        int hw = LauncherCanvas.MeasureText(font, m.Text(Str.OptionsHeading), 2, 4);
+        int hw = LauncherCanvas.MeasureText(font, m.Text(TextId.OptionsHeading), 2, 4);
         DrawHeaderOrb(c, RowsX + hw + 28, 80 - 14, 14);
 
         // The L/R page keys flanking the tab strip.
@@ -305,10 +305,10 @@ public static class LauncherView
         int fx2 = RowsX, fy2 = 676;
         // The L chip has no label. The R chip's label covers both keys.
         fx2 = DrawHint(c, font, "L", true, "", fx2, fy2 - 8) + 4; // label-less chip: the page key
-        fx2 = DrawHint(c, font, "R", true, m.Text(Str.HintCategory), fx2, fy2 - 8) + 26;
-        fx2 = DrawHint(c, font, "↑↓", false, m.Text(Str.HintNavigate), fx2, fy2 - 8) + 26;
-        DrawHint(c, font, "Z", true, m.Text(Str.HintChange), fx2, fy2 - 8);
-        DrawBackButton(c, font, m.Text(Str.HintBack)); // identical button on every tab
+        fx2 = DrawHint(c, font, "R", true, m.Text(TextId.HintCategory), fx2, fy2 - 8) + 26;
+        fx2 = DrawHint(c, font, "↑↓", false, m.Text(TextId.HintNavigate), fx2, fy2 - 8) + 26;
+        DrawHint(c, font, "Z", true, m.Text(TextId.HintChange), fx2, fy2 - 8);
+        DrawBackButton(c, font, m.Text(TextId.HintBack)); // identical button on every tab
     }
 
     /// <summary>
@@ -335,22 +335,22 @@ public static class LauncherView
         c.CopyFrom(LauncherBackdrop.Base(80, 42, 4294919253, 36, false));
         LauncherBackdrop.DrawBands(c, m.Tick, RowsX);
 
-        c.DrawText(font, m.Text(Str.Title), RowsX, 44, 4289308374);
-        c.DrawTextShadow(font, m.Text(Str.AboutHeading), RowsX, 64, 4294243583,
+        c.DrawText(font, m.Text(TextId.Title), RowsX, 44, 4289308374);
+        c.DrawTextShadow(font, m.Text(TextId.AboutHeading), RowsX, 64, 4294243583,
             4294919253, 3, 2, 4);
-        int hw = LauncherCanvas.MeasureText(font, m.Text(Str.AboutHeading), 2, 4);
+        int hw = LauncherCanvas.MeasureText(font, m.Text(TextId.AboutHeading), 2, 4);
         DrawHeaderOrb(c, RowsX + hw + 28, 80, 14);
 
         // The panel's height follows the wrapped copy.
-        List<string> notes = Wrap(font, m.Text(Str.AboutNote), 676);
-        List<string> basedOn = Wrap(font, m.Text(Str.AboutBasedOnText), 708);
+        List<string> notes = Wrap(font, m.Text(TextId.AboutNote), 676);
+        List<string> basedOn = Wrap(font, m.Text(TextId.AboutBasedOnText), 708);
         // Mirrors the y advances below and must change with them. Body text starts 52px below the
         // panel top, and the last note line ends 24px above the bottom. With 2 based-on lines and
         // 3 note lines: bodyH = 326 + 48 + 78 = 452, so panelH = 482.
         int bodyH = 110 + (20 + basedOn.Count * 24) + 20 + 44 + 20 + 44 + 20
             + (24 + notes.Count * 26) + 24;
         int panelH = 30 + bodyH;            // titlebar row + body
-        DrawPanelFrame(c, font, RowsX, 150, 760, panelH, 4294243583, m.Text(Str.AboutProject), "v" + m.Version);
+        DrawPanelFrame(c, font, RowsX, 150, 760, panelH, 4294243583, m.Text(TextId.AboutProject), "v" + m.Version);
 
         int x = 98;                          // inside the frame
         int y = 202;                         // below the titlebar row
@@ -360,22 +360,22 @@ public static class LauncherView
             c.DrawText(font, s, x, y, 4289308374, 1, 2);
             y += 20;
         }
-        Label(m.Text(Str.AboutLauncher));
-        c.DrawText(font, m.Text(Str.Title), x, y, 4294243583);
+        Label(m.Text(TextId.AboutLauncher));
+        c.DrawText(font, m.Text(TextId.Title), x, y, 4294243583);
         y += 24;
-        c.DrawText(font, m.Text(Str.Subtitle), x, y, 4283298047);
+        c.DrawText(font, m.Text(TextId.Subtitle), x, y, 4283298047);
         y += 44;
-        Label(m.Text(Str.AboutBasedOn));
+        Label(m.Text(TextId.AboutBasedOn));
         foreach (string line in basedOn)
         {
             c.DrawText(font, line, x, y, 4294243583);
             y += 24;
         }
         y += 20;
-        Label(m.Text(Str.AboutOriginal));
-        c.DrawText(font, m.Text(Str.AboutOriginalText), x, y, 4294243583);
+        Label(m.Text(TextId.AboutOriginal));
+        c.DrawText(font, m.Text(TextId.AboutOriginalText), x, y, 4294243583);
         y += 44;
-        Label(m.Text(Str.AboutLink2));
+        Label(m.Text(TextId.AboutLink2));
         c.DrawText(font, "https://code.example/port-author/touhou-reiiden-port", x, y,
             4283298047);
         y += 44;
@@ -393,8 +393,8 @@ public static class LauncherView
         }
 
         DrawFooterFrame(c, RowsX);
-        c.DrawText(font, m.Text(Str.Title) + " · v" + m.Version, RowsX, 676, 4289308374);
-        DrawBackButton(c, font, m.Text(Str.HintBack)); // identical button on every page
+        c.DrawText(font, m.Text(TextId.Title) + " · v" + m.Version, RowsX, 676, 4289308374);
+        DrawBackButton(c, font, m.Text(TextId.HintBack)); // identical button on every page
     }
 
     /// <summary>
@@ -665,7 +665,7 @@ public static class LauncherView
         // Drawn before the text so the heading and hint sit over the watermark.
         c.DrawText(font, TabKanji[(int)m.Tab], 1002, 406, 4279965264, 12);
         OptionRow row = m.FocusedRow;
-        c.DrawText(font, m.Text(Str.DescHeading), PanelX + 20, RowsY + 20, 4289308374,
+        c.DrawText(font, m.Text(TextId.DescHeading), PanelX + 20, RowsY + 20, 4289308374,
             1, 2);
         string label = m.Text(row.Label);
         int y = RowsY + 46;
@@ -700,29 +700,29 @@ public static class LauncherView
         c.FillRect(RowsX, 224, 1136, 380, 4278715926, 248);
         c.StrokeRect(RowsX, 224, 1136, 380, 2, 4294243583);
         c.FillRect(RowsX + 2, 226, 1132, 28, 4294243583);
-        c.DrawText(font, m.Text(Str.ReportHeading), RowsX + MenuGap, 232, 4278715926, 1, 2);
+        c.DrawText(font, m.Text(TextId.ReportHeading), RowsX + MenuGap, 232, 4278715926, 1, 2);
         IReadOnlyList<string> lines = m.ReportLines;
         // An empty report shows the empty message.
-        if (lines.Count == 0) c.DrawText(font, m.Text(Str.ReportEmpty), MenuX, 276, 4283301777);
+        if (lines.Count == 0) c.DrawText(font, m.Text(TextId.ReportEmpty), MenuX, 276, 4283301777);
         // At most 12 lines, each cut to fit 1088px; past 12, the twelfth place counts the rest.
         for (int i = 0; i < lines.Count && i < (lines.Count > 12 ? 11 : 12); i++)
             c.DrawText(font, Ellipsize(font, lines[i], 1136 - 48), MenuX, RowsY + i * 24,
                 i < 11 || lines.Count == 12 ? 4294243583u : 4289308374u);
         if (lines.Count > 12)
             c.DrawText(font, $"... (+{lines.Count - 11})", MenuX, 536, 4289308374);
-        c.DrawText(font, m.Text(Str.ReportClose) + "  [X]", MenuX, 568, 4283298047);
+        c.DrawText(font, m.Text(TextId.ReportClose) + "  [X]", MenuX, 568, 4283298047);
     }
 
     // ———— Error / content / small
 
     public static string ErrorText(LauncherModel m, GameError e) => e.Code switch
     {
-        GameProblemCode.NotFound => m.Text(Str.ErrNotFound),
-        GameProblemCode.DiskImageUnrecognized => m.Text(Str.ErrDiskImage),
-        GameProblemCode.DiskImageTooLarge => m.Text(Str.ErrDiskImage),
-        GameProblemCode.MissingFile => m.Text(Str.ErrMissingFile) + (e.File is null ? "" : " " + e.File),
-        GameProblemCode.ArchiveEntryMissing => m.Text(Str.ErrMissingFile) + (e.File is null ? "" : " " + e.File),
-        _ => m.Text(Str.ErrDamaged) + (e.File is null ? "" : " " + e.File),
+        GameProblemCode.NotFound => m.Text(TextId.ErrNotFound),
+        GameProblemCode.DiskImageUnrecognized => m.Text(TextId.ErrDiskImage),
+        GameProblemCode.DiskImageTooLarge => m.Text(TextId.ErrDiskImage),
+        GameProblemCode.MissingFile => m.Text(TextId.ErrMissingFile) + (e.File is null ? "" : " " + e.File),
+        GameProblemCode.ArchiveEntryMissing => m.Text(TextId.ErrMissingFile) + (e.File is null ? "" : " " + e.File),
+        _ => m.Text(TextId.ErrDamaged) + (e.File is null ? "" : " " + e.File),
     };
 
     /// <summary>
@@ -747,8 +747,8 @@ public static class LauncherView
 
         List<string>? errLines = m.Error is null
             ? null : Wrap(font, ErrorText(m, m.Error), PanelInner - 28);
-        List<string>? lead = first ? Wrap(font, m.Text(Str.FirstRunLead), PanelInner) : null;
-        List<string>? body = first ? Wrap(font, m.Text(Str.FirstRunBody), PanelInner) : null;
+        List<string>? lead = first ? Wrap(font, m.Text(TextId.FirstRunLead), PanelInner) : null;
+        List<string>? body = first ? Wrap(font, m.Text(TextId.FirstRunBody), PanelInner) : null;
         // Runs twice: a dry run to measure the panel's height, then the real draw over the frame.
         // Every cy advance must stay outside the draw checks so both passes return the same
         // height. Hits are recorded only on the drawing pass, so no region is added twice.
@@ -788,7 +788,7 @@ public static class LauncherView
                 if (draw)
                 {
                     c.FillRect(x, cy + 2, 12, 12, 4294919253);
-                    c.DrawText(font, m.Text(Str.FirstRunStateNone), x + 22, cy, 4294941349);
+                    c.DrawText(font, m.Text(TextId.FirstRunStateNone), x + 22, cy, 4294941349);
                 }
                 cy += 32;
             }
@@ -796,30 +796,30 @@ public static class LauncherView
             {
                 if (draw)
                 {
-                    c.DrawText(font, m.Text(Str.PanelOrigin), x, cy, 4289308374, 1, 2);
+                    c.DrawText(font, m.Text(TextId.PanelOrigin), x, cy, 4289308374, 1, 2);
                     c.DrawText(font, Ellipsize(font, m.Game.Origin ?? "", PanelInner), x, cy + 20,
                         4294243583);
                 }
                 cy += 56;
                 if (draw)
                 {
-                    c.DrawText(font, m.Text(Str.PanelState), x, cy, 4289308374, 1, 2);
+                    c.DrawText(font, m.Text(TextId.PanelState), x, cy, 4289308374, 1, 2);
                     c.FillRect(x, cy + 24, 3 * 4, 3 * 4, 4283301777);
-                    c.DrawText(font, m.Text(Str.StateValid), x + 22, cy + 22, 4283301777);
+                    c.DrawText(font, m.Text(TextId.StateValid), x + 22, cy + 22, 4283301777);
                 }
                 cy += 56;
                 if (draw)
-                    c.DrawText(font, m.Text(Str.PanelVersion), x, cy, 4289308374, 1, 2);
+                    c.DrawText(font, m.Text(TextId.PanelVersion), x, cy, 4289308374, 1, 2);
                 cy += 24;
                 if (draw)
                 {
                     int vx = x;
                     // Neither chip is highlighted for an unknown version. The unknown note then
                     // follows the chips.
-                    foreach ((GameVersion Version, Str Label) in new[]
+                    foreach ((GameVersion Version, TextId Label) in new[]
                     {
-                        (GameVersion.Japanese, Str.VerJapanese),
-                        (GameVersion.Translated, Str.VerTranslated),
+                        (GameVersion.Japanese, TextId.VerJapanese),
+                        (GameVersion.Translated, TextId.VerTranslated),
                     })
                     {
                         string vs = m.Text(Label);
@@ -837,13 +837,13 @@ public static class LauncherView
                         vx += w + 2 * 4;
                     }
                     if (m.Game.Version == GameVersion.Unknown)
-                        c.DrawText(font, m.Text(Str.VerUnknown), vx + 4, cy + 4, 4294959437);
+                        c.DrawText(font, m.Text(TextId.VerUnknown), vx + 4, cy + 4, 4294959437);
                 }
                 cy += 40;
             }
             // The primary action closes the panel.
             bool focus = m.FocusedItem == HomeItem.Change;
-            string label = m.Text(first ? Str.ButtonSelect : Str.ButtonChange);
+            string label = m.Text(first ? TextId.ButtonSelect : TextId.ButtonChange);
             // Recorded only on the drawing pass.
             if (draw) Hit(x, cy, PanelInner, 46, HitKind.Home, (int)HomeItem.Change);
             // Focused: shadow block plus a light layer; first run: solid at rest; else stroked.
@@ -864,7 +864,7 @@ public static class LauncherView
         // content sits on top of it.
         int realH = Run(false);
         DrawPanelFrame(c, font, PanelX, py, PanelW, realH, first ? 4294959437u : 4294243583u,
-            m.Text(first ? Str.FirstRunHeader : Str.PanelGameInUse), first ? "1 / 1" : PanelFileName);
+            m.Text(first ? TextId.FirstRunHeader : TextId.PanelGameInUse), first ? "1 / 1" : PanelFileName);
         Run(true);
     }
 
@@ -872,7 +872,7 @@ public static class LauncherView
     {
         // Only shown on the first run.
         if (!m.FirstRun) return;
-        List<string> lines = Wrap(font, m.Text(Str.PlayOff), 444);
+        List<string> lines = Wrap(font, m.Text(TextId.PlayOff), 444);
         c.FillRect(MenuX, 550, 4, lines.Count * 24, 4294959437);
         for (int i = 0; i < lines.Count; i++)
             c.DrawText(font, lines[i], 112, 550 + i * 24 + 4, 4294959437);

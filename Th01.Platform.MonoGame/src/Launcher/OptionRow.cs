@@ -26,7 +26,7 @@ namespace Th01.Platform.MonoGame.Launcher;
 /// <param name="Listening">The row is waiting for input.</param>
 public sealed record OptionRow(
     RowId Id, RowKind Kind,
-    Str Label, Str Hint, string Value = "", bool On = false,
+    TextId Label, TextId Hint, string Value = "", bool On = false,
     int Level = 0,
     string[]? Keys = null, string? Button = null, bool Danger = false, string? Tag = null,
     bool Good = false,

@@ -127,7 +127,7 @@ public sealed class LauncherTests : IDisposable
         Press(m, LauncherKey.TabNext, (int)OptionsTab.Data);
         Press(m, LauncherKey.Down);
         Press(m, LauncherKey.Select);
-        Assert.Equal(m.Text(Str.BtnConfirm), m.FocusedRow.Button);
+        Assert.Equal(m.Text(TextId.BtnConfirm), m.FocusedRow.Button);
         Render(m);
         Press(m, LauncherKey.Select);
         Assert.Equal(10, LauncherSettings.Load(SettingsPath).MusicVolume);

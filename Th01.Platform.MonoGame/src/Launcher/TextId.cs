@@ -3,7 +3,7 @@ namespace Th01.Platform.MonoGame.Launcher;
 /// <summary>
 /// The keys of <see cref="LauncherStrings"/>' table, in the table's order.
 /// </summary>
-public enum Str
+public enum TextId
 {
     Title, Subtitle, MenuPlay, MenuOptions, MenuQuit, Notice,
     Disclaimer, HintNavigate, HintSelect, HintBack, HintCategory, HintChange,
