@@ -113,9 +113,9 @@ public static class LauncherView
                     2, 2, 4294919253, 178);
         // Each dot follows its own row's offset: x steps by 56 (22, 78, 134) and y by 70 (25, 95,
         // 165).
-        int[] negx = [22, 78, 134], negy = [25, 95, 165];
+        int[] dotX = [22, 78, 134], dotY = [25, 95, 165];
         for (int i = 0; i < 3; i++)
-            c.FillRect(MenuX + negx[i], y + negy[i], 6, 6,
+            c.FillRect(MenuX + dotX[i], y + dotY[i], 6, 6,
                 i == 0 && !m.IsEnabled(HomeItem.Play) ? 4284110504u : 4294243583u); // dimmed play dot
         TextId[] names = [TextId.MenuPlay, TextId.MenuOptions, TextId.MenuQuit];
         for (int i = 0; i < 3; i++)
@@ -141,8 +141,8 @@ public static class LauncherView
                 c.FillRect(rowX + 5, rowY + 5, rowW, MenuItemH, 4294919253);
                 c.FillRect(rowX, rowY, rowW, MenuItemH, 4294243583);
                 // 0 while the orb is not spinning. Otherwise the frame follows the tick.
-                int mint = m.OrbSpinning ? LauncherBackdrop.SpinFrame(m.Tick) : 0;
-                c.YinYang(rowX + MenuGap + 13, rowY + 28, 12, 1, mint); // leading · INSIDE the cell
+                int frame = m.OrbSpinning ? LauncherBackdrop.SpinFrame(m.Tick) : 0;
+                c.YinYang(rowX + MenuGap + 13, rowY + 28, 12, 1, frame); // leading · INSIDE the cell
                 c.DrawText(font, label, rowX + 54, rowY + 12, 4278715926, 2, 3);
             }
             else if (!on)
@@ -580,17 +580,17 @@ public static class LauncherView
                 c.StrokeRect(tx, y + 13, tw, 26, 2, 4294243583);
                 const int knobW = 18;
                 c.FillRect(r.On ? tx + tw - knobW - 8 : tx + 4, y + 17, knobW, knobW, r.On ? 4294243583u : 4289308374u, 255);
-                int our = LauncherCanvas.MeasureText(font, r.Value);
-                c.DrawText(font, r.Value, tx - MenuGap - our, y + 18, r.On ? 4283301777u : 4289308374u);
+                int valueW = LauncherCanvas.MeasureText(font, r.Value);
+                c.DrawText(font, r.Value, tx - MenuGap - valueW, y + 18, r.On ? 4283301777u : 4289308374u);
                 break;
             case RowKind.Choice:
                 // < Value > — the previous/next pair.
-                int our2 = LauncherCanvas.MeasureText(font, r.Value);
+                int choiceW = LauncherCanvas.MeasureText(font, r.Value);
                 // Places "<" at rx − (value + 40) and ">" 8px before rx.
-                int cx2 = rx - (20 + our2 + 12 + 8);
-                c.DrawText(font, "<", cx2, y + 18, 4283298047);
-                c.DrawText(font, r.Value, cx2 + 8 + 12, y + 18, 4294243583);
-                c.DrawText(font, ">", cx2 + 8 + 12 + our2 + 12, y + 18, 4283298047);
+                int arrowX = rx - (20 + choiceW + 12 + 8);
+                c.DrawText(font, "<", arrowX, y + 18, 4283298047);
+                c.DrawText(font, r.Value, arrowX + 8 + 12, y + 18, 4294243583);
+                c.DrawText(font, ">", arrowX + 8 + 12 + choiceW + 12, y + 18, 4283298047);
                 break;
             case RowKind.Bar:
                 // 10 clickable cells, 19px apart, each 16x24; the value text right-anchored left of them.
