@@ -34,7 +34,7 @@ public sealed class ButtonRepeater
 
 	public GameButtons Update(GameButtons held)
 	{
-		GameButtons gameButtons = GameButtons.None;
+		GameButtons pressed = GameButtons.None;
 		for (int i = 0; i < _held.Length; i++)
 		{
 			if (((uint)held & (ushort)(1 << i)) == 0)
@@ -42,13 +42,13 @@ public sealed class ButtonRepeater
 				_held[i] = 0;
 				continue;
 			}
-			int num = _held[i]++;
+			int count = _held[i]++;
 			// With the defaults 20 and 4, a press fires at counts 0, 20, 24, 28 and so on.
-			if (num == 0 || (num >= _delay && (num - _delay) % _interval == 0))
+			if (count == 0 || (count >= _delay && (count - _delay) % _interval == 0))
 			{
-				gameButtons |= (GameButtons)(ushort)(1 << i);
+				pressed |= (GameButtons)(1 << i);
 			}
 		}
-		return gameButtons;
+		return pressed;
 	}
 }
