@@ -119,9 +119,9 @@ public sealed class GameFlow
             StartCutscene(cs == 1 ? Cutscenes.EndingOne() : Cutscenes.BossSlides(cs == 3 ? 1 : 0));
             return;
         }
-        if (startStage is { } boss)
+        if (startStage is { } stage)
         {
-            StartNewGame(boss);
+            StartNewGame(stage);
             return;
         }
         if (showWarning)
@@ -182,7 +182,7 @@ public sealed class GameFlow
         // once.
         var edges = input & ~_prevInput;
         // Only directions auto-repeat. Held confirm and cancel buttons never repeat.
-        var rep = _repeat.Update(input) & (GameButtons.Up | GameButtons.Down | GameButtons.Left | GameButtons.Right);
+        var rep = _repeat.Update(input) & Dirs;
         _prevInput = input;
         bool ok = (edges & (GameButtons.Shot | GameButtons.Ok)) != 0;
         bool cancel = (edges & (GameButtons.Bomb | GameButtons.Cancel)) != 0;
@@ -502,13 +502,13 @@ public sealed class GameFlow
     private (byte Black, byte Dim, byte Bright) Colors(Framebuffer fb) => (
         (byte)SceneCompositor.NearestColor(fb, 0, 0, 0),
         (byte)SceneCompositor.NearestColor(fb, 7, 7, 7),
-        (byte)SceneCompositor.NearestColor(fb, FadeTicks, FadeTicks, FadeTicks));
+        (byte)SceneCompositor.NearestColor(fb, 15, 15, 15));
 
     private int Text(Framebuffer fb, string s, int x, int y, byte color)
         => TextRenderer.DrawString(fb, _font, s, x, y, color, -1);
 
     private void TextCentered(Framebuffer fb, string s, int y, byte color)
-        => Text(fb, s, (640 - TextRenderer.Measure(_font, s)) / 2, y, color);
+        => Text(fb, s, (Framebuffer.Width - TextRenderer.Measure(_font, s)) / 2, y, color);
 
     private void RenderWarning(Framebuffer fb)
     {

@@ -24,13 +24,13 @@ public sealed class Th01Game : Game
     private readonly GraphicsDeviceManager _graphics;
     private readonly Framebuffer _fb = new();
     /// <summary>
-    /// 320 * 200 * 4 equals 640 * 400, one uint per pixel of the 640x400 texture.
+    /// One uint per pixel of the 640x400 texture.
     /// </summary>
-    private readonly uint[] _rgba = new uint[320 * 200 * 4];
+    private readonly uint[] _rgba = new uint[Framebuffer.Width * Framebuffer.Height];
     private readonly FixedTimestep _timestep = new(5);
     private readonly InputBindings _bindings = InputBindings.Load();
     private readonly RateCounter _tickRate = new();
-    private readonly string _scriptPath = Path.Combine(Directory.GetCurrentDirectory(), "input-script.local.json");
+    private readonly string _scriptPath = Path.Combine(Directory.GetCurrentDirectory(), InputScript.FileName);
     private readonly Func<GameFlow>? _flowFactory;
 
     private GameFlow? _flow;
@@ -58,14 +58,14 @@ public sealed class Th01Game : Game
 
     private int _filter;
 
-    // The bit rendered launcher (ReiidenPort/08 ~ 09): its own canvas, its own
+    // The bit rendered launcher: its own canvas, its own
     // texture, its own input, drawn through the same presenter as the game.
     private Texture2D _ltex = null!;
     private readonly LauncherCanvas _lcanvas = new();
     /// <summary>
     /// One uint per pixel of the 1280x720 launcher texture.
     /// </summary>
-    private readonly uint[] _lrgba = new uint[1280 * 720];
+    private readonly uint[] _lrgba = new uint[LauncherCanvas.Width * LauncherCanvas.Height];
     private LauncherApplier _applier;
     private bool _inLauncher;
     private readonly LauncherInputState _linput = new();
@@ -94,7 +94,7 @@ public sealed class Th01Game : Game
     /// <summary>The launcher's fonts, configured from its settings.</summary>
     public LauncherFonts? Fonts { get; init; }
 
-    /// <summary>Re-reads the selected game's directory (ReiidenPort/15).</summary>
+    /// <summary>Re-reads the selected game's directory.</summary>
     public Func<string?>? GameFolder { get; init; }
 
     /// <summary>The launcher's services, told about the connected gamepad.</summary>
@@ -103,7 +103,7 @@ public sealed class Th01Game : Game
     /// <summary>Picks the game folder when the launcher asks for one.</summary>
     public IGameChooser? GameChooser { get; init; }
 
-    /// <summary>Opens the folder choice the first time the launcher appears (ReiidenPort/12).</summary>
+    /// <summary>Opens the folder choice the first time the launcher appears.</summary>
     public bool OpenChooserAtStart { get; init; }
 
     /// <summary>The launcher's bitmap font; without it the launcher is skipped.</summary>
@@ -143,8 +143,8 @@ public sealed class Th01Game : Game
     protected override void LoadContent()
     {
         _batch = new SpriteBatch(GraphicsDevice);
-        _tex = new Texture2D(GraphicsDevice, 640, 400, false, SurfaceFormat.Color);
-        _ltex = new Texture2D(GraphicsDevice, 1280, 720, false, SurfaceFormat.Color);
+        _tex = new Texture2D(GraphicsDevice, Framebuffer.Width, Framebuffer.Height, false, SurfaceFormat.Color);
+        _ltex = new Texture2D(GraphicsDevice, LauncherCanvas.Width, LauncherCanvas.Height, false, SurfaceFormat.Color);
         _presenter = new ImagePresenter(GraphicsDevice);
         // Attached before the first apply, so the applier sees the loaded settings.
         if (Launcher != null) Launcher.Attach(LauncherSvc, _bindings, () => GameSettings.Load(null, GameFolder?.Invoke()));
@@ -213,7 +213,7 @@ public sealed class Th01Game : Game
         // Raw stick values; the launcher applies its own 0.5 threshold.
         var pad = GamePad.GetState(PlayerIndex.One, GamePadDeadZone.None);
 
-        // The launcher is the game's own menu (ReiidenPort/08 ~ 09): it has its
+        // The launcher is the game's own menu: it has its
         // own input, its own frames and no recording or replay.
         IsMouseVisible = _inLauncher;
         if (_inLauncher)
@@ -270,7 +270,7 @@ public sealed class Th01Game : Game
     }
 
     /// <summary>
-    /// Drives the launcher's hit map by the mouse (ReiidenPort/18): hover without
+    /// Drives the launcher's hit map by the mouse: hover without
     /// stealing keyboard focus, a left click to activate, a right click or the
     /// wheel to move along a row.
     /// </summary>
@@ -287,9 +287,9 @@ public sealed class Th01Game : Game
         if (!hadPrev || !IsActive) return false;
 
         var vp = GraphicsDevice.Viewport;
-        var tuple = LauncherViewport.ToCanvas(mouse.X, mouse.Y, vp.Width, vp.Height);
+        var point = LauncherViewport.ToCanvas(mouse.X, mouse.Y, vp.Width, vp.Height);
         // A position outside the canvas gives no target.
-        var target = tuple.HasValue ? _hits.At(tuple.Value.Item1, tuple.Value.Item2) : (HitTarget?)null;
+        var target = point.HasValue ? _hits.At(point.Value.X, point.Value.Y) : null;
 
         if (mouse.X != prev.X || mouse.Y != prev.Y) Launcher!.Hover(target);
         int wheel = mouse.ScrollWheelValue - prev.ScrollWheelValue;
@@ -382,14 +382,14 @@ public sealed class Th01Game : Game
 
         // The D-pad and a stick push past half travel set the same direction, and both can apply
         // on one frame.
-        if (IsPressed(Keys.Up) || Said(Buttons.DPadUp) || pad.ThumbSticks.Left.Y > 0.5f) pressed |= LauncherKey.Up;
-        if (IsPressed(Keys.Down) || Said(Buttons.DPadDown) || pad.ThumbSticks.Left.Y < -0.5f) pressed |= LauncherKey.Down;
-        if (IsPressed(Keys.Left) || Said(Buttons.DPadLeft) || pad.ThumbSticks.Left.X < -0.5f) pressed |= LauncherKey.Left;
-        if (IsPressed(Keys.Right) || Said(Buttons.DPadRight) || pad.ThumbSticks.Left.X > 0.5f) pressed |= LauncherKey.Right;
-        if (IsPressed(Keys.Z, Keys.Enter) || Said(Buttons.A)) pressed |= LauncherKey.Select;
-        if (IsPressed(Keys.X, Keys.Escape) || Said(Buttons.B)) pressed |= LauncherKey.Back;
-        if (IsPressed(Keys.Q) || Said(Buttons.LeftShoulder)) pressed |= LauncherKey.TabPrev;
-        if (IsPressed(Keys.E) || Said(Buttons.RightShoulder)) pressed |= LauncherKey.TabNext;
+        if (IsPressed(Keys.Up) || IsPadPressed(Buttons.DPadUp) || pad.ThumbSticks.Left.Y > 0.5f) pressed |= LauncherKey.Up;
+        if (IsPressed(Keys.Down) || IsPadPressed(Buttons.DPadDown) || pad.ThumbSticks.Left.Y < -0.5f) pressed |= LauncherKey.Down;
+        if (IsPressed(Keys.Left) || IsPadPressed(Buttons.DPadLeft) || pad.ThumbSticks.Left.X < -0.5f) pressed |= LauncherKey.Left;
+        if (IsPressed(Keys.Right) || IsPadPressed(Buttons.DPadRight) || pad.ThumbSticks.Left.X > 0.5f) pressed |= LauncherKey.Right;
+        if (IsPressed(Keys.Z, Keys.Enter) || IsPadPressed(Buttons.A)) pressed |= LauncherKey.Select;
+        if (IsPressed(Keys.X, Keys.Escape) || IsPadPressed(Buttons.B)) pressed |= LauncherKey.Back;
+        if (IsPressed(Keys.Q) || IsPadPressed(Buttons.LeftShoulder)) pressed |= LauncherKey.TabPrev;
+        if (IsPressed(Keys.E) || IsPadPressed(Buttons.RightShoulder)) pressed |= LauncherKey.TabNext;
 
         _lprevKb = kb;
         _lprevPad = pad;
@@ -432,7 +432,7 @@ public sealed class Th01Game : Game
         }
 
         // Held state; the press edges come from _linput.Step.
-        bool Said(params Buttons[] b) => b.Any(pad.IsButtonDown);
+        bool IsPadPressed(params Buttons[] b) => b.Any(pad.IsButtonDown);
         bool IsPressed(params Keys[] keys) => keys.Any(kb.IsKeyDown);
     }
 
@@ -648,7 +648,7 @@ public sealed class Th01Game : Game
             var stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
             string path = Path.Combine(ScreenshotDirectory, $"reiiden-{stamp}.png");
             using (var file = File.Create(path))
-                _tex.SaveAsPng(file, 640, 400);
+                _tex.SaveAsPng(file, Framebuffer.Width, Framebuffer.Height);
             _status = "screenshot saved: " + path;
             Console.WriteLine(_status);
         }
@@ -668,7 +668,7 @@ public sealed class Th01Game : Game
         if (_flow != null && _status != "running") title += " - " + _status;
         if (_timestep.Paused) title += " [PAUSED]";
         if (_showDebug)
-            title += $" | {_tickRate.PerSecond} ticks/s (target {56.423:F2}) | {_tickRate.Total} ticks";
+            title += $" | {_tickRate.PerSecond} ticks/s (target {TickRate.Hz:F2}) | {_tickRate.Total} ticks";
         Window.Title = title;
     }
 
