@@ -132,7 +132,7 @@ public sealed class SessionFactory
     private void RegisterSheets(GameAssetArt art)
     {
         // Open the archive only when the data folder contains it.
-        const string pack = "東方靈異.伝";
+        const string pack = ExpectedFiles.ArchiveName;
         if (!_assets.Exists(pack)) return;
         // The lambdas capture this instance, so each sheet is decoded through it on first use,
         // after this method has returned.
@@ -254,7 +254,7 @@ public sealed class SessionFactory
     /// </summary>
     private IReadOnlyList<StageLayout> LoadStageDat(int scene)
     {
-        const string pack = "東方靈異.伝";
+        const string pack = ExpectedFiles.ArchiveName;
         var name = $"STAGE{scene}.DAT";
         byte[] body;
         // A loose file in the data folder takes precedence over the archive's entry.
