@@ -169,7 +169,6 @@ public sealed class Mima : Boss
         return true;
     }
 
-    // mima_square_init and mima_circumsquare.
     private void SquareInit(int flag)
     {
         SquareFlag = flag;
@@ -189,8 +188,7 @@ public sealed class Mima : Boss
         }
     }
 
-    // mima_circumsquare: which==0 flag bit0 and SquareAngle*1, which==1 flag bit1
-    // and (-SquareAngle)&255.
+    // Square 0 follows flag bit 0 and SquareAngle, square 1 flag bit 1 and (-SquareAngle) & 255.
     private void SquareSet()
     {
         _sqCenterX = CenterX;
@@ -206,7 +204,6 @@ public sealed class Mima : Boss
         }
     }
 
-    // mima_square_taoshi.
     private void SquareDeactivate()
     {
         // Refreshes the corners once more before clearing the flag, so they keep their final
@@ -215,7 +212,6 @@ public sealed class Mima : Boss
         SquareFlag = 0;
     }
 
-    // mima_rotate.
     private void TurnSquare(int delta)
     {
         SquareAngle = (SquareAngle + delta) & 255;
@@ -228,7 +224,6 @@ public sealed class Mima : Boss
         World.Pellets.AddSingle(x, y, angle, speed, PelletMotion.Regular, 0, 0, 0);
     }
 
-    // mima_pattern_0.
     private void PatternAimedThenStatic()
     {
         // The square grows from radius 32 by 8 on every 8th frame from frame 100, reaching 112 at
@@ -284,7 +279,6 @@ public sealed class Mima : Boss
         }
     }
 
-    // mima_pattern_1.
     private void PatternAimedMissiles()
     {
         // The radius reaches 80 at frame 148. The player's left edge is sampled once, at frame
@@ -335,7 +329,6 @@ public sealed class Mima : Boss
         }
     }
 
-    // mima_pattern_2.
     private void PatternTwoSquares()
     {
         // Flag 3 drives both squares. Once the radius reaches 112, each tick fires from all eight
@@ -385,7 +378,6 @@ public sealed class Mima : Boss
         }
     }
 
-    // mima_msp_switch.
     private void MeteorActivate()
     {
         // Acts only when the meteor changes from inactive to active. If it is already active,
@@ -407,7 +399,6 @@ public sealed class Mima : Boss
         _spreadInSpeed = TimePillarsDone;
     }
 
-    // mima_pattern_3.
     private void PatternHop()
     {
         // _hop 0 is the vanish step and 1–4 are the hops. After hop 4 it goes back to 255, flips
@@ -480,7 +471,6 @@ public sealed class Mima : Boss
     // A random x in the half-open range min <= x < min + width.
     private int RandX(int min, int width) => min + World.Rng.Next() % width;
 
-    // mima_pattern_4_1/4_2.
     private void PatternPillars()
     {
         // A pillar ticks only on frames whose value mod 8 equals its index, and only after its
@@ -583,7 +573,6 @@ public sealed class Mima : Boss
 
     public (int Time, int CenterX) Pillar(int i) => (_pTime[i], _pCenterX[i]);
 
-    // mima_pattern_6.
     private void PatternHalfcircleMissiles()
     {
         // The radius reaches 80 at frame 148. After frame 180 a volley fires every 16 frames, on
@@ -632,7 +621,6 @@ public sealed class Mima : Boss
         }
     }
 
-    // mima_pattern_7.
     private void PatternSlowSpray()
     {
         // The square and the pellet angle (starting at 128) both turn by -12 per tick until frame
@@ -679,7 +667,6 @@ public sealed class Mima : Boss
         }
     }
 
-    // mima_pattern_8.
     private void PatternAimedLasers()
     {
         // No pellets here; the square only turns and grows. From frame 181 to 299 one laser fires
