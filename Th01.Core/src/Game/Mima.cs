@@ -87,17 +87,16 @@ public sealed class Mima : Boss
         };
 
     /// <summary>
-    /// The player's centers are 16 pixels right of and below the left and top edges. The offset
-    /// reuses the value of TimePillarsDone.
+    /// The player's centers are 16 pixels right of and below the left and top edges.
     /// </summary>
-    private int PlayerCenterX => World.Player.Left + TimePillarsDone;
-    private static int PlayerCenterY => Player.Top + TimePillarsDone;
+    private int PlayerCenterX => World.Player.Left + 16;
+    private static int PlayerCenterY => Player.Top + 16;
 
     public override int DefeatTicks()
     {
         // Example: orb Top 280 gives travel 296. Then max(297, 104) / 2 = 148, plus 75 fade ticks,
         // is 223.
-        int travel = World.Orb.Top + TimePillarsDone;
+        int travel = World.Orb.Top + 16;
         return System.Math.Max(travel + 1, 400 - travel) / 2 + DefeatFadeTicks;
     }
 
@@ -236,7 +235,7 @@ public sealed class Mima : Boss
         if (PhaseFrame == KeyframeCircles)
         {
             SquareInit(1);
-            _speed = ByRank(64, 72, SealRadius, 88);
+            _speed = ByRank(64, 72, 80, 88);
             World.Sound.PlaySe(8);
         }
         if (PhaseFrame % 8 == 0)
@@ -245,7 +244,7 @@ public sealed class Mima : Boss
             // the previous square. The second SquareSet refreshes the corners afterwards.
             SquareSet();
             // Turns by +12 until frame 260, then by -12.
-            TurnSquare(PhaseFrame < 260 ? HpTotal : -12);
+            TurnSquare(PhaseFrame < 260 ? 12 : -12);
             if (SquareRadius < SealCircumsquareRadius)
             {
                 SquareRadius += SquareRadiusStep;
@@ -283,7 +282,7 @@ public sealed class Mima : Boss
     {
         // The radius reaches 80 at frame 148. The player's left edge is sampled once, at frame
         // 224. After frame 240, every 8th frame all four corners launch missiles with one shared
-        // velocity toward that stored spot. The pattern ends after frame 320 (2 * 128 + 4 * 16).
+        // velocity toward that stored spot. The pattern ends after frame 320.
         if (PhaseFrame < KeyframeCircles)
         {
             return;
@@ -291,7 +290,7 @@ public sealed class Mima : Boss
         if (PhaseFrame == KeyframeCircles)
         {
             SquareInit(1);
-            _speed = ByRank(96, 104, SealCircumsquareRadius, 118);
+            _speed = ByRank(96, 104, 112, 118);
             World.Sound.PlaySe(8);
         }
         if (PhaseFrame % 8 == 0)
@@ -310,7 +309,7 @@ public sealed class Mima : Boss
             {
                 int angle = AngleMath.Iatan2(
                     PlayerCenterY - _sqCenterY,
-                    _targetLeft + TimePillarsDone - TimePillarsDone / 2 - _sqCenterX);
+                    _targetLeft + 16 - 8 - _sqCenterX);
                 int velocityX = AngleMath.PolarX(0, _speed, angle);
                 int velocityY = AngleMath.PolarY(0, _speed, angle);
                 for (int i = 0; i < 4; i++)
@@ -322,7 +321,7 @@ public sealed class Mima : Boss
             }
             SquareSet();
         }
-        if (PhaseFrame > 2 * TimeCircles + 4 * TimePillarsDone)
+        if (PhaseFrame > 320)
         {
             SquareDeactivate();
             PhaseFrame = 0;
@@ -344,7 +343,7 @@ public sealed class Mima : Boss
         if (PhaseFrame == KeyframeCircles)
         {
             SquareInit(3);
-            _speed = ByRank(64, 72, SealRadius, 88);
+            _speed = ByRank(64, 72, 80, 88);
             World.Sound.PlaySe(8);
         }
         if (PhaseFrame % 8 == 0)
@@ -370,7 +369,7 @@ public sealed class Mima : Boss
             SquareSet();
             World.Pellets.SpawnWithCloud = false;
         }
-        if (PhaseFrame > BaseCenterX)
+        if (PhaseFrame > 320)
         {
             SquareDeactivate();
             PhaseFrame = 0;
@@ -396,7 +395,7 @@ public sealed class Mima : Boss
         _hop = 255;
         _spreadInInterval = 4;
         _direction = World.Rng.Next() % 2;
-        _spreadInSpeed = TimePillarsDone;
+        _spreadInSpeed = 16;
     }
 
     private void PatternHop()
@@ -433,7 +432,7 @@ public sealed class Mima : Boss
                 Top = 96;
             }
             // The orb hitbox stays off for the first 11 frames of each hop.
-            HitboxOrbInactive = PhaseFrame < HpTotal;
+            HitboxOrbInactive = PhaseFrame < 12;
             SpreadIn(Left, Top);
         }
         if (PhaseFrame != 0)
@@ -445,7 +444,7 @@ public sealed class Mima : Boss
             _speed = ByRank(30, 35, 40, 45);
             // A ring of count pellets spaced 256 / count apart. For example, 12 pellets on lunatic
             // gives a step of 21.
-            int count = ByRank(5, 8, 10, HpTotal);
+            int count = ByRank(5, 8, 10, 12);
             int angle = 0;
             for (int i = 0; i < count; i++)
             {
@@ -496,14 +495,14 @@ public sealed class Mima : Boss
             }
             // Center ranges are 16..63 for pillar 0, 577..624 for pillar 1, and middle bands for
             // the rest, for example 128..287 for pillar 4.
-            _pCenterX[0] = RandX(TimePillarsDone, PillarW + 16);
-            _pCenterX[1] = 608 - RandX(0, PillarW + 16) + TimePillarsDone;
-            _pCenterX[2] = RandX(BaseTop - 56, H + 64);
-            _pCenterX[3] = RandX(BaseLeft + 80, H + 64);
-            _pCenterX[4] = RandX(TimeCircles, H);
-            _pCenterX[5] = RandX(BaseLeft + 80, H);
-            _pCenterX[6] = RandX(BaseTop - 56, H + 64);
-            _pCenterX[7] = RandX(BaseLeft + 80, H + 64);
+            _pCenterX[0] = RandX(16, PillarW + 16);
+            _pCenterX[1] = 608 - RandX(0, PillarW + 16) + 16;
+            _pCenterX[2] = RandX(64, 224);
+            _pCenterX[3] = RandX(336, 224);
+            _pCenterX[4] = RandX(128, 160);
+            _pCenterX[5] = RandX(336, 160);
+            _pCenterX[6] = RandX(64, 224);
+            _pCenterX[7] = RandX(336, 224);
             World.Sound.PlaySe(8);
         }
         for (int i = 0; i < PillarCount; i++)
@@ -553,9 +552,9 @@ public sealed class Mima : Boss
             }
             else if (_pTime[i] != PixelNone)
             {
-                // Each pillar ends with one aimed spread from the boss at speed 36 (128 - 96 + 4).
+                // Each pillar ends with one aimed spread from the boss at speed 36.
                 World.Pellets.AddGroup(
-                    CenterX, CenterY, PelletGroup.ThreeSpreadWideAimed, TimeCircles - 3 * PillarW + 4);
+                    CenterX, CenterY, PelletGroup.ThreeSpreadWideAimed, 36);
                 _pTime[i] = PixelNone;
             }
         }
@@ -597,7 +596,7 @@ public sealed class Mima : Boss
             {
                 SquareRadius += SquareRadiusStep;
             }
-            else if (PhaseFrame > 180 && PhaseFrame % TimePillarsDone == 8)
+            else if (PhaseFrame > 180 && PhaseFrame % 16 == 8)
             {
                 // Integer division turns speeds 40–55 into 4 or 5, which are then shifted into
                 // 1/16-pixel units.
@@ -632,7 +631,7 @@ public sealed class Mima : Boss
         if (PhaseFrame == KeyframeCircles)
         {
             SquareInit(1);
-            _pelletAngle = TimeCircles;
+            _pelletAngle = 128;
             _speed = ByRank(32, 40, 48, 56);
             World.Sound.PlaySe(8);
         }
@@ -640,8 +639,8 @@ public sealed class Mima : Boss
         {
             SquareSet();
             SquareAngle = PhaseFrame > 270
-                ? (SquareAngle + HpTotal) & 255
-                : (SquareAngle - HpTotal) & 255;
+                ? (SquareAngle + 12) & 255
+                : (SquareAngle - 12) & 255;
             if (SquareRadius < SealRadius)
             {
                 SquareRadius += SquareRadiusStep;
@@ -649,8 +648,8 @@ public sealed class Mima : Boss
             else if (PhaseFrame > 180)
             {
                 _pelletAngle = (PhaseFrame > 270
-                    ? _pelletAngle + HpTotal
-                    : _pelletAngle - HpTotal) & 255;
+                    ? _pelletAngle + 12
+                    : _pelletAngle - 12) & 255;
                 for (int i = 0; i < 4; i++)
                 {
                     World.Pellets.AddSingle(
@@ -702,7 +701,7 @@ public sealed class Mima : Boss
             World.Lasers[which].Spawn(
                 _corners[0, which].X, _corners[0, which].Y,
                 PlayerCenterX - 2, Player.Top + 32,
-                _speed, 7, DelayPerCircle, 4);
+                _speed, 7, 20, 4);
         }
         if (PhaseFrame > 300)
         {
@@ -732,12 +731,11 @@ public sealed class Mima : Boss
 
     private void HitUpdate()
     {
-        const int hb = 8;
-        bool prev = OrbPrevInside(hb, 88, hb, BaseTop);
+        bool prev = OrbPrevInside(8, 88, 8, 120);
         // The hitbox is 96 × 48, starting 16 pixels right of and 48 pixels below the boss's
         // top-left corner.
         HitCommon(prev, HitScore,
-            Left + TimePillarsDone, Top + 48, 96, 48);
+            Left + 16, Top + 48, 96, 48);
     }
 
     public override void Update()
