@@ -181,8 +181,7 @@ public sealed class Konngara : Boss
     private const int Dist5To4X = -234;
     private const int Dist5To4Y = -34;
     /// <summary>
-    /// Step45To6 walks the spawner by minus this from the slash-5 corner to (410, 70). The Y value
-    /// 128 also serves as a mirror angle: 128 - a reflects a about 64.
+    /// Step45To6 walks the spawner by minus this from the slash-5 corner to (410, 70).
     /// </summary>
     private const int Dist5To6X = -212;
     private const int Dist5To6Y = 128;
@@ -216,7 +215,7 @@ public sealed class Konngara : Boss
     /// <summary>The Left marker of an empty snake slot.</summary>
     private const int PixelNoneNeg = 999;
 
-    /// <summary>Snake lock height and several pattern end frames.</summary>
+    /// <summary>Snake lock height.</summary>
     private const int SnakeHomingThreshold = 300;
 
     /// <summary>
@@ -615,8 +614,8 @@ public sealed class Konngara : Boss
     {
         PhaseFrame++;
         InvincibilityFrame++;
-        // Left below x 198, right above 396 (HpTotal + 378), center between.
-        FaceDirectionSet(PlayerLeft < 198 ? FdLeft : PlayerLeft > HpTotal + 378 ? FdRight : FdCenter);
+        // Left below x 198, right above 396, center between.
+        FaceDirectionSet(PlayerLeft < 198 ? FdLeft : PlayerLeft > 396 ? FdRight : FdCenter);
     }
 
     private void Choose(int frameMin, int countOnFirstTry, int countOnSecondTry)
@@ -672,7 +671,7 @@ public sealed class Konngara : Boss
         HitUpdate();
 
         // A sign phase lasts at least 121 frames and also waits out invincibility.
-        if (!Invincible && PhaseFrame > HpTotal + 102) Next(nextPhase);
+        if (!Invincible && PhaseFrame > 120) Next(nextPhase);
     }
 
     public override void Update()
@@ -702,7 +701,7 @@ public sealed class Konngara : Boss
                     case 0: PatternDiamondCross(); break;
                     case 1: PatternSymmetricalFromCup(); break;
                     case 2: PatternTwoSnakes(); break;
-                    case ChooseNew: Choose(HpTotal + 102, 3, 3); break;
+                    case ChooseNew: Choose(120, 3, 3); break;
                 }
 
                 // Must run after the pattern. A pattern that ends this tick then sets ChooseNew
@@ -727,7 +726,7 @@ public sealed class Konngara : Boss
                     case 1: PatternAimedSpray(); break;
                     case 2: PatternFourSnakes(); break;
                     case 3: PatternRainFromEdges(); break;
-                    case ChooseNew: Choose(HpTotal + 102, 4, 4); break;
+                    case ChooseNew: Choose(120, 4, 4); break;
                 }
 
                 AfterPattern();
@@ -748,7 +747,7 @@ public sealed class Konngara : Boss
                     case 0: PatternSlashRain(); break;
                     case 1: PatternLasersAndThreeSpread(); break;
                     case 2: PatternSlashTriangular(); break;
-                    case ChooseNew: Choose(HpTotal + 102, 3, 2); break;
+                    case ChooseNew: Choose(120, 3, 2); break;
                 }
 
                 AfterPattern();
@@ -1000,15 +999,15 @@ public sealed class Konngara : Boss
             CupFire(_cupAngle);
             // Frames 140..219 open the mirrored pair by 5 per volley; frames 220..299 close it by
             // 12 per volley.
-            CupFire(Dist5To6Y - _cupAngle);
+            CupFire(128 - _cupAngle);
         }
-        else if (PhaseFrame < SnakeHomingThreshold && PhaseFrame % 8 == 0)
+        else if (PhaseFrame < 300 && PhaseFrame % 8 == 0)
         {
             _cupAngle = (_cupAngle - 12) & 0xFF;
             CupFire(_cupAngle);
-            CupFire(Dist5To6Y - _cupAngle);
+            CupFire(128 - _cupAngle);
         }
-        else if (PhaseFrame >= SnakeHomingThreshold)
+        else if (PhaseFrame >= 300)
         {
             // Ends at frame 300.
             PhaseFrame = 0;
@@ -1030,9 +1029,9 @@ public sealed class Konngara : Boss
             TwoSnakes.Left[1][0] = PixelNoneNeg;
             world.Sound.PlaySe(12);
         }
-        else if (PhaseFrame < HpTotal + 482)
+        else if (PhaseFrame < 500)
         {
-            // Runs until frame 500 (HpTotal + 482). The second snake joins at frame 150.
+            // Runs until frame 500. The second snake joins at frame 150.
             SnakesUpdate(TwoSnakes);
             if (PhaseFrame == Slash45)
             {
@@ -1064,9 +1063,8 @@ public sealed class Konngara : Boss
                     break;
             }
 
-            // Fires 10 mirrored pairs (HpTotal - 8), with dir stepping 12. Speeds cycle 40, 56,
-            // 40, 72.
-            for (var i = 0; i < HpTotal - 8; i++)
+            // Fires 10 mirrored pairs, with dir stepping 12. Speeds cycle 40, 56, 40, 72.
+            for (var i = 0; i < 10; i++)
             {
                 var speed = Sp(2.5f);
                 speed += i % 4 switch
@@ -1077,7 +1075,7 @@ public sealed class Konngara : Boss
                     _ => Sp(2f),
                 };
 
-                var aimAngle = Dist5To6Y - dir;
+                var aimAngle = 128 - dir;
                 world.Pellets.AddSingle(left, top, aimAngle, speed, PelletMotion.Regular);
                 aimAngle = dir;
                 world.Pellets.AddSingle(left, top, aimAngle, speed, PelletMotion.Regular);
@@ -1101,10 +1099,10 @@ public sealed class Konngara : Boss
 
         if (PhaseFrame == Slash2)
         {
-            // The row heads up-left from the left sleeve at 16 per frame (HpTotal - 2).
+            // The row heads up-left from the left sleeve at 16 per frame.
             var ang = AngleMath.Iatan2(-136, -226);
-            _rowVelX = AngleMath.PolarX(0, HpTotal - 2, ang);
-            _rowVelY = AngleMath.PolarY(0, HpTotal - 2, ang);
+            _rowVelX = AngleMath.PolarX(0, 16, ang);
+            _rowVelY = AngleMath.PolarY(0, 16, ang);
             RowLeft = LeftSleeveLeft;
             RowTop = LeftSleeveTop;
             _rowSpeed = Sp(3f);
@@ -1196,8 +1194,8 @@ public sealed class Konngara : Boss
             World.Pellets.AddSingle(CupCenterX, CupTop, ang, Sp(3f), PelletMotion.Regular);
         }
 
-        // Ends at frame 700 (HpTotal + 682).
-        if (PhaseFrame >= HpTotal + 682) PhaseFrame = 0;
+        // Ends at frame 700.
+        if (PhaseFrame >= 700) PhaseFrame = 0;
     }
 
     private void PatternFourSnakes()
@@ -1227,8 +1225,7 @@ public sealed class Konngara : Boss
                 world.Sound.PlaySe(12);
             }
 
-            // LeftSleeveTop serves as frame 200 here.
-            if (PhaseFrame == LeftSleeveTop)
+            if (PhaseFrame == 200)
             {
                 SnakeSpawn(FourSnakes, 2, LeftSleeveLeft, LeftSleeveTop);
                 world.Sound.PlaySe(12);
@@ -1471,8 +1468,8 @@ public sealed class Konngara : Boss
     private void SlashFireTwo()
     {
         World.Pellets.AddSingle(_spawnerLeft, _spawnerTop, 32, _speed, PelletMotion.Regular);
-        // HitboxOrbW serves as angle 96 here, mirroring 32 about 64.
-        World.Pellets.AddSingle(_spawnerLeft, _spawnerTop, HitboxOrbW, _speed, PelletMotion.Regular);
+        // Angle 96 mirrors 32 about 64.
+        World.Pellets.AddSingle(_spawnerLeft, _spawnerTop, 96, _speed, PelletMotion.Regular);
     }
 
     private void SlashFireAimed() =>
@@ -1594,7 +1591,7 @@ public sealed class Konngara : Boss
             var i = 0;
             var theta = 0;
             // 10 pellets per fan, at angles 0, 244, … down to 148.
-            while (i < HpTotal - 8)
+            while (i < 10)
             {
                 RainFire(LeftSleeveLeft, LeftSleeveTop, theta, Sp(2f));
                 i++;
@@ -1607,7 +1604,7 @@ public sealed class Konngara : Boss
         {
             var i = 0;
             var theta = 0;
-            while (i < HpTotal - 8)
+            while (i < 10)
             {
                 // Alternates every 10 frames between gravity fans and this motion. Ends at frame
                 // 300.
@@ -1620,7 +1617,7 @@ public sealed class Konngara : Boss
             world.Sound.PlaySe(7);
         }
 
-        if (PhaseFrame >= SnakeHomingThreshold) PhaseFrame = 0;
+        if (PhaseFrame >= 300) PhaseFrame = 0;
     }
 
     #endregion
