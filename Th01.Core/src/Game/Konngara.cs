@@ -200,7 +200,7 @@ public sealed class Konngara : Boss
     /// <summary>Frames from slash 2 to slash 4.</summary>
     private const int FramesFrom2To4 = 40;
 
-    /// <summary>Frames from slash 4 to slash 4.5 (negative).</summary>
+    /// <summary>Frames from slash 5 to slash 4.5 (negative).</summary>
     private const int FramesFrom5To45 = -10;
 
     /// <summary>Frames from slash 4.5 to slash 6.</summary>
@@ -499,9 +499,7 @@ public sealed class Konngara : Boss
 
     /// <summary>
     /// Each branch subtracts the previous segment's length, so scroll counts from 1 inside its
-    /// segment. The literals 5, 40, 34, 13, 32, 30 and 58 equal GrzLoadTicks, WaitTicks,
-    /// ShakeBelowTicks, PanTicks, ShakeTicks, WaitSealTicks and SealDrawTicks, and must change
-    /// together with them.
+    /// segment.
     /// </summary>
     public EntranceView ViewAt(int tick)
     {
@@ -519,47 +517,47 @@ public sealed class Konngara : Boss
         }
 
         scroll -= ScrollTicks;
-        if (scroll <= 5)
+        if (scroll <= GrzLoadTicks)
         {
             return new(0, 400, paletteSteps, -1, false);
         }
 
-        scroll -= 5;
-        if (scroll <= 40)
+        scroll -= GrzLoadTicks;
+        if (scroll <= WaitTicks)
         {
             return new(0, 400, paletteSteps, -1, false);
         }
 
-        scroll -= 40;
-        if (scroll <= 34)
+        scroll -= WaitTicks;
+        if (scroll <= ShakeBelowTicks)
         {
             // Alternates the scroll line between 416 and 384 each tick.
             return new(416 - ((scroll - 1) % 2 * 32), 400, paletteSteps, -1, false);
         }
 
-        scroll -= 34;
-        if (scroll <= 13)
+        scroll -= ShakeBelowTicks;
+        if (scroll <= PanTicks)
         {
             // Pans 32 lines per tick, from 400 at the first tick to 16 at the thirteenth.
             var pan = 400 - (32 * (scroll - 1));
             return new(pan, pan, 15, -1, false);
         }
 
-        scroll -= 13;
-        if (scroll <= 32)
+        scroll -= PanTicks;
+        if (scroll <= ShakeTicks)
         {
             // Alternates between 416 and 400 while the pan line holds at 16.
             return new(416 - ((scroll - 1) % 2 * 16), 16, 15, -1, true);
         }
 
-        scroll -= 32;
-        if (scroll <= 30)
+        scroll -= ShakeTicks;
+        if (scroll <= WaitSealTicks)
         {
             return new(0, 16, 15, -1, true);
         }
 
-        scroll -= 30;
-        if (scroll <= 58)
+        scroll -= WaitSealTicks;
+        if (scroll <= SealDrawTicks)
         {
             var revealed = 0;
             foreach (var t in SealAppearTicks)
@@ -571,7 +569,7 @@ public sealed class Konngara : Boss
             return new(0, 16, 15, revealed > 0 ? 0 : -1, true, revealed);
         }
 
-        scroll -= 58;
+        scroll -= SealDrawTicks;
         // The fade reaches SealSteps only at the last tick. Scroll 10 gives 160 / 147 = 1, and
         // scroll 147 gives 16.
         return new(0, 16, 15,
@@ -661,7 +659,7 @@ public sealed class Konngara : Boss
         // FrameCommon has already raised PhaseFrame, so zero here means a pattern ended on this
         // tick.
         if (PhaseFrame != 0) return;
-        FaceExpressionSet(0);
+        FaceExpressionSet(FeNeutral);
         PatternCur = ChooseNew;
     }
 
@@ -873,7 +871,7 @@ public sealed class Konngara : Boss
 
         if (PhaseFrame == Slash2)
         {
-            var rankSpeed = ByRank(22, 24, 27, 28);
+            var group = ByRank(22, 24, 27, 28);
             // Points from (316, 236) toward the left edge at the player's height. The second angle
             // points at (0, 64).
             var ang = AngleMath.Iatan2(PlayerCenterY - 236, -316);
@@ -890,7 +888,7 @@ public sealed class Konngara : Boss
 
             DiamondsActive = true;
             // The rank value is cast straight to a PelletGroup.
-            world.Pellets.AddGroup(CupCenterX, CupTop, (PelletGroup)rankSpeed, Sp(3f));
+            world.Pellets.AddGroup(CupCenterX, CupTop, (PelletGroup)group, Sp(3f));
             _interval = ByRank(18, 16, 14, 12);
             world.Sound.PlaySe(12);
         }
