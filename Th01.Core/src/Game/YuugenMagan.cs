@@ -59,7 +59,7 @@ public sealed class YuugenMagan : Boss
     public YuugenMagan(GameWorld w) : base(w)
     {
         Hp = HpTotal;
-        _patternInterval = ByRank(350, LateralLaserDone, 200, 130);
+        _patternInterval = ByRank(350, 300, 200, 130);
         West.Left = 64; West.Top = 128; East.Left = 512; East.Top = 128;
         SouthWest.Left = 192; SouthWest.Top = 176; SouthEast.Left = 384; SouthEast.Top = 176;
         North.Left = 288; North.Top = 64;
@@ -77,7 +77,7 @@ public sealed class YuugenMagan : Boss
     /// Longest distance from the orb's center row (Top + 16) to row 0 or row 400, in
     /// DefeatLineDistance steps, plus 15 white-in intervals.
     /// </summary>
-    public override int DefeatTicks() => Math.Max(World.Orb.Top + 16 + 1, 400 - (World.Orb.Top + 16)) / DefeatLineDistance + HpPhase1End * DefeatWhiteinInterval;
+    public override int DefeatTicks() => Math.Max(World.Orb.Top + 16 + 1, 400 - (World.Orb.Top + 16)) / DefeatLineDistance + 15 * DefeatWhiteinInterval;
 
     public IReadOnlyList<Eye> Eyes => _byFlag;
     public int EyesOpen => _eyesOpen;
@@ -91,10 +91,7 @@ public sealed class YuugenMagan : Boss
         Rank.Easy => easy, Rank.Normal => normal, Rank.Hard => hard, Rank.Lunatic => lunatic, _ => normal,
     };
 
-    /// <summary>
-    /// The 32 of EfReset works as a pixel offset: Player.Top + 32.
-    /// </summary>
-    private int PlayerBottom => Player.Top + EfReset;
+    private int PlayerBottom => Player.Top + 32;
     private int PlayerCenterY => Player.Top + 16;
 
     private IEnumerable<Eye> Flagged(int flags)
@@ -108,10 +105,10 @@ public sealed class YuugenMagan : Boss
     private void Track(Eye e)
     {
         int px = World.Player.Left;
-        // The 32 of EfReset works as a pixel margin here. Within 32 px of the eye center the eye
-        // looks down (3); further out it looks left (4) or right (5).
-        if (e.CenterX - px > EfReset) e.Image = 4;
-        else if (px - e.CenterX > EfReset) e.Image = 5;
+        // Within 32 px of the eye center the eye looks down (3); further out it looks left (4) or
+        // right (5).
+        if (e.CenterX - px > 32) e.Image = 4;
+        else if (px - e.CenterX > 32) e.Image = 5;
         else e.Image = 3;
     }
     private void TrackFlagged(int flags) { foreach (var e in Flagged(flags)) Track(e); }
@@ -158,7 +155,7 @@ public sealed class YuugenMagan : Boss
         var w = World;
         // Only the line's end point is tested. It must lie strictly inside the player's 32-px span
         // and below the player's center row, and invincibility drops the hit.
-        if (right > w.Player.Left && right < w.Player.Left + EfReset && bottom > PlayerCenterY &&
+        if (right > w.Player.Left && right < w.Player.Left + 32 && bottom > PlayerCenterY &&
             !w.PlayerInvincible)
             w.PlayerIsHit = true;
     }
@@ -223,13 +220,13 @@ public sealed class YuugenMagan : Boss
         // pair, and from 201 to the phase end for North. Lines() draws the same windows.
         if (PhaseFrame > LateralOpen)
         {
-            if (PhaseFrame < LateralLaserDone && (Hit(West, EfReset) || Hit(East, EfReset)))
+            if (PhaseFrame < LateralLaserDone && (Hit(West, 32) || Hit(East, 32)))
                 World.PlayerIsHit = true;
             if (PhaseFrame > SouthOpen)
             {
-                if (PhaseFrame < SouthLaserDone && (Hit(SouthWest, EfReset) || Hit(SouthEast, EfReset)))
+                if (PhaseFrame < SouthLaserDone && (Hit(SouthWest, 32) || Hit(SouthEast, 32)))
                     World.PlayerIsHit = true;
-                if (PhaseFrame > NorthOpen && Hit(North, EfReset))
+                if (PhaseFrame > NorthOpen && Hit(North, 32))
                     World.PlayerIsHit = true;
             }
         }
@@ -281,7 +278,7 @@ public sealed class YuugenMagan : Boss
                 {
                     Phase = 1; Invincible = false; PhaseFrame = 0;
                     West.Image = CLeft; East.Image = CDown;
-                    _patternInterval = ByRank(350, LateralLaserDone, 200, 130);
+                    _patternInterval = ByRank(350, 300, 200, 130);
                 }
                 break;
         }
@@ -302,7 +299,7 @@ public sealed class YuugenMagan : Boss
             110 => (PelletGroup.SixteenSpreadEveryOtherMedium, 68),
             80 => (PelletGroup.FiveSpreadWideAimed, 50),
             60 => (PelletGroup.FiveSpreadWideAimed, 44),
-            40 => (PelletGroup.FiveSpreadWideAimed, EfReset),
+            40 => (PelletGroup.FiveSpreadWideAimed, 32),
             25 => (PelletGroup.FiveSpreadWideAimed, 28),
             10 => (PelletGroup.FiveSpreadWideAimed, 24),
             _ => null,
@@ -318,9 +315,9 @@ public sealed class YuugenMagan : Boss
     {
         void One(Eye e, int angle)
         {
-            int dx = AngleMath.PolarX(0, MissileInterval, angle), dy = AngleMath.PolarY(0, MissileInterval, angle);
+            int dx = AngleMath.PolarX(0, 8, angle), dy = AngleMath.PolarY(0, 8, angle);
             // Shifted left by 4, so the velocity is 16 times the length-8 polar step.
-            World.Missiles.Add(e.Left + MissileOffsetLeft, e.Top + MissileOffsetTop, dx << LaserInterval, dy << LaserInterval);
+            World.Missiles.Add(e.Left + MissileOffsetLeft, e.Top + MissileOffsetTop, dx << 4, dy << 4);
         }
         One(SouthWest, _angleSw); One(SouthEast, _angleSe);
     }
@@ -344,7 +341,7 @@ public sealed class YuugenMagan : Boss
                 // Parsed as (Next() % vmax) * 4 + 1, so a volley starts in stage 1 of variant 0, 1
                 // or 2, which is subphase 1, 5 or 9. Each variant then steps +1 through its stages
                 // 2 and 3 and returns to 0.
-                _subphase = World.Rng.Next() % vmax * 4 + EfWest;
+                _subphase = World.Rng.Next() % vmax * 4 + 1;
                 _targetLeft = World.Player.Left - 8;
                 _angleSw = MissileAngle(SouthWest, _targetLeft);
                 _angleSe = MissileAngle(SouthEast, _targetLeft);
@@ -525,7 +522,7 @@ public sealed class YuugenMagan : Boss
         {
             if (_subphase == 0) { _subphase = 1; _targetLeft = World.Player.Left; }
             PentagramBetweenEyes();
-            if (PhaseFrame == NorthOpening) { _subphase = 2; _distance = 0; }
+            if (PhaseFrame == 140) { _subphase = 2; _distance = 0; }
         }
         if (_subphase == 2 && PhaseFrame % LaserInterval == 1)
         {
@@ -547,7 +544,7 @@ public sealed class YuugenMagan : Boss
         // Both the defeat and the move to the next phase wait for Invincible to clear.
         if ((Hp <= 0 || _subphase == 3) && !Invincible)
         {
-            Next(HpPhase3End);
+            Next(12);
             _subphase = 0; _eyesOpen = 1;
             PentCenterY = PentY[0] + PentagramRadiusFinal; PentCenterX = PentX[0]; PentRadius = PentagramRadiusFinal;
             PentCorners(0); PentY[1] = PentY[4];
@@ -577,7 +574,7 @@ public sealed class YuugenMagan : Boss
 
     private bool PentSlam(int homingThresholdFromBottom)
     {
-        if (PhaseFrame % LaserInterval == 0)
+        if (PhaseFrame % PentagramInterval == 0)
         {
             // Homes on the player only while the center is above row 400 minus the threshold,
             // which is 300 for the first slam and 260 for the second. Below that it keeps its last
@@ -626,7 +623,7 @@ public sealed class YuugenMagan : Boss
             {
                 // Each corner fires outward along the line from the pentagram center.
                 int a = AngleMath.Iatan2(PentY[i] - PentCenterY, PentX[i] - PentCenterX);
-                World.Pellets.AddSingle(PentX[i], PentY[i], a, EyeH);
+                World.Pellets.AddSingle(PentX[i], PentY[i], a, 48);
             }
         }
 
@@ -638,7 +635,7 @@ public sealed class YuugenMagan : Boss
 
         if (PentPhase is 1 or 3 or 5)
         {
-            if (PhaseFrame % LaserInterval == 0) { PentSpin(true); PentRegularUpdate(PentAngle); }
+            if (PhaseFrame % PentagramInterval == 0) { PentSpin(true); PentRegularUpdate(PentAngle); }
             if (PhaseFrame >= 200) { PentPhase++; PhaseFrame = 0; }
         }
         // This is not chained to the block above. When phase 1, 3 or 5 has just advanced, the new
@@ -646,7 +643,7 @@ public sealed class YuugenMagan : Boss
         // change the motion and the replay hash.
         if (PentPhase is 2 or 4)
         {
-            if (PhaseFrame % LaserInterval == 0) { PentSpin(false); PentRegularUpdate(PentAngle); }
+            if (PhaseFrame % PentagramInterval == 0) { PentSpin(false); PentRegularUpdate(PentAngle); }
             if (PhaseFrame >= 200) { PentPhase++; PhaseFrame = 0; PentAim(); }
         }
         else if (PentPhase == 6)
@@ -656,7 +653,7 @@ public sealed class YuugenMagan : Boss
         else if (PentPhase == 8)
         {
             // Radius grows by 1 per tick, so 50 over the 200 frames.
-            if (PhaseFrame % LaserInterval == 0) { PentRadius++; PentSpin(true); PentRegularUpdate(PentAngle); }
+            if (PhaseFrame % PentagramInterval == 0) { PentRadius++; PentSpin(true); PentRegularUpdate(PentAngle); }
             if (PhaseFrame >= 200) { PentPhase = 9; PhaseFrame = 0; PentAim(); }
         }
         // This also runs in the frame the grow step sets 9, so the slam's first tick comes at
@@ -790,7 +787,7 @@ public sealed class YuugenMagan : Boss
         /// Center is 32 px right and 24 px down from the corner, half of EyeW and EyeH. Iris top is
         /// center + 4, iris center is + 8, and pupil bottom is + 12.
         /// </summary>
-        public int CenterX => Left + EfReset;
+        public int CenterX => Left + 32;
         public int CenterY => Top + 24;
         public int OffcenterX => CenterX - 4;
         public int IrisTop => CenterY + 4;
