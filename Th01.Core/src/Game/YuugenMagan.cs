@@ -107,9 +107,9 @@ public sealed class YuugenMagan : Boss
         int px = World.Player.Left;
         // Within 32 px of the eye center the eye looks down (3); further out it looks left (4) or
         // right (5).
-        if (e.CenterX - px > 32) e.Image = 4;
-        else if (px - e.CenterX > 32) e.Image = 5;
-        else e.Image = 3;
+        if (e.CenterX - px > 32) e.Image = CLeft;
+        else if (px - e.CenterX > 32) e.Image = CRight;
+        else e.Image = CDown;
     }
     private void TrackFlagged(int flags) { foreach (var e in Flagged(flags)) Track(e); }
 
@@ -130,9 +130,9 @@ public sealed class YuugenMagan : Boss
         // Eye swap schedule. At 20 the closing set half-opens and the opening set shows closed
         // with its hitbox on. At 40 the images swap and the closing hitboxes go off. At 60 the
         // closing set hides and the opening set looks ahead. Callers leave their phase at 70.
-        if (frame == 20) { SetImage(close, 2); SetImage(open, 1); Activate(open); }
-        else if (frame == 40) { SetImage(close, 1); SetImage(open, 2); Deactivate(close); }
-        else if (frame == EyeOpeningFrames) { SetImage(close, 0); SetImage(open, 6); }
+        if (frame == 20) { SetImage(close, CHalfOpen); SetImage(open, CClosed); Activate(open); }
+        else if (frame == 40) { SetImage(close, CClosed); SetImage(open, CHalfOpen); Deactivate(close); }
+        else if (frame == EyeOpeningFrames) { SetImage(close, CHidden); SetImage(open, CAhead); }
     }
 
     /// <summary>
@@ -141,7 +141,7 @@ public sealed class YuugenMagan : Boss
     /// below it.
     /// </summary>
     private bool EyeHit(Eye e) =>
-        !e.HitboxInactive && e.Image != 0 &&
+        !e.HitboxInactive && e.Image != CHidden &&
         e.Left - 12 <= World.Orb.PrevLeft && e.Left + 44 >= World.Orb.PrevLeft &&
         e.Top - 12 <= World.Orb.PrevTop && !(e.Top + 24 < World.Orb.PrevTop);
 
@@ -238,12 +238,12 @@ public sealed class YuugenMagan : Boss
     private void Phase0OpenEyes(int frame)
     {
         void Open(Eye e, int first) =>
-            e.Image = frame - first < 20 ? 1 : frame - first < 40 ? 2 : frame - first < 60 ? 6 : 3;
+            e.Image = frame - first < 20 ? CClosed : frame - first < 40 ? CHalfOpen : frame - first < 60 ? CAhead : CDown;
         // Each call advances every eye whose window holds the frame. At 160 the lateral eyes reach
         // image 3 while the south pair shows 6 and North shows 2.
-        if (frame >= LateralOpening && frame <= LateralOpen)        { Open(West, 100); Open(East, 100); }
-        if (frame >= SouthOpening && frame <= SouthOpen)  { Open(SouthWest, 120); Open(SouthEast, 120); }
-        if (frame >= NorthOpening && frame <= NorthOpen)                 { Open(North, 140); }
+        if (frame >= LateralOpening && frame <= LateralOpen)        { Open(West, LateralOpening); Open(East, LateralOpening); }
+        if (frame >= SouthOpening && frame <= SouthOpen)  { Open(SouthWest, SouthOpening); Open(SouthEast, SouthOpening); }
+        if (frame >= NorthOpening && frame <= NorthOpen)                 { Open(North, NorthOpening); }
     }
     private void Phase0CloseEyes(int frame) =>
         SetImage(EfAll, frame == Closing ? CHalfOpen : frame == Closed ? CClosed : CHidden);
@@ -256,23 +256,22 @@ public sealed class YuugenMagan : Boss
         Phase0Lasers();
         switch (PhaseFrame)
         {
-            // Masks 0x03, 0x0C and 0x10 are the lateral pair, the south pair and North.
-            case PreparedFrames: Phase0OpenEyes(100); Activate(0x03); break;
-            case SouthOpening: Phase0OpenEyes(120); Activate(0x0C); break;
-            case NorthOpening: Phase0OpenEyes(140); Activate(0x10); break;
+            case PreparedFrames: Phase0OpenEyes(LateralOpening); Activate(EfWest | EfEast); break;
+            case SouthOpening: Phase0OpenEyes(SouthOpening); Activate(EfSouthWest | EfSouthEast); break;
+            case NorthOpening: Phase0OpenEyes(NorthOpening); Activate(EfNorth); break;
             case LateralOpen: case SouthOpen: case NorthOpen: Phase0OpenEyes(PhaseFrame); break;
             case Closing:
-                Phase0CloseEyes(240); Deactivate(EfAll);
+                Phase0CloseEyes(Closing); Deactivate(EfAll);
                 if (World.Rank == Rank.Hard) { Phase0Fire(North); Phase0Fire(SouthEast); Phase0Fire(SouthWest); }
                 break;
             case Closed:
-                Phase0CloseEyes(260);
+                Phase0CloseEyes(Closed);
                 if (World.Rank == Rank.Lunatic) { Phase0Fire(North); Phase0Fire(SouthEast); Phase0Fire(SouthWest);
                                                    Phase0Fire(West); Phase0Fire(East); }
                 break;
-            case Hidden: Phase0CloseEyes(280); break;
+            case Hidden: Phase0CloseEyes(Hidden); break;
             case LateralLaserDone: West.Image = CClosed; East.Image = CClosed; break;
-            case SouthLaserDone: West.Image = CHalfOpen; East.Image = CHalfOpen; Activate(0x03); break;
+            case SouthLaserDone: West.Image = CHalfOpen; East.Image = CHalfOpen; Activate(EfWest | EfEast); break;
             default:
                 if (PhaseFrame > NorthLaserDone)
                 {
@@ -454,9 +453,9 @@ public sealed class YuugenMagan : Boss
         {
             // The iris follows the sweep in three bands: offset up to 256, offset from 384, and
             // straight down in between.
-            if (_xEdgeOffset <= 256) North.Image = rightToLeft ? 5 : 4;
-            else if (_xEdgeOffset >= 384) North.Image = rightToLeft ? 4 : 5;
-            else North.Image = 3;
+            if (_xEdgeOffset <= 256) North.Image = rightToLeft ? CRight : CLeft;
+            else if (_xEdgeOffset >= 384) North.Image = rightToLeft ? CLeft : CRight;
+            else North.Image = CDown;
             LaserHitTest(_xEdgeOffset, rightToLeft);
             // Checked before the step, so each offset from 0 through 592 is tested: 38 ticks of 16
             // px, 4 frames apart.
@@ -478,7 +477,7 @@ public sealed class YuugenMagan : Boss
         }
         if (PhaseFrame % LaserInterval == 1)
         {
-            North.Image = 6;
+            North.Image = CAhead;
             LaserHitTest(_xEdgeOffset, false); LaserHitTest(_xEdgeOffset, true);
             if (_xEdgeOffset >= 288)
             {
@@ -563,7 +562,7 @@ public sealed class YuugenMagan : Boss
         {
             PentCenterY -= 3; PentRegularUpdate(PentagramAngleInitial);
         }
-        if (PhaseFrame >= 70)
+        if (PhaseFrame >= EyeToggleFrames)
         {
             Next(13); _subphase = 0; _eyesOpen = 1; PentAngle = 0; _afterHitFrame = 0;
         }
@@ -610,7 +609,7 @@ public sealed class YuugenMagan : Boss
             // Closes the eye that was open before the shift; when the bit has wrapped back to
             // West, that eye is North.
             Toggle(_eyesOpen == 1 ? EfNorth : _eyesOpen >> 1, _eyesOpen, ref _afterHitFrame);
-            if (_afterHitFrame >= 70) _afterHitFrame = 0;
+            if (_afterHitFrame >= EyeToggleFrames) _afterHitFrame = 0;
         }
         else
         {
@@ -681,7 +680,7 @@ public sealed class YuugenMagan : Boss
             break;
         case 2:
             Toggle(EfWest | EfEast, EfSouthWest | EfSouthEast, ref PhaseFrame);
-            if (PhaseFrame >= 70) { Next(3); _subphase = 0; _iterations = 0; _missilePairs = 0; }
+            if (PhaseFrame >= EyeToggleFrames) { Next(3); _subphase = 0; _iterations = 0; _missilePairs = 0; }
             break;
         case 3:
             FrameCommon(); MissilePairs(3, false); HitUpdate();
@@ -689,7 +688,7 @@ public sealed class YuugenMagan : Boss
             break;
         case 4:
             Toggle(EfSouthWest | EfSouthEast, EfWest | EfEast, ref PhaseFrame);
-            if (PhaseFrame >= 70)
+            if (PhaseFrame >= EyeToggleFrames)
             {
                 Next(5); _subphase = 0; _iterations = 0; _subphaseFrame = 0;
                 _patternInterval = ByRank(12, 8, 4, 2);
@@ -699,7 +698,7 @@ public sealed class YuugenMagan : Boss
         case 5: UpdatePhase5(); break;
         case 6:
             Toggle(EfWest | EfEast, EfSouthWest | EfSouthEast, ref PhaseFrame);
-            if (PhaseFrame >= 70) { Next(7); _subphase = 0; _iterations = 0; _missilePairs = 0; PentAngle = 0; }
+            if (PhaseFrame >= EyeToggleFrames) { Next(7); _subphase = 0; _iterations = 0; _missilePairs = 0; PentAngle = 0; }
             break;
         case 7:
             FrameCommon(); MissilePairs(2, true); HitUpdate();
@@ -707,13 +706,13 @@ public sealed class YuugenMagan : Boss
             break;
         case 8:
             Toggle(EfSouthWest | EfSouthEast, EfNorth, ref PhaseFrame);
-            if (PhaseFrame >= 70) { Next(9); _subphase = 0; _xEdgeOffset = 0; PentAngle = 0; }
+            if (PhaseFrame >= EyeToggleFrames) { Next(9); _subphase = 0; _xEdgeOffset = 0; PentAngle = 0; }
             break;
         case 9: UpdatePhase9(); break;
         case 10:
             Toggle(0, EfAll, ref PhaseFrame);
             // 31 marks all five eyes open; phases 12 and 13 use a single bit instead.
-            if (PhaseFrame >= 70) { Next(11); _subphase = 0; _eyesOpen = EfAll; _distance = 0; PentAngle = 0; }
+            if (PhaseFrame >= EyeToggleFrames) { Next(11); _subphase = 0; _eyesOpen = EfAll; _distance = 0; PentAngle = 0; }
             break;
         case 11: UpdatePhase11(); break;
         case 12: UpdatePhase12(); break;
