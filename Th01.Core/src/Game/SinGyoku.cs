@@ -81,7 +81,7 @@ public sealed class SinGyoku : Boss
         // Takes the larger distance from the core's center row to either edge of the 400-px
         // screen, plus 240. With Top 96, cy is 144, giving max(145, 256) + 240 = 496 ticks.
         int cy = Top + H / 2;
-        return System.Math.Max(cy + 1, 400 - cy) + TkfToSphere;
+        return System.Math.Max(cy + 1, 400 - cy) + 240;
     }
 
     public override bool Defeated => Phase == 8;
@@ -158,7 +158,7 @@ public sealed class SinGyoku : Boss
 
         // After 200 frames the fight starts in phase 1 with the spray pattern.
         Phase = 1;
-        PatternCur = CWomanStill;
+        PatternCur = 0;
         Invincible = false;
         PhaseFrame = 0;
         HitboxOrbInactive = false;
@@ -489,7 +489,7 @@ public sealed class SinGyoku : Boss
 
         _w.Pellets.AddSingle(CenterX - 4, CenterY - 4, -16, 16, PelletMotion.Chase,
             speed, 0, 0);
-        _w.Pellets.AddSingle(CenterX - 4, CenterY - 4, BaseCenterY, 16, PelletMotion.Chase,
+        _w.Pellets.AddSingle(CenterX - 4, CenterY - 4, 144, 16, PelletMotion.Chase,
             speed, 0, 0);
     }
 
@@ -516,8 +516,8 @@ public sealed class SinGyoku : Boss
         for (int i = 0; i < 10; i++)
         {
             // Angles fall in 0..127.
-            int left = _w.Rng.Next() % 128;
-            _w.Pellets.AddSingle(CenterX - 4, CenterY - 4, left, speed,
+            int angle = _w.Rng.Next() % 128;
+            _w.Pellets.AddSingle(CenterX - 4, CenterY - 4, angle, speed,
                 PelletMotion.Regular, 0, 0, 0);
         }
     }
