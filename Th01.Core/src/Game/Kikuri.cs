@@ -251,7 +251,7 @@ public sealed class Kikuri : Boss
 
             case 3:
                 PhaseFrame++;
-                if (PhaseFrame >= RingsFrames)
+                if (PhaseFrame >= 100)
                 {
                     Phase = 4;
                     PhaseFrame = 0;
@@ -633,7 +633,7 @@ public sealed class Kikuri : Boss
 
     private int Pattern4SpiralAlongDisc()
     {
-        const int SpiralStart = RingsFrames;
+        const int SpiralStart = 100;
         if (PhaseFrame < SpiralStart)
         {
             return 0;
@@ -720,10 +720,10 @@ public sealed class Kikuri : Boss
 
     private int PatternSoulsSymmetricRainLines()
     {
-        const int RainStart = RingsFrames;
+        const int RainStart = 100;
         if (PhaseFrame >= RainStart)
         {
-            if (PhaseFrame == RingsFrames)
+            if (PhaseFrame == RainStart)
             {
                 _state = ByRank(35, 25, 23, 22);
             }
@@ -748,7 +748,7 @@ public sealed class Kikuri : Boss
             }
         }
         // Ends 150 frames after the start point, at frame 251.
-        if (PhaseFrame > (RingsFrames + 150))
+        if (PhaseFrame > (RainStart + 150))
         {
             PhaseFrame = 0;
             return 3;
@@ -758,16 +758,15 @@ public sealed class Kikuri : Boss
 
     private int PatternVerticalLasersFromTop()
     {
-        const int LasersStart = RingsFrames;
+        const int LasersStart = 100;
         if (PhaseFrame < LasersStart)
         {
             return 3;
         }
-        if (PhaseFrame == RingsFrames)
+        if (PhaseFrame == LasersStart)
         {
-            const int TopStart = 64;
-            var w = ByRank(60, TopStart, TopStart + 4, TopStart + 8);
-            _state = w;
+            const int BaseSpeed = 64;
+            _state = ByRank(60, BaseSpeed, BaseSpeed + 4, BaseSpeed + 8);
             // Easy's 0 makes the modulus below 1, so there is no jitter. Normal's 10 gives offsets
             // -10..10.
             _randomRangeXHalf = ByRank(0, 10, 16, 20);
@@ -778,12 +777,12 @@ public sealed class Kikuri : Boss
         {
             // Frames 100, 110, ... 190 give n = 0..9, e.g. frame 130 gives n 3 at x 192 plus
             // jitter.
-            var n = (PhaseFrame - RingsFrames) / LaserInterval;
+            var n = (PhaseFrame - LasersStart) / LaserInterval;
             var x = World.Rng.Next() % (_randomRangeXHalf * 2 + 1) - _randomRangeXHalf;
             var px = n * 64 + x;
 
-            const int Top = 64;
-            World.Lasers[n].Spawn(px, Top, px, 400, _state, 10, 20, 8);
+            const int LaserTop = 64;
+            World.Lasers[n].Spawn(px, LaserTop, px, 400, _state, 10, 20, 8);
             World.Sound.PlaySe(6);
         }
 
