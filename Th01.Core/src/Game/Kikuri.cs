@@ -29,8 +29,8 @@ public sealed class Kikuri : Boss
             if (LockFrame == 0)
             {
                 // Clamps to the soul area, e.g. Left 570 with dx 10 gives 576.
-                Left = Math.Min(Math.Max(Left + dx, 32), 576);
-                Top = Math.Min(Math.Max(Top + dy, 64), 400);
+                Left = Math.Min(Math.Max(Left + dx, SoulAreaLeft), SoulAreaRight);
+                Top = Math.Min(Math.Max(Top + dy, SoulAreaTop), SoulAreaBottom);
                 LockFrame = 1;
             }
             else if (LockFrame >= 1)
@@ -93,8 +93,8 @@ public sealed class Kikuri : Boss
     public const int HpTotal = 14;
     public const int HpFirstRedWhiteValue = 6;
     public const int HpFirstWhiteValue = 10;
-    public override int HpFirstRedWhite => 6;
-    public override int HpFirstWhite => 10;
+    public override int HpFirstRedWhite => HpFirstRedWhiteValue;
+    public override int HpFirstWhite => HpFirstWhiteValue;
     public const int HpPhase2End = 10;
     public const int HpPhase5End = 6;
     public const int HpPhase6End = 0;
@@ -190,7 +190,7 @@ public sealed class Kikuri : Boss
             if (PhaseFrame % 3 == 0)
             {
                 InvincibilityFrame++;
-                if (InvincibilityFrame > (BarnDoorYEnd - 0))
+                if (InvincibilityFrame > BarnDoorYEnd)
                 {
                     InvincibilityFrame = 0;
                     PhaseFrame = 0;
@@ -344,10 +344,10 @@ public sealed class Kikuri : Boss
     private bool HitTestOrb()
     {
         var o = World.Orb;
-        return o.Left > 256
-            && o.Left < 352
-            && o.Top > 132
-            && o.Top < 180;
+        return o.Left > HitboxLeft
+            && o.Left < HitboxRight
+            && o.Top > HitboxTop
+            && o.Top < HitboxBottom;
     }
 
     private void HitUpdate()
@@ -612,8 +612,8 @@ public sealed class Kikuri : Boss
         // side, so the beams cross.
         if (PhaseFrame > 200 && PhaseFrame % 200 == 0)
         {
-            World.Lasers[0].Spawn(EyeLeftCenterX, EyeBottom, World.Player.Left + 60, 400, 50, 10, 20, 8);
-            World.Lasers[1].Spawn(EyeRightCenterX, EyeBottom, World.Player.Left - (60), 400, 50, 10, 20, 8);
+            World.Lasers[0].Spawn(EyeLeftCenterX, EyeBottom, World.Player.Left + 60, 400, 50, ColLaser, 20, 8);
+            World.Lasers[1].Spawn(EyeRightCenterX, EyeBottom, World.Player.Left - 60, 400, 50, ColLaser, 20, 8);
             World.Sound.PlaySe(6);
         }
     }
@@ -681,7 +681,7 @@ public sealed class Kikuri : Boss
     {
         // aimRangeX must be non-zero, since % 0 throws. dx lies in [-aimRangeX, aimRangeX - 1].
         var dx = World.Rng.Next() % (aimRangeX * 2) - aimRangeX;
-        World.Lasers[i].Spawn(originLeft, EyeBottom, World.Player.Left + dx, 400, speed, 10, 20, w);
+        World.Lasers[i].Spawn(originLeft, EyeBottom, World.Player.Left + dx, 400, speed, ColLaser, 20, w);
     }
 
     private int PatternSingleLasersFromLeftEye()
@@ -782,7 +782,7 @@ public sealed class Kikuri : Boss
             var px = n * 64 + x;
 
             const int LaserTop = 64;
-            World.Lasers[n].Spawn(px, LaserTop, px, 400, _state, 10, 20, 8);
+            World.Lasers[n].Spawn(px, LaserTop, px, 400, _state, ColLaser, 20, 8);
             World.Sound.PlaySe(6);
         }
 
