@@ -215,7 +215,7 @@ public sealed class Elis : Boss
             // offset by 128, half of the 256-step circle. For example, tick 120 gives angle 64 for
             // sphere 0 and 192 for sphere 1.
             int tick = (_entranceStage == 0 ? Math.Max(InvincibilityFrame, 1) : 120) + k - 1;
-            int ang = (tick * 24 + sphere * MoveStep * 2) & 255;
+            int ang = (tick * 24 + sphere * 128) & 255;
             return (AngleMath.PolarX(304, 96, ang), AngleMath.PolarY(114, 96, ang));
         }
         var first = EntranceHead(sphere, 0);
@@ -423,9 +423,9 @@ public sealed class Elis : Boss
                 && _p5Subphase == 0 && _p5GirlPattern != 0
                 && _p5GirlSubphase == 0)) && PhaseFrame >= 10)
         {
-            // The star flag turns on only after the summon angle has reached MoveStep and the hold
+            // The star flag turns on only after the summon angle has reached 64 and the hold
             // count has reached 10.
-            star = _starAngle >= MoveStep && _starFrame >= 10;
+            star = _starAngle >= 64 && _starFrame >= 10;
             return new BigCircle(GirlCenterX, GirlCenterY, _starAngle, _starFrame);
         }
         if (Phase == 5 && Form == FGirl
@@ -493,7 +493,7 @@ public sealed class Elis : Boss
     /// <summary>
     /// For non-negative draws this gives 64..199.
     /// </summary>
-    private int RandomTop() => MoveStep + Irand() % 136;
+    private int RandomTop() => 64 + Irand() % 136;
     // A random point in the area surrounding the sprite.
     private int SurroundLeft(int left, int w)
         => left + Irand() % SurroundAreaW - (SurroundAreaW - w) / 2;
@@ -881,12 +881,12 @@ public sealed class Elis : Boss
                 World.Sound.PlaySe(8);
             }
             _starAngle += 2;
-            if (_starAngle >= MoveStep)
+            if (_starAngle >= 64)
             {
                 _starFrame = 1;
             }
         }
-        else if (_starAngle >= MoveStep)
+        else if (_starAngle >= 64)
         {
             _starFrame++;
             if (_starFrame > 60)
@@ -938,7 +938,7 @@ public sealed class Elis : Boss
             int rift = Irand() % 5;
             // The spread is centred on angle 64. For example, with a width of 21, Irand() % 21 -
             // 10 gives offsets of -10..10.
-            int angle = (Irand() % _state - (_state - 1) / 2 + MoveStep) & 255;
+            int angle = (Irand() % _state - (_state - 1) / 2 + 64) & 255;
             int vx = AngleMath.PolarX(0, 7, angle);
             int vy = AngleMath.PolarY(0, 7, angle);
             // Velocities are shifted left by 4, i.e. multiplied by 16, for the missile list.
@@ -973,7 +973,7 @@ public sealed class Elis : Boss
                 World.Sound.PlaySe(8);
             }
             _ringsAngle += 2;
-            if (_ringsAngle >= MoveStep)
+            if (_ringsAngle >= 64)
             {
                 _ringsFrame = 1;
             }
@@ -1448,7 +1448,7 @@ public sealed class Elis : Boss
                 _safetyTargetLeft = w.Player.Left;
             }
             _safetyAngle += 2;
-            if (_safetyAngle >= MoveStep)
+            if (_safetyAngle >= 64)
             {
                 _safetyFrame = 1;
             }
@@ -1527,7 +1527,7 @@ public sealed class Elis : Boss
                 w.Sound.PlaySe(8);
             }
             _fiveAngle += 2;
-            if (_fiveAngle >= MoveStep)
+            if (_fiveAngle >= 64)
             {
                 _fiveFrame = 1;
             }
