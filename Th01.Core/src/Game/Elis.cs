@@ -155,15 +155,15 @@ public sealed class Elis : Boss
             // This mirrors WaveTeleport, which moves the girl at frame 52.
             if ((t is >= TransformStart and < 28) || (t is >= 68 and < 76))
             {
-                return 2;
+                return CWave1;
             }
             if ((t is >= 28 and < 36) || (t is >= 60 and < 68))
             {
-                return 3;
+                return CWave2;
             }
             if ((t is >= 36 and < 44) || (t is >= 52 and < 60))
             {
-                return 4;
+                return CWave3;
             }
             if (t is >= 44 and < 52)
             {
@@ -298,7 +298,7 @@ public sealed class Elis : Boss
                 // Phase 4: the transformation cel.
                 if (PhaseFrame is >= TransformStart and <= TransformEnd)
                 {
-                    return (AttackSheet, 0);
+                    return (AttackSheet, CPrepare);
                 }
                 break;
             case 5:
@@ -308,7 +308,7 @@ public sealed class Elis : Boss
                     {
                         if (PhaseFrame >= TransformStart)
                         {
-                            return (AttackSheet, 0);
+                            return (AttackSheet, CPrepare);
                         }
                     }
                     else if (_p5GirlPattern != 0)
@@ -330,15 +330,15 @@ public sealed class Elis : Boss
                 if (PhaseFrame >= 4)
                 {
                     // The two attack cels alternate every 4 frames.
-                    return (AttackSheet, PhaseFrame % 8 < 4 ? 1 : 2);
+                    return (AttackSheet, PhaseFrame % 8 < 4 ? CAttack1 : CAttack2);
                 }
-                return (AttackSheet, 0);
+                return (AttackSheet, CPrepare);
             }
             if (PhaseFrame < 10)
             {
                 return still;
             }
-            return (AttackSheet, 0);
+            return (AttackSheet, CPrepare);
         }
     }
     // Stars scattered around the girl while a teleport runs.
@@ -439,8 +439,7 @@ public sealed class Elis : Boss
             if (_p5GirlPattern == 2 && PhaseFrame >= 60)
             {
                 // The safety circle around the player's position at its start.
-                int frame = _safetyFrame;
-                if (frame is > 0 and <= 200)
+                if (_safetyFrame is > 0 and <= 200)
                 {
                     return new BigCircle(_safetyTargetLeft + 16, PlayerCenterY,
                         _safetyAngle, _safetyFrame);
@@ -483,8 +482,8 @@ public sealed class Elis : Boss
     private int FormCenterX(int form) => form == FGirl ? GirlCenterX : BatCenterX;
     private int FormCenterY(int form) => form == FGirl ? GirlCenterY : BatCenterY;
     // The left eye of the girl drawn frame.
-    private int LefteyeX => Left + 60;
-    private int LefteyeY => Top + 28;
+    private int LeftEyeX => Left + 60;
+    private int LeftEyeY => Top + 28;
 
     /// <summary>
     /// For non-negative draws this gives 0..511, so Left + GirlW stays within 640.
@@ -591,11 +590,11 @@ public sealed class Elis : Boss
                 }
                 else
                 {
-                    // Here _cur holds the form returned by the transformation. So `_cur == 1`
-                    // below, which is FBat, means the bat has appeared.
+                    // Here _cur holds the form returned by the transformation. So `_cur == FBat`
+                    // below means the bat has appeared.
                     _cur = TransformGirlToBat();
                 }
-                if (_cur == 1)
+                if (_cur == FBat)
                 {
                     NextPhase(5, 0);
                     Form = FBat;
@@ -916,7 +915,7 @@ public sealed class Elis : Boss
             int offset = (PhaseFrame - 70) / 10 * MoveStep;
             int targetX = _lasersDirection == 0 ? offset : 640 - offset;
             // Each laser uses its own slot, PhaseFrame / 10, which gives slots 7..17.
-            World.Lasers[PhaseFrame / 10].Spawn(LefteyeX, LefteyeY, targetX, 400, _state, ColWhite, 25, 4);
+            World.Lasers[PhaseFrame / 10].Spawn(LeftEyeX, LeftEyeY, targetX, 400, _state, ColWhite, 25, 4);
             World.Sound.PlaySe(6);
             if ((_lasersDirection == 0 && targetX >= 640) || (_lasersDirection == 1 && targetX <= 0))
             {
@@ -989,7 +988,7 @@ public sealed class Elis : Boss
             // radius 128.
             for (int i = 0; i < 32; i++)
             {
-                int x = AngleMath.PolarX(LefteyeX, BigCircleRadius, _ringsAngle);
+                int x = AngleMath.PolarX(LeftEyeX, BigCircleRadius, _ringsAngle);
                 int y = AngleMath.PolarY(GirlCenterY, BigCircleRadius, _ringsAngle);
                 World.Pellets.AddGroup(x, y, (PelletGroup)_state, 4);
                 _ringsAngle = (_ringsAngle + 8) & 255;
@@ -1542,7 +1541,7 @@ public sealed class Elis : Boss
             for (int i = 0; i < 32; i++)
             {
                 int x = AngleMath.PolarX(GirlCenterX, BigCircleRadius, _fiveAngle);
-                int y = AngleMath.PolarY(LefteyeY, BigCircleRadius, _fiveAngle);
+                int y = AngleMath.PolarY(LeftEyeY, BigCircleRadius, _fiveAngle);
                 w.Pellets.AddGroup(x, y, PelletGroup.One, 64);
                 _fiveAngle = (_fiveAngle + 8) & 255;
             }
@@ -1560,7 +1559,7 @@ public sealed class Elis : Boss
         {
             // The laser slot is PhaseFrame / 10, so shots in different 10-frame windows use
             // different slots.
-            w.Lasers[PhaseFrame / 10].Spawn(GirlCenterX - 4, LefteyeY, w.Player.Left, Player.Top + 32,
+            w.Lasers[PhaseFrame / 10].Spawn(GirlCenterX - 4, LeftEyeY, w.Player.Left, Player.Top + 32,
                 50, ColWhite, 20, 8);
             w.Sound.PlaySe(6);
         }
