@@ -95,12 +95,12 @@ public sealed class Sariel : Boss
             var covered = false;
             // Each i picks a radius multiple i / 32, which is 1 to 4 for i from 32 to 159, and an
             // angle (i % 32) * 8, covering 0 to 248 in steps of 8.
-            for (var i = 32; i < A2OrbsCenterY && !covered; i++)
+            for (var i = 32; i < 160 && !covered; i++)
             {
-                var y = r * (i / 32);
-                var x = (i % 32) * 8;
-                var polarY = AngleMath.PolarY(ShieldLeft, y, x) & ~7;
-                var polarX = AngleMath.PolarX(SealOriginDistanceX1, y, x);
+                var radius = r * (i / 32);
+                var angle = (i % 32) * 8;
+                var polarY = AngleMath.PolarY(ShieldLeft, radius, angle) & ~7;
+                var polarX = AngleMath.PolarX(SealOriginDistanceX1, radius, angle);
                 covered = polarY >= 0 && polarX >= 0 && polarY + 32 <= ScreenW && polarX + 32 <= ScreenH;
             }
             if (!covered)
@@ -221,7 +221,7 @@ public sealed class Sariel : Boss
     public readonly int[] HParticleVx = new int[30];
     private readonly CurvedSpray _sprayOnce = new CurvedSpray();
     private readonly CurvedSpray _sprayTwice = new CurvedSpray();
-    public readonly int[] _leafFlag = new int[30];
+    private readonly int[] _leafFlag = new int[30];
     public readonly int[] LeafLeft = new int[30];
     public readonly int[] LeafTop = new int[30];
     private readonly int[] _leafVx = new int[30];
@@ -360,7 +360,7 @@ public sealed class Sariel : Boss
             w.Pellets.ResetNonClouds();
             w.Lasers.ResetAll();
             w.Orb.StageStart();
-            w.Player.Left = ShieldLeft;
+            w.Player.Left = Playfield.PlayerLeftStart;
             w.Player.Reset();
             Invincible = false;
             // Reseeds from FrameRand, so form 2's random sequence does not depend on the draws
@@ -716,16 +716,16 @@ public sealed class Sariel : Boss
             if (BirdAlive[i] && BirdHatch[i] == 0)
                 switch (group)
                 {
-                    case 0:
+                    case BpgAimed:
                         World.Pellets.AddGroup(BirdPelletLeft(i), BirdPelletTop(i), PelletGroup.OneAimed, 48);
                         break;
-                    case 1:
+                    case BpgSixRing:
                         // Six pellets 0x2A (42) apart, at angles 0 to 210 on a 256-step circle.
                         for (var k = 0; k < 6; k++)
                             World.Pellets.AddSingle(BirdPelletLeft(i), BirdPelletTop(i), k * 0x2A, 64, PelletMotion.Regular,
                                 0, 0, 0);
                         break;
-                    case 2:
+                    case BpgRandomRain:
                         // Random angle from 0x80 to 0xFF.
                         World.Pellets.AddSingle(BirdPelletLeft(i), BirdPelletTop(i), (Irand() & 0x7F) + 0x80, 64,
                             PelletMotion.Gravity, 1, 0, 0);
@@ -771,17 +771,17 @@ public sealed class Sariel : Boss
 
     private void VortexFireDown(int i) =>
         World.Pellets.AddGroup(VortexPelletLeft(VortexLeft[i]), VortexPelletTop(VortexTop[i]), PelletGroup.One,
-            112);
+            VortexPelletSpeed);
 
     private void VortexFireSpread(int i)
     {
         var x = VortexPelletLeft(VortexLeft[i]);
         var y = VortexPelletTop(VortexTop[i]);
-        World.Pellets.AddSingle(x, y, 0x40, 112, PelletMotion.Regular, 0, 0, 0);
+        World.Pellets.AddSingle(x, y, 0x40, VortexPelletSpeed, PelletMotion.Regular, 0, 0, 0);
         var angle = AngleMath.Iatan2(388 - VortexTop[i], VortexLeft[1 - i] - VortexLeft[i]);
-        World.Pellets.AddSingle(x, y, angle, 112, PelletMotion.Regular, 0, 0, 0);
+        World.Pellets.AddSingle(x, y, angle, VortexPelletSpeed, PelletMotion.Regular, 0, 0, 0);
         // Mirrors the aimed angle about 0x40, the direction of the first pellet.
-        World.Pellets.AddSingle(x, y, 0x80 - angle & 255, 112, PelletMotion.Regular, 0, 0, 0);
+        World.Pellets.AddSingle(x, y, 0x80 - angle & 255, VortexPelletSpeed, PelletMotion.Regular, 0, 0, 0);
     }
 
     public bool VorticesShown => Phase == 1 && PatternCur == 1 && PhaseFrame >= 50;
@@ -820,8 +820,8 @@ public sealed class Sariel : Boss
                 {
                     VortexFireDown(i);
                     var angle = AngleMath.Iatan2(400 - VortexTop[i] + 12, i * 160 - 80 + 12);
-                    World.Pellets.AddSingle(VortexPelletLeft(VortexLeft[i]), VortexPelletTop(VortexTop[i]), angle, 112,
-                        PelletMotion.Regular, 0, 0, 0);
+                    World.Pellets.AddSingle(VortexPelletLeft(VortexLeft[i]), VortexPelletTop(VortexTop[i]), angle,
+                        VortexPelletSpeed, PelletMotion.Regular, 0, 0, 0);
                 }
             }
         }
@@ -1367,12 +1367,12 @@ public sealed class Sariel : Boss
             }
 
             if (PhaseFrame % 6 == 0)
-                BirdsFire(2);
+                BirdsFire(BpgRandomRain);
         }
         else if (PhaseFrame > 100)
         {
             if (PhaseFrame % 10 == 0)
-                BirdsFire(2);
+                BirdsFire(BpgRandomRain);
             if (PhaseFrame >= 300)
                 PhaseFrame = 0;
         }
