@@ -113,7 +113,7 @@ public sealed class Sariel : Boss
     /// Halves the frame count, rounding up; 12 frames give 6 ticks.
     /// </summary>
     public static readonly int RingsTicks = (RingsFrames + 1) / 2;
-    public static readonly int EntranceTotal = TransitionTicks + 400 + RingsTicks;
+    public static readonly int EntranceTotal = TransitionTicks + ScrollTicks + RingsTicks;
 
     public int PatternsDone;
     public int PatternsUntilNext;
@@ -501,10 +501,10 @@ public sealed class Sariel : Boss
             case 8:
                 BgTransitionFrame(0, 1, () => Irand() % 6 + 1);
                 return;
-            case 99:
+            case PhaseForm1Defeated:
                 Form1Defeated();
                 return;
-            case 100:
+            case PhaseForm2:
                 Form2Ticks++;
                 Form2();
                 return;
