@@ -400,7 +400,7 @@ public sealed class SinGyoku : Boss
     {
         // The man's cels sit 3 above the woman's, so his attacks map to 4 and 5, and PersonCel
         // shows 5 as 4.
-        int off = 3 * form;
+        int off = CPersonForm * form;
 
         if (PhaseFrame < TkfStart)
         {
