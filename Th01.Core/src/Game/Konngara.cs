@@ -1106,11 +1106,11 @@ public sealed class Konngara : Boss
             _rowSpeed = Sp(3f);
             RowActive = true;
             world.Sound.PlaySe(12);
-            // ChooseNew here marks the travel stage before the sweep.
-            _rowDir = ChooseNew;
+            // 99 marks the travel stage before the sweep.
+            _rowDir = 99;
             _interval = ByRank(12, 10, 8, 6);
         }
-        else if (_rowDir == ChooseNew)
+        else if (_rowDir == 99)
         {
             RowLeft += _rowVelX;
             RowTop += _rowVelY;
@@ -1120,7 +1120,7 @@ public sealed class Konngara : Boss
             RowTop = 64;
             _rowDir = 0;
         }
-        else if (_rowDir < ChooseNew)
+        else if (_rowDir < 99)
         {
             // Direction 0 moves right 8, direction 1 moves left 8, and 2 or more drops 8 with no x
             // change.
