@@ -153,7 +153,7 @@ public sealed class Elis : Boss
             int t = PhaseFrame;
             // Cels 2, 3 and 4 fade out over frames 20..43 and come back in reverse over 52..75.
             // This mirrors WaveTeleport, which moves the girl at frame 52.
-            if ((t is >= TransformStart and < 28) || (t is >= 68 and < 76))
+            if ((t is >= 20 and < 28) || (t is >= 68 and < 76))
             {
                 return CWave1;
             }
@@ -188,12 +188,12 @@ public sealed class Elis : Boss
                 return null;
             }
             int t = InvincibilityFrame;
-            if (t < TransformEnd)
+            if (t < 100)
             {
                 // c is t rounded down to a multiple of 4, so the wave steps every 4 frames. For
                 // example, t = 37 gives c = 36, which returns cel 38, frame count 64 and X 216.
                 int c = t & ~3;
-                return (c + 2, TransformEnd - c, c * 6);
+                return (c + 2, 100 - c, c * 6);
             }
             if (t is 128 or 129)
             {
