@@ -153,17 +153,17 @@ public sealed class Elis : Boss
             int t = PhaseFrame;
             // Cels 2, 3 and 4 fade out over frames 20..43 and come back in reverse over 52..75.
             // This mirrors WaveTeleport, which moves the girl at frame 52.
-            if ((t is >= TransformStart and < 28) || (t is >= 68 and < 76))
+            if ((t is >= 20 and < 28) || (t is >= 68 and < 76))
             {
-                return 2;
+                return CWave1;
             }
             if ((t is >= 28 and < 36) || (t is >= 60 and < 68))
             {
-                return 3;
+                return CWave2;
             }
             if ((t is >= 36 and < 44) || (t is >= 52 and < 60))
             {
-                return 4;
+                return CWave3;
             }
             if (t is >= 44 and < 52)
             {
@@ -188,12 +188,12 @@ public sealed class Elis : Boss
                 return null;
             }
             int t = InvincibilityFrame;
-            if (t < TransformEnd)
+            if (t < 100)
             {
                 // c is t rounded down to a multiple of 4, so the wave steps every 4 frames. For
                 // example, t = 37 gives c = 36, which returns cel 38, frame count 64 and X 216.
                 int c = t & ~3;
-                return (c + 2, TransformEnd - c, c * 6);
+                return (c + 2, 100 - c, c * 6);
             }
             if (t is 128 or 129)
             {
@@ -215,7 +215,7 @@ public sealed class Elis : Boss
             // offset by 128, half of the 256-step circle. For example, tick 120 gives angle 64 for
             // sphere 0 and 192 for sphere 1.
             int tick = (_entranceStage == 0 ? Math.Max(InvincibilityFrame, 1) : 120) + k - 1;
-            int ang = (tick * 24 + sphere * MoveStep * 2) & 255;
+            int ang = (tick * 24 + sphere * 128) & 255;
             return (AngleMath.PolarX(304, 96, ang), AngleMath.PolarY(114, 96, ang));
         }
         var first = EntranceHead(sphere, 0);
@@ -298,7 +298,7 @@ public sealed class Elis : Boss
                 // Phase 4: the transformation cel.
                 if (PhaseFrame is >= TransformStart and <= TransformEnd)
                 {
-                    return (AttackSheet, 0);
+                    return (AttackSheet, CPrepare);
                 }
                 break;
             case 5:
@@ -308,7 +308,7 @@ public sealed class Elis : Boss
                     {
                         if (PhaseFrame >= TransformStart)
                         {
-                            return (AttackSheet, 0);
+                            return (AttackSheet, CPrepare);
                         }
                     }
                     else if (_p5GirlPattern != 0)
@@ -330,15 +330,15 @@ public sealed class Elis : Boss
                 if (PhaseFrame >= 4)
                 {
                     // The two attack cels alternate every 4 frames.
-                    return (AttackSheet, PhaseFrame % 8 < 4 ? 1 : 2);
+                    return (AttackSheet, PhaseFrame % 8 < 4 ? CAttack1 : CAttack2);
                 }
-                return (AttackSheet, 0);
+                return (AttackSheet, CPrepare);
             }
             if (PhaseFrame < 10)
             {
                 return still;
             }
-            return (AttackSheet, 0);
+            return (AttackSheet, CPrepare);
         }
     }
     // Stars scattered around the girl while a teleport runs.
@@ -423,9 +423,9 @@ public sealed class Elis : Boss
                 && _p5Subphase == 0 && _p5GirlPattern != 0
                 && _p5GirlSubphase == 0)) && PhaseFrame >= 10)
         {
-            // The star flag turns on only after the summon angle has reached MoveStep and the hold
+            // The star flag turns on only after the summon angle has reached 64 and the hold
             // count has reached 10.
-            star = _starAngle >= MoveStep && _starFrame >= 10;
+            star = _starAngle >= 64 && _starFrame >= 10;
             return new BigCircle(GirlCenterX, GirlCenterY, _starAngle, _starFrame);
         }
         if (Phase == 5 && Form == FGirl
@@ -439,8 +439,7 @@ public sealed class Elis : Boss
             if (_p5GirlPattern == 2 && PhaseFrame >= 60)
             {
                 // The safety circle around the player's position at its start.
-                int frame = _safetyFrame;
-                if (frame is > 0 and <= 200)
+                if (_safetyFrame is > 0 and <= 200)
                 {
                     return new BigCircle(_safetyTargetLeft + 16, PlayerCenterY,
                         _safetyAngle, _safetyFrame);
@@ -483,8 +482,8 @@ public sealed class Elis : Boss
     private int FormCenterX(int form) => form == FGirl ? GirlCenterX : BatCenterX;
     private int FormCenterY(int form) => form == FGirl ? GirlCenterY : BatCenterY;
     // The left eye of the girl drawn frame.
-    private int LefteyeX => Left + 60;
-    private int LefteyeY => Top + 28;
+    private int LeftEyeX => Left + 60;
+    private int LeftEyeY => Top + 28;
 
     /// <summary>
     /// For non-negative draws this gives 0..511, so Left + GirlW stays within 640.
@@ -493,7 +492,7 @@ public sealed class Elis : Boss
     /// <summary>
     /// For non-negative draws this gives 64..199.
     /// </summary>
-    private int RandomTop() => MoveStep + Irand() % 136;
+    private int RandomTop() => 64 + Irand() % 136;
     // A random point in the area surrounding the sprite.
     private int SurroundLeft(int left, int w)
         => left + Irand() % SurroundAreaW - (SurroundAreaW - w) / 2;
@@ -591,11 +590,11 @@ public sealed class Elis : Boss
                 }
                 else
                 {
-                    // Here _cur holds the form returned by the transformation. So `_cur == 1`
-                    // below, which is FBat, means the bat has appeared.
+                    // Here _cur holds the form returned by the transformation. So `_cur == FBat`
+                    // below means the bat has appeared.
                     _cur = TransformGirlToBat();
                 }
-                if (_cur == 1)
+                if (_cur == FBat)
                 {
                     NextPhase(5, 0);
                     Form = FBat;
@@ -881,12 +880,12 @@ public sealed class Elis : Boss
                 World.Sound.PlaySe(8);
             }
             _starAngle += 2;
-            if (_starAngle >= MoveStep)
+            if (_starAngle >= 64)
             {
                 _starFrame = 1;
             }
         }
-        else if (_starAngle >= MoveStep)
+        else if (_starAngle >= 64)
         {
             _starFrame++;
             if (_starFrame > 60)
@@ -916,7 +915,7 @@ public sealed class Elis : Boss
             int offset = (PhaseFrame - 70) / 10 * MoveStep;
             int targetX = _lasersDirection == 0 ? offset : 640 - offset;
             // Each laser uses its own slot, PhaseFrame / 10, which gives slots 7..17.
-            World.Lasers[PhaseFrame / 10].Spawn(LefteyeX, LefteyeY, targetX, 400, _state, ColWhite, 25, 4);
+            World.Lasers[PhaseFrame / 10].Spawn(LeftEyeX, LeftEyeY, targetX, 400, _state, ColWhite, 25, 4);
             World.Sound.PlaySe(6);
             if ((_lasersDirection == 0 && targetX >= 640) || (_lasersDirection == 1 && targetX <= 0))
             {
@@ -938,7 +937,7 @@ public sealed class Elis : Boss
             int rift = Irand() % 5;
             // The spread is centred on angle 64. For example, with a width of 21, Irand() % 21 -
             // 10 gives offsets of -10..10.
-            int angle = (Irand() % _state - (_state - 1) / 2 + MoveStep) & 255;
+            int angle = (Irand() % _state - (_state - 1) / 2 + 64) & 255;
             int vx = AngleMath.PolarX(0, 7, angle);
             int vy = AngleMath.PolarY(0, 7, angle);
             // Velocities are shifted left by 4, i.e. multiplied by 16, for the missile list.
@@ -973,7 +972,7 @@ public sealed class Elis : Boss
                 World.Sound.PlaySe(8);
             }
             _ringsAngle += 2;
-            if (_ringsAngle >= MoveStep)
+            if (_ringsAngle >= 64)
             {
                 _ringsFrame = 1;
             }
@@ -989,7 +988,7 @@ public sealed class Elis : Boss
             // radius 128.
             for (int i = 0; i < 32; i++)
             {
-                int x = AngleMath.PolarX(LefteyeX, BigCircleRadius, _ringsAngle);
+                int x = AngleMath.PolarX(LeftEyeX, BigCircleRadius, _ringsAngle);
                 int y = AngleMath.PolarY(GirlCenterY, BigCircleRadius, _ringsAngle);
                 World.Pellets.AddGroup(x, y, (PelletGroup)_state, 4);
                 _ringsAngle = (_ringsAngle + 8) & 255;
@@ -1448,7 +1447,7 @@ public sealed class Elis : Boss
                 _safetyTargetLeft = w.Player.Left;
             }
             _safetyAngle += 2;
-            if (_safetyAngle >= MoveStep)
+            if (_safetyAngle >= 64)
             {
                 _safetyFrame = 1;
             }
@@ -1527,7 +1526,7 @@ public sealed class Elis : Boss
                 w.Sound.PlaySe(8);
             }
             _fiveAngle += 2;
-            if (_fiveAngle >= MoveStep)
+            if (_fiveAngle >= 64)
             {
                 _fiveFrame = 1;
             }
@@ -1542,7 +1541,7 @@ public sealed class Elis : Boss
             for (int i = 0; i < 32; i++)
             {
                 int x = AngleMath.PolarX(GirlCenterX, BigCircleRadius, _fiveAngle);
-                int y = AngleMath.PolarY(LefteyeY, BigCircleRadius, _fiveAngle);
+                int y = AngleMath.PolarY(LeftEyeY, BigCircleRadius, _fiveAngle);
                 w.Pellets.AddGroup(x, y, PelletGroup.One, 64);
                 _fiveAngle = (_fiveAngle + 8) & 255;
             }
@@ -1560,7 +1559,7 @@ public sealed class Elis : Boss
         {
             // The laser slot is PhaseFrame / 10, so shots in different 10-frame windows use
             // different slots.
-            w.Lasers[PhaseFrame / 10].Spawn(GirlCenterX - 4, LefteyeY, w.Player.Left, Player.Top + 32,
+            w.Lasers[PhaseFrame / 10].Spawn(GirlCenterX - 4, LeftEyeY, w.Player.Left, Player.Top + 32,
                 50, ColWhite, 20, 8);
             w.Sound.PlaySe(6);
         }

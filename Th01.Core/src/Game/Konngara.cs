@@ -181,8 +181,7 @@ public sealed class Konngara : Boss
     private const int Dist5To4X = -234;
     private const int Dist5To4Y = -34;
     /// <summary>
-    /// Step45To6 walks the spawner by minus this from the slash-5 corner to (410, 70). The Y value
-    /// 128 also serves as a mirror angle: 128 - a reflects a about 64.
+    /// Step45To6 walks the spawner by minus this from the slash-5 corner to (410, 70).
     /// </summary>
     private const int Dist5To6X = -212;
     private const int Dist5To6Y = 128;
@@ -201,7 +200,7 @@ public sealed class Konngara : Boss
     /// <summary>Frames from slash 2 to slash 4.</summary>
     private const int FramesFrom2To4 = 40;
 
-    /// <summary>Frames from slash 4 to slash 4.5 (negative).</summary>
+    /// <summary>Frames from slash 5 to slash 4.5 (negative).</summary>
     private const int FramesFrom5To45 = -10;
 
     /// <summary>Frames from slash 4.5 to slash 6.</summary>
@@ -216,7 +215,7 @@ public sealed class Konngara : Boss
     /// <summary>The Left marker of an empty snake slot.</summary>
     private const int PixelNoneNeg = 999;
 
-    /// <summary>Snake lock height and several pattern end frames.</summary>
+    /// <summary>Snake lock height.</summary>
     private const int SnakeHomingThreshold = 300;
 
     /// <summary>
@@ -500,9 +499,7 @@ public sealed class Konngara : Boss
 
     /// <summary>
     /// Each branch subtracts the previous segment's length, so scroll counts from 1 inside its
-    /// segment. The literals 5, 40, 34, 13, 32, 30 and 58 equal GrzLoadTicks, WaitTicks,
-    /// ShakeBelowTicks, PanTicks, ShakeTicks, WaitSealTicks and SealDrawTicks, and must change
-    /// together with them.
+    /// segment.
     /// </summary>
     public EntranceView ViewAt(int tick)
     {
@@ -520,47 +517,47 @@ public sealed class Konngara : Boss
         }
 
         scroll -= ScrollTicks;
-        if (scroll <= 5)
+        if (scroll <= GrzLoadTicks)
         {
             return new(0, 400, paletteSteps, -1, false);
         }
 
-        scroll -= 5;
-        if (scroll <= 40)
+        scroll -= GrzLoadTicks;
+        if (scroll <= WaitTicks)
         {
             return new(0, 400, paletteSteps, -1, false);
         }
 
-        scroll -= 40;
-        if (scroll <= 34)
+        scroll -= WaitTicks;
+        if (scroll <= ShakeBelowTicks)
         {
             // Alternates the scroll line between 416 and 384 each tick.
             return new(416 - ((scroll - 1) % 2 * 32), 400, paletteSteps, -1, false);
         }
 
-        scroll -= 34;
-        if (scroll <= 13)
+        scroll -= ShakeBelowTicks;
+        if (scroll <= PanTicks)
         {
             // Pans 32 lines per tick, from 400 at the first tick to 16 at the thirteenth.
             var pan = 400 - (32 * (scroll - 1));
             return new(pan, pan, 15, -1, false);
         }
 
-        scroll -= 13;
-        if (scroll <= 32)
+        scroll -= PanTicks;
+        if (scroll <= ShakeTicks)
         {
             // Alternates between 416 and 400 while the pan line holds at 16.
             return new(416 - ((scroll - 1) % 2 * 16), 16, 15, -1, true);
         }
 
-        scroll -= 32;
-        if (scroll <= 30)
+        scroll -= ShakeTicks;
+        if (scroll <= WaitSealTicks)
         {
             return new(0, 16, 15, -1, true);
         }
 
-        scroll -= 30;
-        if (scroll <= 58)
+        scroll -= WaitSealTicks;
+        if (scroll <= SealDrawTicks)
         {
             var revealed = 0;
             foreach (var t in SealAppearTicks)
@@ -572,7 +569,7 @@ public sealed class Konngara : Boss
             return new(0, 16, 15, revealed > 0 ? 0 : -1, true, revealed);
         }
 
-        scroll -= 58;
+        scroll -= SealDrawTicks;
         // The fade reaches SealSteps only at the last tick. Scroll 10 gives 160 / 147 = 1, and
         // scroll 147 gives 16.
         return new(0, 16, 15,
@@ -615,8 +612,8 @@ public sealed class Konngara : Boss
     {
         PhaseFrame++;
         InvincibilityFrame++;
-        // Left below x 198, right above 396 (HpTotal + 378), center between.
-        FaceDirectionSet(PlayerLeft < 198 ? FdLeft : PlayerLeft > HpTotal + 378 ? FdRight : FdCenter);
+        // Left below x 198, right above 396, center between.
+        FaceDirectionSet(PlayerLeft < 198 ? FdLeft : PlayerLeft > 396 ? FdRight : FdCenter);
     }
 
     private void Choose(int frameMin, int countOnFirstTry, int countOnSecondTry)
@@ -662,7 +659,7 @@ public sealed class Konngara : Boss
         // FrameCommon has already raised PhaseFrame, so zero here means a pattern ended on this
         // tick.
         if (PhaseFrame != 0) return;
-        FaceExpressionSet(0);
+        FaceExpressionSet(FeNeutral);
         PatternCur = ChooseNew;
     }
 
@@ -672,7 +669,7 @@ public sealed class Konngara : Boss
         HitUpdate();
 
         // A sign phase lasts at least 121 frames and also waits out invincibility.
-        if (!Invincible && PhaseFrame > HpTotal + 102) Next(nextPhase);
+        if (!Invincible && PhaseFrame > 120) Next(nextPhase);
     }
 
     public override void Update()
@@ -702,7 +699,7 @@ public sealed class Konngara : Boss
                     case 0: PatternDiamondCross(); break;
                     case 1: PatternSymmetricalFromCup(); break;
                     case 2: PatternTwoSnakes(); break;
-                    case ChooseNew: Choose(HpTotal + 102, 3, 3); break;
+                    case ChooseNew: Choose(120, 3, 3); break;
                 }
 
                 // Must run after the pattern. A pattern that ends this tick then sets ChooseNew
@@ -727,7 +724,7 @@ public sealed class Konngara : Boss
                     case 1: PatternAimedSpray(); break;
                     case 2: PatternFourSnakes(); break;
                     case 3: PatternRainFromEdges(); break;
-                    case ChooseNew: Choose(HpTotal + 102, 4, 4); break;
+                    case ChooseNew: Choose(120, 4, 4); break;
                 }
 
                 AfterPattern();
@@ -748,7 +745,7 @@ public sealed class Konngara : Boss
                     case 0: PatternSlashRain(); break;
                     case 1: PatternLasersAndThreeSpread(); break;
                     case 2: PatternSlashTriangular(); break;
-                    case ChooseNew: Choose(HpTotal + 102, 3, 2); break;
+                    case ChooseNew: Choose(120, 3, 2); break;
                 }
 
                 AfterPattern();
@@ -874,7 +871,7 @@ public sealed class Konngara : Boss
 
         if (PhaseFrame == Slash2)
         {
-            var rankSpeed = ByRank(22, 24, 27, 28);
+            var group = ByRank(22, 24, 27, 28);
             // Points from (316, 236) toward the left edge at the player's height. The second angle
             // points at (0, 64).
             var ang = AngleMath.Iatan2(PlayerCenterY - 236, -316);
@@ -891,7 +888,7 @@ public sealed class Konngara : Boss
 
             DiamondsActive = true;
             // The rank value is cast straight to a PelletGroup.
-            world.Pellets.AddGroup(CupCenterX, CupTop, (PelletGroup)rankSpeed, Sp(3f));
+            world.Pellets.AddGroup(CupCenterX, CupTop, (PelletGroup)group, Sp(3f));
             _interval = ByRank(18, 16, 14, 12);
             world.Sound.PlaySe(12);
         }
@@ -1000,15 +997,15 @@ public sealed class Konngara : Boss
             CupFire(_cupAngle);
             // Frames 140..219 open the mirrored pair by 5 per volley; frames 220..299 close it by
             // 12 per volley.
-            CupFire(Dist5To6Y - _cupAngle);
+            CupFire(128 - _cupAngle);
         }
-        else if (PhaseFrame < SnakeHomingThreshold && PhaseFrame % 8 == 0)
+        else if (PhaseFrame < 300 && PhaseFrame % 8 == 0)
         {
             _cupAngle = (_cupAngle - 12) & 0xFF;
             CupFire(_cupAngle);
-            CupFire(Dist5To6Y - _cupAngle);
+            CupFire(128 - _cupAngle);
         }
-        else if (PhaseFrame >= SnakeHomingThreshold)
+        else if (PhaseFrame >= 300)
         {
             // Ends at frame 300.
             PhaseFrame = 0;
@@ -1030,9 +1027,9 @@ public sealed class Konngara : Boss
             TwoSnakes.Left[1][0] = PixelNoneNeg;
             world.Sound.PlaySe(12);
         }
-        else if (PhaseFrame < HpTotal + 482)
+        else if (PhaseFrame < 500)
         {
-            // Runs until frame 500 (HpTotal + 482). The second snake joins at frame 150.
+            // Runs until frame 500. The second snake joins at frame 150.
             SnakesUpdate(TwoSnakes);
             if (PhaseFrame == Slash45)
             {
@@ -1064,9 +1061,8 @@ public sealed class Konngara : Boss
                     break;
             }
 
-            // Fires 10 mirrored pairs (HpTotal - 8), with dir stepping 12. Speeds cycle 40, 56,
-            // 40, 72.
-            for (var i = 0; i < HpTotal - 8; i++)
+            // Fires 10 mirrored pairs, with dir stepping 12. Speeds cycle 40, 56, 40, 72.
+            for (var i = 0; i < 10; i++)
             {
                 var speed = Sp(2.5f);
                 speed += i % 4 switch
@@ -1077,7 +1073,7 @@ public sealed class Konngara : Boss
                     _ => Sp(2f),
                 };
 
-                var aimAngle = Dist5To6Y - dir;
+                var aimAngle = 128 - dir;
                 world.Pellets.AddSingle(left, top, aimAngle, speed, PelletMotion.Regular);
                 aimAngle = dir;
                 world.Pellets.AddSingle(left, top, aimAngle, speed, PelletMotion.Regular);
@@ -1101,20 +1097,20 @@ public sealed class Konngara : Boss
 
         if (PhaseFrame == Slash2)
         {
-            // The row heads up-left from the left sleeve at 16 per frame (HpTotal - 2).
+            // The row heads up-left from the left sleeve at 16 per frame.
             var ang = AngleMath.Iatan2(-136, -226);
-            _rowVelX = AngleMath.PolarX(0, HpTotal - 2, ang);
-            _rowVelY = AngleMath.PolarY(0, HpTotal - 2, ang);
+            _rowVelX = AngleMath.PolarX(0, 16, ang);
+            _rowVelY = AngleMath.PolarY(0, 16, ang);
             RowLeft = LeftSleeveLeft;
             RowTop = LeftSleeveTop;
             _rowSpeed = Sp(3f);
             RowActive = true;
             world.Sound.PlaySe(12);
-            // ChooseNew here marks the travel stage before the sweep.
-            _rowDir = ChooseNew;
+            // 99 marks the travel stage before the sweep.
+            _rowDir = 99;
             _interval = ByRank(12, 10, 8, 6);
         }
-        else if (_rowDir == ChooseNew)
+        else if (_rowDir == 99)
         {
             RowLeft += _rowVelX;
             RowTop += _rowVelY;
@@ -1124,7 +1120,7 @@ public sealed class Konngara : Boss
             RowTop = 64;
             _rowDir = 0;
         }
-        else if (_rowDir < ChooseNew)
+        else if (_rowDir < 99)
         {
             // Direction 0 moves right 8, direction 1 moves left 8, and 2 or more drops 8 with no x
             // change.
@@ -1196,8 +1192,8 @@ public sealed class Konngara : Boss
             World.Pellets.AddSingle(CupCenterX, CupTop, ang, Sp(3f), PelletMotion.Regular);
         }
 
-        // Ends at frame 700 (HpTotal + 682).
-        if (PhaseFrame >= HpTotal + 682) PhaseFrame = 0;
+        // Ends at frame 700.
+        if (PhaseFrame >= 700) PhaseFrame = 0;
     }
 
     private void PatternFourSnakes()
@@ -1227,8 +1223,7 @@ public sealed class Konngara : Boss
                 world.Sound.PlaySe(12);
             }
 
-            // LeftSleeveTop serves as frame 200 here.
-            if (PhaseFrame == LeftSleeveTop)
+            if (PhaseFrame == 200)
             {
                 SnakeSpawn(FourSnakes, 2, LeftSleeveLeft, LeftSleeveTop);
                 world.Sound.PlaySe(12);
@@ -1471,8 +1466,8 @@ public sealed class Konngara : Boss
     private void SlashFireTwo()
     {
         World.Pellets.AddSingle(_spawnerLeft, _spawnerTop, 32, _speed, PelletMotion.Regular);
-        // HitboxOrbW serves as angle 96 here, mirroring 32 about 64.
-        World.Pellets.AddSingle(_spawnerLeft, _spawnerTop, HitboxOrbW, _speed, PelletMotion.Regular);
+        // Angle 96 mirrors 32 about 64.
+        World.Pellets.AddSingle(_spawnerLeft, _spawnerTop, 96, _speed, PelletMotion.Regular);
     }
 
     private void SlashFireAimed() =>
@@ -1594,7 +1589,7 @@ public sealed class Konngara : Boss
             var i = 0;
             var theta = 0;
             // 10 pellets per fan, at angles 0, 244, … down to 148.
-            while (i < HpTotal - 8)
+            while (i < 10)
             {
                 RainFire(LeftSleeveLeft, LeftSleeveTop, theta, Sp(2f));
                 i++;
@@ -1607,7 +1602,7 @@ public sealed class Konngara : Boss
         {
             var i = 0;
             var theta = 0;
-            while (i < HpTotal - 8)
+            while (i < 10)
             {
                 // Alternates every 10 frames between gravity fans and this motion. Ends at frame
                 // 300.
@@ -1620,7 +1615,7 @@ public sealed class Konngara : Boss
             world.Sound.PlaySe(7);
         }
 
-        if (PhaseFrame >= SnakeHomingThreshold) PhaseFrame = 0;
+        if (PhaseFrame >= 300) PhaseFrame = 0;
     }
 
     #endregion

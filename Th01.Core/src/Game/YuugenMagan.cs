@@ -59,7 +59,7 @@ public sealed class YuugenMagan : Boss
     public YuugenMagan(GameWorld w) : base(w)
     {
         Hp = HpTotal;
-        _patternInterval = ByRank(350, LateralLaserDone, 200, 130);
+        _patternInterval = ByRank(350, 300, 200, 130);
         West.Left = 64; West.Top = 128; East.Left = 512; East.Top = 128;
         SouthWest.Left = 192; SouthWest.Top = 176; SouthEast.Left = 384; SouthEast.Top = 176;
         North.Left = 288; North.Top = 64;
@@ -77,7 +77,7 @@ public sealed class YuugenMagan : Boss
     /// Longest distance from the orb's center row (Top + 16) to row 0 or row 400, in
     /// DefeatLineDistance steps, plus 15 white-in intervals.
     /// </summary>
-    public override int DefeatTicks() => Math.Max(World.Orb.Top + 16 + 1, 400 - (World.Orb.Top + 16)) / DefeatLineDistance + HpPhase1End * DefeatWhiteinInterval;
+    public override int DefeatTicks() => Math.Max(World.Orb.Top + 16 + 1, 400 - (World.Orb.Top + 16)) / DefeatLineDistance + 15 * DefeatWhiteinInterval;
 
     public IReadOnlyList<Eye> Eyes => _byFlag;
     public int EyesOpen => _eyesOpen;
@@ -91,10 +91,7 @@ public sealed class YuugenMagan : Boss
         Rank.Easy => easy, Rank.Normal => normal, Rank.Hard => hard, Rank.Lunatic => lunatic, _ => normal,
     };
 
-    /// <summary>
-    /// The 32 of EfReset works as a pixel offset: Player.Top + 32.
-    /// </summary>
-    private int PlayerBottom => Player.Top + EfReset;
+    private int PlayerBottom => Player.Top + 32;
     private int PlayerCenterY => Player.Top + 16;
 
     private IEnumerable<Eye> Flagged(int flags)
@@ -108,11 +105,11 @@ public sealed class YuugenMagan : Boss
     private void Track(Eye e)
     {
         int px = World.Player.Left;
-        // The 32 of EfReset works as a pixel margin here. Within 32 px of the eye center the eye
-        // looks down (3); further out it looks left (4) or right (5).
-        if (e.CenterX - px > EfReset) e.Image = 4;
-        else if (px - e.CenterX > EfReset) e.Image = 5;
-        else e.Image = 3;
+        // Within 32 px of the eye center the eye looks down (3); further out it looks left (4) or
+        // right (5).
+        if (e.CenterX - px > 32) e.Image = CLeft;
+        else if (px - e.CenterX > 32) e.Image = CRight;
+        else e.Image = CDown;
     }
     private void TrackFlagged(int flags) { foreach (var e in Flagged(flags)) Track(e); }
 
@@ -133,9 +130,9 @@ public sealed class YuugenMagan : Boss
         // Eye swap schedule. At 20 the closing set half-opens and the opening set shows closed
         // with its hitbox on. At 40 the images swap and the closing hitboxes go off. At 60 the
         // closing set hides and the opening set looks ahead. Callers leave their phase at 70.
-        if (frame == 20) { SetImage(close, 2); SetImage(open, 1); Activate(open); }
-        else if (frame == 40) { SetImage(close, 1); SetImage(open, 2); Deactivate(close); }
-        else if (frame == EyeOpeningFrames) { SetImage(close, 0); SetImage(open, 6); }
+        if (frame == 20) { SetImage(close, CHalfOpen); SetImage(open, CClosed); Activate(open); }
+        else if (frame == 40) { SetImage(close, CClosed); SetImage(open, CHalfOpen); Deactivate(close); }
+        else if (frame == EyeOpeningFrames) { SetImage(close, CHidden); SetImage(open, CAhead); }
     }
 
     /// <summary>
@@ -144,7 +141,7 @@ public sealed class YuugenMagan : Boss
     /// below it.
     /// </summary>
     private bool EyeHit(Eye e) =>
-        !e.HitboxInactive && e.Image != 0 &&
+        !e.HitboxInactive && e.Image != CHidden &&
         e.Left - 12 <= World.Orb.PrevLeft && e.Left + 44 >= World.Orb.PrevLeft &&
         e.Top - 12 <= World.Orb.PrevTop && !(e.Top + 24 < World.Orb.PrevTop);
 
@@ -158,7 +155,7 @@ public sealed class YuugenMagan : Boss
         var w = World;
         // Only the line's end point is tested. It must lie strictly inside the player's 32-px span
         // and below the player's center row, and invincibility drops the hit.
-        if (right > w.Player.Left && right < w.Player.Left + EfReset && bottom > PlayerCenterY &&
+        if (right > w.Player.Left && right < w.Player.Left + 32 && bottom > PlayerCenterY &&
             !w.PlayerInvincible)
             w.PlayerIsHit = true;
     }
@@ -223,13 +220,13 @@ public sealed class YuugenMagan : Boss
         // pair, and from 201 to the phase end for North. Lines() draws the same windows.
         if (PhaseFrame > LateralOpen)
         {
-            if (PhaseFrame < LateralLaserDone && (Hit(West, EfReset) || Hit(East, EfReset)))
+            if (PhaseFrame < LateralLaserDone && (Hit(West, 32) || Hit(East, 32)))
                 World.PlayerIsHit = true;
             if (PhaseFrame > SouthOpen)
             {
-                if (PhaseFrame < SouthLaserDone && (Hit(SouthWest, EfReset) || Hit(SouthEast, EfReset)))
+                if (PhaseFrame < SouthLaserDone && (Hit(SouthWest, 32) || Hit(SouthEast, 32)))
                     World.PlayerIsHit = true;
-                if (PhaseFrame > NorthOpen && Hit(North, EfReset))
+                if (PhaseFrame > NorthOpen && Hit(North, 32))
                     World.PlayerIsHit = true;
             }
         }
@@ -241,12 +238,12 @@ public sealed class YuugenMagan : Boss
     private void Phase0OpenEyes(int frame)
     {
         void Open(Eye e, int first) =>
-            e.Image = frame - first < 20 ? 1 : frame - first < 40 ? 2 : frame - first < 60 ? 6 : 3;
+            e.Image = frame - first < 20 ? CClosed : frame - first < 40 ? CHalfOpen : frame - first < 60 ? CAhead : CDown;
         // Each call advances every eye whose window holds the frame. At 160 the lateral eyes reach
         // image 3 while the south pair shows 6 and North shows 2.
-        if (frame >= LateralOpening && frame <= LateralOpen)        { Open(West, 100); Open(East, 100); }
-        if (frame >= SouthOpening && frame <= SouthOpen)  { Open(SouthWest, 120); Open(SouthEast, 120); }
-        if (frame >= NorthOpening && frame <= NorthOpen)                 { Open(North, 140); }
+        if (frame >= LateralOpening && frame <= LateralOpen)        { Open(West, LateralOpening); Open(East, LateralOpening); }
+        if (frame >= SouthOpening && frame <= SouthOpen)  { Open(SouthWest, SouthOpening); Open(SouthEast, SouthOpening); }
+        if (frame >= NorthOpening && frame <= NorthOpen)                 { Open(North, NorthOpening); }
     }
     private void Phase0CloseEyes(int frame) =>
         SetImage(EfAll, frame == Closing ? CHalfOpen : frame == Closed ? CClosed : CHidden);
@@ -259,29 +256,28 @@ public sealed class YuugenMagan : Boss
         Phase0Lasers();
         switch (PhaseFrame)
         {
-            // Masks 0x03, 0x0C and 0x10 are the lateral pair, the south pair and North.
-            case PreparedFrames: Phase0OpenEyes(100); Activate(0x03); break;
-            case SouthOpening: Phase0OpenEyes(120); Activate(0x0C); break;
-            case NorthOpening: Phase0OpenEyes(140); Activate(0x10); break;
+            case PreparedFrames: Phase0OpenEyes(LateralOpening); Activate(EfWest | EfEast); break;
+            case SouthOpening: Phase0OpenEyes(SouthOpening); Activate(EfSouthWest | EfSouthEast); break;
+            case NorthOpening: Phase0OpenEyes(NorthOpening); Activate(EfNorth); break;
             case LateralOpen: case SouthOpen: case NorthOpen: Phase0OpenEyes(PhaseFrame); break;
             case Closing:
-                Phase0CloseEyes(240); Deactivate(EfAll);
+                Phase0CloseEyes(Closing); Deactivate(EfAll);
                 if (World.Rank == Rank.Hard) { Phase0Fire(North); Phase0Fire(SouthEast); Phase0Fire(SouthWest); }
                 break;
             case Closed:
-                Phase0CloseEyes(260);
+                Phase0CloseEyes(Closed);
                 if (World.Rank == Rank.Lunatic) { Phase0Fire(North); Phase0Fire(SouthEast); Phase0Fire(SouthWest);
                                                    Phase0Fire(West); Phase0Fire(East); }
                 break;
-            case Hidden: Phase0CloseEyes(280); break;
+            case Hidden: Phase0CloseEyes(Hidden); break;
             case LateralLaserDone: West.Image = CClosed; East.Image = CClosed; break;
-            case SouthLaserDone: West.Image = CHalfOpen; East.Image = CHalfOpen; Activate(0x03); break;
+            case SouthLaserDone: West.Image = CHalfOpen; East.Image = CHalfOpen; Activate(EfWest | EfEast); break;
             default:
                 if (PhaseFrame > NorthLaserDone)
                 {
                     Phase = 1; Invincible = false; PhaseFrame = 0;
                     West.Image = CLeft; East.Image = CDown;
-                    _patternInterval = ByRank(350, LateralLaserDone, 200, 130);
+                    _patternInterval = ByRank(350, 300, 200, 130);
                 }
                 break;
         }
@@ -302,7 +298,7 @@ public sealed class YuugenMagan : Boss
             110 => (PelletGroup.SixteenSpreadEveryOtherMedium, 68),
             80 => (PelletGroup.FiveSpreadWideAimed, 50),
             60 => (PelletGroup.FiveSpreadWideAimed, 44),
-            40 => (PelletGroup.FiveSpreadWideAimed, EfReset),
+            40 => (PelletGroup.FiveSpreadWideAimed, 32),
             25 => (PelletGroup.FiveSpreadWideAimed, 28),
             10 => (PelletGroup.FiveSpreadWideAimed, 24),
             _ => null,
@@ -318,9 +314,9 @@ public sealed class YuugenMagan : Boss
     {
         void One(Eye e, int angle)
         {
-            int dx = AngleMath.PolarX(0, MissileInterval, angle), dy = AngleMath.PolarY(0, MissileInterval, angle);
+            int dx = AngleMath.PolarX(0, 8, angle), dy = AngleMath.PolarY(0, 8, angle);
             // Shifted left by 4, so the velocity is 16 times the length-8 polar step.
-            World.Missiles.Add(e.Left + MissileOffsetLeft, e.Top + MissileOffsetTop, dx << LaserInterval, dy << LaserInterval);
+            World.Missiles.Add(e.Left + MissileOffsetLeft, e.Top + MissileOffsetTop, dx << 4, dy << 4);
         }
         One(SouthWest, _angleSw); One(SouthEast, _angleSe);
     }
@@ -344,7 +340,7 @@ public sealed class YuugenMagan : Boss
                 // Parsed as (Next() % vmax) * 4 + 1, so a volley starts in stage 1 of variant 0, 1
                 // or 2, which is subphase 1, 5 or 9. Each variant then steps +1 through its stages
                 // 2 and 3 and returns to 0.
-                _subphase = World.Rng.Next() % vmax * 4 + EfWest;
+                _subphase = World.Rng.Next() % vmax * 4 + 1;
                 _targetLeft = World.Player.Left - 8;
                 _angleSw = MissileAngle(SouthWest, _targetLeft);
                 _angleSe = MissileAngle(SouthEast, _targetLeft);
@@ -457,9 +453,9 @@ public sealed class YuugenMagan : Boss
         {
             // The iris follows the sweep in three bands: offset up to 256, offset from 384, and
             // straight down in between.
-            if (_xEdgeOffset <= 256) North.Image = rightToLeft ? 5 : 4;
-            else if (_xEdgeOffset >= 384) North.Image = rightToLeft ? 4 : 5;
-            else North.Image = 3;
+            if (_xEdgeOffset <= 256) North.Image = rightToLeft ? CRight : CLeft;
+            else if (_xEdgeOffset >= 384) North.Image = rightToLeft ? CLeft : CRight;
+            else North.Image = CDown;
             LaserHitTest(_xEdgeOffset, rightToLeft);
             // Checked before the step, so each offset from 0 through 592 is tested: 38 ticks of 16
             // px, 4 frames apart.
@@ -481,7 +477,7 @@ public sealed class YuugenMagan : Boss
         }
         if (PhaseFrame % LaserInterval == 1)
         {
-            North.Image = 6;
+            North.Image = CAhead;
             LaserHitTest(_xEdgeOffset, false); LaserHitTest(_xEdgeOffset, true);
             if (_xEdgeOffset >= 288)
             {
@@ -525,7 +521,7 @@ public sealed class YuugenMagan : Boss
         {
             if (_subphase == 0) { _subphase = 1; _targetLeft = World.Player.Left; }
             PentagramBetweenEyes();
-            if (PhaseFrame == NorthOpening) { _subphase = 2; _distance = 0; }
+            if (PhaseFrame == 140) { _subphase = 2; _distance = 0; }
         }
         if (_subphase == 2 && PhaseFrame % LaserInterval == 1)
         {
@@ -547,7 +543,7 @@ public sealed class YuugenMagan : Boss
         // Both the defeat and the move to the next phase wait for Invincible to clear.
         if ((Hp <= 0 || _subphase == 3) && !Invincible)
         {
-            Next(HpPhase3End);
+            Next(12);
             _subphase = 0; _eyesOpen = 1;
             PentCenterY = PentY[0] + PentagramRadiusFinal; PentCenterX = PentX[0]; PentRadius = PentagramRadiusFinal;
             PentCorners(0); PentY[1] = PentY[4];
@@ -566,7 +562,7 @@ public sealed class YuugenMagan : Boss
         {
             PentCenterY -= 3; PentRegularUpdate(PentagramAngleInitial);
         }
-        if (PhaseFrame >= 70)
+        if (PhaseFrame >= EyeToggleFrames)
         {
             Next(13); _subphase = 0; _eyesOpen = 1; PentAngle = 0; _afterHitFrame = 0;
         }
@@ -577,7 +573,7 @@ public sealed class YuugenMagan : Boss
 
     private bool PentSlam(int homingThresholdFromBottom)
     {
-        if (PhaseFrame % LaserInterval == 0)
+        if (PhaseFrame % PentagramInterval == 0)
         {
             // Homes on the player only while the center is above row 400 minus the threshold,
             // which is 300 for the first slam and 260 for the second. Below that it keeps its last
@@ -613,7 +609,7 @@ public sealed class YuugenMagan : Boss
             // Closes the eye that was open before the shift; when the bit has wrapped back to
             // West, that eye is North.
             Toggle(_eyesOpen == 1 ? EfNorth : _eyesOpen >> 1, _eyesOpen, ref _afterHitFrame);
-            if (_afterHitFrame >= 70) _afterHitFrame = 0;
+            if (_afterHitFrame >= EyeToggleFrames) _afterHitFrame = 0;
         }
         else
         {
@@ -626,7 +622,7 @@ public sealed class YuugenMagan : Boss
             {
                 // Each corner fires outward along the line from the pentagram center.
                 int a = AngleMath.Iatan2(PentY[i] - PentCenterY, PentX[i] - PentCenterX);
-                World.Pellets.AddSingle(PentX[i], PentY[i], a, EyeH);
+                World.Pellets.AddSingle(PentX[i], PentY[i], a, 48);
             }
         }
 
@@ -638,7 +634,7 @@ public sealed class YuugenMagan : Boss
 
         if (PentPhase is 1 or 3 or 5)
         {
-            if (PhaseFrame % LaserInterval == 0) { PentSpin(true); PentRegularUpdate(PentAngle); }
+            if (PhaseFrame % PentagramInterval == 0) { PentSpin(true); PentRegularUpdate(PentAngle); }
             if (PhaseFrame >= 200) { PentPhase++; PhaseFrame = 0; }
         }
         // This is not chained to the block above. When phase 1, 3 or 5 has just advanced, the new
@@ -646,7 +642,7 @@ public sealed class YuugenMagan : Boss
         // change the motion and the replay hash.
         if (PentPhase is 2 or 4)
         {
-            if (PhaseFrame % LaserInterval == 0) { PentSpin(false); PentRegularUpdate(PentAngle); }
+            if (PhaseFrame % PentagramInterval == 0) { PentSpin(false); PentRegularUpdate(PentAngle); }
             if (PhaseFrame >= 200) { PentPhase++; PhaseFrame = 0; PentAim(); }
         }
         else if (PentPhase == 6)
@@ -656,7 +652,7 @@ public sealed class YuugenMagan : Boss
         else if (PentPhase == 8)
         {
             // Radius grows by 1 per tick, so 50 over the 200 frames.
-            if (PhaseFrame % LaserInterval == 0) { PentRadius++; PentSpin(true); PentRegularUpdate(PentAngle); }
+            if (PhaseFrame % PentagramInterval == 0) { PentRadius++; PentSpin(true); PentRegularUpdate(PentAngle); }
             if (PhaseFrame >= 200) { PentPhase = 9; PhaseFrame = 0; PentAim(); }
         }
         // This also runs in the frame the grow step sets 9, so the slam's first tick comes at
@@ -684,7 +680,7 @@ public sealed class YuugenMagan : Boss
             break;
         case 2:
             Toggle(EfWest | EfEast, EfSouthWest | EfSouthEast, ref PhaseFrame);
-            if (PhaseFrame >= 70) { Next(3); _subphase = 0; _iterations = 0; _missilePairs = 0; }
+            if (PhaseFrame >= EyeToggleFrames) { Next(3); _subphase = 0; _iterations = 0; _missilePairs = 0; }
             break;
         case 3:
             FrameCommon(); MissilePairs(3, false); HitUpdate();
@@ -692,7 +688,7 @@ public sealed class YuugenMagan : Boss
             break;
         case 4:
             Toggle(EfSouthWest | EfSouthEast, EfWest | EfEast, ref PhaseFrame);
-            if (PhaseFrame >= 70)
+            if (PhaseFrame >= EyeToggleFrames)
             {
                 Next(5); _subphase = 0; _iterations = 0; _subphaseFrame = 0;
                 _patternInterval = ByRank(12, 8, 4, 2);
@@ -702,7 +698,7 @@ public sealed class YuugenMagan : Boss
         case 5: UpdatePhase5(); break;
         case 6:
             Toggle(EfWest | EfEast, EfSouthWest | EfSouthEast, ref PhaseFrame);
-            if (PhaseFrame >= 70) { Next(7); _subphase = 0; _iterations = 0; _missilePairs = 0; PentAngle = 0; }
+            if (PhaseFrame >= EyeToggleFrames) { Next(7); _subphase = 0; _iterations = 0; _missilePairs = 0; PentAngle = 0; }
             break;
         case 7:
             FrameCommon(); MissilePairs(2, true); HitUpdate();
@@ -710,13 +706,13 @@ public sealed class YuugenMagan : Boss
             break;
         case 8:
             Toggle(EfSouthWest | EfSouthEast, EfNorth, ref PhaseFrame);
-            if (PhaseFrame >= 70) { Next(9); _subphase = 0; _xEdgeOffset = 0; PentAngle = 0; }
+            if (PhaseFrame >= EyeToggleFrames) { Next(9); _subphase = 0; _xEdgeOffset = 0; PentAngle = 0; }
             break;
         case 9: UpdatePhase9(); break;
         case 10:
             Toggle(0, EfAll, ref PhaseFrame);
             // 31 marks all five eyes open; phases 12 and 13 use a single bit instead.
-            if (PhaseFrame >= 70) { Next(11); _subphase = 0; _eyesOpen = EfAll; _distance = 0; PentAngle = 0; }
+            if (PhaseFrame >= EyeToggleFrames) { Next(11); _subphase = 0; _eyesOpen = EfAll; _distance = 0; PentAngle = 0; }
             break;
         case 11: UpdatePhase11(); break;
         case 12: UpdatePhase12(); break;
@@ -790,7 +786,7 @@ public sealed class YuugenMagan : Boss
         /// Center is 32 px right and 24 px down from the corner, half of EyeW and EyeH. Iris top is
         /// center + 4, iris center is + 8, and pupil bottom is + 12.
         /// </summary>
-        public int CenterX => Left + EfReset;
+        public int CenterX => Left + 32;
         public int CenterY => Top + 24;
         public int OffcenterX => CenterX - 4;
         public int IrisTop => CenterY + 4;
