@@ -405,7 +405,7 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
     {
         GameWorld w = _w;
         // the threshold multiply is widened to 64 bits before comparing against the score
-        if ((long)w.Score >= w.ExtendNext * ScorePerExtend)
+        if (w.Score >= w.ExtendNext * ScorePerExtend)
         {
             // At 6 lives no life is added, but the threshold is still used up.
             if (w.RemLives < 6)
@@ -547,8 +547,8 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
         h.Add((int)w.Rank);
         h.Add(w.RemLives);
         h.Add(w.RemBombs);
-        h.Add((long)w.Score);
-        h.Add((long)w.ExtendNext);
+        h.Add(w.Score);
+        h.Add(w.ExtendNext);
         h.Add(w.PlayerIsHit);
         h.Add(w.PlayerInvincible);
         h.Add(w.PlayerInvincibilityTime);
@@ -556,8 +556,8 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
         h.Add(w.PlayerSliding);
         h.Add(w.CardComboCur);
         h.Add(w.CardComboMax);
-        h.Add((long)w.BombFrame);
-        h.Add((long)w.BombDoubletapFrame);
+        h.Add(w.BombFrame);
+        h.Add(w.BombDoubletapFrame);
         h.Add(w.PelletSpeed);
         // The bonus tick is hashed only while the tally is showing.
         if (Phase == SessionPhase.StageBonus)
@@ -587,11 +587,11 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
             h.Add(pendingBonus.StageNumber);
             h.Add(pendingBonus.Total);
         }
-        foreach (var v in w.BonusPerStage) h.Add((long)v);
+        foreach (var v in w.BonusPerStage) h.Add(v);
         h.Add(w.StageCleared);
         h.Add(w.GameCleared);
         h.Add(w.CardFlipCycle);
-        h.Add((int)w.PointValue);
+        h.Add(w.PointValue);
         w.Items.Hash(ref h);
         w.Sparkles.Hash(ref h);
         w.Particles.Hash(ref h);

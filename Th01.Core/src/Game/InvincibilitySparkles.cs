@@ -35,9 +35,9 @@ public sealed class InvincibilitySparkles
             // player. Each respawn takes three draws, in slot order.
             if (Frame[i] == Frames + 1 || Frame[i] == 0)
             {
-                Left[i] = (int)(_w.Rng.Next() % 48) + (_w.Player.Left - 8);
-                Top[i] = (int)(_w.Rng.Next() % 48) + (Player.Top - 16);
-                Frame[i] = (int)(_w.Rng.Next() % 7) + 1;
+                Left[i] = _w.Rng.Next() % 48 + (_w.Player.Left - 8);
+                Top[i] = _w.Rng.Next() % 48 + (Player.Top - 16);
+                Frame[i] = _w.Rng.Next() % 7 + 1;
             }
             Frame[i]++;
         }

@@ -176,8 +176,7 @@ public sealed class Shots
             h.Add(Left[i]);
             h.Add(Top[i]);
             h.Add(Moving[i]);
-            // Widened to long for the hasher.
-            h.Add((long)DecayFrame[i]);
+            h.Add(DecayFrame[i]);
         }
     }
 }

@@ -100,7 +100,7 @@ public sealed class StageTimer
             return;
         // One pellet per rank level, plus one.
         for (int i = 0; i <= (byte)w.Rank; i++)
-            w.Pellets.AddGroup((int)w.Rng.Next() % 640, 64, PelletGroup.OneRandomWide, 48);
+            w.Pellets.AddGroup(w.Rng.Next() % 640, 64, PelletGroup.OneRandomWide, 48);
     }
 
     /// <summary>Extension item: Value += (Value != 0 ? 200 : 1000), hurry-up frame count cleared.</summary>
