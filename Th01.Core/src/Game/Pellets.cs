@@ -12,8 +12,10 @@ public sealed class Pellets
     public const int W = 8, H = 8;
     private const int VelocityMax = 128, DestroyScore = 10, DecayFrames = 20, SpeedMultiplier = 40;
     public const int SpeedLowerMin = -15, SpeedRaiseMax = 20;
-    public const int Sp3_0 = 48;
-    public const int Sp3_5 = 56;
+    /// <summary>Width and height of the box around a deflecting player that turns pellets back.</summary>
+    public const int DeflectSize = 48;
+    /// <summary>AddGroup spawns nothing whose top is above this.</summary>
+    public const int GroupTopMin = 56;
     private readonly GameWorld _w;
     public readonly bool[] Moving = new bool[Count];
     public readonly int[] CurLeft = new int[Count], CurTop = new int[Count];
@@ -209,7 +211,7 @@ public sealed class Pellets
         // The cap only blocks starting a group. If free slots run out partway, the group is cut
         // short when the loop ends.
         if (_alive >= Count) return;
-        if (left >= 640 || top < Sp3_5 || left < -8 || top > 400) return;
+        if (left >= 640 || top < GroupTopMin || left < -8 || top > 400) return;
         int speed = SpeedSet(speedBase);
         int i = 0;
         for (int j = 0; j < Count; j++)
@@ -431,7 +433,7 @@ public sealed class Pellets
         }
         else if (w.PlayerDeflecting && Overlap.XywhXywhLtGt(left, top, 8, 8,
                      w.Player.Left - 8, Player.Top - 16,
-                     Sp3_0, Sp3_0))
+                     DeflectSize, DeflectSize))
         {
             // 128 is a half turn. Pellets at or left of the player's left edge + 12 are sent the
             // opposite way from those to the right, at full VelocityMax.
