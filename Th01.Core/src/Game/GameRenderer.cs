@@ -138,9 +138,9 @@ internal sealed class GameRenderer
             DrawKonngaraEntranceBackdrop(fb, (Konngara)w.Boss);
         }
 
-        if (w.Boss is Sariel snariel)
+        if (w.Boss is Sariel sariel)
         {
-            DrawSarielBackdrop(fb, snariel);
+            DrawSarielBackdrop(fb, sariel);
         }
 
         // Konngara's defeat screen replaces the whole scene. The bomb effect is still drawn with
@@ -256,13 +256,13 @@ internal sealed class GameRenderer
         {
             DrawDefeat(fb, w.Boss);
         }
-        else if (w.Boss is { } shot)
+        else if (w.Boss is { } boss)
         {
             // Soft flashes follow the boss's steady flash state instead of the per-frame on/off
             // state, which avoids strobing.
-            if (_s.Visuals.SoftFlashes ? shot.FlashSteady : shot.FlashOn)
+            if (_s.Visuals.SoftFlashes ? boss.FlashSteady : boss.FlashOn)
             {
-                FlashColors(fb, shot.FlashColors);
+                FlashColors(fb, boss.FlashColors);
             }
         }
 
@@ -1900,7 +1900,7 @@ internal sealed class GameRenderer
         int valueMilli = (elapsed - 220) * 1000;
         if (valueMilli >= 0)
         {
-            foreach (TotleTimeline.DigitSlot slot in TotleTimeline.Slots(b, out int placeCount))
+            foreach (TotleTimeline.DigitSlot slot in TotleTimeline.Slots(b, out _))
             {
                 if (valueMilli < slot.StartMilli)
                 {
