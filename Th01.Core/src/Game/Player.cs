@@ -203,7 +203,7 @@ public sealed class Player
     {
         _dashCycle = 0;
         _modeFrame = 0;
-        _mode = 0;
+        _mode = MRegular;
         _submode = -1; // Means nothing.
         _dashDirection = XLeft;
         _bombFlag = BfNone;
@@ -310,8 +310,7 @@ public sealed class Player
             OrbPlayerHitTest(1);
 
             bool bombDone = _w.Bomb.UpdateFrame(_w, _w.BombFrame);
-            // 3 is BfActive.
-            _bombFlag = bombDone ? BfNone : 3;
+            _bombFlag = bombDone ? BfNone : BfActive;
 
             if (bombDone)
             {
@@ -320,7 +319,7 @@ public sealed class Player
                 PutPtn(64);
                 _prevPtn = 64;
             }
-            else if (_w.BombFrame > 60)
+            else if (_w.BombFrame > Bomb.KujiFrames)
             {
                 PutPtn(67);
             }
@@ -405,7 +404,7 @@ public sealed class Player
         if (input.Shot)
         {
             Unput();
-            _mode = 1;
+            _mode = MShoot;
             _modeFrame = 0;
             _submode = input.Lr;
 
@@ -747,8 +746,8 @@ public sealed class Player
             _w.PlayerSliding = false;
             _w.PlayerDeflecting = false;
 
-            // MSpecialThird is 5, so the third special never chains further.
-            if (_mode < 5)
+            // The third special never chains further.
+            if (_mode < MSpecialThird)
             {
                 if (_comboEnabled && input.Strike)
                 {
