@@ -262,7 +262,7 @@ public sealed class Player
 
     private void SpecialStartStrike(int dir)
     {
-        SpecialCombo(dir, dir == XRight ? 1 : 2, dir == XRight ? 2 : 1);
+        SpecialCombo(dir, dir == XRight ? SdRight : SdLeft, dir == XRight ? SdLeft : SdRight);
         _mode = MSpecialFirst;
         // Flipkicks have submodes below 4 and deflect; slidekicks do not.
         SpecialStart(_submode < SsSlidekick);
@@ -367,7 +367,7 @@ public sealed class Player
         switch (input.Lr)
         {
             // Lr 1 moves 4 pixels right and draws the right-facing dash cels 75 and 76.
-            case XLeft:
+            case SdRight:
                 _dashDirection = XRight;
                 Unput();
                 MoveAndClamp(4);
@@ -375,7 +375,7 @@ public sealed class Player
                 PutPtn(DashCel(75));
                 _prevPtn = DashCel(75);
 
-                _submode = XLeft;
+                _submode = SdRight;
                 break;
             case SdLeft:
                 _dashDirection = XLeft;
@@ -408,19 +408,19 @@ public sealed class Player
             _modeFrame = 0;
             _submode = input.Lr;
 
-            // Lr 3 starts a shot as if it were 1.
+            // Lr 3 starts a standing shot, as if it were 0.
             if (_submode == 3)
             {
-                _submode = XRight;
+                _submode = SdStationary;
             }
 
-            if (_submode == XRight)
+            if (_submode == SdStationary)
             {
                 int cel = _dashDirection != XRight ? 67 : 77;
                 PutPtn(cel);
                 _prevPtn = cel;
             }
-            else if (_submode == XLeft)
+            else if (_submode == SdRight)
             {
                 PutPtn(78);
                 _prevPtn = 78;
@@ -466,7 +466,7 @@ public sealed class Player
         InputLatch input = _w.Input;
         // A standing shot fires on frame 0 and ends on frame 2. A moving shot steps 4 pixels on
         // frames 0 and 1 and fires on frame 1.
-        if (_submode == XRight)
+        if (_submode == SdStationary)
         {
             if (_modeFrame == 0)
             {
@@ -480,7 +480,7 @@ public sealed class Player
                 _submode = 3;
             }
         }
-        else if (_submode == XLeft)
+        else if (_submode == SdRight)
         {
             _dashDirection = XRight;
             Unput();
@@ -645,15 +645,15 @@ public sealed class Player
                 Put48(FlipkickCel(_modeFrame, 0, CRFlipkick));
                 break;
             // Odd submodes are the left-facing variants of the special below them, so 1, 3, 5 and
-            // 7 draw the L cels. Value 5 is matched as CRSlidekick because the two coincide.
-            case 3:
+            // 7 draw the L cels.
+            case SsFlipkickStationary | XLeft:
                 Put48(FlipkickCel(_modeFrame, 0, CLFlipkick));
                 break;
             case SsFlipkickMoving:
                 MoveAndClamp(2);
                 Put48(FlipkickCel(_modeFrame, 0, CRFlipkick));
                 break;
-            case XLeft:
+            case SsFlipkickMoving | XLeft:
                 MoveAndClamp(-2);
                 Put48(FlipkickCel(_modeFrame, 0, CLFlipkick));
                 break;
@@ -661,14 +661,14 @@ public sealed class Player
                 MoveAndClamp(6);
                 Put32(CRSlidekick);
                 break;
-            case CRSlidekick:
+            case SsSlidekick | XLeft:
                 MoveAndClamp(-6);
                 Put32(CLSlidekick);
                 break;
             case SsShotCombo:
                 Put48(ShotComboCel(_modeFrame, 0, CRShotCombo));
                 break;
-            case 7:
+            case SsShotCombo | XLeft:
                 Put48(ShotComboCel(_modeFrame, 0, CLShotCombo));
                 break;
         }
@@ -677,9 +677,9 @@ public sealed class Player
         switch (_submode)
         {
             case SsFlipkickMoving:
-            case XLeft:
+            case SsFlipkickMoving | XLeft:
             case SsFlipkickStationary:
-            case 3:
+            case SsFlipkickStationary | XLeft:
                 // Flipkicks deflect until frame 20 and accept a combo input from then on.
                 if (_modeFrame == 20)
                 {
@@ -692,7 +692,7 @@ public sealed class Player
                 endFrame = 28;
                 break;
             case SsSlidekick:
-            case CRSlidekick:
+            case SsSlidekick | XLeft:
                 endFrame = 13;
                 break;
             default: // Shot combo
@@ -792,9 +792,9 @@ public sealed class Player
             switch (_submode)
             {
                 case SsFlipkickMoving:
-                case XLeft:
+                case SsFlipkickMoving | XLeft:
                 case SsFlipkickStationary:
-                case 3:
+                case SsFlipkickStationary | XLeft:
                     // Frame 1 gives 0, which is the hit test rather than a repel. Frame 28 gives
                     // 14, which is force 7 - 13 = -6.
                     OrbPlayerHitTest(_modeFrame / 2);
@@ -802,11 +802,11 @@ public sealed class Player
                 case SsSlidekick:
                     OrbPlayerHitTest(103);
                     break;
-                case CRSlidekick:
+                case SsSlidekick | XLeft:
                     OrbPlayerHitTest(104);
                     break;
-                case 6:
-                case 7:
+                case SsShotCombo:
+                case SsShotCombo | XLeft:
                     if (_modeFrame < 16)
                     {
                         OrbPlayerHitTest(_modeFrame);
