@@ -954,12 +954,12 @@ internal sealed class GameRenderer
         {
             if (s.Moving[i])
             {
-                if (!DrawQuarter(fb, Stg, 1, 0, s.Left[i], s.Top[i]))
+                if (!DrawQuarter(fb, Stg, PtnId.Shot, 0, s.Left[i], s.Top[i]))
                 {
                     fb.FillRect(s.Left[i], s.Top[i], ColW, ColW, 11);
                 }
             }
-            else if (s.DecayFrame[i] != 0 && !DrawQuarter(fb, Stg, 1, Shots.DecayQuarterFor(s.DecayFrame[i]), s.Left[i], s.Top[i]))
+            else if (s.DecayFrame[i] != 0 && !DrawQuarter(fb, Stg, PtnId.Shot, Shots.DecayQuarterFor(s.DecayFrame[i]), s.Left[i], s.Top[i]))
             {
                 fb.FillRect(s.Left[i], s.Top[i], ColW, ColW, 13);
             }
@@ -975,7 +975,7 @@ internal sealed class GameRenderer
 
         // AnimCel is capped at 3, so the orb uses frames 3 to 6.
         int anim = Math.Min(w.Orb.AnimCel, 3);
-        if (!Draw(fb, Stg, 3 + anim, w.Orb.Left, w.Orb.Top))
+        if (!Draw(fb, Stg, PtnId.Orb + anim, w.Orb.Left, w.Orb.Top))
         {
             fb.FillRect(w.Orb.Left, w.Orb.Top, 32, 32, 10);
         }

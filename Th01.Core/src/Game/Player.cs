@@ -91,9 +91,9 @@ public sealed class Player
     private int _swingDeflectionFrames;
     private int _submode;
     /// <summary>
-    /// 64 is the standing cel that PutDefault draws.
+    /// Starts at the standing cel that PutDefault draws.
     /// </summary>
-    private int _prevPtn = 64;
+    private int _prevPtn = PtnId.MikoL;
 
     public Player(GameWorld w) => _w = w;
 
@@ -224,15 +224,15 @@ public sealed class Player
 
         _w.Input.Bomb = false;
         _invincibleAgainstOrb = false;
-        _prevPtn = 64;
+        _prevPtn = PtnId.MikoL;
     }
 
-    public void PutDefault() => PutPtn(64);
+    public void PutDefault() => PutPtn(PtnId.MikoL);
 
     /// <summary>
     /// Draws the miss cel, with a 1 in 8 chance of the alternate one.
     /// </summary>
-    public void PutMiss() => PutPtn(86 + (_w.Rng.Next() % 8 == 0 ? 1 : 0));
+    public void PutMiss() => PutPtn(PtnId.MikoMiss + (_w.Rng.Next() % 8 == 0 ? 1 : 0));
 
     /// <summary>
     /// Starts a special move; deflecting ones also turn on deflection.
@@ -316,12 +316,12 @@ public sealed class Player
             {
                 _bombing = false;
                 input.Bomb = false;
-                PutPtn(64);
-                _prevPtn = 64;
+                PutPtn(PtnId.MikoL);
+                _prevPtn = PtnId.MikoL;
             }
             else if (_w.BombFrame > Bomb.KujiFrames)
             {
-                PutPtn(67);
+                PutPtn(PtnId.MikoLCast);
             }
 
             // The latches are cleared and the mode is forced to regular, so no move resumes once
@@ -372,8 +372,8 @@ public sealed class Player
                 Unput();
                 MoveAndClamp(4);
 
-                PutPtn(DashCel(75));
-                _prevPtn = DashCel(75);
+                PutPtn(DashCel(PtnId.MikoRDash));
+                _prevPtn = DashCel(PtnId.MikoRDash);
 
                 _submode = SdRight;
                 break;
@@ -382,8 +382,8 @@ public sealed class Player
                 Unput();
                 MoveAndClamp(-4);
 
-                PutPtn(DashCel(65));
-                _prevPtn = DashCel(65);
+                PutPtn(DashCel(PtnId.MikoLDash));
+                _prevPtn = DashCel(PtnId.MikoLDash);
 
                 _submode = SdLeft;
                 break;
@@ -391,7 +391,7 @@ public sealed class Player
                 // The standing cel is drawn only when the previous frame was already idle.
                 if (_submode == 0)
                 {
-                    int cel = _dashDirection != XRight ? 64 : 74;
+                    int cel = _dashDirection != XRight ? PtnId.MikoL : PtnId.MikoR;
                     PutPtn(cel);
                     _prevPtn = cel;
                 }
@@ -416,19 +416,19 @@ public sealed class Player
 
             if (_submode == SdStationary)
             {
-                int cel = _dashDirection != XRight ? 67 : 77;
+                int cel = _dashDirection != XRight ? PtnId.MikoLCast : PtnId.MikoRCast;
                 PutPtn(cel);
                 _prevPtn = cel;
             }
             else if (_submode == SdRight)
             {
-                PutPtn(78);
-                _prevPtn = 78;
+                PutPtn(PtnId.MikoRDashShoot);
+                _prevPtn = PtnId.MikoRDashShoot;
             }
             else if (_submode == SdLeft)
             {
-                PutPtn(68);
-                _prevPtn = 68;
+                PutPtn(PtnId.MikoLDashShoot);
+                _prevPtn = PtnId.MikoLDashShoot;
             }
         }
 
@@ -486,8 +486,8 @@ public sealed class Player
             Unput();
             MoveAndClamp(4);
 
-            PutPtn(ModeDashCel(_modeFrame, 78));
-            _prevPtn = ModeDashCel(_modeFrame, 78);
+            PutPtn(ModeDashCel(_modeFrame, PtnId.MikoRDashShoot));
+            _prevPtn = ModeDashCel(_modeFrame, PtnId.MikoRDashShoot);
 
             if (_modeFrame >= 1)
             {
@@ -503,8 +503,8 @@ public sealed class Player
             Unput();
             MoveAndClamp(-4);
 
-            PutPtn(ModeDashCel(_modeFrame, 68));
-            _prevPtn = ModeDashCel(_modeFrame, 68);
+            PutPtn(ModeDashCel(_modeFrame, PtnId.MikoLDashShoot));
+            _prevPtn = ModeDashCel(_modeFrame, PtnId.MikoLDashShoot);
 
             if (_modeFrame >= 1)
             {
