@@ -627,11 +627,11 @@ public sealed class Player
         {
             if (_submode == SdRight)
             {
-                OrbPlayerHitTest(102);
+                OrbPlayerHitTest(OrbRepel.ThreeX4Right);
             }
             if (_submode == SdLeft)
             {
-                OrbPlayerHitTest(101);
+                OrbPlayerHitTest(OrbRepel.ThreeX4Left);
             }
         }
     }
@@ -800,10 +800,10 @@ public sealed class Player
                     OrbPlayerHitTest(_modeFrame / 2);
                     break;
                 case SsSlidekick:
-                    OrbPlayerHitTest(103);
+                    OrbPlayerHitTest(OrbRepel.ThreeX8Right);
                     break;
                 case SsSlidekick | XLeft:
-                    OrbPlayerHitTest(104);
+                    OrbPlayerHitTest(OrbRepel.ThreeX8Left);
                     break;
                 case SsShotCombo:
                 case SsShotCombo | XLeft:
@@ -880,19 +880,19 @@ public sealed class Player
         }
         else if (InRepelRange()) // Special repelling
         {
-            if (repelFriction == 101)
+            if (repelFriction == OrbRepel.ThreeX4Left)
             {
                 orb.VelocityX = OrbVelocityX.Left4;
             }
-            else if (repelFriction == 102)
+            else if (repelFriction == OrbRepel.ThreeX4Right)
             {
                 orb.VelocityX = OrbVelocityX.Right4;
             }
-            else if (repelFriction == 103)
+            else if (repelFriction == OrbRepel.ThreeX8Right)
             {
                 orb.VelocityX = OrbVelocityX.Right8;
             }
-            else if (repelFriction == 104)
+            else if (repelFriction == OrbRepel.ThreeX8Left)
             {
                 orb.VelocityX = OrbVelocityX.Left8;
             }
