@@ -120,7 +120,7 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
         w.CardComboMax = 0;
         w.BombFrame = 0;
         w.Orb.StageStart();
-        if (resetPlayerLeft) w.Player.Left = 304;
+        if (resetPlayerLeft) w.Player.Left = Playfield.PlayerLeftStart;
         w.PlayerDeflecting = false;
         w.Bomb.Damaging = false;
         w.CardComboCur = 0;
@@ -408,7 +408,7 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
         if (w.Score >= w.ExtendNext * ScorePerExtend)
         {
             // At 6 lives no life is added, but the threshold is still used up.
-            if (w.RemLives < 6)
+            if (w.RemLives < Playfield.LivesMax)
             {
                 w.RemLives++;
                 w.Sound.PlaySe(15);
@@ -447,8 +447,8 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
             w.Pellets.Decay();
             w.Player.Reset();
             // Both targets are clamped to the 0..608 range.
-            _moveoutTargetRight = Math.Min(w.Player.Left + MissMoveoutDistanceX, 608);
-            _moveoutTargetLeft = Math.Max(w.Player.Left - MissMoveoutDistanceX, 0);
+            _moveoutTargetRight = Math.Min(w.Player.Left + MissMoveoutDistanceX, Playfield.PlayerLeftMax);
+            _moveoutTargetLeft = Math.Max(w.Player.Left - MissMoveoutDistanceX, Playfield.PlayerLeftMin);
             _effectLeft = w.Player.Left;
             _missStage = 1;
             _missFrame = 0;
@@ -461,9 +461,9 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
             // The first 10 frames push the player 16 px right per frame (160 px in all). The next
             // 20 frames move it by (304 - target) / 20 with integer division. For example,
             // starting at 304 the right target is 464, so it comes back at -8 px per frame.
-            w.Player.Left += frame < MissMoveoutFrames ? MissMoveoutPerFrameX : (304 - _moveoutTargetRight) / MissMoveinFrames;
-            _effectLeft += frame < MissMoveoutFrames ? -MissMoveoutPerFrameX : (304 - _moveoutTargetLeft) / MissMoveinFrames;
-            if (w.Player.Left >= 608) w.Player.Left = 608;
+            w.Player.Left += frame < MissMoveoutFrames ? MissMoveoutPerFrameX : (Playfield.PlayerLeftStart - _moveoutTargetRight) / MissMoveinFrames;
+            _effectLeft += frame < MissMoveoutFrames ? -MissMoveoutPerFrameX : (Playfield.PlayerLeftStart - _moveoutTargetLeft) / MissMoveinFrames;
+            if (w.Player.Left >= Playfield.PlayerLeftMax) w.Player.Left = Playfield.PlayerLeftMax;
             if (_effectLeft < 0) _effectLeft = 0;
             // Frames 0 to 5 last one tick each. Later frames last (30 - frame) / 10 + 1 ticks: 3
             // for frames 6 to 10, 2 for frames 11 to 20 and 1 for frames 21 to 29. That sums to 50
@@ -480,13 +480,13 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
         GameWorld w = _w;
         w.RemBombs += BombsExtraPerLifeLost;
         // Bombs are capped at 5.
-        if (w.RemBombs > 5) w.RemBombs = 5;
+        if (w.RemBombs > Playfield.BombsMax) w.RemBombs = Playfield.BombsMax;
         w.Timer.Extend();
         w.Pellets.SpeedLower(0, -2);
         w.PlayerIsHit = false;
         // This must be set before BeginLife so the player is already invincible at life start. In
         // Playing it counts down to 1 and is cleared on the 150th unpaused tick.
-        w.PlayerInvincibilityTime = 150;
+        w.PlayerInvincibilityTime = Playfield.PlayerMissInvincibilityFrames;
         BeginLife();
         // A miss skips WaitForShot and reseeds Rng from the current FrameRand.
         StartPlaying();

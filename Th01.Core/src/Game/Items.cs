@@ -74,7 +74,7 @@ public sealed class Items
         if (!PlayerHit(s)) return;
         CollectInit(s);
         // The bomb stock caps at 5, and an extra bomb pays 10,000 points instead.
-        if (_w.RemBombs < 5)
+        if (_w.RemBombs < Playfield.BombsMax)
         {
             _w.RemBombs++;
             s.Flag = ItemFlag.Collected;

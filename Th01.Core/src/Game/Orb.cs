@@ -10,10 +10,10 @@ public sealed class Orb
     public const int Cels = 4;
 
     public bool InPortal;
-    public int Left = 600;
-    public int Top = 280;
-    public int PrevLeft = 600;
-    public int PrevTop = 280;
+    public int Left = Playfield.OrbLeftStart;
+    public int Top = Playfield.OrbTopStart;
+    public int PrevLeft = Playfield.OrbLeftStart;
+    public int PrevTop = Playfield.OrbTopStart;
     public int RotationFrame;
     public int ForceFrame;
     public OrbVelocityX VelocityX;
@@ -34,13 +34,13 @@ public sealed class Orb
 
     public void StageStart()
     {
-        Left = 600;
-        Top = 280;
+        Left = Playfield.OrbLeftStart;
+        Top = Playfield.OrbTopStart;
         Y.StageStart();
         ForceFrame = 0;
         VelocityX = OrbVelocityX.Left4;
-        PrevLeft = 600;
-        PrevTop = 280;
+        PrevLeft = Playfield.OrbLeftStart;
+        PrevTop = Playfield.OrbTopStart;
         InPortal = false;
     }
 
@@ -116,7 +116,7 @@ public sealed class Orb
                 break;
         }
         // A wall flips the direction without clamping Left. Zero velocity is unaffected.
-        if (Left <= 0)
+        if (Left <= Playfield.OrbLeftMin)
         {
             if (VelocityX == OrbVelocityX.Left4)
             {
@@ -127,7 +127,7 @@ public sealed class Orb
                 VelocityX = OrbVelocityX.Right8;
             }
         }
-        if (Left >= 608)
+        if (Left >= Playfield.OrbLeftMax)
         {
             if (VelocityX == OrbVelocityX.Right4)
             {
@@ -168,17 +168,17 @@ public sealed class Orb
         {
             RotationFrame = Cels * FramesPerCel - FramesPerCel;
         }
-        if (Top > 368)
+        if (Top > Playfield.OrbTopMax)
         {
             ForceNew(0, OrbForce.BounceFromSurface);
-            Top = 368;
+            Top = Playfield.OrbTopMax;
             // Touching the floor resets the card combo.
             _w.CardComboCur = 0;
         }
-        if (Top < 64)
+        if (Top < Playfield.OrbTopMin)
         {
             ForceNew(0, OrbForce.BounceFromTop);
-            Top = 64;
+            Top = Playfield.OrbTopMin;
         }
     }
 

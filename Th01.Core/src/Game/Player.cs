@@ -117,14 +117,14 @@ public sealed class Player
 
 
     /// <summary>Left edge of the 32x32 hitbox.</summary>
-    public int Left = 304;
+    public int Left = Playfield.PlayerLeftStart;
 
     /// <summary>
     /// The hitbox is 32 pixels wide.
     /// </summary>
     public int CenterX => Left + 16;
 
-    public static int Top => 368;
+    public static int Top => Playfield.PlayerTop;
 
     private void Unput() => SpriteKind = PlayerSpriteKind.None;
 
@@ -158,13 +158,13 @@ public sealed class Player
     {
         Left += delta;
 
-        if (Left < 0)
+        if (Left < Playfield.PlayerLeftMin)
         {
-            Left = 0;
+            Left = Playfield.PlayerLeftMin;
         }
-        else if (Left >= 608)
+        else if (Left >= Playfield.PlayerLeftMax)
         {
-            Left = 608;
+            Left = Playfield.PlayerLeftMax;
         }
     }
 

@@ -16,7 +16,7 @@ public sealed record SessionCarryOver
     public byte CardFlipCycle { get; init; }
     public long OrbVelocityYBits { get; init; }
     public uint FrameRand { get; init; }
-    public int PlayerLeft { get; init; } = 304;
+    public int PlayerLeft { get; init; } = Playfield.PlayerLeftStart;
     /// <summary>
     /// Has no initializer, so it is null unless the creator sets it. ExtendNext and PlayerLeft take
     /// their defaults only when omitted.
