@@ -303,9 +303,9 @@ internal sealed class GameRenderer
     {
         // The whole palette is snapshotted before any entry is rewritten, so every entry is mapped
         // from its value at the start of the call, not from an earlier result.
-        Span<uint> base16 = stackalloc uint[16];
+        Span<uint> base16 = stackalloc uint[Framebuffer.ColorCount];
         fb.Palette.CopyTo(base16);
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < Framebuffer.ColorCount; i++)
         {
             fb.SetPalette4(i, f(Comp(base16[i], 16)), f(Comp(base16[i], 8)), f(Comp(base16[i], 0)));
         }
@@ -536,7 +536,7 @@ internal sealed class GameRenderer
 
             ArtFrameExtensions.Draw(fb, in bg, 0, 0);
         }
-        else if (_art.TryGetFrame("STG.PTN", 0, out ArtFrame f))
+        else if (_art.TryGetFrame(Stg, 0, out ArtFrame f))
         {
             if (f.Palette.Length == 16 * 3)
             {
@@ -723,7 +723,7 @@ internal sealed class GameRenderer
 
     private void DrawPellets(Framebuffer fb, Pellets p)
     {
-        for (int i = 0; i < 100; i++)
+        for (int i = 0; i < Pellets.Count; i++)
         {
             int decay = p.DecayFrame[i];
             if (p.Moving[i])
@@ -766,7 +766,7 @@ internal sealed class GameRenderer
 
     private void DrawParticles(Framebuffer fb, ParticleField pf)
     {
-        for (int i = 0; i < 40; i++)
+        for (int i = 0; i < ParticleField.Count; i++)
         {
             if (!pf.Alive(i))
             {
@@ -785,7 +785,7 @@ internal sealed class GameRenderer
             return;
         }
 
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < InvincibilitySparkles.Count; i++)
         {
             // Frame 1 is a delay tick. Only frames 2-9 (ts 1-8) are drawn.
             int ts = sp.Frame[i] - 1;
@@ -925,7 +925,7 @@ internal sealed class GameRenderer
 
     private void DrawMissiles(Framebuffer fb, Missiles m)
     {
-        for (int i = 0; i < 50; i++)
+        for (int i = 0; i < Missiles.Count; i++)
         {
             if (m.Flag[i] == 0)
             {
@@ -950,7 +950,7 @@ internal sealed class GameRenderer
 
     private void DrawShots(Framebuffer fb, Shots s)
     {
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < Shots.Count; i++)
         {
             if (s.Moving[i])
             {
@@ -1878,7 +1878,7 @@ internal sealed class GameRenderer
             int steps = TotleTimeline.PaletteSteps(elapsed);
             int Step(int from, int to) => from + Math.Clamp(to - from, -steps, steps);
             ReadOnlySpan<byte> target = title.Palette.Span;
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < Framebuffer.ColorCount; i++)
             {
                 uint current = fb.Palette[i];
                 fb.SetPalette4(i,
