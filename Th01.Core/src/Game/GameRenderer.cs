@@ -635,13 +635,13 @@ internal sealed class GameRenderer
             // drawn for them.
             int frame = type switch
             {
-                1 => 22,
-                >= 2 and <= 13 => st.TurretFlag(i) == 0 ? 23 : 24,
-                17 => PortalFrame(st, i),
-                18 => 25,
-                19 => 27,
-                20 => 26,
-                21 => 28,
+                ObstacleType.Bumper => 22,
+                >= ObstacleType.TurretFirst and <= ObstacleType.TurretLast => st.TurretFlag(i) == 0 ? 23 : 24,
+                ObstacleType.Portal => PortalFrame(st, i),
+                ObstacleType.BarTop => 25,
+                ObstacleType.BarBottom => 27,
+                ObstacleType.BarLeft => 26,
+                ObstacleType.BarRight => 28,
                 _ => -1,
             };
             if (frame >= 0 && !Draw(fb, Stg, frame, x, y))

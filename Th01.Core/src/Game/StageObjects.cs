@@ -211,7 +211,7 @@ public sealed class StageObjects
             int pixelLeft = col * ObjW;
             int pixelTop = row * ObjH + 64;
             // An HP code on a cell without a card is dropped and takes no obstacle slot.
-            if (o >= 14 && o <= 16)
+            if (o >= ObstacleType.Card2Flip && o <= ObstacleType.Card4Flip)
             {
                 // Card HP binding.
                 for (int t = 0; t < n; t++)
@@ -220,7 +220,7 @@ public sealed class StageObjects
                     {
                         // Codes 14, 15 and 16 give 1, 2 and 3 extra flips. Cards without one keep
                         // 0 and are removed after their first flip completes.
-                        CardHp[t] = o - 14 + 1;
+                        CardHp[t] = o - ObstacleType.Card2Flip + 1;
                         break;
                     }
                 }
@@ -453,7 +453,7 @@ public sealed class StageObjects
                 }
             }
             // Portal: entry animation, warp on entry.
-            else if (t == 17)
+            else if (t == ObstacleType.Portal)
             {
                 // Once started, the animation keeps running through frame 60 even after the orb
                 // leaves the portal.
@@ -530,7 +530,7 @@ public sealed class StageObjects
         {
             // Codes 2..7 and 8..13 map to the same six groups; for example, code 9 gives variant
             // 1. Quick turrets differ only in their threshold.
-            int variant = (ObsType[slot] - 2) % 6;
+            int variant = (ObsType[slot] - ObstacleType.TurretFirst) % 6;
             PelletGroup pg = variant switch
             {
                 0 => PelletGroup.OneAimed,

@@ -116,5 +116,5 @@ public static class ObstacleType
     /// two passes in agreement.
     /// </summary>
     public static bool IsActual(int t) =>
-        t is >= 1 and <= TurretLast or >= Portal and <= BarRight;
+        t is >= Bumper and <= TurretLast or >= Portal and <= BarRight;
 }
