@@ -1837,7 +1837,7 @@ internal sealed class GameRenderer
         int elapsed = _s.BonusElapsed;
         // For the first 50 ticks nothing is drawn, but true is still returned so the plain bonus
         // box does not appear in the meantime.
-        if (elapsed < 50)
+        if (elapsed < TotleTimeline.SceneTicks)
         {
             return true;
         }
@@ -1851,7 +1851,7 @@ internal sealed class GameRenderer
             // Each row slides 32 px per timeline step, capped at 640 so a fully slid row shows
             // only title art. Even rows pull from the right (x + shift) and odd rows from the
             // left, which makes the rows interleave.
-            int shift = Math.Min(640, TotleTimeline.RowSteps(elapsed, y) * 32);
+            int shift = Math.Min(640, TotleTimeline.RowSteps(elapsed, y) * TotleTimeline.SlideDots);
             if (shift == 0)
             {
                 continue;
@@ -1888,16 +1888,16 @@ internal sealed class GameRenderer
             }
         }
 
-        if (elapsed >= 190)
+        if (elapsed >= TotleTimeline.PictureAt)
         {
             int n = _s.World.StageId + 1;
-            Draw(fb, NumbSheet, n / 10, 224, 14);
-            Draw(fb, NumbSheet, n % 10, 256, 14);
+            Draw(fb, NumbSheet, n / 10, TotleTimeline.StageNumberLeft, TotleTimeline.StageNumberTop);
+            Draw(fb, NumbSheet, n % 10, 256, TotleTimeline.StageNumberTop);
         }
 
         // Time is scaled by 1000 so slot starts and the 226 unit per-step rate stay in integers.
         // One tick advances each rolling digit by about 4.4 steps.
-        int valueMilli = (elapsed - 220) * 1000;
+        int valueMilli = (elapsed - TotleTimeline.TimeAt) * 1000;
         if (valueMilli >= 0)
         {
             foreach (TotleTimeline.DigitSlot slot in TotleTimeline.Slots(b, out _))
@@ -1907,12 +1907,12 @@ internal sealed class GameRenderer
                     break;
                 }
                 int numeral = TotleTimeline.Numeral(
-                    Math.Min(slot.Steps, (valueMilli - slot.StartMilli) / 226),
+                    Math.Min(slot.Steps, (valueMilli - slot.StartMilli) / TotleTimeline.StepMilli),
                     slot.Steps, slot.Digit);
                 if (numeral >= 0)
                 {
                     DrawQuarter(fb, NumbSheet, 10 + numeral / 4, numeral & 3,
-                                224 + slot.Place * 16, slot.Top);
+                                TotleTimeline.MetricLeft + slot.Place * TotleTimeline.DigitW, slot.Top);
                 }
             }
         }
@@ -1938,7 +1938,7 @@ internal sealed class GameRenderer
         DrawBonusBox(fb, BonusPadLeft + contentW);
         // The box opens even without a font. Text waits 24 ticks for the box to open.
         if (_font is null
-            || _s.BonusElapsed < 24)
+            || _s.BonusElapsed < GameSession.BonusBoxTicks)
         {
             return;
         }

@@ -378,11 +378,11 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
         // shown is the value before this increment, and the count stops at releaseAt.
         if (_bonusTick < releaseAt) _bonusTick++;
         // one sound per batch of revealed total digits
-        if (totle && shown >= 220 && _bonusSteps > 0)
+        if (totle && shown >= TotleTimeline.TimeAt && _bonusSteps > 0)
         {
             // At shown = 220 the argument is 1000, and it grows by 1000 per tick. At most one
             // sound plays per tick, however many steps finished.
-            int done = TotleTimeline.StepsDone(_totleSlots, (shown + 1 - 220) * 1000);
+            int done = TotleTimeline.StepsDone(_totleSlots, (shown + 1 - TotleTimeline.TimeAt) * 1000);
             if (done > _totleStepsDone)
             {
                 _bonusSteps -= done - _totleStepsDone;
