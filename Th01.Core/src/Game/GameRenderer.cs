@@ -603,7 +603,7 @@ internal sealed class GameRenderer
             // HP is capped at 4 so it always indexes one of the five CardAnim rows.
             int hpRow = Math.Min(st.CardHp[i], 4);
             // The flip advances one cel every 6 frames and holds cel 4 from frame 24 on.
-            int cel = st.CardFlagArr[i] == CardFlag.Flipping ? Math.Min(st.CardFlipFrame[i] / 6, 4) : 0;
+            int cel = st.CardFlagArr[i] == CardFlag.Flipping ? Math.Min(st.CardFlipFrame[i] / StageObjects.CardFramesPerCel, StageObjects.CardCelFlipped) : 0;
             if (!Draw(fb, Stg, CardAnim[hpRow][cel], st.CardLeft[i], st.CardTop[i]))
             {
                 // deterministic fallback: 32px solid square keyed by state
@@ -612,7 +612,7 @@ internal sealed class GameRenderer
 
             if (_font is not null
                 && st.CardScore[i] != 0
-                && st.CardFlipFrame[i] >= 15)
+                && st.CardFlipFrame[i] >= StageObjects.CardScoreFirst)
             {
                 // The score appears from flip frame 15 and starts rising one pixel per frame after
                 // frame 21.
