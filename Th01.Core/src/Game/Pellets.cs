@@ -294,7 +294,8 @@ public sealed class Pellets
                 else
                     Vector2(out VelY[i], out VelX[i], Speed[i], Angle[i] & 0xFF);
                 Angle[i] += SlingDeltaAngle;
-                if (Angle[i] > SpinCircleRadius)
+                // Past a full turn (256) the sling aims at the player.
+                if (Angle[i] > 256)
                 {
                     Vector2Between(ToPixel(CurLeft[i]), ToPixel(CurTop[i]),
                         PlayerCenterX - 8, PlayerCenterY,
@@ -438,7 +439,7 @@ public sealed class Pellets
             // 128 is a half turn. Pellets at or left of the player's left edge + 12 are sent the
             // opposite way from those to the right, at full VelocityMax.
             int angle = ToPixel(CurLeft[i]) <= w.Player.Left + 12
-                ? VelocityMax : 0;
+                ? 128 : 0;
             Vector2(out VelX[i], out VelY[i], VelocityMax, angle);
             // Reset to Regular so ApplyMotion cannot override the deflected velocity.
             if (FromGroup[i] == PelletGroup.None) Motion[i] = PelletMotion.Regular;
