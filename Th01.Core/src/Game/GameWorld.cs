@@ -110,7 +110,7 @@ public sealed class GameWorld
         {
             // Only a fresh session draws here, so the two paths leave the generator at different
             // points. The cycle lands in 0 to 59.
-            CardFlipCycle = (byte)(Rng.Next() % 60);
+            CardFlipCycle = (byte)(Rng.Next() % StageObjects.CardFlipCycleInitialMax);
         }
         if (o.Stage is { } stage)
         {

@@ -47,7 +47,7 @@ public sealed class StageObjects
     public const uint CardScoreCap = 25600;
 
     /// <summary>
-    /// Portal animation frame on which the portal resets.
+    /// A fresh session's card flip cycle starts below this.
     /// </summary>
     public const int CardFlipCycleInitialMax = 60;
 
@@ -148,8 +148,7 @@ public sealed class StageObjects
 
     private const int TurretCooldown = 3;
     /// <summary>
-    /// TurretDone (10) also serves as the card item-drop interval and as the stage limit for the
-    /// Lunatic card pellet group.
+    /// Turret flag at which the turret's cooldown ends.
     /// </summary>
     private const int TurretDone = 10;
 
@@ -263,11 +262,11 @@ public sealed class StageObjects
             {
                 CardFlagArr[i] = CardFlag.Flipping;
                 uint score = (uint)(short)(w.CardComboCur * w.CardComboCur);
-                // CardScoreFirst (15) is reused as the Lunatic addend, making the factor 35.
+                // Lunatic adds 15, making the factor 35.
                 // Example: StageId 7 and combo 10 give 200 + 100*20 = 2200, or 200 + 100*35 = 3700
                 // in Lunatic.
                 uint scoreRaise = (uint)((w.StageId / 5 * 100) + 100)
-                    + score * (uint)((w.Rank == Rank.Lunatic ? CardScoreFirst : 0) + 20);
+                    + score * (uint)((w.Rank == Rank.Lunatic ? 15 : 0) + 20);
                 if (scoreRaise > CardScoreCap)
                     scoreRaise = CardScoreCap;
 
@@ -279,7 +278,7 @@ public sealed class StageObjects
                 // The test sees the value before the increment, so items drop when the cycle was
                 // 0, 10, 20 and so on. When that value is 140, the cycle restarts at 1 instead of
                 // 141.
-                if (w.CardFlipCycle++ % TurretDone == 0)
+                if (w.CardFlipCycle++ % 10 == 0)
                 {
                     if (w.CardFlipCycle >= CardFlipCycleMax)
                     {
@@ -337,7 +336,7 @@ public sealed class StageObjects
                     {
                         // Stages 0 to 8 use the aimed group; stage 9 and later use the narrow
                         // random one.
-                        PelletGroup pg = w.StageId + 1 < TurretDone
+                        PelletGroup pg = w.StageId + 1 < 10
                             ? PelletGroup.OneAimed
                             : PelletGroup.OneRandomNarrowAimed;
                         // The +16 is half of ObjW and centers the group on the card.
@@ -541,7 +540,7 @@ public sealed class StageObjects
                 _ => PelletGroup.FiveSpreadWideAimed,
             };
             _w.Pellets.AddGroup(ObsLeft[slot] + 16 - 4, ObsTop[slot] + 16 - 4, pg, 56);
-            _turretFlag[slot] = 3;
+            _turretFlag[slot] = TurretCooldown;
         }
         else
         {
@@ -627,7 +626,7 @@ public sealed class StageObjects
                 if (ObsType[i] == ObstacleType.Portal && w.Rng.Next() % 4 == 0 && i != slot)
                     break;
                 i++;
-                if (try2 > CardScoreFirst)
+                if (try2 > 15)
                 {
                     i = slot;
                     break;
@@ -653,9 +652,9 @@ public sealed class StageObjects
             orb.Top = _portalDstTop;
             orb.InPortal = false;
         }
-        else if (obsFrame == CardFlipCycleInitialMax)
+        else if (obsFrame == 60)
         {
-            // CardFlipCycleInitialMax is reused here as the 60-frame end of the warp.
+            // The warp ends.
             ObsFrame[slot] = 0;
             _portalsBlocked = false;
         }
