@@ -214,10 +214,10 @@ public sealed class Player
         _swingDeflectionFrames = _w.Rank switch
         {
             Rank.Easy => 15,
-            Rank.Normal => SlideFrames,
+            Rank.Normal => 12,
             Rank.Hard => 10,
             Rank.Lunatic => 8,
-            _ => SlideFrames,
+            _ => 12,
         };
         _bombing = false;
         _comboEnabled = false;
