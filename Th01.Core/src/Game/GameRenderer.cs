@@ -2554,7 +2554,7 @@ internal sealed class GameRenderer
             if (!_s.Visuals.SoftFlashes)
             {
                 int level = s.Form1DefeatFlash ? PaletteMax : 0;
-                fb.SetPalette4(PaletteMax, level, level, level);
+                fb.SetPalette4(15, level, level, level);
                 return;
             }
 
@@ -2619,8 +2619,8 @@ internal sealed class GameRenderer
         // The strobe lasts 28 ticks: n ramps 0 to 7 and back, blending colour 15 toward level 8 by
         // n/8. Tick 7 is halfway.
         int n = i < 14 ? i * 8 / 14 : (27 - i) * 8 / 13;
-        fb.GetPalette4(PaletteMax, out int r, out int g, out int b);
-        fb.SetPalette4(PaletteMax, r + (8 - r) * n / 8, g + (8 - g) * n / 8,
+        fb.GetPalette4(15, out int r, out int g, out int b);
+        fb.SetPalette4(15, r + (8 - r) * n / 8, g + (8 - g) * n / 8,
                        b + (8 - b) * n / 8);
     }
 
