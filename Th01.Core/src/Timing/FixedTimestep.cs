@@ -16,7 +16,7 @@ public sealed class FixedTimestep
     {
         // Each microsecond adds 56423 units and a tick costs 1_000_000_000. Two 16_667 µs frames
         // give 0 ticks, then 1 tick with 880_804_282 carried.
-        _perMicrosecond = 56423;
+        _perMicrosecond = TickRate.TicksPerThousandSeconds;
         _threshold = 1_000_000_000;
         _maxTicksPerUpdate = maxTicksPerUpdate;
     }
