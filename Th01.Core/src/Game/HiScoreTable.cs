@@ -5,7 +5,7 @@ public sealed class HiScoreEntry
     public int Score;
     public int Stage;
     public ScoreRoute Route;
-    public ushort[] Name = new ushort[8];
+    public ushort[] Name = new ushort[HiScoreTable.NameKanji];
 }
 
 public sealed class HiScoreTable
@@ -66,7 +66,7 @@ public sealed class NameEntry
 {
     public const int TimeoutInputs = 1000;
     public const ushort Blank = 0x2020;
-    public readonly ushort[] Name = new ushort[8];
+    public readonly ushort[] Name = new ushort[HiScoreTable.NameKanji];
     public int Cursor { get; private set; }
     public int HandledInputs { get; private set; }
     public bool Confirmed { get; private set; }
