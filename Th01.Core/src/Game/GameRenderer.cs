@@ -2280,7 +2280,7 @@ internal sealed class GameRenderer
                 {
                     // Streaks only replace colour 12, so anything else in the picture stays in
                     // front.
-                    if (dx >= 0 && dx < 640 && fb.GetPixel(dx, y) == 12)
+                    if (dx >= 0 && dx < 640 && fb.GetPixel(dx, y) == ColAir)
                     {
                         fb.SetPixel(dx, y, streak[i]);
                     }
@@ -2378,7 +2378,7 @@ internal sealed class GameRenderer
                     ? 1 + (25 - s.BirdHatch[i]) / 5
                     : 6 + t / 5 % 2;
                 DrawGrcSprite(fb, SarielBirdSheet, v, s.BirdLeft[i] >> 4,
-                              s.BirdTop[i] >> 4, PaletteMax, 20);
+                              s.BirdTop[i] >> 4, ColSarielBird, 20);
             }
         }
 
@@ -2407,7 +2407,7 @@ internal sealed class GameRenderer
             for (int i = 0; i < s.EggsAlive; i++)
             {
                 DrawGrcSprite(fb, SarielBirdSheet, 0, s.EggLeft[i], s.EggTop[i],
-                              PaletteMax, 16);
+                              ColSarielBird, 16);
             }
 
             DrawGrcSprite(fb, SarielCrossSheet, t % 2,
@@ -2429,7 +2429,7 @@ internal sealed class GameRenderer
             else if (s.SnowflakeState >= 3)
             {
                 int yc = Player.Top + 16;
-                byte color = s.SnowflakeState <= 4 ? (byte)6 : (byte)5;
+                byte color = s.SnowflakeState <= 4 ? ColDetonationStart : ColDetonation;
                 DrawDottedEllipse(fb, x, yc, s.SnowRadiusOuter1,
                                   s.SnowRadiusOuter2, 8, color);
                 DrawDottedEllipse(fb, x, yc, s.SnowRadiusOuter2,
