@@ -397,12 +397,12 @@ internal sealed class GameRenderer
         // Dimming comes first, then colours 7, 1 and 3 are overwritten. Reordering these would dim
         // the menu text as well.
         MapPalette(fb, c => Math.Max(0, c - 4));
-        fb.SetPalette4(7, PaletteMax, PaletteMax, PaletteMax);
+        fb.SetPalette4(ColWhiteIdx, PaletteMax, PaletteMax, PaletteMax);
         bool makai = _s.World.RouteChosen == 0;
         // The chosen route's text colour is white and the other is grey 9. Colour 1 is Makai and
         // colour 3 is Jigoku.
-        fb.SetPalette4(1, makai ? PaletteMax : 9, makai ? PaletteMax : 9, makai ? PaletteMax : 9);
-        fb.SetPalette4(3, makai ? 9 : PaletteMax, makai ? 9 : PaletteMax, makai ? 9 : PaletteMax);
+        fb.SetPalette4(ColMakai, makai ? PaletteMax : 9, makai ? PaletteMax : 9, makai ? PaletteMax : 9);
+        fb.SetPalette4(ColJigoku, makai ? 9 : PaletteMax, makai ? 9 : PaletteMax, makai ? 9 : PaletteMax);
         if (_font is not null)
         {
             UiTexts ui = _s.Texts;
