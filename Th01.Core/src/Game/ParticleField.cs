@@ -45,7 +45,6 @@ public sealed class ParticleField
 
     public void Update(ParticleOrigin origin)
     {
-        var w = _w;
         // The cycle byte runs 0..SpawnInterval*Count. With the interval of 2 set by Init, that is
         // 0..80. SpawnInterval must be non-zero for the modulo below.
         if (++_m[OffCycle] > SpawnInterval * Count) _m[OffCycle] = 0;
@@ -56,9 +55,8 @@ public sealed class ParticleField
             {
                 _m[OffAlive + i] = 1;
                 // Gives a base speed of 1..VelocityBaseMax, for example 1..10 after Init.
-                _m[OffBase + i] = (byte)(w.Rng.Next() % VelocityBaseMax + 1);
-                int vb = _m[OffBase + i];
-                Spawn(i, origin, vb);
+                _m[OffBase + i] = (byte)(_w.Rng.Next() % VelocityBaseMax + 1);
+                Spawn(i, origin, _m[OffBase + i]);
             }
         }
         for (int i = 0; i < Count; i++)
