@@ -138,9 +138,9 @@ internal sealed class GameRenderer
             DrawKonngaraEntranceBackdrop(fb, (Konngara)w.Boss);
         }
 
-        if (w.Boss is Sariel snariel)
+        if (w.Boss is Sariel sariel)
         {
-            DrawSarielBackdrop(fb, snariel);
+            DrawSarielBackdrop(fb, sariel);
         }
 
         // Konngara's defeat screen replaces the whole scene. The bomb effect is still drawn with
@@ -256,13 +256,13 @@ internal sealed class GameRenderer
         {
             DrawDefeat(fb, w.Boss);
         }
-        else if (w.Boss is { } shot)
+        else if (w.Boss is { } boss)
         {
             // Soft flashes follow the boss's steady flash state instead of the per-frame on/off
             // state, which avoids strobing.
-            if (_s.Visuals.SoftFlashes ? shot.FlashSteady : shot.FlashOn)
+            if (_s.Visuals.SoftFlashes ? boss.FlashSteady : boss.FlashOn)
             {
-                FlashColors(fb, shot.FlashColors);
+                FlashColors(fb, boss.FlashColors);
             }
         }
 
@@ -303,9 +303,9 @@ internal sealed class GameRenderer
     {
         // The whole palette is snapshotted before any entry is rewritten, so every entry is mapped
         // from its value at the start of the call, not from an earlier result.
-        Span<uint> base16 = stackalloc uint[16];
+        Span<uint> base16 = stackalloc uint[Framebuffer.ColorCount];
         fb.Palette.CopyTo(base16);
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < Framebuffer.ColorCount; i++)
         {
             fb.SetPalette4(i, f(Comp(base16[i], 16)), f(Comp(base16[i], 8)), f(Comp(base16[i], 0)));
         }
@@ -397,12 +397,12 @@ internal sealed class GameRenderer
         // Dimming comes first, then colours 7, 1 and 3 are overwritten. Reordering these would dim
         // the menu text as well.
         MapPalette(fb, c => Math.Max(0, c - 4));
-        fb.SetPalette4(7, PaletteMax, PaletteMax, PaletteMax);
+        fb.SetPalette4(ColWhiteIdx, PaletteMax, PaletteMax, PaletteMax);
         bool makai = _s.World.RouteChosen == 0;
         // The chosen route's text colour is white and the other is grey 9. Colour 1 is Makai and
         // colour 3 is Jigoku.
-        fb.SetPalette4(1, makai ? PaletteMax : 9, makai ? PaletteMax : 9, makai ? PaletteMax : 9);
-        fb.SetPalette4(3, makai ? 9 : PaletteMax, makai ? 9 : PaletteMax, makai ? 9 : PaletteMax);
+        fb.SetPalette4(ColMakai, makai ? PaletteMax : 9, makai ? PaletteMax : 9, makai ? PaletteMax : 9);
+        fb.SetPalette4(ColJigoku, makai ? 9 : PaletteMax, makai ? 9 : PaletteMax, makai ? 9 : PaletteMax);
         if (_font is not null)
         {
             UiTexts ui = _s.Texts;
@@ -536,7 +536,7 @@ internal sealed class GameRenderer
 
             ArtFrameExtensions.Draw(fb, in bg, 0, 0);
         }
-        else if (_art.TryGetFrame("STG.PTN", 0, out ArtFrame f))
+        else if (_art.TryGetFrame(Stg, 0, out ArtFrame f))
         {
             if (f.Palette.Length == 16 * 3)
             {
@@ -603,7 +603,7 @@ internal sealed class GameRenderer
             // HP is capped at 4 so it always indexes one of the five CardAnim rows.
             int hpRow = Math.Min(st.CardHp[i], 4);
             // The flip advances one cel every 6 frames and holds cel 4 from frame 24 on.
-            int cel = st.CardFlagArr[i] == CardFlag.Flipping ? Math.Min(st.CardFlipFrame[i] / 6, 4) : 0;
+            int cel = st.CardFlagArr[i] == CardFlag.Flipping ? Math.Min(st.CardFlipFrame[i] / StageObjects.CardFramesPerCel, StageObjects.CardCelFlipped) : 0;
             if (!Draw(fb, Stg, CardAnim[hpRow][cel], st.CardLeft[i], st.CardTop[i]))
             {
                 // deterministic fallback: 32px solid square keyed by state
@@ -612,7 +612,7 @@ internal sealed class GameRenderer
 
             if (_font is not null
                 && st.CardScore[i] != 0
-                && st.CardFlipFrame[i] >= 15)
+                && st.CardFlipFrame[i] >= StageObjects.CardScoreFirst)
             {
                 // The score appears from flip frame 15 and starts rising one pixel per frame after
                 // frame 21.
@@ -635,13 +635,13 @@ internal sealed class GameRenderer
             // drawn for them.
             int frame = type switch
             {
-                1 => 22,
-                >= 2 and <= 13 => st.TurretFlag(i) == 0 ? 23 : 24,
-                17 => PortalFrame(st, i),
-                18 => 25,
-                19 => 27,
-                20 => 26,
-                21 => 28,
+                ObstacleType.Bumper => 22,
+                >= ObstacleType.TurretFirst and <= ObstacleType.TurretLast => st.TurretFlag(i) == 0 ? 23 : 24,
+                ObstacleType.Portal => PortalFrame(st, i),
+                ObstacleType.BarTop => 25,
+                ObstacleType.BarBottom => 27,
+                ObstacleType.BarLeft => 26,
+                ObstacleType.BarRight => 28,
                 _ => -1,
             };
             if (frame >= 0 && !Draw(fb, Stg, frame, x, y))
@@ -723,7 +723,7 @@ internal sealed class GameRenderer
 
     private void DrawPellets(Framebuffer fb, Pellets p)
     {
-        for (int i = 0; i < 100; i++)
+        for (int i = 0; i < Pellets.Count; i++)
         {
             int decay = p.DecayFrame[i];
             if (p.Moving[i])
@@ -766,7 +766,7 @@ internal sealed class GameRenderer
 
     private void DrawParticles(Framebuffer fb, ParticleField pf)
     {
-        for (int i = 0; i < 40; i++)
+        for (int i = 0; i < ParticleField.Count; i++)
         {
             if (!pf.Alive(i))
             {
@@ -785,7 +785,7 @@ internal sealed class GameRenderer
             return;
         }
 
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < InvincibilitySparkles.Count; i++)
         {
             // Frame 1 is a delay tick. Only frames 2-9 (ts 1-8) are drawn.
             int ts = sp.Frame[i] - 1;
@@ -925,7 +925,7 @@ internal sealed class GameRenderer
 
     private void DrawMissiles(Framebuffer fb, Missiles m)
     {
-        for (int i = 0; i < 50; i++)
+        for (int i = 0; i < Missiles.Count; i++)
         {
             if (m.Flag[i] == 0)
             {
@@ -950,16 +950,16 @@ internal sealed class GameRenderer
 
     private void DrawShots(Framebuffer fb, Shots s)
     {
-        for (int i = 0; i < 8; i++)
+        for (int i = 0; i < Shots.Count; i++)
         {
             if (s.Moving[i])
             {
-                if (!DrawQuarter(fb, Stg, 1, 0, s.Left[i], s.Top[i]))
+                if (!DrawQuarter(fb, Stg, PtnId.Shot, 0, s.Left[i], s.Top[i]))
                 {
                     fb.FillRect(s.Left[i], s.Top[i], ColW, ColW, 11);
                 }
             }
-            else if (s.DecayFrame[i] != 0 && !DrawQuarter(fb, Stg, 1, Shots.DecayQuarterFor(s.DecayFrame[i]), s.Left[i], s.Top[i]))
+            else if (s.DecayFrame[i] != 0 && !DrawQuarter(fb, Stg, PtnId.Shot, Shots.DecayQuarterFor(s.DecayFrame[i]), s.Left[i], s.Top[i]))
             {
                 fb.FillRect(s.Left[i], s.Top[i], ColW, ColW, 13);
             }
@@ -975,7 +975,7 @@ internal sealed class GameRenderer
 
         // AnimCel is capped at 3, so the orb uses frames 3 to 6.
         int anim = Math.Min(w.Orb.AnimCel, 3);
-        if (!Draw(fb, Stg, 3 + anim, w.Orb.Left, w.Orb.Top))
+        if (!Draw(fb, Stg, PtnId.Orb + anim, w.Orb.Left, w.Orb.Top))
         {
             fb.FillRect(w.Orb.Left, w.Orb.Top, 32, 32, 10);
         }
@@ -1837,7 +1837,7 @@ internal sealed class GameRenderer
         int elapsed = _s.BonusElapsed;
         // For the first 50 ticks nothing is drawn, but true is still returned so the plain bonus
         // box does not appear in the meantime.
-        if (elapsed < 50)
+        if (elapsed < TotleTimeline.SceneTicks)
         {
             return true;
         }
@@ -1851,7 +1851,7 @@ internal sealed class GameRenderer
             // Each row slides 32 px per timeline step, capped at 640 so a fully slid row shows
             // only title art. Even rows pull from the right (x + shift) and odd rows from the
             // left, which makes the rows interleave.
-            int shift = Math.Min(640, TotleTimeline.RowSteps(elapsed, y) * 32);
+            int shift = Math.Min(640, TotleTimeline.RowSteps(elapsed, y) * TotleTimeline.SlideDots);
             if (shift == 0)
             {
                 continue;
@@ -1878,7 +1878,7 @@ internal sealed class GameRenderer
             int steps = TotleTimeline.PaletteSteps(elapsed);
             int Step(int from, int to) => from + Math.Clamp(to - from, -steps, steps);
             ReadOnlySpan<byte> target = title.Palette.Span;
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < Framebuffer.ColorCount; i++)
             {
                 uint current = fb.Palette[i];
                 fb.SetPalette4(i,
@@ -1888,31 +1888,31 @@ internal sealed class GameRenderer
             }
         }
 
-        if (elapsed >= 190)
+        if (elapsed >= TotleTimeline.PictureAt)
         {
             int n = _s.World.StageId + 1;
-            Draw(fb, NumbSheet, n / 10, 224, 14);
-            Draw(fb, NumbSheet, n % 10, 256, 14);
+            Draw(fb, NumbSheet, n / 10, TotleTimeline.StageNumberLeft, TotleTimeline.StageNumberTop);
+            Draw(fb, NumbSheet, n % 10, 256, TotleTimeline.StageNumberTop);
         }
 
         // Time is scaled by 1000 so slot starts and the 226 unit per-step rate stay in integers.
         // One tick advances each rolling digit by about 4.4 steps.
-        int valueMilli = (elapsed - 220) * 1000;
+        int valueMilli = (elapsed - TotleTimeline.TimeAt) * 1000;
         if (valueMilli >= 0)
         {
-            foreach (TotleTimeline.DigitSlot slot in TotleTimeline.Slots(b, out int placeCount))
+            foreach (TotleTimeline.DigitSlot slot in TotleTimeline.Slots(b, out _))
             {
                 if (valueMilli < slot.StartMilli)
                 {
                     break;
                 }
                 int numeral = TotleTimeline.Numeral(
-                    Math.Min(slot.Steps, (valueMilli - slot.StartMilli) / 226),
+                    Math.Min(slot.Steps, (valueMilli - slot.StartMilli) / TotleTimeline.StepMilli),
                     slot.Steps, slot.Digit);
                 if (numeral >= 0)
                 {
                     DrawQuarter(fb, NumbSheet, 10 + numeral / 4, numeral & 3,
-                                224 + slot.Place * 16, slot.Top);
+                                TotleTimeline.MetricLeft + slot.Place * TotleTimeline.DigitW, slot.Top);
                 }
             }
         }
@@ -1938,7 +1938,7 @@ internal sealed class GameRenderer
         DrawBonusBox(fb, BonusPadLeft + contentW);
         // The box opens even without a font. Text waits 24 ticks for the box to open.
         if (_font is null
-            || _s.BonusElapsed < 24)
+            || _s.BonusElapsed < GameSession.BonusBoxTicks)
         {
             return;
         }
@@ -2280,7 +2280,7 @@ internal sealed class GameRenderer
                 {
                     // Streaks only replace colour 12, so anything else in the picture stays in
                     // front.
-                    if (dx >= 0 && dx < 640 && fb.GetPixel(dx, y) == 12)
+                    if (dx >= 0 && dx < 640 && fb.GetPixel(dx, y) == ColAir)
                     {
                         fb.SetPixel(dx, y, streak[i]);
                     }
@@ -2378,7 +2378,7 @@ internal sealed class GameRenderer
                     ? 1 + (25 - s.BirdHatch[i]) / 5
                     : 6 + t / 5 % 2;
                 DrawGrcSprite(fb, SarielBirdSheet, v, s.BirdLeft[i] >> 4,
-                              s.BirdTop[i] >> 4, PaletteMax, 20);
+                              s.BirdTop[i] >> 4, ColSarielBird, 20);
             }
         }
 
@@ -2407,7 +2407,7 @@ internal sealed class GameRenderer
             for (int i = 0; i < s.EggsAlive; i++)
             {
                 DrawGrcSprite(fb, SarielBirdSheet, 0, s.EggLeft[i], s.EggTop[i],
-                              PaletteMax, 16);
+                              ColSarielBird, 16);
             }
 
             DrawGrcSprite(fb, SarielCrossSheet, t % 2,
@@ -2429,7 +2429,7 @@ internal sealed class GameRenderer
             else if (s.SnowflakeState >= 3)
             {
                 int yc = Player.Top + 16;
-                byte color = s.SnowflakeState <= 4 ? (byte)6 : (byte)5;
+                byte color = s.SnowflakeState <= 4 ? ColDetonationStart : ColDetonation;
                 DrawDottedEllipse(fb, x, yc, s.SnowRadiusOuter1,
                                   s.SnowRadiusOuter2, 8, color);
                 DrawDottedEllipse(fb, x, yc, s.SnowRadiusOuter2,
@@ -2554,7 +2554,7 @@ internal sealed class GameRenderer
             if (!_s.Visuals.SoftFlashes)
             {
                 int level = s.Form1DefeatFlash ? PaletteMax : 0;
-                fb.SetPalette4(PaletteMax, level, level, level);
+                fb.SetPalette4(15, level, level, level);
                 return;
             }
 
@@ -2619,8 +2619,8 @@ internal sealed class GameRenderer
         // The strobe lasts 28 ticks: n ramps 0 to 7 and back, blending colour 15 toward level 8 by
         // n/8. Tick 7 is halfway.
         int n = i < 14 ? i * 8 / 14 : (27 - i) * 8 / 13;
-        fb.GetPalette4(PaletteMax, out int r, out int g, out int b);
-        fb.SetPalette4(PaletteMax, r + (8 - r) * n / 8, g + (8 - g) * n / 8,
+        fb.GetPalette4(15, out int r, out int g, out int b);
+        fb.SetPalette4(15, r + (8 - r) * n / 8, g + (8 - g) * n / 8,
                        b + (8 - b) * n / 8);
     }
 

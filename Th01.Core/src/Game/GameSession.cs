@@ -120,7 +120,7 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
         w.CardComboMax = 0;
         w.BombFrame = 0;
         w.Orb.StageStart();
-        if (resetPlayerLeft) w.Player.Left = 304;
+        if (resetPlayerLeft) w.Player.Left = Playfield.PlayerLeftStart;
         w.PlayerDeflecting = false;
         w.Bomb.Damaging = false;
         w.CardComboCur = 0;
@@ -378,11 +378,11 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
         // shown is the value before this increment, and the count stops at releaseAt.
         if (_bonusTick < releaseAt) _bonusTick++;
         // one sound per batch of revealed total digits
-        if (totle && shown >= 220 && _bonusSteps > 0)
+        if (totle && shown >= TotleTimeline.TimeAt && _bonusSteps > 0)
         {
             // At shown = 220 the argument is 1000, and it grows by 1000 per tick. At most one
             // sound plays per tick, however many steps finished.
-            int done = TotleTimeline.StepsDone(_totleSlots, (shown + 1 - 220) * 1000);
+            int done = TotleTimeline.StepsDone(_totleSlots, (shown + 1 - TotleTimeline.TimeAt) * 1000);
             if (done > _totleStepsDone)
             {
                 _bonusSteps -= done - _totleStepsDone;
@@ -405,10 +405,10 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
     {
         GameWorld w = _w;
         // the threshold multiply is widened to 64 bits before comparing against the score
-        if ((long)w.Score >= w.ExtendNext * ScorePerExtend)
+        if (w.Score >= w.ExtendNext * ScorePerExtend)
         {
             // At 6 lives no life is added, but the threshold is still used up.
-            if (w.RemLives < 6)
+            if (w.RemLives < Playfield.LivesMax)
             {
                 w.RemLives++;
                 w.Sound.PlaySe(15);
@@ -447,8 +447,8 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
             w.Pellets.Decay();
             w.Player.Reset();
             // Both targets are clamped to the 0..608 range.
-            _moveoutTargetRight = Math.Min(w.Player.Left + MissMoveoutDistanceX, 608);
-            _moveoutTargetLeft = Math.Max(w.Player.Left - MissMoveoutDistanceX, 0);
+            _moveoutTargetRight = Math.Min(w.Player.Left + MissMoveoutDistanceX, Playfield.PlayerLeftMax);
+            _moveoutTargetLeft = Math.Max(w.Player.Left - MissMoveoutDistanceX, Playfield.PlayerLeftMin);
             _effectLeft = w.Player.Left;
             _missStage = 1;
             _missFrame = 0;
@@ -461,9 +461,9 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
             // The first 10 frames push the player 16 px right per frame (160 px in all). The next
             // 20 frames move it by (304 - target) / 20 with integer division. For example,
             // starting at 304 the right target is 464, so it comes back at -8 px per frame.
-            w.Player.Left += frame < MissMoveoutFrames ? MissMoveoutPerFrameX : (304 - _moveoutTargetRight) / MissMoveinFrames;
-            _effectLeft += frame < MissMoveoutFrames ? -MissMoveoutPerFrameX : (304 - _moveoutTargetLeft) / MissMoveinFrames;
-            if (w.Player.Left >= 608) w.Player.Left = 608;
+            w.Player.Left += frame < MissMoveoutFrames ? MissMoveoutPerFrameX : (Playfield.PlayerLeftStart - _moveoutTargetRight) / MissMoveinFrames;
+            _effectLeft += frame < MissMoveoutFrames ? -MissMoveoutPerFrameX : (Playfield.PlayerLeftStart - _moveoutTargetLeft) / MissMoveinFrames;
+            if (w.Player.Left >= Playfield.PlayerLeftMax) w.Player.Left = Playfield.PlayerLeftMax;
             if (_effectLeft < 0) _effectLeft = 0;
             // Frames 0 to 5 last one tick each. Later frames last (30 - frame) / 10 + 1 ticks: 3
             // for frames 6 to 10, 2 for frames 11 to 20 and 1 for frames 21 to 29. That sums to 50
@@ -480,13 +480,13 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
         GameWorld w = _w;
         w.RemBombs += BombsExtraPerLifeLost;
         // Bombs are capped at 5.
-        if (w.RemBombs > 5) w.RemBombs = 5;
+        if (w.RemBombs > Playfield.BombsMax) w.RemBombs = Playfield.BombsMax;
         w.Timer.Extend();
         w.Pellets.SpeedLower(0, -2);
         w.PlayerIsHit = false;
         // This must be set before BeginLife so the player is already invincible at life start. In
         // Playing it counts down to 1 and is cleared on the 150th unpaused tick.
-        w.PlayerInvincibilityTime = 150;
+        w.PlayerInvincibilityTime = Playfield.PlayerMissInvincibilityFrames;
         BeginLife();
         // A miss skips WaitForShot and reseeds Rng from the current FrameRand.
         StartPlaying();
@@ -547,8 +547,8 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
         h.Add((int)w.Rank);
         h.Add(w.RemLives);
         h.Add(w.RemBombs);
-        h.Add((long)w.Score);
-        h.Add((long)w.ExtendNext);
+        h.Add(w.Score);
+        h.Add(w.ExtendNext);
         h.Add(w.PlayerIsHit);
         h.Add(w.PlayerInvincible);
         h.Add(w.PlayerInvincibilityTime);
@@ -556,8 +556,8 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
         h.Add(w.PlayerSliding);
         h.Add(w.CardComboCur);
         h.Add(w.CardComboMax);
-        h.Add((long)w.BombFrame);
-        h.Add((long)w.BombDoubletapFrame);
+        h.Add(w.BombFrame);
+        h.Add(w.BombDoubletapFrame);
         h.Add(w.PelletSpeed);
         // The bonus tick is hashed only while the tally is showing.
         if (Phase == SessionPhase.StageBonus)
@@ -587,11 +587,11 @@ public sealed class GameSession : Th01.Core.Sim.IGameSession, Th01.Core.Diagnost
             h.Add(pendingBonus.StageNumber);
             h.Add(pendingBonus.Total);
         }
-        foreach (var v in w.BonusPerStage) h.Add((long)v);
+        foreach (var v in w.BonusPerStage) h.Add(v);
         h.Add(w.StageCleared);
         h.Add(w.GameCleared);
         h.Add(w.CardFlipCycle);
-        h.Add((int)w.PointValue);
+        h.Add(w.PointValue);
         w.Items.Hash(ref h);
         w.Sparkles.Hash(ref h);
         w.Particles.Hash(ref h);

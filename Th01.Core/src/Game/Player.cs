@@ -91,9 +91,9 @@ public sealed class Player
     private int _swingDeflectionFrames;
     private int _submode;
     /// <summary>
-    /// 64 is the standing cel that PutDefault draws.
+    /// Starts at the standing cel that PutDefault draws.
     /// </summary>
-    private int _prevPtn = 64;
+    private int _prevPtn = PtnId.MikoL;
 
     public Player(GameWorld w) => _w = w;
 
@@ -117,14 +117,14 @@ public sealed class Player
 
 
     /// <summary>Left edge of the 32x32 hitbox.</summary>
-    public int Left = 304;
+    public int Left = Playfield.PlayerLeftStart;
 
     /// <summary>
     /// The hitbox is 32 pixels wide.
     /// </summary>
     public int CenterX => Left + 16;
 
-    public static int Top => 368;
+    public static int Top => Playfield.PlayerTop;
 
     private void Unput() => SpriteKind = PlayerSpriteKind.None;
 
@@ -158,13 +158,13 @@ public sealed class Player
     {
         Left += delta;
 
-        if (Left < 0)
+        if (Left < Playfield.PlayerLeftMin)
         {
-            Left = 0;
+            Left = Playfield.PlayerLeftMin;
         }
-        else if (Left >= 608)
+        else if (Left >= Playfield.PlayerLeftMax)
         {
-            Left = 608;
+            Left = Playfield.PlayerLeftMax;
         }
     }
 
@@ -203,7 +203,7 @@ public sealed class Player
     {
         _dashCycle = 0;
         _modeFrame = 0;
-        _mode = 0;
+        _mode = MRegular;
         _submode = -1; // Means nothing.
         _dashDirection = XLeft;
         _bombFlag = BfNone;
@@ -214,25 +214,25 @@ public sealed class Player
         _swingDeflectionFrames = _w.Rank switch
         {
             Rank.Easy => 15,
-            Rank.Normal => SlideFrames,
+            Rank.Normal => 12,
             Rank.Hard => 10,
             Rank.Lunatic => 8,
-            _ => SlideFrames,
+            _ => 12,
         };
         _bombing = false;
         _comboEnabled = false;
 
         _w.Input.Bomb = false;
         _invincibleAgainstOrb = false;
-        _prevPtn = 64;
+        _prevPtn = PtnId.MikoL;
     }
 
-    public void PutDefault() => PutPtn(64);
+    public void PutDefault() => PutPtn(PtnId.MikoL);
 
     /// <summary>
     /// Draws the miss cel, with a 1 in 8 chance of the alternate one.
     /// </summary>
-    public void PutMiss() => PutPtn(86 + (_w.Rng.Next() % 8 == 0 ? 1 : 0));
+    public void PutMiss() => PutPtn(PtnId.MikoMiss + (_w.Rng.Next() % 8 == 0 ? 1 : 0));
 
     /// <summary>
     /// Starts a special move; deflecting ones also turn on deflection.
@@ -262,7 +262,7 @@ public sealed class Player
 
     private void SpecialStartStrike(int dir)
     {
-        SpecialCombo(dir, dir == XRight ? 1 : 2, dir == XRight ? 2 : 1);
+        SpecialCombo(dir, dir == XRight ? SdRight : SdLeft, dir == XRight ? SdLeft : SdRight);
         _mode = MSpecialFirst;
         // Flipkicks have submodes below 4 and deflect; slidekicks do not.
         SpecialStart(_submode < SsSlidekick);
@@ -310,19 +310,18 @@ public sealed class Player
             OrbPlayerHitTest(1);
 
             bool bombDone = _w.Bomb.UpdateFrame(_w, _w.BombFrame);
-            // 3 is BfActive.
-            _bombFlag = bombDone ? BfNone : 3;
+            _bombFlag = bombDone ? BfNone : BfActive;
 
             if (bombDone)
             {
                 _bombing = false;
                 input.Bomb = false;
-                PutPtn(64);
-                _prevPtn = 64;
+                PutPtn(PtnId.MikoL);
+                _prevPtn = PtnId.MikoL;
             }
-            else if (_w.BombFrame > 60)
+            else if (_w.BombFrame > Bomb.KujiFrames)
             {
-                PutPtn(67);
+                PutPtn(PtnId.MikoLCast);
             }
 
             // The latches are cleared and the mode is forced to regular, so no move resumes once
@@ -368,23 +367,23 @@ public sealed class Player
         switch (input.Lr)
         {
             // Lr 1 moves 4 pixels right and draws the right-facing dash cels 75 and 76.
-            case XLeft:
+            case SdRight:
                 _dashDirection = XRight;
                 Unput();
                 MoveAndClamp(4);
 
-                PutPtn(DashCel(75));
-                _prevPtn = DashCel(75);
+                PutPtn(DashCel(PtnId.MikoRDash));
+                _prevPtn = DashCel(PtnId.MikoRDash);
 
-                _submode = XLeft;
+                _submode = SdRight;
                 break;
             case SdLeft:
                 _dashDirection = XLeft;
                 Unput();
                 MoveAndClamp(-4);
 
-                PutPtn(DashCel(65));
-                _prevPtn = DashCel(65);
+                PutPtn(DashCel(PtnId.MikoLDash));
+                _prevPtn = DashCel(PtnId.MikoLDash);
 
                 _submode = SdLeft;
                 break;
@@ -392,7 +391,7 @@ public sealed class Player
                 // The standing cel is drawn only when the previous frame was already idle.
                 if (_submode == 0)
                 {
-                    int cel = _dashDirection != XRight ? 64 : 74;
+                    int cel = _dashDirection != XRight ? PtnId.MikoL : PtnId.MikoR;
                     PutPtn(cel);
                     _prevPtn = cel;
                 }
@@ -405,31 +404,31 @@ public sealed class Player
         if (input.Shot)
         {
             Unput();
-            _mode = 1;
+            _mode = MShoot;
             _modeFrame = 0;
             _submode = input.Lr;
 
-            // Lr 3 starts a shot as if it were 1.
+            // Lr 3 starts a standing shot, as if it were 0.
             if (_submode == 3)
             {
-                _submode = XRight;
+                _submode = SdStationary;
             }
 
-            if (_submode == XRight)
+            if (_submode == SdStationary)
             {
-                int cel = _dashDirection != XRight ? 67 : 77;
+                int cel = _dashDirection != XRight ? PtnId.MikoLCast : PtnId.MikoRCast;
                 PutPtn(cel);
                 _prevPtn = cel;
             }
-            else if (_submode == XLeft)
+            else if (_submode == SdRight)
             {
-                PutPtn(78);
-                _prevPtn = 78;
+                PutPtn(PtnId.MikoRDashShoot);
+                _prevPtn = PtnId.MikoRDashShoot;
             }
             else if (_submode == SdLeft)
             {
-                PutPtn(68);
-                _prevPtn = 68;
+                PutPtn(PtnId.MikoLDashShoot);
+                _prevPtn = PtnId.MikoLDashShoot;
             }
         }
 
@@ -467,7 +466,7 @@ public sealed class Player
         InputLatch input = _w.Input;
         // A standing shot fires on frame 0 and ends on frame 2. A moving shot steps 4 pixels on
         // frames 0 and 1 and fires on frame 1.
-        if (_submode == XRight)
+        if (_submode == SdStationary)
         {
             if (_modeFrame == 0)
             {
@@ -481,14 +480,14 @@ public sealed class Player
                 _submode = 3;
             }
         }
-        else if (_submode == XLeft)
+        else if (_submode == SdRight)
         {
             _dashDirection = XRight;
             Unput();
             MoveAndClamp(4);
 
-            PutPtn(ModeDashCel(_modeFrame, 78));
-            _prevPtn = ModeDashCel(_modeFrame, 78);
+            PutPtn(ModeDashCel(_modeFrame, PtnId.MikoRDashShoot));
+            _prevPtn = ModeDashCel(_modeFrame, PtnId.MikoRDashShoot);
 
             if (_modeFrame >= 1)
             {
@@ -504,8 +503,8 @@ public sealed class Player
             Unput();
             MoveAndClamp(-4);
 
-            PutPtn(ModeDashCel(_modeFrame, 68));
-            _prevPtn = ModeDashCel(_modeFrame, 68);
+            PutPtn(ModeDashCel(_modeFrame, PtnId.MikoLDashShoot));
+            _prevPtn = ModeDashCel(_modeFrame, PtnId.MikoLDashShoot);
 
             if (_modeFrame >= 1)
             {
@@ -628,11 +627,11 @@ public sealed class Player
         {
             if (_submode == SdRight)
             {
-                OrbPlayerHitTest(102);
+                OrbPlayerHitTest(OrbRepel.ThreeX4Right);
             }
             if (_submode == SdLeft)
             {
-                OrbPlayerHitTest(101);
+                OrbPlayerHitTest(OrbRepel.ThreeX4Left);
             }
         }
     }
@@ -646,15 +645,15 @@ public sealed class Player
                 Put48(FlipkickCel(_modeFrame, 0, CRFlipkick));
                 break;
             // Odd submodes are the left-facing variants of the special below them, so 1, 3, 5 and
-            // 7 draw the L cels. Value 5 is matched as CRSlidekick because the two coincide.
-            case 3:
+            // 7 draw the L cels.
+            case SsFlipkickStationary | XLeft:
                 Put48(FlipkickCel(_modeFrame, 0, CLFlipkick));
                 break;
             case SsFlipkickMoving:
                 MoveAndClamp(2);
                 Put48(FlipkickCel(_modeFrame, 0, CRFlipkick));
                 break;
-            case XLeft:
+            case SsFlipkickMoving | XLeft:
                 MoveAndClamp(-2);
                 Put48(FlipkickCel(_modeFrame, 0, CLFlipkick));
                 break;
@@ -662,14 +661,14 @@ public sealed class Player
                 MoveAndClamp(6);
                 Put32(CRSlidekick);
                 break;
-            case CRSlidekick:
+            case SsSlidekick | XLeft:
                 MoveAndClamp(-6);
                 Put32(CLSlidekick);
                 break;
             case SsShotCombo:
                 Put48(ShotComboCel(_modeFrame, 0, CRShotCombo));
                 break;
-            case 7:
+            case SsShotCombo | XLeft:
                 Put48(ShotComboCel(_modeFrame, 0, CLShotCombo));
                 break;
         }
@@ -678,9 +677,9 @@ public sealed class Player
         switch (_submode)
         {
             case SsFlipkickMoving:
-            case XLeft:
+            case SsFlipkickMoving | XLeft:
             case SsFlipkickStationary:
-            case 3:
+            case SsFlipkickStationary | XLeft:
                 // Flipkicks deflect until frame 20 and accept a combo input from then on.
                 if (_modeFrame == 20)
                 {
@@ -693,7 +692,7 @@ public sealed class Player
                 endFrame = 28;
                 break;
             case SsSlidekick:
-            case CRSlidekick:
+            case SsSlidekick | XLeft:
                 endFrame = 13;
                 break;
             default: // Shot combo
@@ -747,8 +746,8 @@ public sealed class Player
             _w.PlayerSliding = false;
             _w.PlayerDeflecting = false;
 
-            // MSpecialThird is 5, so the third special never chains further.
-            if (_mode < 5)
+            // The third special never chains further.
+            if (_mode < MSpecialThird)
             {
                 if (_comboEnabled && input.Strike)
                 {
@@ -793,21 +792,21 @@ public sealed class Player
             switch (_submode)
             {
                 case SsFlipkickMoving:
-                case XLeft:
+                case SsFlipkickMoving | XLeft:
                 case SsFlipkickStationary:
-                case 3:
+                case SsFlipkickStationary | XLeft:
                     // Frame 1 gives 0, which is the hit test rather than a repel. Frame 28 gives
                     // 14, which is force 7 - 13 = -6.
                     OrbPlayerHitTest(_modeFrame / 2);
                     break;
                 case SsSlidekick:
-                    OrbPlayerHitTest(103);
+                    OrbPlayerHitTest(OrbRepel.ThreeX8Right);
                     break;
-                case CRSlidekick:
-                    OrbPlayerHitTest(104);
+                case SsSlidekick | XLeft:
+                    OrbPlayerHitTest(OrbRepel.ThreeX8Left);
                     break;
-                case 6:
-                case 7:
+                case SsShotCombo:
+                case SsShotCombo | XLeft:
                     if (_modeFrame < 16)
                     {
                         OrbPlayerHitTest(_modeFrame);
@@ -881,19 +880,19 @@ public sealed class Player
         }
         else if (InRepelRange()) // Special repelling
         {
-            if (repelFriction == 101)
+            if (repelFriction == OrbRepel.ThreeX4Left)
             {
                 orb.VelocityX = OrbVelocityX.Left4;
             }
-            else if (repelFriction == 102)
+            else if (repelFriction == OrbRepel.ThreeX4Right)
             {
                 orb.VelocityX = OrbVelocityX.Right4;
             }
-            else if (repelFriction == 103)
+            else if (repelFriction == OrbRepel.ThreeX8Right)
             {
                 orb.VelocityX = OrbVelocityX.Right8;
             }
-            else if (repelFriction == 104)
+            else if (repelFriction == OrbRepel.ThreeX8Left)
             {
                 orb.VelocityX = OrbVelocityX.Left8;
             }
