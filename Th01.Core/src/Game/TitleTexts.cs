@@ -1,6 +1,6 @@
 namespace Th01.Core.Game;
 
-/// <summary>The title/option/sound-room text page replacing B350.</summary>
+/// <summary>The title/option/sound-room text page.</summary>
 public sealed record TitleTexts
 {
     /// <summary>

@@ -29,10 +29,10 @@ public sealed class FixedTimestep
         _maxTicksPerUpdate = maxTicksPerUpdate;
     }
 
-    /// <summary>Editor: freeze gameplay ticking while rendering continues.</summary>
+    /// <summary>Freeze gameplay ticking while rendering continues.</summary>
     public bool Paused { get; set; }
 
-    /// <summary>Editor: while paused, run exactly one tick on the next update. No-op while running.</summary>
+    /// <summary>While paused, run exactly one tick on the next update. No-op while running.</summary>
     public void RequestStep() => _stepRequested = true;
 
     /// <summary>Advance the clock by <paramref name="elapsedMicroseconds"/> and return how many game ticks are due.</summary>
